@@ -1,0 +1,6 @@
+using UnityEngine;
+
+namespace Tellatia
+{
+    public enum PawnFilter : byte { Any, Players, Scavengers }
+}

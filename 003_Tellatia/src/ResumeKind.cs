@@ -1,0 +1,6 @@
+using UnityEngine;
+
+namespace Tellatia
+{
+    public enum ResumeKind : byte { Town, Spot, Aboard }
+}
