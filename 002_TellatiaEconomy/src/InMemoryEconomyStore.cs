@@ -961,7 +961,7 @@ namespace Tellatia.Economy
             {
                 TouchContracts();
                 var c = OwnedContract(contractId, owner);
-                if (c.Terms.Kind != ContractKind.DeliverResource)
+                if (c.Terms.Kind != ContractKind.Delivery)
                     throw new Refusal(EconomyError.InvalidArgument,
                                       $"contract {contractId} isn't a delivery");
                 if (deliveries == null || deliveries.Count == 0)
