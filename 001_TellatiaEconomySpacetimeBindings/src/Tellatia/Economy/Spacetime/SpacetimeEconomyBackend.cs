@@ -202,10 +202,10 @@ namespace Tellatia.Economy.Spacetime
 			}
 			// Connected is raised here, not inside the callbacks, so Reconnected fires on the
 			// pumping thread and only once all three steps have succeeded.
-			if (Ready && State != EconomyBackendState.Connected)
+			if (Ready && State != EconomyBackendState.Ready)
 			{
 				var wasReconnect = _everReady;
-				State = EconomyBackendState.Connected;
+				State = EconomyBackendState.Ready;
 				_everReady = true;
 				Problem = "";
 				// Listeners hear of a reconnect only after MarkAllDirty has queued a full re-read.
@@ -282,7 +282,7 @@ namespace Tellatia.Economy.Spacetime
 				SpacetimeDB.Status.Committed _ => EconomyResult.Success,
 				SpacetimeDB.Status.Failed(var message) => EconomyResult.Parse(message),
 				SpacetimeDB.Status.OutOfEnergy _ => EconomyResult.Fail(EconomyError.Unavailable, "the database is out of energy"),
-				_ => EconomyResult.Fail(EconomyError.Unknown, ctx.Event.Status?.ToString() ?? "unknown"),
+				_ => EconomyResult.Fail(EconomyError.Internal, ctx.Event.Status?.ToString() ?? "unknown"),
 			};
 			_finished.Add((tcs, result));
 		}
@@ -399,10 +399,10 @@ namespace Tellatia.Economy.Spacetime
 		/// while Debit(p, -50) is refused.
 		/// </summary>
 		public Task<EconomyResult> Credit(PlayerKey player, long amount, string reason) =>
-			amount < 0 ? Task.FromResult(EconomyResult.Fail(EconomyError.Invalid, "negative amount"))
+			amount < 0 ? Task.FromResult(EconomyResult.Fail(EconomyError.InvalidArgument, "negative amount"))
 				: Send(new Bind.Reducer.AdjustCredits(player.Value ?? "", amount, reason ?? ""));
 		public Task<EconomyResult> Debit(PlayerKey player, long amount, string reason) =>
-			amount < 0 ? Task.FromResult(EconomyResult.Fail(EconomyError.Invalid, "negative amount"))
+			amount < 0 ? Task.FromResult(EconomyResult.Fail(EconomyError.InvalidArgument, "negative amount"))
 				: Send(new Bind.Reducer.AdjustCredits(player.Value ?? "", -amount, reason ?? ""));
 
 		public Task<EconomyResult> LearnBlueprint(PlayerKey player, string blueprintId) =>
