@@ -63,7 +63,7 @@ namespace SpacetimeDB
                 }
                 catch (Exception e)
                 {
-                    _inbox.Enqueue(() => { IsActive = false; connectError(e); });
+                    if (!_closed) _inbox.Enqueue(() => { IsActive = false; connectError(e); });
                     return;
                 }
                 try
