@@ -165,7 +165,7 @@ namespace Tellatia
             UnityEngine.Cursor.lockState = CursorLockMode.None;
             UnityEngine.Cursor.visible = true;
             UIMotion.Show(_root);
-            UIMotion.Show(_panel, MotionEnter.Forward);
+            UIMotion.Show(_panel, MotionEnter.Next);
             UIMotion.Stagger(_list);
             Row current = null;
             // Focuses the row of the piece already selected for building, or the first row if that
@@ -186,7 +186,7 @@ namespace Tellatia
             GameMenu.Close(this);
             _root.panel?.focusController?.focusedElement?.Blur();
             UIMotion.Hide(_panel);
-            UIMotion.Hide(_root, exit: MotionExit.Back);
+            UIMotion.Hide(_root, exit: MotionExit.Previous);
             var pawn = LocalPawn();
             // Relocks the cursor only when gameplay control returns to the player. It stays free
             // for autopilot, the console or the join screen.

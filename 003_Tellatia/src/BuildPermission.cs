@@ -33,11 +33,11 @@ namespace Tellatia
         {
             switch (result.Error)
             {
-                case EconomyError.Success:
+                case EconomyError.None:
                     return Yes;
                 case EconomyError.NotPermitted:
                     return new BuildVerdict(BuildRefusal.NotPermitted, result.Message);
-                case EconomyError.NotFound:
+                case EconomyError.NoClaim:
                     return new BuildVerdict(BuildRefusal.NoClaim, "");
                 default:
                     return new BuildVerdict(BuildRefusal.Unavailable, "");

@@ -16,6 +16,9 @@ namespace Tellatia
         public readonly StructureSection Section; // which section it lives on (null in pure-data tests)
         public readonly int Index;                // its index there, -1 when unknown
 
+        /// <summary>Its origin build cell in absolute cells.</summary>
+        public Vector3Int Origin => Vector3Int.RoundToInt(StructurePieces.ToAbsolute(Chunk, new Vector3(Piece.X, Piece.Y, Piece.Z)));
+
         public PlacedPiece(StructurePiece piece, BuildPieceDefinition def, Vector3Int chunk, StructureSection section = null, int index = -1)
         {
             Piece = piece;

@@ -84,7 +84,7 @@ public static class ClaimRules
     /// </summary>
     public static ClaimRelation RelationOf(in KnownClaim claim, string me, System.Collections.Generic.ICollection<string> crew)
     {
-        if (claim.Kind == Tellatia.Economy.ClaimKind.World) return ClaimRelation.World;
+        if (claim.Kind == Tellatia.Economy.ClaimKind.Settlement) return ClaimRelation.World;
         if (!string.IsNullOrEmpty(me) && claim.Owner == me) return ClaimRelation.Own;
         if (crew != null && claim.Owner.Length > 0 && crew.Contains(claim.Owner)) return ClaimRelation.Crew;
         return ClaimRelation.Stranger;

@@ -55,7 +55,7 @@ namespace Tellatia
         {
             get
             {
-                return new KnownClaim(ClaimId.Value, ClaimKind.Colony, OwnerIdentity.Value, ClaimName, Scope,
+                return new KnownClaim(ClaimId.Value, ClaimKind.Outpost, OwnerIdentity.Value, ClaimName, Scope,
                     Center.Value.x, Center.Value.z, Radius.Value);
             }
         }

@@ -122,7 +122,7 @@ namespace Tellatia
                 float fadeDistance = Mathf.Max(0.01f, ClaimCatalog.Default.BoundaryShowDistance);
                 foreach (KnownClaim claim in tracker.Claims)
                 {
-                    if (claim.Kind != ClaimKind.Colony || claim.Scope != scope)
+                    if (claim.Kind != ClaimKind.Outpost || claim.Scope != scope)
                     {
                         continue;
                     }

@@ -150,7 +150,7 @@ public sealed class ClaimCatalog : ScriptableObject
         /// World claims are saved with height 0 and a default owner.
         /// </summary>
         public Tellatia.Economy.ClaimSpec ToSpec() =>
-            new(ClaimId, Tellatia.Economy.ClaimKind.World, default, Name, Scope, Center.x, 0f, Center.y, Radius);
+            new(ClaimId, Tellatia.Economy.ClaimKind.Settlement, default, Name, Scope, Center.x, 0f, Center.y, Radius);
     }
 }
 }

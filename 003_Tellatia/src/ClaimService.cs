@@ -71,22 +71,22 @@ public sealed class ClaimService : MonoBehaviour
         _pending = ready.Count;
         // With nothing to seed, seeding counts as done at once.
         _seeded = ready.Count == 0;
-        // The flag is shared by every result in this round. One NotReady makes the whole set be
+        // The flag is shared by every result in this round. One Unavailable makes the whole set be
         // placed again, including specs that succeeded.
         bool retry = false;
         foreach (var spec in ready)
         {
-            EconomyService.Store.PlaceClaim(spec)
+            EconomyService.Store.PlaceClaim(spec, ContainerId.None, default)
                 .Then(r =>
                 {
                     _pending--;
                     if (r.Ok)
                         NebulaLog.Info($"[claims] settlement {spec.Name} is claimed: {spec}");
-                    else if (r.Error == EconomyError.NotReady)
+                    else if (r.Error == EconomyError.Unavailable)
                         retry = true;
                     else
                         NebulaLog.Warn($"[claims] settlement {spec.Name} could not be claimed ({r}); nothing stops building there until it is");
-                    // Failures other than NotReady are only logged, and seeding still ends as
+                    // Failures other than Unavailable are only logged, and seeding still ends as
                     // done.
                     if (_pending > 0) return;
 

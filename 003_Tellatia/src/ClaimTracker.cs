@@ -123,7 +123,7 @@ public sealed class ClaimTracker : MonoBehaviour
         foreach (var s in ClaimCatalog.Default.Settlements)
         {
             if (s == null || string.IsNullOrEmpty(s.Id)) continue;
-            into.Add(new KnownClaim(s.ClaimId, Tellatia.Economy.ClaimKind.World, "", s.Name, s.Scope, s.Center.x, s.Center.y, s.Radius));
+            into.Add(new KnownClaim(s.ClaimId, Tellatia.Economy.ClaimKind.Settlement, "", s.Name, s.Scope, s.Center.x, s.Center.y, s.Radius));
         }
 
         foreach (ClaimBeacon beacon in ClaimBeacon.All)

@@ -148,7 +148,7 @@ namespace Tellatia
             Show(_empty, !inCrew);
             Show(_footer, inCrew);
 
-            if (inCrew) UI.UIMotion.Stagger(_members, UI.MotionEnter.Lift, 6);
+            if (inCrew) UI.UIMotion.Stagger(_members, UI.MotionEnter.UpSmall, 6);
         }
 
         /// <summary>One runtime member row: the shared list row over the mark slot,
@@ -175,7 +175,7 @@ namespace Tellatia
             {
                 // Copied into a local so each button's handler keeps its own member's identity.
                 string identity = member.Identity;
-                var kick = new UI.CapsButton(KickLabel) { hold = UI.HoldMode.Held };
+                var kick = new UI.CapsButton(KickLabel) { hold = UI.HoldMode.Short };
                 kick.AddToClassList("hv-button");
                 kick.AddToClassList("hv-button--danger");
                 kick.AddToClassList("hv-button--small");

@@ -116,7 +116,7 @@ namespace Tellatia
             PlayerController player = entity != null ? entity.GetComponent<PlayerController>() : null;
             if (player == null)
             {
-                reply(new[] { (byte)CrewNotice.NotOnline });
+                reply(new[] { (byte)CrewNotice.InviteNotDelivered });
                 return;
             }
             // The fields are read in the order SendInvite writes them: crew id, sender identity,
@@ -274,7 +274,7 @@ namespace Tellatia
             NebulaWorker worker = Worker;
             if (worker == null)
             {
-                done(CrewNotice.Failed);
+                done(CrewNotice.Unavailable);
                 return;
             }
             NetworkWriter w = new NetworkWriter(128);
@@ -289,7 +289,7 @@ namespace Tellatia
                     // timeout and an offline target look the same to the caller.
                     if (result.Status != EntityRequestStatus.Ok || result.Reply.Length == 0)
                     {
-                        done(CrewNotice.NotOnline);
+                        done(CrewNotice.InviteNotDelivered);
                         return;
                     }
                     done((CrewNotice)result.Reply[0]);

@@ -4,21 +4,6 @@ using System.Collections.Generic;
 namespace Tellatia
 {
     /// <summary>
-    /// The outcome of asking a pad to hold for a player.
-    /// <para>
-    /// Named rather than a bool because there are three different answers.
-    /// </para>
-    /// </summary>
-    public enum PadReservationDecision
-    {
-        /// <summary>The hold is granted to this player.</summary>
-        Granted,
-        /// <summary>Another player holds this pad right now.</summary>
-        ReservedByOther,
-        /// <summary>A ship is sitting on it.</summary>
-        Occupied
-    }
-    /// <summary>
     /// Which player a pad is being held for, and for how long.
     /// <para>
     /// This is the token that decides who gets the next spawn.

@@ -15,6 +15,4 @@ namespace Tellatia
     public enum ShipNoticeKind : byte { Refused, Info, Dev }
 
     public enum ShipRecordState : byte { None, Stored, Parked, Carried, Unreadable }
-
-    public enum ShipWhereabouts : byte { None, Live, Parked, Stored, Unknown }
 }

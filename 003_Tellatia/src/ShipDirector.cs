@@ -346,8 +346,8 @@ namespace Tellatia
                     ? PadResult.CrewAboard
                     : ship.IsPowered || ship.IsTravelling
                         ? PadResult.InUse
-                        : PadResult.Claimed;
-            if (result != PadResult.Claimed)
+                        : PadResult.Stored;
+            if (result != PadResult.Stored)
             {
                 NebulaLog.Info($"[pad] recall of {ship.name} from {ship.Identity.ScopeKey} to '{padId}' for {who}: {result} ({aboard} aboard)");
                 reply(new[] { (byte)result });

@@ -67,7 +67,7 @@ namespace Tellatia
             switch (where.Whereabouts)
             {
                 case ShipWhereabouts.Live:
-                case ShipWhereabouts.InScope:
+                case ShipWhereabouts.Parked:
                     _whereabouts = where.Whereabouts;
                     _hasFix = where.HasPosition;
                     _scope = where.ScopeKey ?? "";

@@ -156,7 +156,7 @@ namespace Tellatia
             ShipSize size = ShipKinds.Size(kind);
             if (!Pad.Takes(kind))
             {
-                Finish(pawn, PadResult.PadTooSmall, "a " + ShipKinds.DisplayName(kind) + " does not fit pad '" + Pad.PadId + "'", booking != null ? booking.FreePadNear(Pad, owner, size) : "");
+                Finish(pawn, PadResult.TooSmall, "a " + ShipKinds.DisplayName(kind) + " does not fit pad '" + Pad.PadId + "'", booking != null ? booking.FreePadNear(Pad, owner, size) : "");
                 return;
             }
             Pad.ShipsOnPad(_onPad);
@@ -202,8 +202,8 @@ namespace Tellatia
                     case PadReservationDecision.Granted:
                         CallShip(pawn, worker, director, prefab, booking, owner, key, kind);
                         break;
-                    case PadReservationDecision.Refused:
-                    case PadReservationDecision.NoControlPlane:
+                    case PadReservationDecision.ReservedByOther:
+                    case PadReservationDecision.Occupied:
                         {
                             // The worker's suggested free pad is used only for small ships. For
                             // other sizes it is looked up again by size.

@@ -291,7 +291,7 @@ namespace Tellatia
                 pair.Value.selected = waiting && pair.Key == _waitingFor;
             }
 
-            if (waiting) UIMotion.Show(_busy, MotionEnter.SoftRelease);
+            if (waiting) UIMotion.Show(_busy, MotionEnter.Fade);
             else UIMotion.Hide(_busy);
         }
 

@@ -81,7 +81,7 @@ namespace Tellatia
                 PlacedPiece pp = new PlacedPiece(piece, def, Chunk, null, -1);
                 // Both must hold: the piece is switched on and StructurePower finds a working
                 // supply among the gathered pieces.
-                light.SetActive(piece.Has(PieceState.Powered) && StructurePower.Works(pp, PowerScratch));
+                light.SetActive(piece.Has(BuildPieceState.On) && StructurePower.Works(pp, PowerScratch));
             }
         }
 
@@ -245,7 +245,7 @@ namespace Tellatia
                 if (def != null && def.Has(BuildPieceFunction.Fabricator)) continue;
 
                 bool openable = def != null && (def.Features & BuildPieceFeatures.Openable) != 0;
-                bool open = openable && p.Has(PieceState.Open);
+                bool open = openable && p.Has(BuildPieceState.Open);
                 // An open door leaves its gap without collision.
                 if (def != null && def.Collision == BuildPieceCollision.Mesh && def.CollisionMesh != null)
                 {
@@ -343,7 +343,7 @@ namespace Tellatia
                     Transform door = instance.transform.Find("Door");
                     // The door model shows only while the piece is closed, matching the collider's
                     // door box.
-                    if (door != null) door.gameObject.SetActive(!p.Has(PieceState.Open));
+                    if (door != null) door.gameObject.SetActive(!p.Has(BuildPieceState.Open));
                 }
             }
         }

@@ -50,7 +50,7 @@ public sealed class StructureService : MonoBehaviour
     {
         if (Instance == this) Instance = null;
         // Clear the hook only if it still points here, so a newer service's hook is not wiped out.
-        if (ClaimBeacon.PiecesInside == (Func<Tellatia.Economy.KnownClaim, int>)CountPiecesInside) ClaimBeacon.PiecesInside = null;
+        if (ClaimBeacon.PiecesInside == (Func<KnownClaim, int>)CountPiecesInside) ClaimBeacon.PiecesInside = null;
     }
 
     NebulaWorker _worker;
@@ -242,7 +242,7 @@ public sealed class StructureService : MonoBehaviour
     }
 
     /// <summary>How many structure pieces in this copy's loaded sections overlap the claim.</summary>
-    public static int CountPiecesInside(Tellatia.Economy.KnownClaim claim)
+    public static int CountPiecesInside(KnownClaim claim)
     {
         var n = 0;
         var catalog = BuildPieceCatalog.Default;

@@ -35,7 +35,7 @@ public static class StructureText
         StructureResult.NoPiece => NoPieceText,
         StructureResult.UnknownPiece => UnknownPieceText,
         StructureResult.Full => FullText,
-        StructureResult.NotPermitted => ClaimText.BuildRefusal(Economy.BuildRefusal.NotPermitted, claimName),
+        StructureResult.NotPermitted => ClaimText.BuildRefusal(BuildRefusal.NotPermitted, claimName),
         StructureResult.NoClaim => "You can only build inside your claim or your crew's. Place a claim beacon first.",
         StructureResult.TooFar => TooFarText,
         StructureResult.NoItem => BuildText.NoItemText,
