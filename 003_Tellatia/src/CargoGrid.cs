@@ -242,6 +242,61 @@ namespace Tellatia
 			return list;
 		}
 
+		/// <summary>
+		/// The free, supported slot of any ready grid nearest to a crate held at
+		/// <paramref name="scopePosition"/> / <paramref name="scopeRotation"/> (scope space): the crate
+		/// keeps its own nearest quarter turn, and a slot counts only within
+		/// <see cref="CargoGridLayout.HorizontalReach"/> sideways and <see cref="CargoGridLayout.AboveReach"/>
+		/// (crate above the slot) or <see cref="CargoGridLayout.BelowReach"/> (below it) of the crate's
+		/// centre. Vertical gaps weigh <see cref="CargoGridLayout.VerticalWeight"/> of a sideways one.
+		/// </summary>
+		public static bool TryFindSpot(Crate crate, Vector3 scopePosition, Quaternion scopeRotation, out Plan plan)
+		{
+			plan = default;
+			if (crate == null)
+				return false;
+
+			var found = false;
+			var best = float.MaxValue;
+			foreach (var grid in All)
+			{
+				if (grid == null || !grid.IsReady)
+					continue;
+
+				var layout = grid.Layout;
+				var local = grid.ScopeToGrid(scopePosition);
+				var yaw = Crate.YawStepsOf(grid.ScopeToGrid(scopeRotation).eulerAngles.y);
+				var size = Crate.RotatedCells(crate.Cells, yaw);
+				List<GridPlacement> occupied = null;
+				for (var x = 0; x + size.x <= layout.Size.x; x++)
+				for (var y = 0; y + size.y <= layout.Size.y; y++)
+				for (var z = 0; z + size.z <= layout.Size.z; z++)
+				{
+					var candidate = new GridPlacement(new Vector3Int(x, y, z), crate.Cells, yaw);
+					var offset = local - layout.CentreOf(candidate);
+					var sideways = new Vector2(offset.x, offset.z).magnitude;
+					if (sideways > CargoGridLayout.HorizontalReach || offset.y > CargoGridLayout.AboveReach ||
+					    -offset.y > CargoGridLayout.BelowReach)
+						continue;
+
+					var score = sideways + Mathf.Abs(offset.y) * CargoGridLayout.VerticalWeight;
+					if (score >= best)
+						continue;
+
+					// Looked up once per grid, and only for a grid with a slot in reach.
+					occupied ??= grid.Occupancy(crate);
+					if (!layout.CanPlace(candidate, occupied))
+						continue;
+
+					best = score;
+					plan = new Plan(grid, candidate);
+					found = true;
+				}
+			}
+
+			return found;
+		}
+
 		void OnDrawGizmosSelected()
 		{
 			Gizmos.color = new Color(0.3f, 0.9f, 1f, 0.8f);

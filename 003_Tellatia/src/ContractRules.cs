@@ -347,7 +347,7 @@ namespace Tellatia
                 }
 
                 result.Add(new ContractTerms(
-                    ContractKind.Deliver,
+                    ContractKind.Delivery,
                     pick.Resource.Id,
                     (uint)quantity,
                     Reward(catalog, vendor, pick.Resource.Id, quantity),
@@ -372,6 +372,26 @@ namespace Tellatia
                 if (roll < 0d) return d;
             }
             return pool[pool.Count - 1];
+        }
+
+        /// <summary>
+        /// The takes one delivery makes: from each source in order, as much as it holds, until the
+        /// contract has what it still needs. <paramref name="deliveries"/> gets one take per source
+        /// used; returns the total planned, 0 when there is nothing to take.
+        /// </summary>
+        public static int PlanDelivery(ContractInfo contract, List<DeliverySource> sources, List<ContractDelivery> deliveries)
+        {
+            deliveries.Clear();
+            if (contract == null || sources == null) return 0;
+            int planned = 0;
+            foreach (DeliverySource source in sources)
+            {
+                int take = Math.Min(source.Available, contract.Remaining - planned);
+                if (take <= 0) continue;
+                deliveries.Add(new ContractDelivery(source.Container, (uint)take));
+                planned += take;
+            }
+            return planned;
         }
 
         // ------------------------------------------------------------------ splitting
@@ -415,14 +435,14 @@ namespace Tellatia
             switch (result.Error)
             {
                 case EconomyError.None: return ContractRefusal.None;
-                case EconomyError.ContractGone: return ContractRefusal.Gone;
+                case EconomyError.NoContract: return ContractRefusal.Gone;
                 case EconomyError.ContractLimit: return ContractRefusal.TooMany;
-                case EconomyError.NotFound:
-                case EconomyError.OutOfRange: return ContractRefusal.PadChanged;
+                case EconomyError.NotEnoughItems:
+                case EconomyError.NoContainer: return ContractRefusal.PadChanged;
                 // No data slot at all (or nowhere to mount one), or the one that was
                 // free moved — either way the blueprint has nowhere to go right now.
-                case EconomyError.NotInstalled:
-                case EconomyError.NoFreeData: return ContractRefusal.NoDataSpace;
+                case EconomyError.NoDataStorage:
+                case EconomyError.NoDataSpace: return ContractRefusal.NoDataSpace;
                 // Network down, the board elsewhere, any of the rest — the board can't
                 // take it either way, and retrying the same request later may well work.
                 default: return ContractRefusal.Unavailable;

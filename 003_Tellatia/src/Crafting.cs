@@ -226,7 +226,7 @@ namespace Tellatia
             // Product is null for a blueprint without outputs; it then sorts among the non-basic
             // ones.
             ItemDefinition product = b.Product;
-            return product != null && product.Category == ItemCategory.Basic ? 0 : 1;
+            return product != null && product.Category == ItemCategory.Component ? 0 : 1;
         }
 
         /// <summary>The text a collapsed crate carries in its item instances: its container's
@@ -418,7 +418,7 @@ namespace Tellatia
             }
             // Each part gets only one kind of capacity: data for blueprints, volume for input and
             // output.
-            return new ContainerSpec(ContainerKind.DeviceStorage, new PlayerKey(), volume, data);
+            return new ContainerSpec(ContainerKind.Crate, new PlayerKey(), volume, data);
         }
 
         public static string CompartmentName(FabricatorPart part) =>

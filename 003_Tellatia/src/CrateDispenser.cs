@@ -5,12 +5,6 @@ using UnityEngine;
 namespace Tellatia
 {
     /// <summary>
-    /// Each press comes out as exactly one of these results, and that result is logged and passed
-    /// on to the pressing pawn.
-    /// </summary>
-    public enum DispenseResult : byte { Dispensed, Blocked, Cooldown, Unavailable }
-
-    /// <summary>
     /// Crate vending at a depot counter: a button takes a crate of its size. The dispenser owns
     /// the drop spot, the cooldown and where the crate appears. The crate spawns under the
     /// container the dispenser sits in.

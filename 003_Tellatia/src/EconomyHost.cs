@@ -97,7 +97,7 @@ namespace Tellatia
             {
                 _backend.Tick();
                 float elapsed = (float)_since.Elapsed.TotalSeconds;
-                if (_backend.State == EconomyBackendState.Connected)
+                if (_backend.State == EconomyBackendState.Ready)
                 {
                     router.Attach(_backend);
                     NebulaLog.Info($"[economy] using {_backend.Description} (connected in {elapsed:0.0} s, {_attempts} attempt(s)); " +

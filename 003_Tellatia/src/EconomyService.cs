@@ -125,14 +125,14 @@ namespace Tellatia
             switch (result.Error)
             {
                 case EconomyError.None: return ItemRefusal.None;
-                case EconomyError.ContainerFull: return ItemRefusal.NoSpace;
-                case EconomyError.ContainerDataFull: return ItemRefusal.NoDataSpace;
+                case EconomyError.NoSpace: return ItemRefusal.NoSpace;
+                case EconomyError.NoDataSpace: return ItemRefusal.NoDataSpace;
                 case EconomyError.NoDataStorage: return ItemRefusal.NoDataStorage;
                 case EconomyError.TooBig: return ItemRefusal.TooBig;
-                case EconomyError.NotInSource: return ItemRefusal.NotInSource;
+                case EconomyError.NotEnoughItems: return ItemRefusal.NotInSource;
                 case EconomyError.UnknownItem: return ItemRefusal.UnknownItem;
-                case EconomyError.NoSuchContainer: return ItemRefusal.NoContainer;
-                case EconomyError.InvalidAmount: return ItemRefusal.InvalidCount;
+                case EconomyError.NoContainer: return ItemRefusal.NoContainer;
+                case EconomyError.InvalidArgument: return ItemRefusal.InvalidCount;
                 // Any error not listed here reaches the game as Unavailable.
                 default: return ItemRefusal.Unavailable;
             }

@@ -197,8 +197,8 @@ namespace Tellatia
             _shownList = null;
             Cursor.lockState = CursorLockMode.None;
             Cursor.visible = true;
-            UIMotion.Show(_root, MotionEnter.Standard);
-            UIMotion.Show(_panel, MotionEnter.Pop);
+            UIMotion.Show(_root, MotionEnter.Fade);
+            UIMotion.Show(_panel, MotionEnter.Scale);
             _root.panel?.focusController?.focusedElement?.Blur();
             Refresh();
 
@@ -372,9 +372,9 @@ namespace Tellatia
                     {
                         title = Crafting.NameOf(recipe),
                         caption = product != null ? InventoryPage.CategoryName(product.Category) : "Blueprint",
-                        category = product != null ? product.Category : ItemCategory.Material,
+                        category = product != null ? product.Category : ItemCategory.Resource,
                     };
-                    row.Add(Glyphs.Create(Glyphs.ForCategory(product != null ? product.Category : ItemCategory.Material)));
+                    row.Add(Glyphs.Create(Glyphs.ForCategory(product != null ? product.Category : ItemCategory.Resource)));
                     // The id is copied into a local for the callbacks below.
                     var id = recipe.Id;
                     row.RegisterCallback<ClickEvent>(_ => Select(id));
@@ -428,9 +428,9 @@ namespace Tellatia
             _busyUntil = 0f;
             if (!_open) return;
             if (result.Ok)
-                _toasts?.Push("Crafted", CraftText.Crafted(ItemCatalog.Default.NameOf(result.ProductId), result.Count), ToastKind.Item);
+                _toasts?.Push("Crafted", CraftText.Crafted(ItemCatalog.Default.NameOf(result.ProductId), result.Count), ToastKind.Success);
             else
-                _toasts?.Push("Can't craft", CraftText.Refusal(result.Refusal), ToastKind.Warning);
+                _toasts?.Push("Can't craft", CraftText.Refusal(result.Refusal), ToastKind.Danger);
             Refresh();
         }
     }

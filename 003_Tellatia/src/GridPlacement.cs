@@ -27,6 +27,12 @@ namespace Tellatia
 
 		public Vector3Int End => Origin + Size;
 
+		/// <summary>True when the two boxes share at least one cell; touching faces do not count.</summary>
+		public bool Overlaps(GridPlacement other) =>
+			Origin.x < other.End.x && other.Origin.x < End.x &&
+			Origin.y < other.End.y && other.Origin.y < End.y &&
+			Origin.z < other.End.z && other.Origin.z < End.z;
+
 		public bool Equals(GridPlacement other) => Origin == other.Origin && Size == other.Size && YawSteps == other.YawSteps;
 
 		public override bool Equals(object obj) => obj is GridPlacement other && Equals(other);

@@ -140,7 +140,7 @@ namespace Tellatia
             Controller = DragDropController.Attach(root);
             Controller.quickTransferTarget = QuickTransferTarget;
             Controller.quickTransferRejected += (payload, target, result) =>
-                Toast("Can't move item", ItemNotices.Sentence(result.message), ToastKind.Bad);
+                Toast("Can't move item", ItemNotices.Sentence(result.message), ToastKind.Danger);
             // A cancel or drop stamps the frame, so ConsumesBack still claims Back on that frame
             // and the next, and the press that ended the drag does not also close the screen.
             Controller.cancelled += _ => _busyEndedFrame = Time.frameCount;
@@ -201,13 +201,13 @@ namespace Tellatia
         }
 
         // A drag or text entry currently owns Back/cancel.
-        public bool ConsumesBack => Controller.state == DragState.Pending || Controller.state == DragState.Touch
+        public bool ConsumesBack => Controller.state == DragState.Pending || Controller.state == DragState.Carrying
             || Time.frameCount - _busyEndedFrame <= 1 || DragDropController.IsTyping(_root);
         /// <summary>
         /// Face buttons belong to this screen while a touch drag runs or while keyboard focus sits
         /// on an element inside the root.
         /// </summary>
-        public bool OwnsFaceButtons => Controller.state == DragState.Touch
+        public bool OwnsFaceButtons => Controller.state == DragState.Carrying
             || _root.panel?.focusController?.focusedElement is VisualElement focused && _root.Contains(focused);
 
         public DragDropController Controller { get; }
@@ -505,7 +505,7 @@ namespace Tellatia
                 header.Add(_readout);
                 Root.Add(header);
 
-                _bar = new StatBar { readout = BarReadout.Ratio };
+                _bar = new StatBar { readout = BarReadout.Fraction };
                 _bar.AddToClassList("hv-bar--bare");
                 Root.Add(_bar);
 
@@ -658,7 +658,7 @@ namespace Tellatia
                 _bar.max = Mathf.Max(1, capacity);
                 // Over capacity shows the warning fill while the bar stays full: used 150 of 100
                 // draws 100 of 100.
-                _bar.fill = used > capacity ? BarFill.Warning : BarFill.Normal;
+                _bar.fill = used > capacity ? BarFill.Danger : BarFill.Accent;
                 // An unloaded container shows an empty bar without animating, so it is never
                 // mistaken for a real empty reading.
                 _bar.SetValue(loaded ? Mathf.Min(used, capacity) : 0, animate && loaded);
@@ -864,7 +864,7 @@ namespace Tellatia
                     _sections[i].Refresh(false);
                 }
                 // Runs after the sections are in, so they arrive with the body.
-                UIMotion.Show(_body, MotionEnter.SlideRight, null);
+                UIMotion.Show(_body, MotionEnter.FromRight, null);
 
                 SyncTabSelection();
             }
@@ -963,7 +963,7 @@ namespace Tellatia
         {
             // The row being dragged wins, then the hovered row, then the focused row, and last the
             // most recently selected row.
-            Row row = (Controller.state == DragState.Pending || Controller.state == DragState.Touch)
+            Row row = (Controller.state == DragState.Pending || Controller.state == DragState.Carrying)
                 ? Controller.payload?.primary?.item as Row
                 : null;
             row = row ?? _hovered ?? FocusedRow();

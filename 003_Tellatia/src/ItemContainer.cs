@@ -123,7 +123,7 @@ namespace Tellatia
             if (!_attached) return;
             var economy = EconomyService.Current;
             var what = name;
-            _ = economy.EnsureContainer(id, spec).Then(r =>
+            economy.EnsureContainer(id, spec).Then(r =>
             {
                 if (!r.Ok) NebulaLog.Warn($"[inventory] {what}: the store could not create {id}: {r}");
             });
@@ -188,9 +188,9 @@ namespace Tellatia
         }
 
         public ContainerKind Kind =>
-            IsPersonal ? ContainerKind.Character
+            IsPersonal ? ContainerKind.Player
             : GetComponent<ItemPouch>() != null ? ContainerKind.Pouch
-            : ContainerKind.Entity;
+            : ContainerKind.Crate;
 
         public void AssignContainerId(ContainerId id, PlayerKey owner = default)
         {
@@ -253,7 +253,7 @@ namespace Tellatia
             {
                 var id = ContainerIdOf(index);
                 if (id.IsNone) continue;
-                _ = economy.EnsureContainer(id, SpecOf(index)).Then(r =>
+                economy.EnsureContainer(id, SpecOf(index)).Then(r =>
                 {
                     if (!r.Ok) NebulaLog.Warn($"[inventory] {name}: the store could not create {id}: {r}");
                 });
@@ -320,7 +320,7 @@ namespace Tellatia
             int left = compartments.Count;
             EconomyResult first = EconomyResult.Success;
             foreach (var id in compartments)
-                _ = store.DeleteContainer(id, moveContentsTo.IsNone ? null : moveContentsTo).Then(r =>
+                store.DeleteContainer(id, moveContentsTo.IsNone ? null : moveContentsTo).Then(r =>
                 {
                     if (!r.Ok && first.Ok) first = r;
                     if (--left == 0)
@@ -335,7 +335,7 @@ namespace Tellatia
         {
             if (_containerId.IsNone) { done?.Invoke(EconomyResult.Success); return; }
             // Only the main compartment is checked and deleted.
-            _ = EconomyService.Store.DeleteEmptyContainer(ContainerIdOf(0)).Then(r =>
+            EconomyService.Store.DeleteEmptyContainer(ContainerIdOf(0)).Then(r =>
             {
                 if (r.Ok) DetachFromStore();
                 done?.Invoke(r);
@@ -358,7 +358,7 @@ namespace Tellatia
             int amount = Math.Min(count, fits);
             var why = amount < count ? shortfall : ItemRefusal.None;
             if (amount <= 0) { done?.Invoke(0, why); return; }
-            _ = EconomyService.Store.Grant(id, new ItemAmount(itemId, metadata ?? "", (uint)amount)).Then(r =>
+            EconomyService.Store.Grant(id, new ItemAmount(itemId, metadata ?? "", (uint)amount)).Then(r =>
             {
                 // The component may be destroyed before the store answers, hence the Unity null
                 // check before reading name.
@@ -375,7 +375,7 @@ namespace Tellatia
             // done(0) without calling the store.
             int amount = storage != null ? Math.Min(count, storage.Count(itemId, metadata ?? "")) : 0;
             if (id.IsNone || amount <= 0 || !NebulaRuntime.IsServer) { done?.Invoke(0); return; }
-            _ = EconomyService.Store.Remove(id, new ItemAmount(itemId, metadata ?? "", (uint)amount)).Then(r =>
+            EconomyService.Store.Remove(id, new ItemAmount(itemId, metadata ?? "", (uint)amount)).Then(r =>
             {
                 if (!r.Ok) NebulaLog.Warn($"[inventory] {(this != null ? name : "a container")}: the store refused removing {amount} x {itemId}: {r}");
                 done?.Invoke(r.Ok ? amount : 0);
@@ -398,7 +398,7 @@ namespace Tellatia
             if (plan.Moved <= 0) return Finish(plan, done);
             var what = new[] { new ItemAmount(itemId, metadata, (uint)plan.Moved) };
             var names = $"{from.name} to {to.name}";
-            _ = EconomyService.Store.Transfer(from.ContainerIdOf(fromIndex), to.ContainerIdOf(toIndex),
+            EconomyService.Store.Transfer(from.ContainerIdOf(fromIndex), to.ContainerIdOf(toIndex),
                 what).Then(r =>
                 {
                     if (r.Ok) NebulaLog.Info($"[inventory] moved {plan.Moved} x {itemId} from {names}");
@@ -429,7 +429,7 @@ namespace Tellatia
                 if (moved[i] > 0) what.Add(new ItemAmount(stacks[i].ItemId, stacks[i].Metadata, (uint)moved[i]));
             if (what.Count == 0) { done?.Invoke(plan, shortItem); return; }
             var names = $"{from.name} to {to.name}";
-            _ = EconomyService.Store.Transfer(from.ContainerIdOf(fromIndex), to.ContainerIdOf(toIndex), what).Then(r =>
+            EconomyService.Store.Transfer(from.ContainerIdOf(fromIndex), to.ContainerIdOf(toIndex), what).Then(r =>
             {
                 if (r.Ok) NebulaLog.Info("[inventory] moved " + string.Join(", ", what) + " from " + names);
                 else NebulaLog.Info($"[inventory] move of {string.Join(", ", what)} from {names} refused by the store: {r}");

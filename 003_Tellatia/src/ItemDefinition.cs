@@ -139,4 +139,34 @@ namespace Tellatia
             return false;
         }
     }
+
+    /// <summary>
+    /// One kind of item: its save identity, what players call it, and how much room a unit takes,
+    /// in volume or in data storage. The assets live in Resources/Items, where
+    /// <see cref="ItemCatalog"/> finds them.
+    /// </summary>
+    [CreateAssetMenu(menuName = "Tellatia/Item", fileName = "Item")]
+    public class ItemDefinition : ScriptableObject
+    {
+        [Tooltip("Save identity: unique, and never renamed once players have the item (see ItemIds).")]
+        public string Id = "";
+        public string DisplayName = "";
+        public string Description = "";
+        public Tellatia.UI.ItemCategory Category = Tellatia.UI.ItemCategory.None;
+
+        [Tooltip("m³ one unit takes up.")]
+        [Min(0)] public float Volume;
+
+        [Tooltip("MB one unit takes in data storage. Above 0 makes it a data item (a blueprint, a manual).")]
+        [Min(0)] public float DataSize;
+
+        /// <summary>One unit's volume, in <see cref="ItemUnits"/>.</summary>
+        public long VolumeUnits => ItemUnits.FromCubicMetres(Volume);
+
+        /// <summary>One unit's data size, in <see cref="ItemUnits"/>.</summary>
+        public long DataUnits => ItemUnits.FromMegabytes(DataSize);
+
+        /// <summary>Kept in data storage rather than by volume.</summary>
+        public bool IsData => DataUnits > 0;
+    }
 }

@@ -152,7 +152,7 @@ namespace Tellatia
             Cursor.visible = true;
 
             UIMotion.Show(_root, MotionEnter.Fade);
-            UIMotion.Show(_panel, MotionEnter.PopIn);
+            UIMotion.Show(_panel, MotionEnter.Scale);
             // Clears leftover focus so navigation input does not go to a stale element.
             _root.panel?.focusController?.focusedElement?.Blur();
 
@@ -168,7 +168,7 @@ namespace Tellatia
             _root.panel?.focusController?.focusedElement?.Blur();
 
             UIMotion.Hide(_panel);
-            UIMotion.Hide(_root, null, MotionExit.FadeOut);
+            UIMotion.Hide(_root, null, MotionExit.Fade);
 
             // Relock only when gameplay owns the cursor. Autopilot, the console or the join screen
             // keep it free.

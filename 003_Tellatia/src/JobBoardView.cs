@@ -343,7 +343,7 @@ namespace Tellatia
 				var row = CreateRow(c, ContractObjectives.ProgressText(c));
 				var bar = new StatBar
 				{
-					readout = BarReadout.Ratio,
+					readout = BarReadout.Fraction,
 					max = 1,
 					pickingMode = PickingMode.Ignore,
 				};
@@ -386,7 +386,7 @@ namespace Tellatia
 				shown.Bar.SetValue(ContractObjectives.Fraction(c), true);
 				if (arrived)
 				{
-					UIMotion.Flash(shown.Row, FlashKind.Gain);
+					UIMotion.Flash(shown.Row, FlashKind.Accent);
 				}
 			}
 		}
@@ -396,7 +396,7 @@ namespace Tellatia
 			var def = ItemCatalog.Default.Find(c.ItemId);
 			// An item missing from the catalog falls back to the Ware category, and GlyphFor gives
 			// it the diamond glyph.
-			var category = def != null ? (ItemCategory)def.Category : ItemCategory.Ware;
+			var category = def != null ? (ItemCategory)def.Category : ItemCategory.None;
 
 			var row = new ItemRow
 			{
@@ -431,7 +431,7 @@ namespace Tellatia
 		{
 			// Kill contracts have no item to show, so their glyph is chosen before the catalog
 			// lookup is consulted.
-			if (c.Kind == ContractKind.Kill)
+			if (c.Kind == ContractKind.ClearCamp)
 			{
 				return "blade";
 			}
@@ -690,7 +690,7 @@ namespace Tellatia
 					SetNote(ContractText.NothingToDeliver(c.ItemId), 0);
 				}
 			}
-			else if (c.Kind == ContractKind.Kill)
+			else if (c.Kind == ContractKind.ClearCamp)
 			{
 				SetNote("Fly to the camp and defeat every scavenger there. You get paid the moment the camp is cleared.", 0);
 			}
@@ -762,7 +762,7 @@ namespace Tellatia
 			var c = result.Contract ?? new ContractInfo();
 			if (!result.Ok)
 			{
-				_toasts?.Push("Can't do that", ContractText.Refusal(result.Refusal, c, result.MaxActive, _model.InCrew), ToastKind.Error);
+				_toasts?.Push("Can't do that", ContractText.Refusal(result.Refusal, c, result.MaxActive, _model.InCrew), ToastKind.Danger);
 				// Flag the button the refused command belongs to.
 				UIMotion.Error(result.Action == ContractAction.Accept ? _accept : result.Action == ContractAction.Deliver ? (VisualElement)_deliver : _abandon);
 				return;

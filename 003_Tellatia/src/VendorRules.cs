@@ -154,19 +154,19 @@ namespace Tellatia
             {
                 case EconomyError.None:
                     return VendorRefusal.None;
-                case EconomyError.InsufficientCredits:
+                case EconomyError.InsufficientFunds:
                     return VendorRefusal.NotEnoughCredits;
-                case EconomyError.InsufficientItems:
+                case EconomyError.NotEnoughItems:
                     return VendorRefusal.NotEnoughItems;
-                case EconomyError.DestinationFull:
-                case EconomyError.Oversized:
+                case EconomyError.NoSpace:
+                case EconomyError.TooBig:
                     return VendorRefusal.NoSpace;
-                case EconomyError.DataSpaceFull:
-                case EconomyError.DataSpaceAtCapacity:
+                case EconomyError.NoDataSpace:
+                case EconomyError.NoDataStorage:
                     return VendorRefusal.NoDataSpace;
-                case EconomyError.SourceMissing:
+                case EconomyError.NoContainer:
                     return VendorRefusal.NoSource;
-                case EconomyError.SourceItemNotSellable:
+                case EconomyError.UnknownItem:
                     return VendorRefusal.NotSellable;
                 // This covers any error added later, so it shows the generic retry text.
                 default:

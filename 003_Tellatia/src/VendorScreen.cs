@@ -136,8 +136,8 @@ public sealed class VendorScreen : MonoBehaviour, IVendorModel
         _view.Update();
         Cursor.lockState = CursorLockMode.None;
         Cursor.visible = true;
-        UIMotion.Show(_root, MotionEnter.Overlay);
-        UIMotion.Show(_panel, MotionEnter.Panel);
+        UIMotion.Show(_root, MotionEnter.Fade);
+        UIMotion.Show(_panel, MotionEnter.Scale);
         _root.panel?.focusController?.focusedElement?.Blur();
         NebulaLog.Info($"[vendor] opened '{vendor.VendorId}'");
     }

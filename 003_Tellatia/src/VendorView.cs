@@ -271,7 +271,7 @@ namespace Tellatia
                 var header = new VisualElement();
                 header.AddToClassList("hv-vendor-source__header");
 
-                var title = new SectionHeader { text = source.Title, align = SectionAlign.Centered };
+                var title = new SectionHeader { text = source.Title, align = SectionAlign.Center };
                 title.AddToClassList("hv-vendor-source__title");
                 header.Add(title);
 
@@ -280,7 +280,7 @@ namespace Tellatia
                 header.Add(value);
 
                 // Sell everything this machine handed over, in one go.
-                var sellAll = new CapsButton { text = SellAllText, hold = HoldMode.Hold };
+                var sellAll = new CapsButton { text = SellAllText, hold = HoldMode.Short };
                 sellAll.AddToClassList("hv-button");
                 sellAll.AddToClassList("hv-button--small");
                 // The id is copied into a local so each button's handler sells its own source.
@@ -297,7 +297,7 @@ namespace Tellatia
                 foreach (var s in stacks)
                 {
                     var item = ItemCatalog.Default.Find(s.ItemId);
-                    var category = item != null ? item.Category : ItemCategory.Material;
+                    var category = item != null ? item.Category : ItemCategory.Resource;
                     Catalog.TryGetBuyPrice(s.ItemId, out var each);
 
                     var row = new ItemRow
@@ -423,7 +423,7 @@ namespace Tellatia
                 {
                     _saleIcon.Clear();
                     var definition = ItemCatalog.Default.Find(_selItem);
-                    var category = definition != null ? definition.Category : ItemCategory.Material;
+                    var category = definition != null ? definition.Category : ItemCategory.Resource;
                     _saleIcon.Add(Glyphs.Create(definition != null && definition.IsData ? "data" : Glyphs.ForCategory(category)));
                 }
             }
@@ -637,7 +637,7 @@ namespace Tellatia
             }
 
             var title = result.Action == VendorAction.Sell ? "Can't sell" : "Can't buy";
-            _toasts?.Push(title, VendorText.Refusal(result.Refusal), ToastKind.Error);
+            _toasts?.Push(title, VendorText.Refusal(result.Refusal), ToastKind.Danger);
 
             // Flag the button whose request was refused.
             UIMotion.Error(result.Action == VendorAction.Sell ? (VisualElement)_sell : _buy);
