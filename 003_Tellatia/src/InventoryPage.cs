@@ -886,7 +886,7 @@ namespace Tellatia
                 if (this == Page._right && Page._pinnedRight != null)
                 {
                     Tabs.ClearTabs();
-                    Tabs.EnableInClassList(IdleTabsUssClassName, enabled: true);
+                    Tabs.EnableInClassList(IdleTabsUssClassName, enable: true);
                     return;
                 }
                 // Every side lists all targets, so tab indices line up with _targets; OnTabHovered

@@ -203,7 +203,7 @@ namespace Tellatia
         void ReadList(NetworkReader reader)
         {
             // The count is capped at MaxSynced, as on the writing side.
-            int count = Math.Min(reader.ReadByte(), MaxSynced);
+            int count = Math.Min((int)reader.ReadByte(), MaxSynced);
             _active.Clear();
             for (int i = 0; i < count; i++) _active.Add(ContractInfo.Read(reader));
         }

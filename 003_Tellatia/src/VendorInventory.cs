@@ -51,7 +51,7 @@ namespace Tellatia
 
             // The count byte can claim up to 255, so it is clamped again here; a sender's extra
             // stacks then stay unread in the stream.
-            int count = Math.Min(reader.ReadByte(), MaxStacks);
+            int count = Math.Min((int)reader.ReadByte(), MaxStacks);
             Stacks.Clear();
             for (int i = 0; i < count; i++)
             {
@@ -119,7 +119,7 @@ namespace Tellatia
         {
             VendorId = reader.ReadString() ?? "";
 
-            int count = Math.Min(reader.ReadByte(), MaxCrates);
+            int count = Math.Min((int)reader.ReadByte(), MaxCrates);
             Crates.Clear();
             for (int i = 0; i < count; i++)
             {
