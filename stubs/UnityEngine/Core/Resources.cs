@@ -1,0 +1,111 @@
+// Stand-in for Unity's Resources and TextAsset: assets read from the "Resources" folder beside the program.
+// A scriptable object is one JSON file (path + ".json", its serialized fields); a TextAsset is a text file;
+// art (textures, sprites, clips, materials, fonts...) loads as a blank object of the asked type when a file
+// of that name exists. Prefabs and other objects made in code are added with EngineLoop.AddResource.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Text.Json;
+
+namespace UnityEngine
+{
+    public class TextAsset : Object
+    {
+        readonly string m_Text;
+        public TextAsset() : this("") { }
+        public TextAsset(string text) { m_Text = text ?? ""; }
+        public string text => m_Text;
+        public byte[] bytes => System.Text.Encoding.UTF8.GetBytes(m_Text);
+        public override string ToString() => m_Text;
+    }
+
+    public static class Resources
+    {
+        internal static readonly Dictionary<string, Object> s_Added = new Dictionary<string, Object>();
+        static readonly Dictionary<(string, Type), Object> s_Cache = new Dictionary<(string, Type), Object>();
+
+        internal static void Reset() { s_Added.Clear(); s_Cache.Clear(); }
+
+        internal static string Normalize(string path) => (path ?? "").Replace('\\', '/').Trim('/');
+
+        public static T Load<T>(string path) where T : Object => Load(path, typeof(T)) as T;
+        public static Object Load(string path) => Load(path, typeof(Object));
+        public static Object Load(string path, Type systemTypeInstance)
+        {
+            path = Normalize(path);
+            if (s_Added.TryGetValue(path, out Object added) && added != null && systemTypeInstance.IsInstanceOfType(added)) return added;
+            if (s_Cache.TryGetValue((path, systemTypeInstance), out Object cached) && cached != null) return cached;
+            Object loaded = FromFile(path, systemTypeInstance);
+            if (loaded != null) s_Cache[(path, systemTypeInstance)] = loaded;
+            return loaded;
+        }
+
+        public static T[] LoadAll<T>(string path) where T : Object
+        {
+            var list = new List<T>();
+            foreach (Object o in LoadAll(path, typeof(T))) list.Add((T)o);
+            return list.ToArray();
+        }
+        public static Object[] LoadAll(string path, Type systemTypeInstance)
+        {
+            path = Normalize(path);
+            string prefix = path.Length == 0 ? "" : path + "/";
+            var paths = new SortedSet<string>(StringComparer.Ordinal);
+            foreach (string key in s_Added.Keys) if (key.StartsWith(prefix, StringComparison.Ordinal)) paths.Add(key);
+            string dir = Path.Combine(EngineLoop.ResourcesFolder, path);
+            if (Directory.Exists(dir))
+                foreach (string file in Directory.GetFiles(dir, "*", SearchOption.AllDirectories))
+                {
+                    if (file.EndsWith(".meta", StringComparison.OrdinalIgnoreCase)) continue;
+                    string rel = Path.GetRelativePath(EngineLoop.ResourcesFolder, file).Replace('\\', '/');
+                    paths.Add(rel.Substring(0, rel.Length - Path.GetExtension(rel).Length));
+                }
+            var found = new List<Object>();
+            foreach (string p in paths)
+            {
+                Object o = Load(p, systemTypeInstance);
+                if (o != null && !found.Contains(o)) found.Add(o);
+            }
+            return found.ToArray();
+        }
+
+        public static T[] FindObjectsOfTypeAll<T>() where T : Object
+        {
+            List<T> found = Registry.Find<T>(true, true);
+            foreach (Object o in s_Added.Values) if (o is T t && o != null && !found.Contains(t)) found.Add(t);
+            foreach (Object o in s_Cache.Values) if (o is T t && o != null && !found.Contains(t)) found.Add(t);
+            return found.ToArray();
+        }
+
+        public static AsyncOperation UnloadUnusedAssets() { var op = new AsyncOperation(); op.Complete(); return op; }
+
+        static Object FromFile(string path, Type type)
+        {
+            string dir = Path.Combine(EngineLoop.ResourcesFolder, Path.GetDirectoryName(path) ?? "");
+            string name = Path.GetFileName(path);
+            if (name.Length == 0 || !Directory.Exists(dir)) return null;
+            string file = null;
+            foreach (string f in Directory.GetFiles(dir, name + ".*"))
+                if (Path.GetFileNameWithoutExtension(f) == name && !f.EndsWith(".meta", StringComparison.OrdinalIgnoreCase)) { file = f; break; }
+            if (file == null) return null;
+
+            Object asset;
+            if (typeof(ScriptableObject).IsAssignableFrom(type))
+            {
+                if (!file.EndsWith(".json", StringComparison.OrdinalIgnoreCase) || type.IsAbstract) return null;
+                string json = File.ReadAllText(file);
+                asset = ScriptableObject.CreateInstance(type, so =>
+                {
+                    so.name = name;
+                    using JsonDocument doc = JsonDocument.Parse(json, new JsonDocumentOptions { AllowTrailingCommas = true, CommentHandling = JsonCommentHandling.Skip });
+                    JsonUtility.Populate(doc.RootElement, so);
+                });
+            }
+            else if (type == typeof(TextAsset) || type == typeof(Object)) asset = new TextAsset(File.ReadAllText(file));
+            else if (typeof(GameObject).IsAssignableFrom(type) || typeof(Component).IsAssignableFrom(type) || type.IsAbstract) return null;
+            else asset = (Object)Activator.CreateInstance(type, true);
+            asset.name = name;
+            return asset;
+        }
+    }
+}
