@@ -33,6 +33,10 @@ namespace Tellatia
             Key = Kind == DestinationKind.None ? null : key;
         }
 
+        /// <returns>A star system destination (null gives None).</returns>
+        public static Destination Of(GalaxySystem system) =>
+            system == null ? None : new Destination(DestinationKind.System, system.Id.ToString(CultureInfo.InvariantCulture));
+
         /// <returns>A planet destination.</returns>
         public static Destination Of(PlanetRef planet) =>
             planet.IsValid ? new Destination(DestinationKind.Planet, planet.Key) : None;

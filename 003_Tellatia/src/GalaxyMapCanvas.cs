@@ -48,6 +48,39 @@ namespace Tellatia
 
         public GalaxySystem SystemAt(int index) => index >= 0 && index < m_Systems.Count ? m_Systems[index] : null;
 
+        /// <summary>
+        /// Swaps the chart's data: the systems, where the ship is and its course. A different list
+        /// of systems clears the selection and re-fits; the same list with a new here or course keeps
+        /// the view and the selection and just redraws.
+        /// </summary>
+        public void SetData(IReadOnlyList<GalaxySystem> systems, GalaxySystem here, Destination course)
+        {
+            // Reference equality: the galaxy publishes a new array whenever it is rebuilt.
+            bool systemsChanged = !ReferenceEquals(systems, m_Systems);
+
+            m_Systems = systems ?? Array.Empty<GalaxySystem>();
+            m_Here = here;
+            // A course in the system you are in has no star to mark and no route to draw.
+            GalaxySystem target = course.System;
+            m_Course = target != null && !ReferenceEquals(target, here) ? target : null;
+            m_Route.Clear();
+            if (m_Course != null && here != null)
+            {
+                // Null when the course is out of reach: no route is drawn then.
+                List<GalaxySystem> route = JumpRules.Route(here, m_Course);
+                if (route != null) m_Route.AddRange(route);
+            }
+            Universe universe = Locations.Universe;
+            m_GalaxyRadius = universe != null ? Mathf.Max(1f, universe.GalaxyRadius) : 200f;
+
+            if (systemsChanged)
+            {
+                SetSelected(-1, false);
+                Refit();
+            }
+            ViewChanged();
+        }
+
         /// <summary>Centre the view on a system at the scale that fits <see cref="FitRadius"/> into
         /// the panel, or at a scale of 4 while the panel has no size yet.</summary>
         public void FocusOn(GalaxySystem system, bool animate)

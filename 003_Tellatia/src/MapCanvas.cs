@@ -461,7 +461,7 @@ namespace Tellatia
 
         void OnPointerMove(PointerMoveEvent evt)
         {
-            var pos = evt.localPosition;
+            Vector2 pos = evt.localPosition;
             if (m_Down && evt.pointerId == m_PointerId)
             {
                 if (!m_Dragging && (pos - m_DownPos).sqrMagnitude > DragThreshold * DragThreshold && pannable)

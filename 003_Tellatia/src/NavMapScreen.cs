@@ -296,7 +296,7 @@ namespace Tellatia
             Cursor.lockState = CursorLockMode.None;
             Cursor.visible = true;
             UIMotion.Show(_root, MotionEnter.Fade);
-            UIMotion.Show(_panel, MotionEnter.Pop);
+            UIMotion.Show(_panel, MotionEnter.Scale);
             // No leftover focus from the screen beneath.
             _root.panel?.focusController?.focusedElement?.Blur();
             // A pad user starts with the map focused.
@@ -309,7 +309,7 @@ namespace Tellatia
             _open = false;
             GameMenu.Close(this);
             _root.panel?.focusController?.focusedElement?.Blur();
-            UIMotion.Hide(_panel, null, MotionExit.Pop);
+            UIMotion.Hide(_panel, null, MotionExit.Fade);
             UIMotion.Hide(_root, null, MotionExit.Fade);
 
             PlayerController pawn = LocalPawn();
@@ -411,7 +411,7 @@ namespace Tellatia
         {
             if (!_open || _toasts == null || pawn == null || !pawn.IsOwner || kind == ShipNoticeKind.Dev) return;
             // The same words the HUD would have shown.
-            _toasts.Push(Hud.NoticeTitle(text), text, kind == ShipNoticeKind.Warning ? ToastKind.Warning : ToastKind.Info);
+            _toasts.Push(Hud.NoticeTitle(text), text, kind == ShipNoticeKind.Refused ? ToastKind.Danger : ToastKind.Info);
         }
 
         StarMapAction DescribeAction(StarMapSelection selection)

@@ -120,7 +120,7 @@ namespace Tellatia
                 for (int c = 0; c < accepted.Count; c++)
                 {
                     var info = accepted[c];
-                    if (info == null || info.Kind != ContractKind.ScavCamp)
+                    if (info == null || info.Kind != ContractKind.ClearCamp)
                     {
                         continue;
                     }

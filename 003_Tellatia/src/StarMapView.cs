@@ -320,10 +320,10 @@ namespace Tellatia {
       viewPlanet = PlanetRef.None;
       // A null select keeps your own system selected. The map is only scrolled when a system was
       // given: it eases into view when animated and snaps when not.
-      galaxy.SetSelected(galaxy.IndexOf(select ?? context.System), sound: false);
+      galaxy.SetSelected(galaxy.IndexOf(select ?? context.System), reveal: false);
       if (select != null) {
         if (animate) galaxy.EnsureVisible(select.Position);
-        else galaxy.FocusOn(select);
+        else galaxy.FocusOn(select, false);
       }
       SwitchTo(from, galaxy, direction: -1, animate);
     }
@@ -339,7 +339,7 @@ namespace Tellatia {
       level = StarMapLevel.System;
       viewSystem = system;
       viewPlanet = PlanetRef.None;
-      galaxy.SetSelected(galaxy.IndexOf(system), sound: false);
+      galaxy.SetSelected(galaxy.IndexOf(system), reveal: false);
       this.system.SetData(system, context.Planet, context.Course.Planet);
       // The selection falls back in order: the requested planet, then the planet you are on, then
       // the first planet. Index 0 is used even when the system has no planets, and PlanetAt then
@@ -347,7 +347,7 @@ namespace Tellatia {
       int index = this.system.IndexOf(select);
       if (index < 0) index = this.system.IndexOf(context.Planet);
       if (index < 0) index = 0;
-      this.system.SetSelected(index, sound: false);
+      this.system.SetSelected(index, reveal: false);
       SwitchTo(from, this.system, direction, animate);
     }
 
@@ -358,9 +358,9 @@ namespace Tellatia {
       level = StarMapLevel.Planet;
       viewSystem = planet.System;
       viewPlanet = planet;
-      galaxy.SetSelected(galaxy.IndexOf(viewSystem), sound: false);
+      galaxy.SetSelected(galaxy.IndexOf(viewSystem), reveal: false);
       system.SetData(viewSystem, context.Planet, context.Course.Planet);
-      system.SetSelected(system.IndexOf(planet), sound: false);
+      system.SetSelected(system.IndexOf(planet), reveal: false);
       var data = PlanetMapData.Of(planet);
       this.planet.SetData(data, context);
 
@@ -368,8 +368,8 @@ namespace Tellatia {
       // id leaves the index at -1, which selects the planet itself, and the map is not moved.
       int index = this.planet.IndexOf(itemId);
       if (index < 0) index = this.planet.IndexOfZone(itemId);
-      this.planet.SetSelected(index, sound: false);
-      if (index >= 0) this.planet.FocusOn(this.planet.ItemAt(index).Position);
+      this.planet.SetSelected(index, reveal: false);
+      if (index >= 0) this.planet.FocusOn(this.planet.ItemAt(index).Position, animate);
       SwitchTo(from, this.planet, direction: 1, animate);
     }
 
@@ -381,7 +381,7 @@ namespace Tellatia {
       if (level != StarMapLevel.Planet) return;
       int index = planet.IndexOf(id);
       if (index < 0) index = planet.IndexOfZone(id);
-      planet.SetSelected(index, sound: true);
+      planet.SetSelected(index, reveal: true);
       SelectionMoved();
     }
 
@@ -727,7 +727,7 @@ namespace Tellatia {
         if (canJump) {
           Stat("Jump time", StarMapText.Duration(JumpRules.WarpSeconds(here, s)), false, null);
         } else if (hops > 0) {
-          Stat("Travel time", StarMapText.About(TravelRules.TravelSeconds(here, s, 0), afterDistance: true), true, null);
+          Stat("Travel time", StarMapText.About(TravelRules.TravelSeconds(here, s, 0), value: true), true, null);
         }
       } else {
         Stat("Distance", "You're here", true, "hv-starmap__stat-text--accent");
@@ -770,8 +770,8 @@ namespace Tellatia {
         Stat("Distance", StarMapText.Ly(here.DistanceTo(s)), false, null);
         Stat("Jumps", StarMapText.Jumps(StarMapGalaxy.Hops(here, s)), true, null);
         // TravelSeconds can return a negative value, which hides the travel-time stat.
-        float travel = TravelRules.TravelSeconds(here, s, planets: 1);
-        if (travel >= 0) Stat("Travel time", StarMapText.About(travel, afterDistance: true), true, null);
+        float travel = TravelRules.TravelSeconds(here, s, inSystemSteps: 1);
+        if (travel >= 0) Stat("Travel time", StarMapText.About(travel, value: true), true, null);
       }
       Stat("Landing zones", data.LandingZones.ToString(CultureInfo.InvariantCulture), false, null);
       Stat("Scav camps", data.ScavCamps.ToString(CultureInfo.InvariantCulture), false, null);
@@ -785,7 +785,7 @@ namespace Tellatia {
         foreach (var z in zones) {
           var id = z.Id;
           var row = ListRowFor(z.DisplayName, StarMapDirectory.ZoneCaption(z), "",
-            Glyph(z.Location.Kind == SettlementKind.Town ? MapItemKind.Town : MapItemKind.LandingZone,
+            Glyph(z.Location.Kind == LocationKind.Settlement ? MapItemKind.Town : MapItemKind.LandingZone,
               "hv-map-glyph--gold"));
           row.RegisterCallback<ClickEvent>(_ => ShowPlanet(planet, id));
           row.RegisterCallback<NavigationSubmitEvent>(_ => ShowPlanet(planet, id));

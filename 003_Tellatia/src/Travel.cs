@@ -2,8 +2,6 @@ using UnityEngine;
 
 namespace Tellatia
 {
-    public enum TravelAction : byte { None, Jump, ReEnter, SystemJump }
-
     public enum TravelCommand : byte
     {
         /// <summary>
@@ -16,6 +14,4 @@ namespace Tellatia
     public enum TravelGate : byte { Go, Wait, Refuse }
 
     public enum TravelPhase : byte { Idle, Charging, Jumping, ReEntering, Warping }
-
-    public enum ScopeReadiness : byte { Ready, Activate, Waiting, Unknown }
 }

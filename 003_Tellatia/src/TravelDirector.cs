@@ -119,7 +119,7 @@ namespace Tellatia
                     if (open != null && open.Stage == Stage.Charging)
                     {
                         _trips.Remove(ship);
-                        ship.SetTravel(TravelPhase.Idle, TravelAction.None);
+                        ship.SetTravel(TravelPhase.Idle, TravelAction.None, 0u);
                         NebulaLog.Info($"[travel] {ship.name}: {open.Action} cancelled by {Who(pilot)}");
                     }
                     return null;
@@ -300,10 +300,10 @@ namespace Tellatia
             float seconds = JumpRules.WarpSeconds(from, to);
             trip.Stage = Stage.Warping;
             trip.WarpStart = NetworkTime.Tick;
-            trip.WarpEnd = trip.WarpStart + TravelRules.WarpTicks(seconds);
+            trip.WarpEnd = trip.WarpStart + TravelRules.WarpTicks(seconds, TickRate);
             ship.OnWarpStarted();
             ship.SetWarp(trip.WarpStart, trip.WarpEnd);
-            ship.SetTravel(TravelPhase.Warping, trip.Action);
+            ship.SetTravel(TravelPhase.Warping, trip.Action, 0u);
             int crew = 0;
             if (ship.Interior != null)
                 foreach (NetworkIdentity id in ship.Interior.Entities)
@@ -320,7 +320,7 @@ namespace Tellatia
             trip.Stage = Stage.Leasing;
             // Started is reset so that Prepare's readiness limit counts from departure.
             trip.Started = Time.unscaledTime;
-            ship.SetTravel(trip.Action == TravelAction.ReEnter ? TravelPhase.ReEntering : TravelPhase.Jumping, trip.Action);
+            ship.SetTravel(trip.Action == TravelAction.ReEnter ? TravelPhase.ReEntering : TravelPhase.Jumping, trip.Action, 0u);
             NebulaLog.Info($"[travel] {ship.name}: {trip.From} -> {trip.To} {trip.Label} (absolute {trip.ArrivalAbsolute}, chunk {trip.Coord}){(trip.Dev ? " [dev]" : "")}; leasing the destination");
         }
 
@@ -394,14 +394,14 @@ namespace Tellatia
                     else
                     {
                         ship.SetWarp(0u, 0u);
-                        ship.SetTravel(TravelPhase.Idle, TravelAction.None);
+                        ship.SetTravel(TravelPhase.Idle, TravelAction.None, 0u);
                         NebulaLog.Warn($"[travel] {ship.name}: was warping with no destination on its course; back to idle where it is");
                     }
                     continue;
                 }
                 // Any other phase, or a countdown or warp without its end tick, goes back to idle
                 // where the ship is.
-                ship.SetTravel(TravelPhase.Idle, TravelAction.None);
+                ship.SetTravel(TravelPhase.Idle, TravelAction.None, 0u);
                 NebulaLog.Warn($"[travel] {ship.name}: was {ship.TravelPhase} with no trip on this worker; back to idle");
             }
         }
@@ -424,7 +424,7 @@ namespace Tellatia
                     if (!ship.IsPowered)
                     {
                         NebulaLog.Info($"[travel] {ship.name}: the pilot stood up; {trip.Action} cancelled");
-                        ship.SetTravel(TravelPhase.Idle, TravelAction.None);
+                        ship.SetTravel(TravelPhase.Idle, TravelAction.None, 0u);
                         return true;
                     }
                     // Poll the target every tick for as long as the charge runs, so it keeps warming.
@@ -438,7 +438,7 @@ namespace Tellatia
                     if (refused != null)
                     {
                         NebulaLog.Info($"[travel] {ship.name}: {trip.Action} refused at the end of the countdown: {refused}");
-                        ship.SetTravel(TravelPhase.Idle, TravelAction.None);
+                        ship.SetTravel(TravelPhase.Idle, TravelAction.None, 0u);
                         NotifyPilot(ship, refused);
                         return true;
                     }
@@ -466,7 +466,7 @@ namespace Tellatia
                             // A refusal is final: say so, release the ship from charging, and put a
                             // short cooldown on the same ask.
                             NebulaLog.Warn($"[travel] {ship.name}: {trip.Action} to '{trip.To}' refused: {targetState} after {waited:0.0}s");
-                            ship.SetTravel(TravelPhase.Idle, TravelAction.None);
+                            ship.SetTravel(TravelPhase.Idle, TravelAction.None, 0u);
                             // This is the same 5 s cooldown Abandon applies, so an immediate retry
                             // gets a wait message instead of a new trip.
                             _cooldown[ship.NetId] = Time.unscaledTime + 5f;
@@ -599,7 +599,7 @@ namespace Tellatia
             // If the commit is refused, the trip is abandoned and every mover stays where it was.
             if (!Worker.TryCommitTransfers(trip.Transfers, carriage)) return Abandon(trip, "commit refused");
             ship.OnTravelArrived(trip.ArrivalRotation);
-            ship.SetTravel(TravelPhase.Idle, TravelAction.None);
+            ship.SetTravel(TravelPhase.Idle, TravelAction.None, 0u);
             Committed++;
             // Cargo is counted now and again VerifySeconds later.
             int after = CountCrates(ship, out int snappedAfter);
@@ -624,7 +624,7 @@ namespace Tellatia
             if (ship != null && ship.IsSpawned && ship.HasAuthority)
             {
                 ship.SetWarp(0u, 0u);
-                ship.SetTravel(TravelPhase.Idle, TravelAction.None);
+                ship.SetTravel(TravelPhase.Idle, TravelAction.None, 0u);
                 // A short cooldown, so pressing the key again straight away doesn't redo the
                 // whole trip for the same answer.
                 _cooldown[ship.NetId] = Time.unscaledTime + 5f;

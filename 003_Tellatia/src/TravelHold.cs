@@ -76,7 +76,7 @@ namespace Tellatia
         /// </summary>
         public static TravelStep ReadyStep(ShipController ship)
         {
-            if (ship == null || !ship.HasCourse || ship.TravelPhase != VehicleTravelPhase.Idle)
+            if (ship == null || !ship.HasCourse || ship.TravelPhase != TravelPhase.Idle)
                 return TravelStep.None;
             var destination = ship.Course;
             var step = TravelRules.Step(ship, destination);

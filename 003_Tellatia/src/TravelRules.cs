@@ -119,7 +119,7 @@ namespace Tellatia
             switch (phase)
             {
                 case TravelPhase.Charging:
-                case TravelPhase.Climbing:
+                case TravelPhase.Jumping:
                     return string.IsNullOrEmpty(to) ? Array.Empty<string>() : new[] { to };
 
                 case TravelPhase.Warping:
@@ -406,7 +406,7 @@ namespace Tellatia
         /// The destination tag's words: "Zone, Planet", the planet's name, or the system's name for a
         /// system course. A course in another system gets ", System" appended.
         /// </summary>
-        public static string CourseText(Destination course, GalaxySystem here)
+        public static string CourseText(Destination course, GalaxySystem here = null)
         {
             if (!course.IsValid) return "";
             GalaxySystem courseSystem = course.System;
