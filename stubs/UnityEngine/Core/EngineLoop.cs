@@ -21,6 +21,11 @@ namespace UnityEngine
         /// <summary>Raised at the end of Reset, so other stand-ins can clear their own static state.</summary>
         public static event Action AfterReset;
 
+        static readonly System.Collections.Concurrent.ConcurrentQueue<Action> s_Posted = new System.Collections.Concurrent.ConcurrentQueue<Action>();
+
+        // Work finished on another thread (web requests) is handed to the frame loop's thread through this.
+        internal static void Post(Action action) => s_Posted.Enqueue(action);
+
         /// <summary>
         /// Runs every static method marked [RuntimeInitializeOnLoadMethod(type)] in the loaded assemblies
         /// (the program's referenced assemblies are loaded first). For AfterSceneLoad it first raises
@@ -97,6 +102,11 @@ namespace UnityEngine
                 finally { Time.s_InFixed = false; }
             }
             RunStarts();
+            while (s_Posted.TryDequeue(out Action posted))
+            {
+                try { posted(); }
+                catch (Exception e) { Debug.LogException(e); }
+            }
             Send(Magic.Update);
             Coroutines.Step(Coroutines.Phase.Update);
             Send(Magic.LateUpdate);

@@ -95,6 +95,7 @@ namespace UnityEngine
             GetComponentsInChildren(includeInactive, list);
             return list.ToArray();
         }
+        public void GetComponentsInChildren<T>(List<T> results) => GetComponentsInChildren(false, results);
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> results)
         {
             results.Clear();
@@ -124,6 +125,22 @@ namespace UnityEngine
                 if (includeInactive || t.m_GameObject.activeInHierarchy)
                     foreach (Component c in t.m_GameObject.m_Components) if (!c.m_Destroyed && c is T x) list.Add(x);
             return list.ToArray();
+        }
+
+        // A primitive: the shape's mesh, a renderer and the matching collider.
+        public static GameObject CreatePrimitive(PrimitiveType type)
+        {
+            var go = new GameObject(type.ToString());
+            go.AddComponent<MeshFilter>().sharedMesh = Primitives.MeshFor(type);
+            go.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard"));
+            switch (type)
+            {
+                case PrimitiveType.Cube: go.AddComponent<BoxCollider>(); break;
+                case PrimitiveType.Sphere: go.AddComponent<SphereCollider>(); break;
+                case PrimitiveType.Capsule: case PrimitiveType.Cylinder: go.AddComponent<CapsuleCollider>(); break;
+                default: go.AddComponent<MeshCollider>().sharedMesh = Primitives.MeshFor(type); break;
+            }
+            return go;
         }
 
         public static GameObject Find(string name)
