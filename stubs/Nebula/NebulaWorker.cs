@@ -52,7 +52,6 @@ namespace Nebula
         public bool Ready { get; internal set; }
         /// <summary>Committed, failed or expired.</summary>
         public bool Finished { get; internal set; }
-        internal float Deadline;
     }
 
     public sealed class NebulaWorker
@@ -113,9 +112,7 @@ namespace Nebula
         {
             if (identity == null) throw new ArgumentNullException(nameof(identity));
             if (identity.IsSpawned) return;
-            if (container != null && identity.transform.parent != container.ContentRoot && identity.GetComponentInParent<Container>() != container)
-                identity.transform.SetParent(container.ContentRoot, true);
-            if (!identity.gameObject.activeSelf) identity.gameObject.SetActive(true);
+            if (container != null && identity.ContainerAround() != container) identity.transform.SetParent(container.ContentRoot, true);
             NebulaClient client = NebulaHost.Client;
             identity.OwnerClientId = ownerClientId;
             identity.OwnerIdentity = client != null && ownerClientId != 0 && ownerClientId == client.ClientId ? client.Identity : "";
@@ -226,7 +223,7 @@ namespace Nebula
         {
             if (entity == null || !entity.IsSpawned) throw new ArgumentException("the entity is not spawned", nameof(entity));
             if (destination == null) throw new ArgumentException("no destination", nameof(destination));
-            InstanceTransfer transfer = new InstanceTransfer { Entity = entity, Destination = destination, Deadline = Time.unscaledTime + timeoutSeconds };
+            InstanceTransfer transfer = new InstanceTransfer { Entity = entity, Destination = destination };
             if (!entity.HasAuthority) transfer.Error = "this worker has no authority over " + entity.name;
             else if (!destination.IsOwnedBy(WorkerId)) transfer.Error = "the destination " + destination.ContainerId + " is not leased here";
             else transfer.Ready = true;

@@ -99,7 +99,7 @@ namespace Nebula
             _scopeKey = scopeKey ?? "";
             _behaviours = GetComponents<NetworkBehaviour>();
             for (int i = 0; i < _behaviours.Length; i++) _behaviours[i].BehaviourIndex = (byte)i;
-            _container = FindContainer();
+            _container = ContainerAround();
             if (_container != null) _container.Add(this);
         }
 
@@ -109,7 +109,8 @@ namespace Nebula
             _container = null;
         }
 
-        Container FindContainer()
+        /// <summary>The nearest container above the entity's transform (its own carried container excluded).</summary>
+        internal Container ContainerAround()
         {
             Transform parent = transform.parent;
             return parent != null ? parent.GetComponentInParent<Container>() : null;
@@ -120,7 +121,7 @@ namespace Nebula
         internal void RefreshContainer()
         {
             if (!IsSpawned) return;
-            Container current = FindContainer();
+            Container current = ContainerAround();
             if (current == _container) return;
             Container previous = _container;
             if (previous != null) { _scopeKey = previous.ScopeKey; previous.Remove(this); }

@@ -45,6 +45,8 @@ namespace Nebula
                 return null;
             }
             GameObject instance = Object.Instantiate(Prefabs[id], position, rotation, parent);
+            // A prefab is an active asset: its instance wakes up (Awake) as it is made, whatever state the template is kept in.
+            if (!instance.activeSelf) instance.SetActive(true);
             NetworkIdentity identity = instance.GetComponent<NetworkIdentity>();
             if (identity == null)
             {
