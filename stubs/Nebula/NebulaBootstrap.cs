@@ -147,7 +147,7 @@ namespace Nebula
             GameMode = null;
             NebulaHost.Reset();
             NebulaChunks.Reset();
-            ChunkState.Reset();
+            ChunkState.Tables.Clear();
             ContainerRegistry.Reset();
             NetworkPrefabs.Reset();
             NebulaRuntime.Reset();

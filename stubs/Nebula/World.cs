@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 
 namespace Nebula.World
 {
@@ -147,6 +148,9 @@ namespace Nebula.World
             public RuntimeGrid Grid;
             public RuntimeGridAllocator Allocator;
             public ControlPlane Plane;
+            /// <summary>The scene its chunks live in: scopes share frame coordinates, so each scope after the
+            /// first gets a scene (and physics) of its own.</summary>
+            public Scene Scene;
             public readonly Dictionary<Vector3Int, Container> Chunks = new Dictionary<Vector3Int, Container>();
         }
 
@@ -161,6 +165,7 @@ namespace Nebula.World
             {
                 RuntimeGrid grid = RuntimeGrid.From(definition, scopeKey);
                 live = new Live { Grid = grid, Plane = plane, Allocator = new RuntimeGridAllocator(grid, definition.Ring) };
+                if (Order.Count > 0) live.Scene = SceneManager.CreateScene("scope " + scopeKey, new CreateSceneParameters(LocalPhysicsMode.Physics3D));
                 Grids[scopeKey] = live;
                 Order.Add(live);
             }
@@ -206,6 +211,7 @@ namespace Nebula.World
 
             GameObject go = new GameObject($"Chunk {grid.ScopeKey} ({coord.x},{coord.y},{coord.z})");
             go.transform.position = grid.CentreOf(coord);
+            if (live.Scene.IsValid()) SceneManager.MoveGameObjectToScene(go, live.Scene);
             Container container = go.AddComponent<Container>();
             container.Configure(grid.IdOf(coord), grid.ScopeKey, 0, new Bounds(Vector3.zero, grid.CellSize));
             NebulaWorker worker = live.Plane.Worker;
@@ -333,12 +339,6 @@ namespace Nebula.World
             ObjectStateChange change = new ObjectStateChange(next.HasValue ? ObjectStateChangeKind.Set : ObjectStateChangeKind.Removed,
                 containerId, objectId, next);
             Changed?.Invoke(in change);
-        }
-
-        internal static void Reset()
-        {
-            Tables.Clear();
-            Changed = null;
         }
     }
 
