@@ -23,11 +23,6 @@ namespace UnityEngine
             Array.Copy(data, 0, m_Data, offsetSamples * channels, Math.Min(data.Length, m_Data.Length - offsetSamples * channels));
             return true;
         }
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            Array.Copy(m_Data, offsetSamples * channels, data, 0, Math.Min(data.Length, m_Data.Length - offsetSamples * channels));
-            return true;
-        }
     }
 
     public class AudioSource : Behaviour
@@ -49,8 +44,7 @@ namespace UnityEngine
         public float minDistance = 1f;
         public float maxDistance = 500f;
         public AudioRolloffMode rolloffMode;
-        public bool ignoreListenerPause, ignoreListenerVolume, bypassReverbZones, bypassEffects;
-        public float panStereo;
+        public bool ignoreListenerPause, ignoreListenerVolume, bypassReverbZones;
         public AudioMixerGroup outputAudioMixerGroup;
 
         float Elapsed => m_Paused ? m_PausedTime : (float)(Time.unscaledTimeAsDouble - m_StartedAt) * Mathf.Abs(pitch);
@@ -69,12 +63,10 @@ namespace UnityEngine
 
         public void Play() { m_StartedAt = Time.unscaledTimeAsDouble; m_Paused = false; }
         public void Play(ulong delay) => Play();
-        public void PlayDelayed(float delay) { m_StartedAt = Time.unscaledTimeAsDouble + delay; m_Paused = false; }
         public void PlayOneShot(AudioClip clip) { }
         public void PlayOneShot(AudioClip clip, float volumeScale) { }
         public void Stop() { m_StartedAt = -1; m_Paused = false; }
         public void Pause() { if (isPlaying) { m_PausedTime = Elapsed; m_Paused = true; } }
-        public void UnPause() { if (m_Paused) { m_Paused = false; m_StartedAt = Time.unscaledTimeAsDouble - m_PausedTime / Mathf.Max(0.0001f, Mathf.Abs(pitch)); } }
     }
 
     public class AudioListener : Behaviour

@@ -9,7 +9,6 @@ namespace UnityEngine.Audio
 
         public bool SetFloat(string name, float value) { m_Values[name] = value; return true; }
         public bool GetFloat(string name, out float value) => m_Values.TryGetValue(name, out value);
-        public bool ClearFloat(string name) => m_Values.Remove(name);
         public AudioMixerGroup[] FindMatchingGroups(string subPath) => new AudioMixerGroup[0];
     }
 

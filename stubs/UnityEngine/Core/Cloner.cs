@@ -107,7 +107,7 @@ namespace UnityEngine
         {
             var go = new GameObject(src.name, parent == null)
             {
-                layer = src.layer, tag = src.tag, isStatic = src.isStatic, hideFlags = src.hideFlags, m_ActiveSelf = src.m_ActiveSelf
+                layer = src.layer, tag = src.tag, hideFlags = src.hideFlags, m_ActiveSelf = src.m_ActiveSelf
             };
             Transform t = go.transform, s = src.transform;
             t.m_LocalPosition = s.m_LocalPosition; t.m_LocalRotation = s.m_LocalRotation; t.m_LocalScale = s.m_LocalScale;

@@ -9,7 +9,6 @@ namespace UnityEngine
         internal int m_Order;   // DefaultExecutionOrder
         internal long m_Seq;    // creation order among equal execution orders
 
-        public bool useGUILayout { get; set; } = true;
 
         public Coroutine StartCoroutine(IEnumerator routine)
         {

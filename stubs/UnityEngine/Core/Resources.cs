@@ -77,7 +77,6 @@ namespace UnityEngine
             return found.ToArray();
         }
 
-        public static AsyncOperation UnloadUnusedAssets() { var op = new AsyncOperation(); op.Complete(); return op; }
 
         static Object FromFile(string path, Type type)
         {

@@ -19,10 +19,7 @@ namespace UnityEngine.SceneManagement
 
         public int handle => m_Handle;
         public bool IsValid() => m_Handle != 0 && SceneManager.s_Scenes.ContainsKey(m_Handle);
-        public bool isLoaded => IsValid();
         public string name => SceneManager.s_Scenes.TryGetValue(m_Handle, out var s) ? s.name : null;
-        public int buildIndex => m_Handle == SceneManager.s_ActiveScene.m_Handle ? 0 : -1;
-        public int rootCount => GetRootGameObjects().Length;
 
         public GameObject[] GetRootGameObjects()
         {
@@ -49,7 +46,6 @@ namespace UnityEngine.SceneManagement
         static int s_NextHandle;
 
         public static event Action<Scene, LoadSceneMode> sceneLoaded;
-        public static event Action<Scene> sceneUnloaded;
 
         static SceneManager() => Reset();
 
@@ -58,7 +54,7 @@ namespace UnityEngine.SceneManagement
         {
             s_Scenes.Clear();
             s_NextHandle = 0;
-            sceneLoaded = null; sceneUnloaded = null;
+            sceneLoaded = null;
             s_ActiveScene = Add("Main", 0);
             s_DontDestroyScene = Add("DontDestroyOnLoad", 0);
         }
@@ -72,9 +68,7 @@ namespace UnityEngine.SceneManagement
 
         internal static void RaiseSceneLoaded(Scene scene, LoadSceneMode mode) => sceneLoaded?.Invoke(scene, mode);
 
-        public static int sceneCount => s_Scenes.Count - 1;
         public static Scene GetActiveScene() => s_ActiveScene;
-        public static bool SetActiveScene(Scene scene) { if (!scene.IsValid()) return false; s_ActiveScene = scene; return true; }
 
         public static Scene CreateScene(string sceneName) => CreateScene(sceneName, new CreateSceneParameters(LocalPhysicsMode.None));
         public static Scene CreateScene(string sceneName, CreateSceneParameters parameters)
@@ -90,14 +84,5 @@ namespace UnityEngine.SceneManagement
             go.m_Scene = scene;
         }
 
-        public static AsyncOperation UnloadSceneAsync(Scene scene)
-        {
-            foreach (GameObject root in scene.GetRootGameObjects()) Lifecycle.DestroyNow(root);
-            s_Scenes.Remove(scene.m_Handle);
-            sceneUnloaded?.Invoke(scene);
-            var op = new AsyncOperation();
-            op.Complete();
-            return op;
-        }
     }
 }

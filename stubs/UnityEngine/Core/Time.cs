@@ -13,19 +13,12 @@ namespace UnityEngine
         public static float unscaledTime => (float)s_Unscaled;
         public static double unscaledTimeAsDouble => s_Unscaled;
         public static float unscaledDeltaTime => s_UnscaledDelta;
-        public static float smoothDeltaTime => s_Delta;
-        public static float fixedTime => (float)s_FixedTime;
-        public static double fixedTimeAsDouble => s_FixedTime;
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float fixedUnscaledDeltaTime => fixedDeltaTime;
-        public static float maximumDeltaTime { get; set; } = 1f / 3f;
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; internal set; }
-        public static bool inFixedTimeStep => s_InFixed;
         // Real time as the frame loop has seen it: the sum of the frames' unscaled deltas.
         public static float realtimeSinceStartup => (float)s_Unscaled;
         public static double realtimeSinceStartupAsDouble => s_Unscaled;
-        public static float timeSinceLevelLoad => (float)s_Time;
 
         internal static void Advance(float delta)
         {

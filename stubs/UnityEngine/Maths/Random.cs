@@ -5,7 +5,6 @@ namespace UnityEngine
     {
         static System.Random s_Rng = new System.Random();
 
-        public static void InitState(int seed) => s_Rng = new System.Random(seed);
 
         public static float value => (float)s_Rng.NextDouble();
         public static float Range(float minInclusive, float maxInclusive) => minInclusive + (maxInclusive - minInclusive) * value;

@@ -7,7 +7,6 @@ namespace UnityEngine
     {
         [SerializeField] internal bool m_Enabled = true;
         public bool isTrigger;
-        public PhysicsMaterial sharedMaterial;
 
         protected Collider() { Physics.s_Colliders.Add(this); }
 
@@ -20,7 +19,6 @@ namespace UnityEngine
             Closest(transform.localToWorldMatrix, position, position, out _, out Vector3 onShape, out bool inside);
             return inside ? position : onShape;
         }
-        public Vector3 ClosestPointOnBounds(Vector3 position) => bounds.ClosestPoint(position);
 
         public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
         {
@@ -198,7 +196,6 @@ namespace UnityEngine
     public class MeshCollider : Collider
     {
         public Mesh sharedMesh;
-        public bool convex;
 
         internal override Bounds WorldBounds(Matrix4x4 m)
         {
@@ -239,8 +236,4 @@ namespace UnityEngine
         }
     }
 
-    public class PhysicsMaterial : Object
-    {
-        public float dynamicFriction = 0.6f, staticFriction = 0.6f, bounciness;
-    }
 }

@@ -4,7 +4,6 @@ namespace UnityEngine
     public enum ForceMode { Force = 0, Acceleration = 5, Impulse = 1, VelocityChange = 2 }
     public enum RigidbodyInterpolation { None, Interpolate, Extrapolate }
     public enum CollisionDetectionMode { Discrete, Continuous, ContinuousDynamic, ContinuousSpeculative }
-    public enum RigidbodyConstraints { None = 0, FreezePositionX = 2, FreezePositionY = 4, FreezePositionZ = 8, FreezeRotationX = 16, FreezeRotationY = 32, FreezeRotationZ = 64, FreezePosition = 14, FreezeRotation = 112, FreezeAll = 126 }
 
     public class Rigidbody : Component
     {
@@ -16,13 +15,10 @@ namespace UnityEngine
         public float angularDamping = 0.05f;
         public bool useGravity = true;
         public bool isKinematic;
-        public bool detectCollisions = true;
         public RigidbodyInterpolation interpolation;
         public CollisionDetectionMode collisionDetectionMode;
-        public RigidbodyConstraints constraints;
         public int solverIterations = 6;
         public int solverVelocityIterations = 1;
-        public float maxAngularVelocity = 7f;
         public Vector3 centerOfMass;
         public Vector3 linearVelocity;
         public Vector3 angularVelocity;
@@ -31,16 +27,12 @@ namespace UnityEngine
 
         public Vector3 velocity { get => linearVelocity; set => linearVelocity = value; }
         public float drag { get => linearDamping; set => linearDamping = value; }
-        public float angularDrag { get => angularDamping; set => angularDamping = value; }
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
         public Vector3 worldCenterOfMass => transform.TransformPoint(centerOfMass);
 
-        public void MovePosition(Vector3 position) => transform.position = position;
-        public void MoveRotation(Quaternion rot) => transform.rotation = rot;
         public void WakeUp() => m_Sleeping = false;
         public void Sleep() { m_Sleeping = true; linearVelocity = angularVelocity = Vector3.zero; }
-        public bool IsSleeping() => m_Sleeping;
 
         public void AddForce(Vector3 force) => AddForce(force, ForceMode.Force);
         public void AddForce(Vector3 force, ForceMode mode)
@@ -74,14 +66,10 @@ namespace UnityEngine
             if (isKinematic || m_Sleeping) return;
             if (useGravity) accel += Physics.gravity;
             linearVelocity = (linearVelocity + accel * dt) / (1f + linearDamping * dt);
-            angularVelocity = Vector3.ClampMagnitude((angularVelocity + angular * dt) / (1f + angularDamping * dt), maxAngularVelocity);
-            Vector3 v = linearVelocity;
-            if ((constraints & RigidbodyConstraints.FreezePositionX) != 0) v.x = 0f;
-            if ((constraints & RigidbodyConstraints.FreezePositionY) != 0) v.y = 0f;
-            if ((constraints & RigidbodyConstraints.FreezePositionZ) != 0) v.z = 0f;
-            if (v != Vector3.zero) transform.position += v * dt;
+            angularVelocity = (angularVelocity + angular * dt) / (1f + angularDamping * dt);
+            if (linearVelocity != Vector3.zero) transform.position += linearVelocity * dt;
             float speed = angularVelocity.magnitude;
-            if (speed > 1E-6f && (constraints & RigidbodyConstraints.FreezeRotation) != RigidbodyConstraints.FreezeRotation)
+            if (speed > 1E-6f)
                 transform.rotation = Quaternion.AngleAxis(speed * dt * Mathf.Rad2Deg, angularVelocity / speed) * transform.rotation;
         }
     }

@@ -17,7 +17,6 @@ namespace UnityEngine.Rendering
             set { m_Coefficients ??= new float[27]; m_Coefficients[rgb * 9 + coefficient] = value; }
         }
         public void Clear() => m_Coefficients = null;
-        public void AddAmbientLight(Color color) { for (int c = 0; c < 3; c++) this[c, 0] += color[c]; }
     }
 }
 
@@ -37,7 +36,6 @@ namespace UnityEngine
         public bool orthographic;
         public float orthographicSize = 5f;
         public float depth;
-        public int cullingMask = -1;
         public CameraClearFlags clearFlags = CameraClearFlags.Skybox;
         public Color backgroundColor = new Color(0.19f, 0.3f, 0.47f, 0f);
         public RenderTexture targetTexture;
@@ -88,23 +86,6 @@ namespace UnityEngine
             Vector3 v = WorldToViewportPoint(position);
             return new Vector3(v.x * pixelWidth, v.y * pixelHeight, v.z);
         }
-        public Vector3 ViewportToWorldPoint(Vector3 position)
-        {
-            Matrix4x4 inv = (projectionMatrix * worldToCameraMatrix).inverse;
-            float n = nearClipPlane, f = farClipPlane, z = position.z;
-            // The clip-space depth of a point z units in front of the camera.
-            float ndcZ = orthographic ? (-2f * -z / (f - n)) - (f + n) / (f - n) : ((f + n) / (f - n)) - (2f * f * n / (f - n)) / z;
-            return inv.MultiplyPoint(new Vector3(position.x * 2f - 1f, position.y * 2f - 1f, ndcZ));
-        }
-        public Vector3 ScreenToWorldPoint(Vector3 position) =>
-            ViewportToWorldPoint(new Vector3(position.x / pixelWidth, position.y / pixelHeight, position.z));
-        public Ray ViewportPointToRay(Vector3 position)
-        {
-            Vector3 near = ViewportToWorldPoint(new Vector3(position.x, position.y, nearClipPlane));
-            Vector3 far = ViewportToWorldPoint(new Vector3(position.x, position.y, farClipPlane));
-            return new Ray(near, far - near);
-        }
-        public Ray ScreenPointToRay(Vector3 position) => ViewportPointToRay(new Vector3(position.x / pixelWidth, position.y / pixelHeight, 0f));
     }
 
     public class Light : Behaviour
@@ -113,11 +94,8 @@ namespace UnityEngine
         public Color color = Color.white;
         public float intensity = 1f;
         public float range = 10f;
-        public float spotAngle = 30f;
         public LightShadows shadows;
         public float shadowStrength = 1f;
-        public float bounceIntensity = 1f;
-        public int cullingMask = -1;
     }
 
     public class ReflectionProbe : Behaviour
@@ -144,7 +122,6 @@ namespace UnityEngine
         public static Color ambientSkyColor { get; set; }
         public static Color ambientEquatorColor { get; set; }
         public static Color ambientGroundColor { get; set; }
-        public static Color ambientLight { get => ambientSkyColor; set => ambientSkyColor = value; }
         public static SphericalHarmonicsL2 ambientProbe { get; set; }
     }
 
@@ -157,8 +134,6 @@ namespace UnityEngine
     {
         public static int width { get; internal set; } = 1920;
         public static int height { get; internal set; } = 1080;
-        public static float dpi => 96f;
-        public static void SetResolution(int width, int height, bool fullscreen) { Screen.width = width; Screen.height = height; }
     }
 
     public static class Cursor
@@ -198,10 +173,7 @@ namespace UnityEngine
         public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
         public static void DrawLine(Vector3 from, Vector3 to) { }
         public static void DrawWireSphere(Vector3 center, float radius) { }
-        public static void DrawSphere(Vector3 center, float radius) { }
         public static void DrawWireCube(Vector3 center, Vector3 size) { }
-        public static void DrawCube(Vector3 center, Vector3 size) { }
-        public static void DrawRay(Vector3 from, Vector3 direction) { }
     }
 
     public static class GUIUtility

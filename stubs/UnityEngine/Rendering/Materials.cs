@@ -32,7 +32,6 @@ namespace UnityEngine
         public static void SetGlobalFloat(string name, float value) => SetGlobalFloat(PropertyToID(name), value);
         public static void SetGlobalVector(int nameID, Vector4 value) => s_Globals[nameID] = value;
         public static void SetGlobalVector(string name, Vector4 value) => SetGlobalVector(PropertyToID(name), value);
-        public static void SetGlobalColor(int nameID, Color value) => s_Globals[nameID] = value;
     }
 
     public class Material : Object
@@ -72,13 +71,11 @@ namespace UnityEngine
         public void SetInt(string name, int value) => SetFloat(name, value);
         public void SetVector(int nameID, Vector4 value) => m_Props[nameID] = value;
         public void SetVector(string name, Vector4 value) => SetVector(Shader.PropertyToID(name), value);
-        public Vector4 GetVector(int nameID) => m_Props.TryGetValue(nameID, out object v) && v is Vector4 x ? x : Vector4.zero;
         public void SetTexture(int nameID, Texture value) => m_Props[nameID] = value;
         public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
         public Texture GetTexture(int nameID) => m_Props.TryGetValue(nameID, out object v) ? v as Texture : null;
 
         public void EnableKeyword(string keyword) => m_Keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => m_Keywords.Remove(keyword);
         public bool IsKeywordEnabled(string keyword) => m_Keywords.Contains(keyword);
 
         public void CopyPropertiesFromMaterial(Material mat)

@@ -20,7 +20,6 @@ namespace UnityEngine
         public Rendering.IndexFormat indexFormat { get; set; }
         public Bounds bounds { get; set; }
         public int vertexCount => m_Vertices.Length;
-        public bool isReadable => true;
 
         public Vector3[] vertices { get => (Vector3[])m_Vertices.Clone(); set { m_Vertices = (Vector3[])(value ?? Array.Empty<Vector3>()).Clone(); RecalculateBounds(); } }
         public Vector3[] normals { get => (Vector3[])m_Normals.Clone(); set => m_Normals = (Vector3[])(value ?? Array.Empty<Vector3>()).Clone(); }
@@ -51,9 +50,6 @@ namespace UnityEngine
         public void SetVertices(List<Vector3> inVertices) { m_Vertices = inVertices.ToArray(); }
         public void SetVertices(Vector3[] inVertices) { m_Vertices = (Vector3[])inVertices.Clone(); }
         public void GetVertices(List<Vector3> outVertices) { outVertices.Clear(); outVertices.AddRange(m_Vertices); }
-        public void SetNormals(List<Vector3> inNormals) { m_Normals = inNormals.ToArray(); }
-        public void SetUVs(int channel, List<Vector2> uvs) { if (channel == 0) m_Uv = uvs.ToArray(); }
-        public void SetColors(List<Color> inColors) { m_Colors = inColors.ToArray(); }
         public void SetTriangles(List<int> tris, int submesh) => SetTriangles(tris.ToArray(), submesh);
         public void SetTriangles(int[] tris, int submesh)
         {
@@ -64,7 +60,6 @@ namespace UnityEngine
         public int[] GetTriangles(int submesh) => (int[])m_SubMeshes[submesh].Clone();
         public void GetTriangles(List<int> triangles, int submesh) { triangles.Clear(); triangles.AddRange(m_SubMeshes[submesh]); }
         public void MarkDynamic() { }
-        public void UploadMeshData(bool markNoLongerReadable) { }
 
         public void RecalculateBounds()
         {

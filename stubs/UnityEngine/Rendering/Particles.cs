@@ -20,8 +20,6 @@ namespace UnityEngine
         public ParticleSystemSortMode sortMode;
         public float lengthScale = 2f;
         public float velocityScale;
-        public float minParticleSize, maxParticleSize = 0.5f;
-        public Material trailMaterial;
     }
 
     public sealed class ParticleSystem : Component
@@ -70,27 +68,27 @@ namespace UnityEngine
             public bool applyShapeToPosition;
         }
 
+        [Serializable]
         public sealed class MainModule
         {
             public float duration = 5f;
             public bool loop = true;
             public bool playOnAwake = true;
             public MinMaxCurve startLifetime = 5f, startSpeed = 5f, startSize = 1f, startRotation = 0f, startDelay = 0f, gravityModifier = 0f;
-            public float gravityModifierMultiplier = 1f;
             public MinMaxGradient startColor = Color.white;
             public ParticleSystemSimulationSpace simulationSpace;
             public ParticleSystemScalingMode scalingMode = ParticleSystemScalingMode.Local;
-            public float simulationSpeed = 1f;
             public int maxParticles = 1000;
         }
 
+        [Serializable]
         public sealed class EmissionModule
         {
             public bool enabled = true;
             public MinMaxCurve rateOverTime = 10f;
-            public MinMaxCurve rateOverDistance = 0f;
         }
 
+        [Serializable]
         public sealed class ShapeModule
         {
             public bool enabled = true;
@@ -99,6 +97,7 @@ namespace UnityEngine
             public Vector3 position, rotation, scale = Vector3.one;
         }
 
+        [Serializable]
         public sealed class VelocityOverLifetimeModule
         {
             public bool enabled;
@@ -106,18 +105,21 @@ namespace UnityEngine
             public ParticleSystemSimulationSpace space;
         }
 
+        [Serializable]
         public sealed class ColorOverLifetimeModule
         {
             public bool enabled;
             public MinMaxGradient color = Color.white;
         }
 
+        [Serializable]
         public sealed class SizeOverLifetimeModule
         {
             public bool enabled;
             public MinMaxCurve size = 1f;
         }
 
+        [Serializable]
         public sealed class NoiseModule
         {
             public bool enabled;
@@ -125,6 +127,7 @@ namespace UnityEngine
             public float frequency = 0.5f;
         }
 
+        [Serializable]
         public sealed class LimitVelocityOverLifetimeModule
         {
             public bool enabled;
@@ -136,14 +139,22 @@ namespace UnityEngine
         bool m_Playing, m_Emitting;
         double m_StoppedAt = double.NegativeInfinity;
 
-        public MainModule main { get; } = new MainModule();
-        public EmissionModule emission { get; } = new EmissionModule();
-        public ShapeModule shape { get; } = new ShapeModule();
-        public VelocityOverLifetimeModule velocityOverLifetime { get; } = new VelocityOverLifetimeModule();
-        public ColorOverLifetimeModule colorOverLifetime { get; } = new ColorOverLifetimeModule();
-        public SizeOverLifetimeModule sizeOverLifetime { get; } = new SizeOverLifetimeModule();
-        public NoiseModule noise { get; } = new NoiseModule();
-        public LimitVelocityOverLifetimeModule limitVelocityOverLifetime { get; } = new LimitVelocityOverLifetimeModule();
+        [SerializeField] MainModule m_main = new MainModule();
+        public MainModule main => m_main;
+        [SerializeField] EmissionModule m_emission = new EmissionModule();
+        public EmissionModule emission => m_emission;
+        [SerializeField] ShapeModule m_shape = new ShapeModule();
+        public ShapeModule shape => m_shape;
+        [SerializeField] VelocityOverLifetimeModule m_velocityOverLifetime = new VelocityOverLifetimeModule();
+        public VelocityOverLifetimeModule velocityOverLifetime => m_velocityOverLifetime;
+        [SerializeField] ColorOverLifetimeModule m_colorOverLifetime = new ColorOverLifetimeModule();
+        public ColorOverLifetimeModule colorOverLifetime => m_colorOverLifetime;
+        [SerializeField] SizeOverLifetimeModule m_sizeOverLifetime = new SizeOverLifetimeModule();
+        public SizeOverLifetimeModule sizeOverLifetime => m_sizeOverLifetime;
+        [SerializeField] NoiseModule m_noise = new NoiseModule();
+        public NoiseModule noise => m_noise;
+        [SerializeField] LimitVelocityOverLifetimeModule m_limitVelocityOverLifetime = new LimitVelocityOverLifetimeModule();
+        public LimitVelocityOverLifetimeModule limitVelocityOverLifetime => m_limitVelocityOverLifetime;
 
         ParticleSystem()
         {
@@ -153,7 +164,6 @@ namespace UnityEngine
 
         public bool isEmitting => m_Playing && m_Emitting;
         public bool isPlaying => m_Playing && (m_Emitting || particleCount > 0);
-        public bool isStopped => !isPlaying;
 
         // Explicit emissions still alive, plus the steady population of the rate emission (while it runs and one lifetime after).
         public int particleCount

@@ -46,10 +46,8 @@ namespace UnityEngine
         public LightProbeUsage lightProbeUsage = LightProbeUsage.BlendProbes;
         public ReflectionProbeUsage reflectionProbeUsage = ReflectionProbeUsage.BlendProbes;
         public int sortingOrder;
-        public uint renderingLayerMask = 1;
 
         public bool enabled { get => m_Enabled; set => m_Enabled = value; }
-        public bool isVisible => m_Enabled && gameObject.activeInHierarchy;
 
         public Material sharedMaterial
         {
@@ -85,7 +83,6 @@ namespace UnityEngine
         }
         Dictionary<int, MaterialPropertyBlock> m_Blocks;
         public void GetPropertyBlock(MaterialPropertyBlock dest) { dest.Clear(); if (m_Block != null) dest.CopyFrom(m_Block); }
-        public bool HasPropertyBlock() => m_Block != null && !m_Block.isEmpty;
 
         public virtual Bounds localBounds => new Bounds(Vector3.zero, Vector3.zero);
         public Bounds bounds
@@ -128,9 +125,6 @@ namespace UnityEngine
         public bool loop;
         public float widthMultiplier = 1f;
         public AnimationCurve widthCurve = new AnimationCurve(new Keyframe(0f, 1f));
-        public Gradient colorGradient = new Gradient();
-        public float startWidth { get => widthCurve.Evaluate(0f) * widthMultiplier; set => widthCurve = new AnimationCurve(new Keyframe(0f, value / Mathf.Max(1E-6f, widthMultiplier)), new Keyframe(1f, endWidth / Mathf.Max(1E-6f, widthMultiplier))); }
-        public float endWidth { get => widthCurve.Evaluate(1f) * widthMultiplier; set => widthCurve = new AnimationCurve(new Keyframe(0f, startWidth / Mathf.Max(1E-6f, widthMultiplier)), new Keyframe(1f, value / Mathf.Max(1E-6f, widthMultiplier))); }
         public Color startColor = Color.white, endColor = Color.white;
         public LineAlignment alignment;
         public LineTextureMode textureMode;
@@ -144,6 +138,5 @@ namespace UnityEngine
         public void SetPosition(int index, Vector3 position) => m_Positions[index] = position;
         public Vector3 GetPosition(int index) => m_Positions[index];
         public void SetPositions(Vector3[] positions) { for (int i = 0; i < positions.Length && i < m_Positions.Count; i++) m_Positions[i] = positions[i]; }
-        public int GetPositions(Vector3[] positions) { int n = Math.Min(positions.Length, m_Positions.Count); m_Positions.CopyTo(0, positions, 0, n); return n; }
     }
 }

@@ -1,6 +1,5 @@
 // Stand-in for Unity's Texture, Texture2D, RenderTexture, Sprite and Font: image/font assets that hold their sizes and pixels, drawing nothing.
 using System;
-using System.Collections.Generic;
 
 namespace UnityEngine
 {
@@ -18,7 +17,7 @@ namespace UnityEngine
 
     public class Texture2D : Texture
     {
-        Color[] m_Pixels;
+        Color32[] m_Pixels;
 
         internal Texture2D() { }
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
@@ -26,20 +25,13 @@ namespace UnityEngine
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
         {
             this.width = width; this.height = height; format = textureFormat;
-            m_Pixels = new Color[width * height];
+            m_Pixels = new Color32[width * height];
         }
 
         public TextureFormat format { get; private set; } = TextureFormat.RGBA32;
 
-        public static Texture2D whiteTexture => new Texture2D(4, 4) { name = "white" };
-
-        Color[] Pixels => m_Pixels ??= new Color[width * height];
-        public void SetPixel(int x, int y, Color color) { if (x >= 0 && y >= 0 && x < width && y < height) Pixels[y * width + x] = color; }
-        public Color GetPixel(int x, int y) => x >= 0 && y >= 0 && x < width && y < height ? Pixels[y * width + x] : Color.clear;
-        public void SetPixels(Color[] colors) => Array.Copy(colors, Pixels, Math.Min(colors.Length, Pixels.Length));
-        public Color[] GetPixels() => (Color[])Pixels.Clone();
-        public void SetPixels32(Color32[] colors) { for (int i = 0; i < colors.Length && i < Pixels.Length; i++) Pixels[i] = colors[i]; }
-        public Color32[] GetPixels32() => Array.ConvertAll(Pixels, c => (Color32)c);
+        Color32[] Pixels => m_Pixels ??= new Color32[width * height];
+        public void SetPixels32(Color32[] colors) => Array.Copy(colors, Pixels, Math.Min(colors.Length, Pixels.Length));
         public void Apply() { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false) { }
     }
@@ -58,7 +50,6 @@ namespace UnityEngine
         public RenderTextureFormat format { get; set; }
         public bool useMipMap { get; set; }
         public bool autoGenerateMips { get; set; } = true;
-        public bool IsCreated() => m_Created;
         public bool Create() => m_Created = true;
         public void Release() => m_Created = false;
         bool m_Created;

@@ -10,7 +10,6 @@ namespace UnityEngine.Rendering
         public bool isGlobal = true;
         public float priority;
         public float weight = 1f;
-        public float blendDistance;
         public VolumeProfile sharedProfile;
         VolumeProfile m_Profile;
         public VolumeProfile profile { get => m_Profile ??= sharedProfile != null ? Instantiate(sharedProfile) : ScriptableObject.CreateInstance<VolumeProfile>(); set => m_Profile = value; }
