@@ -124,7 +124,14 @@ namespace Nebula
             ContainerRegistry.Register(this);
         }
 
-        protected virtual void OnDestroy() => ContainerRegistry.Unregister(this);
+        /// <summary>Raised before the container goes (a chunk's content unloads).</summary>
+        internal event Action Unloading;
+
+        protected virtual void OnDestroy()
+        {
+            Unloading?.Invoke();
+            ContainerRegistry.Unregister(this);
+        }
 
         public override string ToString() => ContainerId;
     }

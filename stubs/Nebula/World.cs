@@ -130,13 +130,38 @@ namespace Nebula.World
         public bool IsHeadless;
     }
 
+    /// <summary>Builds or unloads one chunk's content.</summary>
+    public delegate void ChunkContentHandler(in ChunkContext chunk);
+
     /// <summary>Brings a scope's grid up on the worker of a control plane.</summary>
     public static class NebulaChunkedWorld
     {
+        static readonly Dictionary<string, (ChunkContentHandler Build, ChunkContentHandler Unload)> Content =
+            new Dictionary<string, (ChunkContentHandler, ChunkContentHandler)>();
+
         public static void ActivateGrid(IControlPlane controlPlane, string scopeKey, ChunkGridDefinition grid, string worldName, string preferredWorkerId)
         {
             if (!(controlPlane is ControlPlane plane) || grid == null || string.IsNullOrEmpty(scopeKey)) return;
-            NebulaChunks.Activate(plane, scopeKey, grid);
+            NebulaChunks.Activate(plane, scopeKey, grid, worldName);
+        }
+
+        /// <summary>
+        /// The world's content builder (stand-in hook): build runs when a chunk container of a grid activated under
+        /// this world name comes up, before saved entities are restored into it; unload runs before it is destroyed.
+        /// </summary>
+        public static void RegisterContent(string worldName, ChunkContentHandler build, ChunkContentHandler unload) =>
+            Content[worldName ?? ""] = (build, unload);
+
+        internal static void Load(string worldName, Container container, RuntimeGrid grid, Vector3Int coord)
+        {
+            if (worldName == null || !Content.TryGetValue(worldName, out var content)) return;
+            ChunkContext chunk = new ChunkContext
+            {
+                ScopeKey = grid.ScopeKey, Coord = coord, Grid = grid, Root = container.ContentRoot,
+                Container = container, IsHeadless = !NebulaRuntime.IsClient,
+            };
+            if (content.Unload != null) container.Unloading += () => content.Unload(in chunk);
+            if (content.Build != null) content.Build(in chunk);
         }
     }
 
@@ -151,6 +176,7 @@ namespace Nebula.World
             /// <summary>The scene its chunks live in: scopes share frame coordinates, so each scope after the
             /// first gets a scene (and physics) of its own.</summary>
             public Scene Scene;
+            public string WorldName;
             public readonly Dictionary<Vector3Int, Container> Chunks = new Dictionary<Vector3Int, Container>();
         }
 
@@ -159,12 +185,12 @@ namespace Nebula.World
 
         internal static void Reset() { Grids.Clear(); Order.Clear(); }
 
-        internal static void Activate(ControlPlane plane, string scopeKey, ChunkGridDefinition definition)
+        internal static void Activate(ControlPlane plane, string scopeKey, ChunkGridDefinition definition, string worldName)
         {
             if (!Grids.TryGetValue(scopeKey, out Live live))
             {
                 RuntimeGrid grid = RuntimeGrid.From(definition, scopeKey);
-                live = new Live { Grid = grid, Plane = plane, Allocator = new RuntimeGridAllocator(grid, definition.Ring) };
+                live = new Live { Grid = grid, Plane = plane, WorldName = worldName, Allocator = new RuntimeGridAllocator(grid, definition.Ring) };
                 if (Order.Count > 0) live.Scene = SceneManager.CreateScene("scope " + scopeKey, new CreateSceneParameters(LocalPhysicsMode.Physics3D));
                 Grids[scopeKey] = live;
                 Order.Add(live);
@@ -219,6 +245,7 @@ namespace Nebula.World
             live.Chunks[coord] = container;
             live.Plane.AddLease(grid.ScopeKey, container.ContainerId);
             NebulaLog.Info($"[nebula] {worker.WorkerId} leased {container.ContainerId} ({grid.ScopeKey} chunk {coord})");
+            NebulaChunkedWorld.Load(live.WorldName, container, grid, coord);
             if (worker.Persistence != null) worker.Persistence.RestoreContainer(container);
             return container;
         }
