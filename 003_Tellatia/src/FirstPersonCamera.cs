@@ -346,7 +346,7 @@ namespace Tellatia
         {
             ShipController ship = _player.ShipAboard();
             // Warping keeps the feel; every other travel phase turns it off.
-            return ship != null && ship.TravelPhase != TravelPhase.None && ship.TravelPhase != TravelPhase.Warping;
+            return ship != null && ship.TravelPhase != TravelPhase.Idle && ship.TravelPhase != TravelPhase.Warping;
         }
 
         void ResetFeel()

@@ -105,7 +105,7 @@ namespace Tellatia
             public string        Refusal;
         }
 
-        public enum CrewRefresh : byte { Login, Changed, Quiet }
+        public enum CrewRefresh : byte { Login, Changed, Quiet, Seconds }
 
         public enum HitOutcome : byte { None, Hit, Kill }
 

@@ -104,7 +104,7 @@ namespace Tellatia
                 ClaimRelation claimRelation = ClaimRules.RelationOf(knownClaim, this.CrewIdentity, stringSet);
                 // Only own or crew claims allow building; unknown and stranger relations are
                 // refused.
-                if (claimRelation == ClaimRelation.Unknown || claimRelation == ClaimRelation.Stranger)
+                if (claimRelation == ClaimRelation.World || claimRelation == ClaimRelation.Stranger)
                     return ClaimText.BuildRefusal(BuildRefusal.NotPermitted, knownClaim.Name);
             }
             // Stock counts the inventory plus crates inside an own or crew outpost, filled in by
@@ -655,7 +655,7 @@ namespace Tellatia
                             {
                                 PlayerKey owner = new PlayerKey(this.CrewIdentity);
                                 string playerName = this.PlayerName.Value;
-                                ClaimSpec spec = new ClaimSpec(EconomyIds.NewRandom().Value, ClaimKind.PlayerOutpost, owner, ClaimRules.OutpostName(playerName), scope, absolute.x, absolute.y, absolute.z, claim.BeaconRadius);
+                                ClaimSpec spec = new ClaimSpec(EconomyIds.NewRandom().Value, ClaimKind.Outpost, owner, ClaimRules.OutpostName(playerName), scope, absolute.x, absolute.y, absolute.z, claim.BeaconRadius);
                                 ItemAmount amount = new ItemAmount(itemId, 1U);
                                 EconomyTaskExtensions.Then(EconomyService.Store.PlaceClaim(spec, inv, amount), (Action<EconomyResult>)(r =>
                                 {
@@ -667,11 +667,11 @@ namespace Tellatia
                                     if (!r.Ok)
                                     {
                                         NebulaLog.Info(string.Format("[claims] {0}'s claim at {1} refused: {2}", (object)playerName, (object)absolute, (object)r));
-                                        // Only overlap and funds errors get their own notice;
+                                        // Only overlap and a missing beacon item get their own notice;
                                         // every other store error is reported as unavailable.
                                         if (r.Error == EconomyError.ClaimOverlap)
                                             this.SendClaimNotice(ClaimNotice.Overlap, r.Message);
-                                        else if (r.Error == EconomyError.InsufficientFunds)
+                                        else if (r.Error == EconomyError.NotEnoughItems)
                                             this.SendClaimNotice(ClaimNotice.NoBeacon);
                                         else
                                             this.SendClaimNotice(ClaimNotice.Unavailable);

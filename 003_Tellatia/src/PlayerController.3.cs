@@ -69,7 +69,7 @@ namespace Tellatia
                     // The reply is asynchronous; a player destroyed while waiting compares equal
                     // to null in Unity, and nothing more is done.
                     if (this == null) return;
-                    if (r.Error == EconomyError.ClaimNotFound)
+                    if (r.Error == EconomyError.NoClaim)
                     {
                         // Gone from the store but still in the world: remove the beacon.
                         NebulaLog.Warn($"[claims] {target} is not in the store; its beacon is removed");
@@ -84,7 +84,7 @@ namespace Tellatia
                     {
                         // Both a full inventory and no room mean the beacon item could not be
                         // handed back, so both map to the same notice.
-                        bool room = r.Error == EconomyError.InventoryFull || r.Error == EconomyError.NoRoom;
+                        bool room = r.Error == EconomyError.NoSpace || r.Error == EconomyError.TooBig;
                         SendClaimNotice(room ? ClaimNotice.NoRoom : ClaimNotice.Unavailable, "", 0);
                         return;
                     }
@@ -210,7 +210,7 @@ namespace Tellatia
                 open++;
                 // The keys of open offers, the target for hunts and the item otherwise, go to the
                 // generator, which can use them to avoid repeats.
-                offeredKeys.Add(offer.Terms.Kind == ContractKind.Hunt ? offer.Terms.Target : offer.Terms.ItemId);
+                offeredKeys.Add(offer.Terms.Kind == ContractKind.ClearCamp ? offer.Terms.Target : offer.Terms.ItemId);
             }
 
             if (open >= catalog.BoardSize && !haveExpired) return;
@@ -410,7 +410,7 @@ namespace Tellatia
                     result.Refusal = ContractRules.RefusalOf(r);
                     // The store's not-found reads as not yours here, matching the check above for
                     // a contract another player may have finished.
-                    if (r.Error == EconomyError.ContractNotFound) result.Refusal = ContractRefusal.NotYours;
+                    if (r.Error == EconomyError.NoContract) result.Refusal = ContractRefusal.NotYours;
                     if (result.Ok)
                     {
                         // Progress is rebuilt from the known plan rather than re-read, so the
@@ -453,7 +453,7 @@ namespace Tellatia
             {
                 // A contract gone from the store by the time of the call reads as not yours, the
                 // same as in the lookup above.
-                result.Refusal = r.Error == EconomyError.ContractNotFound ? ContractRefusal.NotYours : ContractRules.RefusalOf(r);
+                result.Refusal = r.Error == EconomyError.NoContract ? ContractRefusal.NotYours : ContractRules.RefusalOf(r);
                 SendContractResult(result, $"abandon {contract} for {owner}: {r}");
             });
         }

@@ -551,10 +551,10 @@ namespace Tellatia
             // capacity.
             EconomyService.Store
                 .EquipGear(inventory, gearToken, itemId,
-                    inventory, def.InventoryBonusUnits)
+                    inventory, def.InventoryBonusUnits, 0UL)
                 .Then(r => SendItemUse(ItemUseKind.Equip,
                     r.Ok ? ItemUseOutcome.Done
-                        : r.Error == EconomyError.NotEnough ? ItemUseOutcome.NoItem
+                        : r.Error == EconomyError.NotEnoughItems ? ItemUseOutcome.NoItem
                         : ItemUseOutcome.Unavailable, itemId));
         }
 
@@ -589,7 +589,7 @@ namespace Tellatia
                         // No room in the inventory for the item once its
                         // bonus is gone - nothing moved.
                         : r.Error == EconomyError.NoSpace
-                            || r.Error == EconomyError.OverCapacity
+                            || r.Error == EconomyError.NoDataSpace
                         ? ItemUseOutcome.InventoryFull : ItemUseOutcome.Unavailable, itemId));
         }
 
@@ -635,7 +635,7 @@ namespace Tellatia
                     if (!r.Ok)
                     {
                         SendItemUse(ItemUseKind.Install,
-                            r.Error == EconomyError.NotEnough ? ItemUseOutcome.NoItem : ItemUseOutcome.Unavailable, itemId);
+                            r.Error == EconomyError.NotEnoughItems ? ItemUseOutcome.NoItem : ItemUseOutcome.Unavailable, itemId);
                         return;
                     }
                     // The ship may have despawned while the chip was being taken, so the chip is
@@ -966,13 +966,13 @@ namespace Tellatia
                             + $"{times} x {blueprint.Id}: {r}");
                         // Store errors are folded into the fewer craft refusals. Any error not
                         // listed becomes Unavailable.
-                        result.Refusal = r.Error == EconomyError.NotCraftable
+                        result.Refusal = r.Error == EconomyError.NoBlueprint
                             ? CraftRefusal.NoBlueprint
-                            : r.Error == EconomyError.NotEnough
+                            : r.Error == EconomyError.NotEnoughItems
                             ? CraftRefusal.MissingInputs
                             : r.Error == EconomyError.NoSpace
-                                || r.Error == EconomyError.OverCapacity
-                                || r.Error == EconomyError.TooHeavy
+                                || r.Error == EconomyError.NoDataSpace
+                                || r.Error == EconomyError.TooBig
                             ? CraftRefusal.NoSpace : CraftRefusal.Unavailable;
                         // A refused craft reports no products.
                         result.Count = 0;

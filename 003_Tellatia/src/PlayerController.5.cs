@@ -12,6 +12,8 @@ namespace Tellatia
     public sealed partial class PlayerController : PredictedBehaviour<GameInput>
     {
         public PlayerWallet Wallet => _wallet != null ? _wallet : _wallet = GetComponent<PlayerWallet>();
+        // The blueprint ids the wallet mirrors (the tab screen lists them); none without a wallet.
+        public IReadOnlyList<string> Blueprints => Wallet != null ? Wallet.Blueprints : System.Array.Empty<string>();
 
         // Dev verb: ?givecredits 100 / ?givecredits -50. The amount travels to
         // the server, which settles PlayerWallet.Owner and logs the result.
@@ -381,7 +383,7 @@ namespace Tellatia
                         report.Moved = 0;
                         report.Refusal = ItemRefusal.Unavailable;
                     }
-                    else if (created != null) pouchContainer.DeleteIfEmptyFromStore();
+                    else if (created != null) pouchContainer.DeleteIfEmptyFromStore(null);
                     if (created != null)
                     {
                         pouchContainer.DetachFromStore();

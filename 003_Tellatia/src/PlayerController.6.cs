@@ -205,7 +205,7 @@ namespace Tellatia
         // --- Authority ---
 
         [ServerRpc]
-        void RpcTractorGrab(ulong crateNetId, float distance, byte turns)
+        void RpcTractorGrab(ulong crateNetId, float clientDistance, byte turns)
         {
             if (!HasAuthority) return;
             if (IsIncapacitated || IsSeated) { RefuseGrab("unavailable"); return; }

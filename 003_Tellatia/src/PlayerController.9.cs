@@ -716,7 +716,7 @@ namespace Tellatia
             Identity.Motion.Velocity = new Vector3(move.x, _verticalVelocity, move.z);
 
             // Any tool but the gun mines instead of shooting.
-            if (Multitool.FromByte(input.Tool) != MultitoolMode.Gun)
+            if (Multitool.FromByte(input.Tool) != MultitoolMode.Weapon)
             {
                 // Tracking the sequence while mining stops a tap made with another tool from
                 // firing later when switching back to the gun.

@@ -107,10 +107,10 @@ namespace Tellatia
                 if (!r.Ok)
                 {
                     // Store errors map onto the few outcomes the client can show: NotEmpty,
-                    // InventoryFull for NoSlot or OverCapacity, and Unavailable for everything
+                    // InventoryFull for NoSpace or NoDataSpace, and Unavailable for everything
                     // else.
-                    ItemUseOutcome outcome = r.Error == EconomyError.ContainerNotEmpty ? ItemUseOutcome.NotEmpty
-                        : r.Error == EconomyError.NoSlot || r.Error == EconomyError.OverCapacity ? ItemUseOutcome.InventoryFull
+                    ItemUseOutcome outcome = r.Error == EconomyError.NotEmpty ? ItemUseOutcome.NotEmpty
+                        : r.Error == EconomyError.NoSpace || r.Error == EconomyError.NoDataSpace ? ItemUseOutcome.InventoryFull
                         : ItemUseOutcome.Unavailable;
                     SendItemUse(ItemUseKind.Collapse, outcome, itemId);
                     return;
@@ -187,7 +187,7 @@ namespace Tellatia
             // The aim ray stops at level geometry up to 4 m away, so nobody can be targeted
             // through walls; NearestPawn then narrows the range through ref.
             float range = Hitscan.LevelDistance(eye, direction, 4f, Identity.PhysicsScene);
-            return Hitscan.NearestPawn(All, eye, direction, ref range, this, 0, false, PawnFilter.LiveSpawned, null, Identity);
+            return Hitscan.NearestPawn(All, eye, direction, ref range, this, 0, false, PawnFilter.Any, null, Identity);
         }
         InteractionPrompt CrewPromptFor(PlayerController target)
         {

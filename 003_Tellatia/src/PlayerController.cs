@@ -290,7 +290,7 @@ namespace Tellatia
         (string.IsNullOrEmpty(claimName) ? "" : $" ({claimName})"));
       // A built place or toggle refreshes the stock at once. A removal does not trigger this
       // refresh.
-      if (verdict == StructureResult.Built && op != (byte)StructureService.EditOp.Remove)
+      if (verdict == StructureResult.Done && op != (byte)StructureService.EditOp.Remove)
         RequestBuildStock();
       // A null claim name is stored as empty, so listeners never receive null.
       LastStructureClaim = claimName ?? "";
@@ -369,9 +369,9 @@ namespace Tellatia
         proposed.Rotation, def);
       BuildCheck check = BuildRules.CheckSupport(def, cells, nearby,
         (x, z) => SystemLayout.Height(scope, x, z));
-      if (check != BuildCheck.Allowed)
+      if (check != BuildCheck.Ok)
       {
-        // Each support verdict other than Allowed maps to a result: Buried and Occupied keep their
+        // Each support verdict other than Ok maps to a result: Buried and Occupied keep their
         // own results, and anything else becomes NoSupport.
         StructureResult denial = check == BuildCheck.Buried ? StructureResult.Buried
           : check == BuildCheck.Occupied ? StructureResult.Occupied : StructureResult.NoSupport;
@@ -426,7 +426,7 @@ namespace Tellatia
       if (op == StructureService.EditOp.Remove)
       {
         StructureResult blocker = TakeDownRefusal(scope, chunk, piece, def);
-        if (blocker != StructureResult.Built)
+        if (blocker != StructureResult.Done)
         {
           SendStructureResult(blocker, op: op, type: piece.Type);
           return;
@@ -495,7 +495,7 @@ namespace Tellatia
               {
                 // Only a refused edit refunds the item, and only to the container it came from. A
                 // built piece keeps the item consumed.
-                if (result != StructureResult.Built)
+                if (result != StructureResult.Done)
                   // A refused edit gives the item back to the container it was taken from.
                   EconomyService.Store.Grant(from, new ItemAmount(itemId, 1));
                 else
@@ -522,7 +522,7 @@ namespace Tellatia
               {
                 // Both a capacity error and a slot error are reported to the player as a full
                 // inventory. Any other error is reported as Unavailable.
-                bool inventoryFull = granted.Error == EconomyError.Capacity || granted.Error == EconomyError.Slot;
+                bool inventoryFull = granted.Error == EconomyError.NoDataSpace || granted.Error == EconomyError.NoSpace;
                 SendStructureResult(inventoryFull ? StructureResult.InventoryFull : StructureResult.Unavailable,
                   op: op, type: piece.Type);
                 return;
@@ -531,7 +531,7 @@ namespace Tellatia
               {
                 // This undoes the earlier grant, so a refused removal leaves the inventory exactly
                 // as it was.
-                if (result != StructureResult.Built)
+                if (result != StructureResult.Done)
                   // The edit was refused: take the granted item back.
                   EconomyService.Store.Remove(inventory, new ItemAmount(itemId, 1));
                 else

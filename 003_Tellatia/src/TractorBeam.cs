@@ -5,9 +5,6 @@ using UnityEngine.Rendering;
 
 namespace Tellatia
 {
-    /// <summary>Why a carried crate let go.</summary>
-    public enum TractorReleaseReason : byte { Manual, Recalled, Dropped, HolderLost }
-
     /// <summary>
     /// A release in full: the crate, who let go, why, and, where there is one, the pose the
     /// crate will be put down at.
@@ -102,7 +99,7 @@ namespace Tellatia
         public const float ConfirmSeconds = 1.5f;
 
         /// <summary>
-        /// Duration is in seconds. The reason a release can carry is HolderLost.
+        /// Duration is in seconds. The reason a release can carry is HolderGone.
         /// </summary>
         public const float LostHolderSeconds = 1f;
 
@@ -467,7 +464,7 @@ namespace Tellatia
             if (Time.time >= beam.NextHalo)
             {
                 beam.NextHalo = Time.time + 0.12f;
-                GameFx.Emit(GameFx.Style.Halo, end, 1,
+                GameFx.Emit(GameFx.Style.Glow, end, 1,
                     new Color(0.3f, 0.7f, 1.6f, 0.18f), crate.Extents.magnitude * 1.1f, 0.35f, default, 0f, 0f);
             }
         }
