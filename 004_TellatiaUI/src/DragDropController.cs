@@ -973,7 +973,7 @@ namespace Tellatia.UI
 
                 var displacement = direction * speed * dt;
                 var smooth = SmoothScroller.SmoothScrollerOf(scrollView);
-                if (smooth != null) smooth.ScrollTo(smooth.targetOffset + new Vector2(0f, displacement), animated: true);
+                if (smooth != null) smooth.ScrollTo(smooth.targetOffset + new Vector2(0f, displacement), animate: true);
                 else scrollView.scrollOffset += new Vector2(0f, displacement);
                 return;
             }

@@ -64,7 +64,7 @@ namespace Tellatia.UI
         {
             // Off is never stored; the class only exists while a hold is wanted, so Off degrades
             // to Short here and in the setter.
-            m_Mode = mode == HoldMode.Off ? HoldMode.Short : mode;
+            m_Mode = mode == HoldMode.None ? HoldMode.Short : mode;
             m_Seconds = seconds;
         }
 
@@ -74,7 +74,7 @@ namespace Tellatia.UI
             get => m_Mode;
             set
             {
-                m_Mode = value == HoldMode.Off ? HoldMode.Short : value;
+                m_Mode = value == HoldMode.None ? HoldMode.Short : value;
                 target?.EnableInClassList(dangerUssClassName, m_Mode == HoldMode.Long);
             }
         }
@@ -475,7 +475,7 @@ namespace Tellatia.UI
             bool destructive = m_Mode == HoldMode.Long || target.ClassListContains("hv-button--danger");
             StopLoop(0.02f);
             PlaySound(destructive ? "hold_complete_destructive" : "hold_complete");
-            UIMotion.Flash(target, destructive ? FlashKind.Destructive : FlashKind.Commit);
+            UIMotion.Flash(target, destructive ? FlashKind.Danger : FlashKind.Accent);
             // Raised last, after state, sound and flash, so a handler that removes the control
             // finds it already complete.
             confirmed?.Invoke();
@@ -501,7 +501,7 @@ namespace Tellatia.UI
         {
             // Unsubscribe before removing so a later Configure with the same callback does not
             // fire it twice.
-            if (mode == HoldMode.Off)
+            if (mode == HoldMode.None)
             {
                 if (current != null)
                 {

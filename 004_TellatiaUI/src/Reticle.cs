@@ -73,7 +73,7 @@ namespace Tellatia.UI
                 // Pausing stops a pending Hit from clearing the state just set.
                 m_Release?.Pause();   // a manual state cancels a timed hit
                 m_Hit.EnableInClassList(killUssClassName, value == ReticleHit.Kill);
-                m_Hit.EnableInClassList(hitOnUssClassName, value != ReticleHit.Off);
+                m_Hit.EnableInClassList(hitOnUssClassName, value != ReticleHit.None);
             }
         }
 

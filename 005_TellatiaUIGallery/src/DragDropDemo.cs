@@ -51,13 +51,13 @@ namespace Tellatia.UI.Gallery
             }
         }
 
-        static readonly ItemDef s_Fiber = new ItemDef { title = "Plant fiber", glyph = "stack", category = ItemCategory.Material, volume = 0.002f };
-        static readonly ItemDef s_Copper = new ItemDef { title = "Copper ore", glyph = "ring", category = ItemCategory.Material, volume = 0.004f };
+        static readonly ItemDef s_Fiber = new ItemDef { title = "Plant fiber", glyph = "stack", category = ItemCategory.Resource, volume = 0.002f };
+        static readonly ItemDef s_Copper = new ItemDef { title = "Copper ore", glyph = "ring", category = ItemCategory.Resource, volume = 0.004f };
         static readonly ItemDef s_Healkit = new ItemDef { title = "Healkit", glyph = "cross", category = ItemCategory.Consumable, volume = 0.005f };
         static readonly ItemDef s_CellPack = new ItemDef { title = "Power cell pack", glyph = "diamond", category = ItemCategory.Component, volume = 0.06f };
         static readonly ItemDef s_Lens = new ItemDef { title = "Mining laser lens", glyph = "blade", category = ItemCategory.Tool, volume = 0.002f };
         static readonly ItemDef s_Plate = new ItemDef { title = "Alloy plate", glyph = "diamond", category = ItemCategory.Component, volume = 0.01f };
-        static readonly ItemDef s_Scrap = new ItemDef { title = "Scrap metal", glyph = "stack", category = ItemCategory.Material, volume = 0.005f };
+        static readonly ItemDef s_Scrap = new ItemDef { title = "Scrap metal", glyph = "stack", category = ItemCategory.Resource, volume = 0.005f };
         static readonly ItemDef s_Cell = new ItemDef { title = "Power cell", glyph = "ring", category = ItemCategory.Component, volume = 0.008f };
         static readonly ItemDef s_Hull = new ItemDef { title = "Hull plate", glyph = "pack", category = ItemCategory.Component, volume = 0.4f };
 
@@ -116,7 +116,7 @@ namespace Tellatia.UI.Gallery
                 return from == m_Backpack ? VisibleSideBox().target : m_Backpack.target;
             };
             controller.quickTransferRejected += (payload, target, result) =>
-                m_Toasts?.Push("Can't move item", result.message + ".", ToastKind.Warning);
+                m_Toasts?.Push("Can't move item", result.message + ".", ToastKind.Danger);
 
             // The ground covers the whole stage, so a drop outside every panel lands here.
             stage.AddManipulator(new DropTarget(EvaluateGround, DropOnGround) { isWorld = true });

@@ -285,9 +285,9 @@ namespace Tellatia.UI.Gallery
 			// Sample the hidden state before Show changes it. The body is staggered only when the
 			// panel opens fresh or reopens mid-hide, not when it is already open.
 			bool wasHidden = UIMotion.IsHidden(m_Panel) || UIMotion.IsHiding(m_Panel);
-			UIMotion.Show(m_Panel, MotionEnter.SlideLeft);
+			UIMotion.Show(m_Panel, MotionEnter.FromRight);
 			// The stagger animates the body's children after the panel slide has begun.
-			if (wasHidden) UIMotion.Stagger(m_PanelBody, MotionEnter.SlideUp);
+			if (wasHidden) UIMotion.Stagger(m_PanelBody, MotionEnter.Up);
 		}
 		void CloseModal()
 		{
@@ -326,7 +326,7 @@ namespace Tellatia.UI.Gallery
 				UIMotion.Error(m_SlotRow);
 				UIMotion.Error(m_AddButton);
 				m_Toasts?.Push("Not enough space", "Move items to a crate or drop something.",
-					ToastKind.Error);
+					ToastKind.Danger);
 				return;
 			}
 
@@ -348,7 +348,7 @@ namespace Tellatia.UI.Gallery
 		void ShowError()
 		{
 			UIMotion.Error(m_SlotRow);
-			m_Toasts?.Push("Can't craft power cell", "Needs 2 more copper ore.", ToastKind.Error);
+			m_Toasts?.Push("Can't craft power cell", "Needs 2 more copper ore.", ToastKind.Danger);
 		}
 		int FilledCount()
 		{
@@ -450,7 +450,7 @@ namespace Tellatia.UI.Gallery
 		{
 			("Blueprint learned",   "You can now craft power cells at the Fabricator.", ToastKind.Info),
 			("Healkit crafted",    "1 healkit added to your inventory.",               ToastKind.Success),
-			("Not enough space", "Move items to a crate or drop something.",       ToastKind.Error),
+			("Not enough space", "Move items to a crate or drop something.",       ToastKind.Danger),
 		};
 		int m_NextToast;
 		void ShowToast()
