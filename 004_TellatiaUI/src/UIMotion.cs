@@ -103,7 +103,6 @@ namespace Tellatia.UI
             Show(scrim, MotionEnter.Fade);
             Show(modal, MotionEnter.Scale);
             UISound.PlayFor(modal ?? scrim, UISoundEvent.ModalOpen);
-            (modal ?? scrim)?.Focus();
         }
 
         public static void HideModal(VisualElement scrim, VisualElement modal)

@@ -40,7 +40,15 @@ namespace UnityEngine.UIElements
             foreach (var entry in m_Callbacks.ToArray())
             {
                 if (entry.type != type || entry.trickle != trickle || !m_Callbacks.Contains(entry)) continue;
-                entry.invoke(evt);
+                try
+                {
+                    entry.invoke(evt);
+                }
+                catch (Exception e)
+                {
+                    // As in the engine, a failing callback is logged and the dispatch goes on.
+                    Debug.LogException(e);
+                }
                 if (evt.isImmediatePropagationStopped) return;
             }
         }
