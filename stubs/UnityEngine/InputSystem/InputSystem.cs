@@ -314,6 +314,18 @@ namespace UnityEngine.InputSystem
     {
         /// <summary>The project-wide actions; null unless the host sets them.</summary>
         public static InputActionAsset actions { get; set; }
+
+        // A start (or a restart of the stand-in engine) begins with fresh devices and no enabled actions.
+        [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.SubsystemRegistration)]
+        static void ResetDevices()
+        {
+            foreach (var action in new List<InputAction>(InputAction.enabledActions)) action.Disable();
+            actions = null;
+            Keyboard.current = new Keyboard();
+            Mouse.current = new Mouse();
+            Gamepad.current = null;
+            EventSystems.EventSystem.current = null;
+        }
     }
 
     public static class InputControlPath

@@ -21,8 +21,19 @@ namespace UnityEngine.UIElements
         }
 
         public bool enableRichText { get; set; } = true;
+        public ITextSelection selection { get; } = new TextSelection();
         public bool displayTooltipWhenElided { get; set; }
         public bool parseEscapeSequences { get; set; }
+    }
+
+    public interface ITextSelection
+    {
+        bool isSelectable { get; set; }
+    }
+
+    sealed class TextSelection : ITextSelection
+    {
+        public bool isSelectable { get; set; }
     }
 
     public class Label : TextElement

@@ -1,4 +1,5 @@
 // Stand-in for UI Toolkit's custom drawing (MeshGenerationContext, Painter2D): paths and meshes are built and kept, nothing is drawn.
+using System;
 using System.Collections.Generic;
 
 namespace UnityEngine.UIElements
@@ -32,6 +33,8 @@ namespace UnityEngine.UIElements
         public int indexCount => indices.Length;
         public void SetNextVertex(Vertex vertex) => vertices[m_V++] = vertex;
         public void SetNextIndex(ushort index) => indices[m_I++] = index;
+        public void SetAllVertices(Vertex[] all) => Array.Copy(all, vertices, vertices.Length);
+        public void SetAllIndices(ushort[] all) => Array.Copy(all, indices, indices.Length);
     }
 
     public class MeshGenerationContext

@@ -105,6 +105,7 @@ namespace UnityEngine.UIElements
     {
         public Vector3 delta { get; set; }
         public Vector2 mousePosition { get; set; }
+        public Vector2 localMousePosition => currentTarget is VisualElement ve ? ve.WorldToLocal(mousePosition) : mousePosition;
         public EventModifiers modifiers { get; set; }
     }
 
