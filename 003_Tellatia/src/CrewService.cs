@@ -285,7 +285,7 @@ namespace Tellatia
             worker.RequestEntity(CrewDocs.PlayerKey(targetIdentity), InviteRequest,
                 w.ToArray(), result =>
                 {
-                    // Any status other than Ok, or an empty reply, is reported as NotOnline, so a
+                    // Any status other than Ok, or an empty reply, is reported as InviteNotDelivered, so a
                     // timeout and an offline target look the same to the caller.
                     if (result.Status != EntityRequestStatus.Ok || result.Reply.Length == 0)
                     {
