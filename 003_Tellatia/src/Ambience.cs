@@ -145,7 +145,7 @@ namespace Tellatia
             float best = 0f;
             foreach (KnownClaim claim in _claims)
             {
-                if (claim.Kind != ClaimKind.Town || claim.Scope != scope) continue;
+                if (claim.Kind != ClaimKind.Settlement || claim.Scope != scope) continue;
                 float dx = position.x - claim.X;
                 float dz = position.z - claim.Z;
                 float distance = Mathf.Sqrt(dx * dx + dz * dz);

@@ -254,7 +254,7 @@ namespace Tellatia
                 {
                     var job = chunk.Job;
                     chunk.Job = null;
-                    if (job.IsFaulted) Debug.LogException(job.Exception.GetBaseException(), this);
+                    if (job.IsFaulted) UnityEngine.Debug.LogException(job.Exception.GetBaseException(), this);
                     else chunk.Groups = job.Result;
                     _dirty = true;
                 }

@@ -535,7 +535,7 @@ namespace Tellatia
             ContainerId peer = pouch.Items.ContainerIdOf(0);
             Container spawnOn = pawn.Container;
             // A loot container with no owning player and one cubic metre of capacity.
-            ContainerSpec spec = new ContainerSpec(ContainerKind.Loot, default(PlayerKey),
+            ContainerSpec spec = new ContainerSpec(ContainerKind.Pouch, default(PlayerKey),
                 EconomyUnits.CapacityFromCubicCentimetres(ItemUnits.FromCubicMetres(1f)), 0);
             EconomyService.Store.StockContainer(peer, spec, loot).Then(r =>
             {
@@ -549,7 +549,7 @@ namespace Tellatia
                 }
                 else NebulaLog.Warn($"[camps] {locationId}: a scavenger's loot wasn't stocked ({r}); no pouch");
                 // No spawned pouch owns this container, so delete it.
-                EconomyService.Store.DeleteContainer(peer);
+                EconomyService.Store.DeleteContainer(peer, null);
                 pouch.Items.DetachFromStore();
                 Destroy(pouch.gameObject);
             });
@@ -676,7 +676,7 @@ namespace Tellatia
                     // Active kill contracts naming THIS camp (its clear is what finishes them).
                     foreach (ContractInfo con in contracts.Active)
                     {
-                        if (con == null || con.Kind != ContractKind.Kill || con.Target != site.Id) continue;
+                        if (con == null || con.Kind != ContractKind.ClearCamp || con.Target != site.Id) continue;
                         notice.ContractsFinished++;
                         notice.CreditsEach += ContractRules.Share(con.RewardCredits, shareDen);
                         // Only the first finished contract that carries a blueprint names it.

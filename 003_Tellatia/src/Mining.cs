@@ -109,11 +109,11 @@ namespace Tellatia
             // This is checked before the backpack, so a depleted node never reports Full. Neither
             // refusal carries a next state.
             if (remaining <= 0) return new MinePlan(MineOutcome.Depleted, 0, default);
-            if (fit <= 0)       return new MinePlan(MineOutcome.Full,     0, default);
+            if (fit <= 0)       return new MinePlan(MineOutcome.InventoryFull,     0, default);
 
             int take = Math.Min(Math.Min(want, fit), remaining);
             // A want of zero or less lands here and reads as Full.
-            if (take <= 0)      return new MinePlan(MineOutcome.Full,     0, default);
+            if (take <= 0)      return new MinePlan(MineOutcome.InventoryFull,     0, default);
 
             // The stored count is what is left after the take. It expires at least 1 ms after now,
             // even when regrowMs is zero or negative. For example, remaining 10, want 4 and fit 3

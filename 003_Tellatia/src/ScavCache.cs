@@ -119,7 +119,7 @@ namespace Tellatia
         }
 
         public static ContainerSpec Spec => new ContainerSpec(
-            ContainerKind.StorageVolume,
+            ContainerKind.Crate,
             default(PlayerKey),
             EconomyUnits.CapacityFromCubicCentimetres(ItemUnits.FromCubicMetres(ScavCache.Volume)),
             (ulong)ItemUnits.FromMegabytes(ScavCache.DataStorage));

@@ -1,7 +1,4 @@
 using UnityEngine;
-using Tellatia.Placement;
-using Tellatia.Content;
-using Tellatia.Sheets;
 
 namespace Tellatia
 {
