@@ -6,7 +6,7 @@ namespace Tellatia
     /// <summary>
     /// Not a byte enum, unlike most kinds here, so it is stored as an int.
     /// </summary>
-    public enum LocationKind { Settlement, LandingZone, ScavCamp, Derelict, CrashSite, Dungeon, Start }
+    public enum LocationKind { Settlement, LandingZone, ScavCamp, Derelict, CrashSite, Dungeon }
 
     /// <summary>A location's landing zone at its own spot and way.</summary>
     [Serializable] public struct LocationZone

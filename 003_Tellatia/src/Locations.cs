@@ -422,12 +422,12 @@ namespace Tellatia
             if (universe != null && universe.Start != null)
                 foreach (var location in _all)
                     if (location.Placement == universe.Start) _start = location;
-            // Fallback: the first location of kind Start in catalogue order. The warning is
+            // Fallback: the first settlement (a town) in catalogue order. The warning is
             // written even when this fallback finds one.
             if (_start == null)
             {
                 foreach (var location in _all)
-                    if (location.Kind == LocationKind.Start) { _start = location; break; }
+                    if (location.Kind == LocationKind.Settlement) { _start = location; break; }
                 if (universe != null)
                     NebulaLog.Warn($"[locations] {universe.name} names no start location" + (_start != null ? $": {_start.Id} it is" : ""));
             }
