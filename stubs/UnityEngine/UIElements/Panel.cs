@@ -332,12 +332,9 @@ namespace UnityEngine.UIElements
 
         // ----- input (stand-in only) -----
 
+        /// <summary>The first shown element of that name, or null.</summary>
         public VisualElement FindByName(string elementName)
-        {
-            VisualElement found = null;
-            visualTree.Query<VisualElement>(elementName).ForEach(e => { if (found == null && e.IsDisplayed()) found = e; });
-            return found ?? visualTree.Q(elementName);
-        }
+            => visualTree.Query<VisualElement>(elementName).ToList().Find(e => e.IsDisplayed() && e.resolvedStyle.visibility == Visibility.Visible);
 
         static Vector2 Centre(VisualElement e)
         {

@@ -344,9 +344,10 @@ namespace UnityEngine.UIElements
         /// <summary>Stand-in only: reads a .uss file.</summary>
         public static StyleSheet LoadFromFile(string path) => Parse(File.ReadAllText(path));
 
-        public static StyleSheet Parse(string text)
+        public static StyleSheet Parse(string text) => Read(new StyleSheet(), text);
+
+        internal static T Read<T>(T sheet, string text) where T : StyleSheet
         {
-            var sheet = new StyleSheet();
             text = Regex.Replace(text, @"/\*.*?\*/", "", RegexOptions.Singleline);
             foreach (Match block in Regex.Matches(text, @"([^{}]+)\{([^}]*)\}"))
             {

@@ -8,7 +8,11 @@ namespace UnityEngine.UIElements
 
     public class PanelTextSettings : TextSettings { }
 
-    public class ThemeStyleSheet : StyleSheet { }
+    public class ThemeStyleSheet : StyleSheet
+    {
+        /// <summary>Stand-in only: reads a .uss file as a panel theme.</summary>
+        public static new ThemeStyleSheet LoadFromFile(string path) => Read(new ThemeStyleSheet(), System.IO.File.ReadAllText(path));
+    }
 
     /// <summary>Settings of one panel; every UIDocument using the same settings shares its panel.</summary>
     public class PanelSettings : ScriptableObject
