@@ -17,6 +17,15 @@ namespace UnityEngine.Rendering
             set { m_Coefficients ??= new float[27]; m_Coefficients[rgb * 9 + coefficient] = value; }
         }
         public void Clear() => m_Coefficients = null;
+
+        public static SphericalHarmonicsL2 operator *(SphericalHarmonicsL2 lhs, float rhs)
+        {
+            SphericalHarmonicsL2 r = default;
+            if (lhs.m_Coefficients == null) return r;
+            r.m_Coefficients = new float[27];
+            for (int i = 0; i < 27; i++) r.m_Coefficients[i] = lhs.m_Coefficients[i] * rhs;
+            return r;
+        }
     }
 }
 
