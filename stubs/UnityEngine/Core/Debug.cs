@@ -9,8 +9,13 @@ namespace UnityEngine
     {
         static readonly object s_Lock = new object();
 
-        // The stand-in plays a release player build.
+        // A Debug build of the stand-in (and the host built with it) plays a development build, as Unity's
+        // development builds do; a Release build plays a release player build.
+#if DEBUG
+        public static bool isDebugBuild => true;
+#else
         public static bool isDebugBuild => false;
+#endif
 
         static void Write(LogType type, object message, Object context)
         {
