@@ -2,16 +2,6 @@ using Nebula;
 
 namespace Tellatia
 {
-    /// <summary>Which chat channel a line was said on.</summary>
-    public enum ChatChannel : byte
-    {
-        /// <summary>
-        /// These byte values go over the wire, so keep them stable.
-        /// </summary>
-        Global = 0,
-        Crew = 1,
-    }
-
     /// <summary>One chat line going over the wire.</summary>
     public sealed class ChatLine : INetworkSerializable
     {

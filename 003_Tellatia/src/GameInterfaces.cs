@@ -11,12 +11,6 @@ namespace Tellatia
         void Clear();
     }
 
-    public interface IBridgeHttp : IDisposable
-    {
-        void Post(string url, string json, Action<BridgeResponse> done);
-        void CancelAll();
-    }
-
     public interface IContractObjective
     {
         /// <summary>

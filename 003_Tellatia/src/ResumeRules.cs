@@ -5,50 +5,6 @@ namespace Tellatia
 {
     // ---- The rules, pure -------------------------------------------------------
 
-    /// <summary>Where a returning player goes, and how.</summary>
-    public enum ResumeKind : byte
-    {
-        /// <summary>At a place in the system, above the ground.</summary>
-        Awake,
-        /// <summary>Standing on the ground of that place.</summary>
-        Settle,
-        /// <summary>Back on a ship, at the same place in its own frame.</summary>
-        Board,
-    }
-
-    /// <summary>What to do for a returning player, and what it was derived from (for the log).</summary>
-    public struct ResumePlan
-    {
-        public ResumeKind Kind;
-
-        /// <summary>Where the plan puts them: a ground point, or under <see cref="ResumeKind.Board"/>
-        /// where they stand aboard now (computed at decide time).</summary>
-        public string Scope;
-        public Vector3 Point;
-        public float Yaw;
-
-        /// <summary>Board only — which ship, and where in its own frame, turned the same way.</summary>
-        public string ShipKey;
-        public Vector3 Local;
-        public float LocalYaw;
-
-        /// <summary>Why this plan was chosen, human-readable — for the log.</summary>
-        public string Reason;
-
-        public ResumePlan(ResumeKind kind, string scope, Vector3 point, float yaw, string shipKey, Vector3 local, float localYaw, string reason)
-        {
-            Kind = kind; Scope = scope; Point = point; Yaw = yaw;
-            ShipKey = shipKey; Local = local; LocalYaw = localYaw;
-            Reason = reason;
-        }
-
-        /// <summary>To the default spawn, and why.</summary>
-        public static ResumePlan Town(string why)
-        {
-            return new ResumePlan(ResumeKind.Settle, WorldLayout.TownScope, Vector3.zero, 0f, "", Vector3.zero, 0f, "the town: " + why);
-        }
-    }
-
     /// <summary>
     /// Where a returning player goes, decided.  <b>No I/O, no Unity scene, no network</b> in here:
     /// numbers and a saved place go in, a plan comes out, so the decision can be tested offline and
@@ -106,7 +62,7 @@ namespace Tellatia
                     // The saved ship rotation is used with the ship's present position; the ship's
                     // present rotation is not read here.
                     var abs = AboardAbsolute(ship.Absolute, place.ShipRotation, place.LocalPosition);
-                    return new ResumePlan(ResumeKind.Board, ship.ScopeKey, abs, AboardYaw(place.ShipRotation, place.LocalYaw), place.ShipKey, place.LocalPosition, place.LocalYaw,
+                    return new ResumePlan(ResumeKind.Aboard, ship.ScopeKey, abs, AboardYaw(place.ShipRotation, place.LocalYaw), place.ShipKey, place.LocalPosition, place.LocalYaw,
                         (place.Seated ? "was seated; standing up " : "") + "aboard, the ship was in warp from '" + place.Scope + "' and is " + ship.Whereabouts.ToString().ToLowerInvariant() + " in '" + ship.ScopeKey + "'");
                 }
                 // ── Out of warp ─────────────────────────────────────────────────
@@ -123,7 +79,7 @@ namespace Tellatia
 
                     var abs = AboardAbsolute(ship.Absolute, place.ShipRotation, place.LocalPosition);
                     var yaw = AboardYaw(place.ShipRotation, place.LocalYaw);
-                    return new ResumePlan(ResumeKind.Board, place.Scope, abs, yaw, place.ShipKey, place.LocalPosition, place.LocalYaw,
+                    return new ResumePlan(ResumeKind.Aboard, place.Scope, abs, yaw, place.ShipKey, place.LocalPosition, place.LocalYaw,
                         (place.Seated ? "was seated; standing up " : "") + "aboard, the ship " + ship.Whereabouts.ToString().ToLowerInvariant() + " " + moved.ToString("0.0") + " m from where it was");
                 }
             }
@@ -132,9 +88,9 @@ namespace Tellatia
             if (SystemLayout.IsSpace(place.Scope))
                 return ResumePlan.Town("they were on foot in space");
 
-            // Settle keeps the saved absolute point and yaw as they are; whether that spot is
+            // Spot keeps the saved absolute point and yaw as they are; whether that spot is
             // still standable is left to CheckSpot.
-            return new ResumePlan(ResumeKind.Settle, place.Scope, place.Absolute, place.Yaw, "", default(Vector3), 0f, "on foot");
+            return new ResumePlan(ResumeKind.Spot, place.Scope, place.Absolute, place.Yaw, "", default(Vector3), 0f, "on foot");
         }
 
         /// <summary>
