@@ -171,7 +171,7 @@ namespace Tellatia
             _log.RemoveFromClassList(LogEmptyUssClassName);
             ApplyVisibleLines();
 
-            UI.UIMotion.Show(element, UI.MotionEnter.Lift);
+            UI.UIMotion.Show(element, UI.MotionEnter.UpSmall);
             _lastActivity = Time.unscaledTime;
             _root.RemoveFromClassList(IdleUssClassName);     // awake again; the idle timer fades it back
         }
@@ -243,8 +243,8 @@ namespace Tellatia
                 SetChannel(ChatChannel.Global);
 
             _field.SetValueWithoutNotify("");
-            UI.UIMotion.Show(_input, UI.MotionEnter.Lift);
-            UI.UIMotion.Show(_hints, UI.MotionEnter.Lift);
+            UI.UIMotion.Show(_input, UI.MotionEnter.UpSmall);
+            UI.UIMotion.Show(_hints, UI.MotionEnter.UpSmall);
 
             // The open log shows more lines.
             ApplyVisibleLines();
@@ -270,8 +270,8 @@ namespace Tellatia
             _root.RemoveFromClassList(OpenUssClassName);
             _field.SetValueWithoutNotify("");
             _field.Blur();
-            UI.UIMotion.Hide(_input, exit: UI.MotionExit.Lift);
-            UI.UIMotion.Hide(_hints, exit: UI.MotionExit.Lift);
+            UI.UIMotion.Hide(_input, exit: UI.MotionExit.Fade);
+            UI.UIMotion.Hide(_hints, exit: UI.MotionExit.Fade);
             ApplyVisibleLines();
             _lastActivity = Time.unscaledTime;  // the log stays awake for a moment, then goes idle
         }

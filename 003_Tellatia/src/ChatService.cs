@@ -74,8 +74,8 @@ namespace Tellatia
             line.Deserialize(reader);
             string crewId = reader.ReadString() ?? "";
 
-            // Only proximity and crew lines are delivered here; a crew line needs a crew.
-            if (line.Channel != ChatChannel.Proximity && line.Channel != ChatChannel.Crew)
+            // Only global and crew lines are delivered here; a crew line needs a crew.
+            if (line.Channel != ChatChannel.Global && line.Channel != ChatChannel.Crew)
             {
                 return;
             }

@@ -53,6 +53,7 @@ namespace Tellatia
             return player;
         }
 
+        [Command("placebeacon")]
         public static string PlaceBeacon()
         {
             PlayerController player = ClaimPlayer(out string error);
@@ -63,6 +64,7 @@ namespace Tellatia
         }
 
         /// <summary>Place a claim beacon where you're aiming, without the aiming mode.</summary>
+        [Command("beaconhere")]
         public static string BeaconHere()
         {
             PlayerController player = ClaimPlayer(out string error);
@@ -81,6 +83,7 @@ namespace Tellatia
         }
 
         /// <summary>The claims this client knows of, the one you're inside marked with a star.</summary>
+        [Command("claims")]
         public static string Claims()
         {
             PlayerController player = ClaimPlayer(out string error);
@@ -124,6 +127,7 @@ namespace Tellatia
         }
 
         /// <summary>Every recipe: the id, its inputs and its outputs (`recipes`).</summary>
+        [Command("recipes")]
         public static string Recipes()
         {
             var text = new StringBuilder();
@@ -146,6 +150,7 @@ namespace Tellatia
         /// Move your pawn to the town Fabricator, so it's within reach before you press E on it
         /// (visit tessera first).
         /// </summary>
+        [Command("gotofabricator")]
         public static string GotoFabricator()
         {
             PlayerController player = LocalPlayer;
@@ -171,6 +176,7 @@ namespace Tellatia
         /// </summary>
         /// <param name="crafts">How many crafts' worth of inputs to ask for
         /// (`craftkit blueprint_pump 5`).</param>
+        [Command("craftkit")]
         public static string CraftKit(string id, int crafts = 1)
         {
             PlayerController player = LocalPlayer;
@@ -192,6 +198,7 @@ namespace Tellatia
         /// Craft at the Fabricator you're using: press E on one first, with the blueprint copy and
         /// its inputs in your inventory (`craft copper_wire`, `craft copper_wire 3`).
         /// </summary>
+        [Command("craft")]
         public static string Craft(string id, int times = 1)
         {
             PlayerController player = LocalPlayer;
@@ -223,6 +230,7 @@ namespace Tellatia
         /// <summary>Take a collapsed crate out of your inventory and put it down where you're
         /// aiming, expanded: `expand`, or `expand 4` to choose the collapsed_crate_4 in your
         /// inventory.</summary>
+        [Command("expand")]
         public static string ExpandCrate(int size = 0)
         {
             PlayerController player = UsePlayer(out string error);
@@ -244,6 +252,7 @@ namespace Tellatia
         }
 
         /// <summary>Collapse a crate within reach: `collapse`.</summary>
+        [Command("collapse")]
         public static string CollapseCrate()
         {
             PlayerController player = UsePlayer(out string error);
@@ -258,6 +267,7 @@ namespace Tellatia
         }
 
         /// <summary>Equip a kit in your gear slot: `equip basic_mining_tool`.</summary>
+        [Command("equip")]
         public static string Equip(string itemId)
         {
             PlayerController player = UsePlayer(out string error);
@@ -267,6 +277,7 @@ namespace Tellatia
         }
 
         /// <summary>Take a kit off and back into your inventory: `unequip basic_mining_tool`.</summary>
+        [Command("unequip")]
         public static string Unequip(string itemId)
         {
             PlayerController player = UsePlayer(out string error);
@@ -276,6 +287,7 @@ namespace Tellatia
         }
 
         /// <summary>Install an upgrade in your gear slot: `install mining_upgrade_mk1`.</summary>
+        [Command("install")]
         public static string Install(string itemId)
         {
             PlayerController player = UsePlayer(out string error);
@@ -285,6 +297,7 @@ namespace Tellatia
         }
 
         /// <summary>What you're wearing and what it adds up to (`gear`).</summary>
+        [Command("gear")]
         public static string GearList()
         {
             PlayerController player = LocalPlayer;
@@ -305,6 +318,7 @@ namespace Tellatia
         /// <summary>
         /// The contents of every part of the Fabricator you're using (`fabdump`).
         /// </summary>
+        [Command("fabdump")]
         public static string FabDump()
         {
             PlayerController player = LocalPlayer;
@@ -325,6 +339,7 @@ namespace Tellatia
         /// `dungeons`, or `dungeons 3000` to see further (20 km at most). Inside a dungeon, what's
         /// left of it.
         /// </summary>
+        [Command("dungeons")]
         public static string DungeonsNear([CommandParameterDescription("metres round you, 5000 by default")] float radius = 5000f)
         {
             PlayerController player = LocalPlayer;
@@ -401,6 +416,7 @@ namespace Tellatia
         /// <summary>
         /// Go to one of those entrances: its id from 'dungeons', or its number in that list.
         /// </summary>
+        [Command("gotodungeon")]
         public static string GotoDungeon([CommandParameterDescription("a dungeon location id, or its number from 'dungeons'")]
             string dungeon)
         {
@@ -433,6 +449,7 @@ namespace Tellatia
         /// The renderer check on demand: every renderer and camera with a non-finite bound
         /// (`rendercheck`).
         /// </summary>
+        [Command("rendercheck")]
         public static string RendererCheckNow()
         {
             var found = new List<string>();
@@ -449,6 +466,7 @@ namespace Tellatia
         /// (`settlements`, `settlements 5000` to reach further out). `gotosettlement` takes a
         /// number from this list as well as the id.
         /// </summary>
+        [Command("settlements")]
         public static string SettlementsNear([CommandParameterDescription("metres round you, 3000 by default")]
             float radius = 3000f)
         {
@@ -541,6 +559,7 @@ namespace Tellatia
         /// The landing zones of the planet you're on, nearest first, with their bearings; the zones
         /// beside a settlement say so (`zones`, or `zones 40` to see more of them).
         /// </summary>
+        [Command("zones")]
         public static string ZonesNear([CommandParameterDescription("how many, 10 by default")] int count = 10)
         {
             PlayerController player = LocalPlayer;
@@ -588,6 +607,7 @@ namespace Tellatia
         /// <summary>
         /// Go to a settlement: its id from 'settlements', or its number in that list.
         /// </summary>
+        [Command("gotosettlement")]
         public static string GotoSettlement([CommandParameterDescription("a settlement id (gen:...), or its number from 'settlements'")]
             string settlement)
         {
@@ -620,7 +640,7 @@ namespace Tellatia
             {
                 _structuresHooked = true;
                 PlayerController.StructureResultReceived += (_, result, claim) => DevConsole.Print(
-                    result == StructureResult.Ok ? "structures: done" : $"structures: {result}: {StructureText.Refusal(result, claim)}");
+                    result == StructureResult.Done ? "structures: done" : $"structures: {result}: {StructureText.Refusal(result, claim)}");
             }
             return player;
         }
@@ -629,6 +649,7 @@ namespace Tellatia
         /// Every build piece: its id, its name, its shape in grid cells, its features and
         /// functions, and the item it stows as (`pieces`).
         /// </summary>
+        [Command("pieces")]
         public static string Pieces()
         {
             var text = new StringBuilder();
@@ -645,6 +666,7 @@ namespace Tellatia
         /// `piece godrock_block 2` to turn it twice). The id has to be typed exactly ('pieces'
         /// lists them).
         /// </summary>
+        [Command("piece")]
         public static string Piece([CommandParameterDescription("a piece id from 'pieces'")] string id,
                                    [CommandParameterDescription("0 to 3")] int turns = 0)
         {
@@ -673,6 +695,7 @@ namespace Tellatia
         /// Collapsed pieces for building: `buildkit` for one of each, `buildkit 5` for five of
         /// each, `buildkit frame_floor_1m 3` for three of that one.
         /// </summary>
+        [Command("buildkit")]
         public static string BuildKit(string idOrCount = "1", int count = 1)
         {
             PlayerController player = LocalPlayer;
@@ -704,6 +727,7 @@ namespace Tellatia
         /// <summary>
         /// Take down the build piece you're looking at (`piecerm`).
         /// </summary>
+        [Command("piecerm")]
         public static string PieceRemove()
         {
             PlayerController player = BuildPlayer(out string error);
@@ -717,6 +741,7 @@ namespace Tellatia
         /// <summary>
         /// Switch the build piece you're looking at on or off (`piecetoggle`).
         /// </summary>
+        [Command("piecetoggle")]
         public static string PieceToggle()
         {
             PlayerController player = BuildPlayer(out string error);
@@ -729,6 +754,7 @@ namespace Tellatia
 
         /// <summary>Let your pawn die, so the death and respawn path can be driven without waiting
         /// for an enemy (`killme`).</summary>
+        [Command("killme")]
         public static string Die()
         {
             PlayerController player = LocalPlayer;
@@ -738,6 +764,7 @@ namespace Tellatia
         }
 
         /// <summary>Put your pawn down now instead of waiting for its health to run out (`down`).</summary>
+        [Command("down")]
         public static string Down()
         {
             PlayerController player = LocalPlayer;
@@ -749,6 +776,7 @@ namespace Tellatia
         /// <summary>
         /// The outposts this client currently knows of (`outposts`).
         /// </summary>
+        [Command("outposts")]
         public static string OutpostList()
         {
             var text = new StringBuilder();
@@ -762,6 +790,7 @@ namespace Tellatia
         /// <summary>
         /// The outpost sections spawned on this machine right now (`sections`).
         /// </summary>
+        [Command("sections")]
         public static string Sections()
         {
             var text = new StringBuilder();
@@ -788,6 +817,7 @@ namespace Tellatia
             }
         }
 
+        [Command("whoami")]
         public static string WhoAmI()
         {
             NebulaClient client = Client;
@@ -813,6 +843,7 @@ namespace Tellatia
         /// <summary>
         /// Ask your worker for a ship of your own (`ship`).
         /// </summary>
+        [Command("ship")]
         public static string Ship()
         {
             PlayerController player = LocalPlayer;
@@ -822,6 +853,7 @@ namespace Tellatia
         }
 
         /// <summary>Ask your worker for a ship of a named kind: `ship minerva` for the miner.</summary>
+        [Command("ship")]
         public static string Ship([CommandParameterDescription("starhopper or minerva")] string kind)
         {
             PlayerController player = LocalPlayer;
@@ -844,6 +876,7 @@ namespace Tellatia
         /// <summary>
         /// Ask your worker for a crate of your own (`crate 2` for a two-unit one: 1, 2, 4 or 8).
         /// </summary>
+        [Command("crate")]
         public static string Crate([CommandParameterDescription("1, 2, 4 or 8")] int ssu)
         {
             PlayerController player = LocalPlayer;
@@ -870,6 +903,7 @@ namespace Tellatia
         /// Ask your worker to give your own pawn some of an item; what doesn't fit is refused
         /// ('inv' shows what came of it). `give` alone lists the item ids.
         /// </summary>
+        [Command("give")]
         public static string Give([CommandParameterDescription("an item id, such as iron_ore")] string itemId = "",
                                   [CommandParameterDescription("how many")] int count = 1)
         {
@@ -886,6 +920,7 @@ namespace Tellatia
         }
 
         /// <summary>Your own pawn's items, as this client knows them ('inv').</summary>
+        [Command("inv")]
         public static string Inv()
         {
             PlayerController player = LocalPlayer;
@@ -896,6 +931,7 @@ namespace Tellatia
         /// <summary>
         /// Ask your worker to put items in the nearest crate ('cratedump' shows what's in it).
         /// </summary>
+        [Command("crategive")]
         public static string CrateGive([CommandParameterDescription("an item id, such as iron_ore")] string itemId,
                                        [CommandParameterDescription("how many")] int count = 1)
         {
@@ -909,6 +945,7 @@ namespace Tellatia
         }
 
         /// <summary>The contents of the crates within reach, as this client sees them.</summary>
+        [Command("cratedump")]
         public static string CrateDump()
         {
             PlayerController player = LocalPlayer;
@@ -925,6 +962,7 @@ namespace Tellatia
         /// Ask your worker to scrap the nearest crate, its contents into your inventory, or, with
         /// `destroy`, destroying them.
         /// </summary>
+        [Command("scrapcrate")]
         public static string ScrapCrate([CommandParameterDescription("destroy, to destroy the contents")] string mode = "")
         {
             PlayerController player = LocalPlayer;
@@ -939,6 +977,7 @@ namespace Tellatia
         }
 
         /// <summary>Your own pawn's wallet, as this client knows it (`wallet`).</summary>
+        [Command("wallet")]
         public static string Wallet()
         {
             PlayerController player = LocalPlayer;
@@ -952,6 +991,7 @@ namespace Tellatia
         /// <summary>
         /// Ask your worker to pay you credits (`givecredits 500`); `wallet` shows the result.
         /// </summary>
+        [Command("givecredits")]
         public static string GiveCredits([CommandParameterDescription("how many credits")] long amount)
         {
             PlayerController player = LocalPlayer;
@@ -964,6 +1004,7 @@ namespace Tellatia
 
         /// <summary>The prices the vendor works from, so a buy or sell command can be
         /// typed against a stated price (`vendorprices`).</summary>
+        [Command("vendorprices")]
         public static string VendorPrices()
         {
             VendorCatalog catalog = VendorCatalog.Default;
@@ -982,6 +1023,7 @@ namespace Tellatia
         /// Ask your worker to sell the nearest vendor the stacks it buys out of one of your
         /// containers: name the container's net id, or `vendorsell` alone for your own inventory.
         /// </summary>
+        [Command("vendorsell")]
         public static string VendorSell([CommandParameterDescription("the crate's net id, or 0 for your inventory")] ulong source = 0)
         {
             PlayerController player = LocalPlayer;
@@ -1004,6 +1046,7 @@ namespace Tellatia
         /// Ask your worker to buy one unit of an item the vendor sells ('vendorprices' lists them)
         /// into your own inventory: `vendorbuy blueprint_copper_wire`.
         /// </summary>
+        [Command("vendorbuy")]
         public static string VendorBuy([CommandParameterDescription("the item id, such as blueprint_copper_wire")] string itemId)
         {
             PlayerController player = LocalPlayer;
@@ -1069,6 +1112,7 @@ namespace Tellatia
         }
 
         /// <summary>Your active contracts and the last thing the board listed (`contracts`).</summary>
+        [Command("contracts")]
         public static string ListContracts()
         {
             PlayerController player = LocalPlayer;
@@ -1087,6 +1131,7 @@ namespace Tellatia
         }
 
         /// <summary>Ask your worker for the nearest job board's listing: its open offers and what's on its pad.</summary>
+        [Command("jobboard")]
         public static string JobBoardCommand()
         {
             PlayerController player = LocalPlayer;
@@ -1104,6 +1149,7 @@ namespace Tellatia
         /// <summary>
         /// Accept an offer: by its id, or by its number in the last listing: `contractaccept 1`.
         /// </summary>
+        [Command("contractaccept")]
         public static string ContractAccept([CommandParameterDescription("an offer id, or 1, 2, 3... from 'jobboard'")] ulong offer)
         {
             PlayerController player = LocalPlayer;
@@ -1125,6 +1171,7 @@ namespace Tellatia
         /// Deliver against one of your contracts at the nearest job board: `contractdeliver 3`,
         /// or just `contractdeliver` for your first active one.
         /// </summary>
+        [Command("contractdeliver")]
         public static string ContractDeliver([CommandParameterDescription("a contract id from 'contracts'")] ulong contract = 0)
         {
             PlayerController player = LocalPlayer;
@@ -1142,6 +1189,7 @@ namespace Tellatia
         }
 
         /// <summary>Give up an active contract: `contractabandon 3`.</summary>
+        [Command("contractabandon")]
         public static string ContractAbandon([CommandParameterDescription("a contract id from 'contracts'")] ulong contract = 0)
         {
             PlayerController player = LocalPlayer;
@@ -1203,6 +1251,7 @@ namespace Tellatia
         }
 
         /// <summary>Ask your worker to store your ship back (`scrapship`); an unowned one is scrapped.</summary>
+        [Command("scrapship")]
         public static string ScrapShip()
         {
             PlayerController player = LocalPlayer;
@@ -1216,6 +1265,7 @@ namespace Tellatia
         /// <summary>
         /// Ask the mesh where your ship is (`whereship`); the answer is printed when it arrives.
         /// </summary>
+        [Command("whereship")]
         public static string WhereShip()
         {
             PlayerController player = LocalPlayer;
@@ -1255,6 +1305,7 @@ namespace Tellatia
         }
 
         /// <summary>Your crew and its members (`crew`).</summary>
+        [Command("crew")]
         public static string Crew()
         {
             PlayerController player = LocalPlayer;
@@ -1272,6 +1323,7 @@ namespace Tellatia
         }
 
         /// <summary>Ask your worker to invite someone by name, into your crew or to form one (`crewinvite name`).</summary>
+        [Command("crewinvite")]
         public static string CrewInvite(string name)
         {
             PlayerController player = LocalPlayer;
@@ -1282,6 +1334,7 @@ namespace Tellatia
         }
 
         /// <summary>Answer an invite waiting on you (`crewaccept`).</summary>
+        [Command("crewaccept")]
         public static string CrewAccept()
         {
             PlayerController player = LocalPlayer;
@@ -1296,6 +1349,7 @@ namespace Tellatia
         }
 
         /// <summary>Leave your crew (`crewleave`).</summary>
+        [Command("crewleave")]
         public static string CrewLeave()
         {
             PlayerController player = LocalPlayer;
@@ -1307,6 +1361,7 @@ namespace Tellatia
         }
 
         /// <summary>Remove a crew member by name (`crewkick name`).</summary>
+        [Command("crewkick")]
         public static string CrewKick(string name)
         {
             PlayerController player = LocalPlayer;
@@ -1321,6 +1376,7 @@ namespace Tellatia
         /// <summary>
         /// Move your pawn (`warp 0 120 0`).
         /// </summary>
+        [Command("warp")]
         public static string Warp(float x, float y, float z)
         {
             PlayerController player = LocalPlayer;
@@ -1330,9 +1386,11 @@ namespace Tellatia
         }
 
         /// <summary>Another name for `warp`.</summary>
+        [Command("teleport")]
         public static string Teleport(float x, float y, float z) => Warp(x, y, z);
 
         /// <summary>Sit in the nearest seat (`sit`).</summary>
+        [Command("sit")]
         public static string Sit()
         {
             PlayerController player = LocalPlayer;
@@ -1346,6 +1404,7 @@ namespace Tellatia
         /// `yaw` is a heading for the pawn to face (`walk 0 1 2.5 90`); left out, the pawn keeps
         /// facing whatever it was facing.
         /// </summary>
+        [Command("walk")]
         public static string Walk(float x, float y, float seconds, float yaw = float.NaN)
         {
             PlayerController player = LocalPlayer;
@@ -1362,6 +1421,7 @@ namespace Tellatia
         }
 
         /// <summary>Stand up out of the seat you're sitting in (`stand`).</summary>
+        [Command("stand")]
         public static string Stand()
         {
             PlayerController player = LocalPlayer;
@@ -1375,6 +1435,7 @@ namespace Tellatia
         /// Fly the ship you're sitting in (`fly 1 0 0 0 0 0 2.5` thrusts straight ahead). Overrides
         /// your own controls for the time given, like `walk`; needs you in a seat.
         /// </summary>
+        [Command("fly")]
         public static string Fly(float throttle, float strafe, float lift, float pitch, float yaw, float roll, float seconds)
         {
             PlayerController player = LocalPlayer;
@@ -1392,6 +1453,7 @@ namespace Tellatia
         /// Where your pawn is right now: its scope, its absolute coordinates, its chunk and the
         /// worker that owns it (`where`).
         /// </summary>
+        [Command("where")]
         public static string Where()
         {
             PlayerController player = LocalPlayer;
@@ -1407,6 +1469,7 @@ namespace Tellatia
         /// The home system's planets with their authored landing zones, and how many more stand
         /// beside settlements (`planets`).
         /// </summary>
+        [Command("planets")]
         public static string Planets()
         {
             var lines = new List<string>();
@@ -1433,6 +1496,7 @@ namespace Tellatia
         /// The star systems nearest to the one you're in, with how many jumps each is away
         /// (`systems`, or `systems 40` to see more of them).
         /// </summary>
+        [Command("systems")]
         public static string Systems([CommandParameterDescription("how many, 20 by default")] int count = 20)
         {
             GalaxySystem home = SystemLayout.HomeSystem;
@@ -1535,6 +1599,7 @@ namespace Tellatia
         /// Go to a landing zone by name (`goto tessera` for the first zone on Tessera, `goto cinder
         /// dunes`). `planets` lists every planet's landing zones.
         /// </summary>
+        [Command("goto")]
         public static string Goto([CommandParameterDescription("tessera or cinder")] string planet,
                                   [CommandParameterDescription("a landing zone's name, id or number")] string zone = "")
         {
@@ -1570,6 +1635,7 @@ namespace Tellatia
         /// (`travel cinder basin`, `travel tessera orbital_approach`, `travel tessera orbit`);
         /// `travel space` puts it into orbit.
         /// </summary>
+        [Command("travel")]
         public static string Travel([CommandParameterDescription("a system, a planet, or space")] string planet,
                                     [CommandParameterDescription("a landing zone's name, id or number")] string zone = "")
         {
@@ -1605,6 +1671,7 @@ namespace Tellatia
         /// Set a course for the ship you're piloting (`course alpha`, `course tessera
         /// orbital_approach`): system by system, within jump range. `course clear` drops it.
         /// </summary>
+        [Command("course")]
         public static string Course([CommandParameterDescription("a system, a planet, or a landing zone")] string where,
                                     [CommandParameterDescription("a landing zone's name, id or number, on that planet")] string zone = "")
         {
@@ -1616,7 +1683,7 @@ namespace Tellatia
             if (string.Equals((where ?? "").Trim(), "clear", StringComparison.OrdinalIgnoreCase) && string.IsNullOrEmpty(zone))
             {
                 if (!player.IsPiloting) return "sit in the pilot seat first";
-                player.RequestTravel(TravelCommand.Clear, default);
+                player.RequestTravel(TravelCommand.ClearCourse, default);
                 return "clearing the course...";
             }
             Destination destination = DevDestination(where, zone, out string error);
@@ -1640,6 +1707,7 @@ namespace Tellatia
         }
 
         /// <summary>Jump with the ship you're piloting (`jump`).</summary>
+        [Command("jump")]
         public static string Jump()
         {
             PlayerController player = LocalPlayer;
@@ -1651,6 +1719,7 @@ namespace Tellatia
         }
 
         /// <summary>Re-enter with the ship you're piloting (`reenter`).</summary>
+        [Command("reenter")]
         public static string ReEnter()
         {
             PlayerController player = LocalPlayer;
@@ -1665,6 +1734,7 @@ namespace Tellatia
         /// Colour objects by the worker that owns them (`debugworkers on`); `debugworkers off`
         /// puts things back.
         /// </summary>
+        [Command("debugworkers")]
         public static string DebugWorkers([CommandParameterDescription("on or off")] string state)
         {
             state = (state ?? "").Trim().ToLowerInvariant();
@@ -1678,6 +1748,7 @@ namespace Tellatia
         /// <summary>
         /// Show or hide the debug overlay (`overlay on`, `overlay off`).
         /// </summary>
+        [Command("overlay")]
         public static string Overlay([CommandParameterDescription("on or off")] string state)
         {
             state = (state ?? "").Trim().ToLowerInvariant();
@@ -1695,6 +1766,7 @@ namespace Tellatia
         /// colliders they put on the ground, the instanced draws, the far scatter and the frame
         /// times.
         /// </summary>
+        [Command("scatter")]
         public static string Scatter()
         {
             FrameTimes frame = FrameTimes.Ensure();
@@ -1715,6 +1787,7 @@ namespace Tellatia
         /// What's minable within range, nearest first, with how much of each is left
         /// (`nodes`, or `nodes 30 12` to list up to 30 within 12 metres).
         /// </summary>
+        [Command("nodes")]
         public static string Nodes([CommandParameterDescription("how many to list")] int count = 10,
                                    [CommandParameterDescription("how far to look")] float metres = 120f)
         {
@@ -1744,6 +1817,7 @@ namespace Tellatia
 
         /// <summary>Ask your worker to regrow the nodes near you (`regrow`, or `regrow 60` to reach
         /// further); the answer is printed in the console.</summary>
+        [Command("regrow")]
         public static string Regrow([CommandParameterDescription("how far, in metres")] float metres = 30f)
         {
             PlayerController player = LocalPlayer;
@@ -1761,6 +1835,7 @@ namespace Tellatia
         /// <summary>
         /// Set your damage mode: `damage all` or `damage none`.
         /// </summary>
+        [Command("damage")]
         public static string Damage([CommandParameterDescription("all or none")] string mode)
         {
             PlayerController player = LocalPlayer;
@@ -1802,6 +1877,7 @@ namespace Tellatia
         /// <summary>
         /// Ask your worker about the scav camps (`camps`).
         /// </summary>
+        [Command("camps")]
         public static string Camps()
         {
             PlayerController player = CampPlayer(out string error);
@@ -1813,6 +1889,7 @@ namespace Tellatia
         /// <summary>
         /// Go to a scav camp by number, id or the landing zone it sits beside ('camps' lists them).
         /// </summary>
+        [Command("gotocamp")]
         public static string GotoCamp([CommandParameterDescription("1, 2, 3, a camp id (gen:... too), or a landing zone's name")] string camp = "")
         {
             PlayerController player = CampPlayer(out string error);
@@ -1826,6 +1903,7 @@ namespace Tellatia
         /// <summary>
         /// Repopulate a camp, by number, id or zone name.
         /// </summary>
+        [Command("campreset")]
         public static string CampReset([CommandParameterDescription("1, 2, 3, a camp id, or a landing zone's name")] string camp = "")
         {
             PlayerController player = CampPlayer(out string error);
@@ -1839,6 +1917,7 @@ namespace Tellatia
         /// <summary>
         /// Defeat a camp's people at once, by number, id or zone name.
         /// </summary>
+        [Command("campkill")]
         public static string CampKill([CommandParameterDescription("1, 2, 3, a camp id, or a landing zone's name")] string camp = "")
         {
             PlayerController player = CampPlayer(out string error);
@@ -1853,6 +1932,7 @@ namespace Tellatia
         /// Change how long a cleared camp stays cleared before it repopulates, in seconds
         /// (0 for each camp's own).
         /// </summary>
+        [Command("camprepopulate")]
         public static string CampRepopulate([CommandParameterDescription("seconds, or 0 for each camp's own")] float seconds)
         {
             PlayerController player = CampPlayer(out string error);

@@ -476,10 +476,10 @@ namespace Tellatia
             _shown = shown;
             if (shown)
             {
-                UIMotion.Show(_root, MotionEnter.FadeScale);
+                UIMotion.Show(_root, MotionEnter.Scale);
                 return;
             }
-            UIMotion.Hide(_root, exit: MotionExit.FadeOut);
+            UIMotion.Hide(_root, exit: MotionExit.Fade);
         }
 
         private void SetFlying(bool flying, bool dead)
@@ -498,11 +498,11 @@ namespace Tellatia
             // count repaints when the card reappears.
             _secondsShown = int.MinValue;
             Toggle(_death, dead);
-            Toggle(_reticle, !dead, MotionEnter.FadeScale);
+            Toggle(_reticle, !dead, MotionEnter.Scale);
         }
 
         /// <summary>Shows or hides an element with its animation, only when that changes anything.</summary>
-        private static void Toggle(VisualElement element, bool show, MotionEnter from = MotionEnter.RiseStaggered)
+        private static void Toggle(VisualElement element, bool show, MotionEnter from = MotionEnter.Up)
         {
             // An element that is partway through hiding counts as hidden. Showing it again then
             // restarts the enter animation instead of being skipped.
@@ -559,7 +559,7 @@ namespace Tellatia
                 // The bar pulses at low health.
                 bool low = _pawn.HealthFraction < LowHealth;
                 _vitals.EnableInClassList("hv-vital--low", low);
-                _health.fill = low ? BarFill.CriticalPulse : BarFill.Primary;
+                _health.fill = low ? BarFill.Danger : BarFill.Accent;
             }
             // The number follows what the bar shows, animation included.
             string text = Mathf.CeilToInt(_health.displayedValue).ToString(System.Globalization.CultureInfo.InvariantCulture);
@@ -727,7 +727,7 @@ namespace Tellatia
             bool transit = phase == TravelPhase.Jumping || phase == TravelPhase.ReEntering;
             if (phase == TravelPhase.Warping)
             {
-                state.Warp = HoloWarp.Warping;
+                state.Warp = HoloWarp.Warp;
                 state.WarpProgress = ship.WarpProgress;
                 state.WarpTime = TravelRules.Clock(ship.WarpSecondsLeft);
                 state.WarpState = WarpInProgressText;
@@ -738,7 +738,7 @@ namespace Tellatia
             }
 
             state.WarpTime = state.WarpDetail = "";
-            state.Warp = spooling ? HoloWarp.Charging : transit ? HoloWarp.Transit : HoloWarp.None;
+            state.Warp = spooling ? HoloWarp.Spooling : transit ? HoloWarp.Transit : HoloWarp.None;
             if (state.Warp == HoloWarp.None) return;
 
             bool landing = spooling ? ship.PendingTravelAction == TravelAction.ReEnter
@@ -783,7 +783,7 @@ namespace Tellatia
             // blocks gameplay.
             if (piloting && charging && GameControls.Ready && !GameMenu.BlocksGameplay && GameControls.Travel.WasPressedThisFrame())
             {
-                _pawn.RequestTravel(TravelCommand.CancelJump);
+                _pawn.RequestTravel(TravelCommand.Cancel);
             }
 
             // Ticks once per whole second of the charge, rising in pitch towards the jump.
@@ -929,7 +929,7 @@ namespace Tellatia
             if (_travelHold.Update(holding, _promptAction != TravelAction.None,
                     Time.unscaledDeltaTime, appear, drain))
             {
-                _pawn.RequestTravel(TravelCommand.Warp);
+                _pawn.RequestTravel(TravelCommand.Go);
                 UISound.Play("hold_complete", 1f);
             }
         }
@@ -945,7 +945,7 @@ namespace Tellatia
         private void OnShipNotice(PlayerController pawn, string text, ShipNoticeKind kind)
         {
             // Only card notices for the owner take over the ribbon. Info and dev notices do not.
-            if (pawn != null && pawn.IsOwner && kind == ShipNoticeKind.Card)
+            if (pawn != null && pawn.IsOwner && kind == ShipNoticeKind.Refused)
             {
                 _notice = text;
                 _noticeUntil = Time.unscaledTime + NoticeSeconds;
@@ -958,7 +958,7 @@ namespace Tellatia
             if (_toasts == null || pawn == null || !pawn.IsOwner || pawn.Autopilot || MenuOverHud) return;
             // Dev notices may still take over the ribbon; they are never toasted.
             if (kind == ShipNoticeKind.Dev) return;
-            _toasts.Push(NoticeTitle(text), text, kind == ShipNoticeKind.Card ? ToastKind.Error : ToastKind.Info);
+            _toasts.Push(NoticeTitle(text), text, kind == ShipNoticeKind.Refused ? ToastKind.Danger : ToastKind.Info);
         }
 
         /// <summary>The toast title for a ship notice.</summary>
@@ -1086,7 +1086,7 @@ namespace Tellatia
             Toggle(_hints, count > 0);
             // The stagger runs only after a rebuild, so steady hints do not animate again each
             // frame.
-            if (rebuild && count > 0) UIMotion.Stagger(_hints, MotionEnter.RiseStaggered, 6);
+            if (rebuild && count > 0) UIMotion.Stagger(_hints, MotionEnter.Up, 6);
         }
 
         #endregion
@@ -1299,7 +1299,7 @@ namespace Tellatia
 
             // Only pick-up reports are toasted, and only their errors.
             if (report.Action != ItemAction.PickUp) return;
-            if (ItemNotices.For(report, out string title, out string body, out ToastKind colour) && colour == ToastKind.Error)
+            if (ItemNotices.For(report, out string title, out string body, out ToastKind colour) && colour == ToastKind.Danger)
                 _toasts.Push(title, body, colour);
         }
 
@@ -1312,7 +1312,7 @@ namespace Tellatia
             // At most once per MiningFullToastSeconds.
             if (Time.unscaledTime - _miningFullShownAt < MiningFullToastSeconds) return;
             _miningFullShownAt = Time.unscaledTime;
-            _toasts.Push("Inventory full", "Not enough space. Move items to a crate or drop something.", ToastKind.Error);
+            _toasts.Push("Inventory full", "Not enough space. Move items to a crate or drop something.", ToastKind.Danger);
         }
 
         /// <summary>
@@ -1321,7 +1321,7 @@ namespace Tellatia
         private void OnCrewNotice(PlayerController pawn, CrewNotice notice, string name)
         {
             if (_toasts == null || pawn == null || !pawn.IsOwner || pawn.Autopilot || MenuOverHud) return;
-            _toasts.Push(CrewNotices.Title(notice), CrewNotices.Text(notice, name), CrewNotices.IsRefusal(notice) ? ToastKind.Error : ToastKind.Info);
+            _toasts.Push(CrewNotices.Title(notice), CrewNotices.Text(notice, name), CrewNotices.IsRefusal(notice) ? ToastKind.Danger : ToastKind.Info);
         }
 
         /// <summary>
@@ -1642,9 +1642,9 @@ namespace Tellatia
         private void OnStructureResult(PlayerController pawn, StructureService.EditOp op, byte type, StructureResult result)
         {
             // Only refusals are toasted; a successful placement says nothing.
-            if (_toasts == null || pawn == null || !pawn.IsOwner || pawn.Autopilot || result == StructureResult.Placed) return;
+            if (_toasts == null || pawn == null || !pawn.IsOwner || pawn.Autopilot || result == StructureResult.Done) return;
             _toasts.Push(op == StructureService.EditOp.Remove ? "Can't take it down" : "Can't build here",
-                StructureText.Refusal(result, pawn.LastStructureClaim), ToastKind.Error);
+                StructureText.Refusal(result, pawn.LastStructureClaim), ToastKind.Danger);
         }
 
         /// <summary>An item use's outcome, said once: a success when it has something to say, a refusal
@@ -1654,19 +1654,19 @@ namespace Tellatia
             // This uses the raw menu state, so item-use toasts are suppressed even when chat owns
             // the menu.
             if (_toasts == null || pawn == null || !pawn.IsOwner || pawn.Autopilot || GameMenu.IsOpen) return;
-            if (outcome == ItemUseOutcome.Applied)
+            if (outcome == ItemUseOutcome.Done)
             {
                 var (title, body) = ItemUseText.Done(use, ItemCatalog.Default.NameOf(itemId));
                 // An applied use with nothing to say returns an empty title and shows no toast.
                 // Refusals always show.
                 if (title.Length > 0) _toasts.Push(title, body, ToastKind.Success);
             }
-            else _toasts.Push("Can't do that", ItemUseText.Outcome(outcome), ToastKind.Error);
+            else _toasts.Push("Can't do that", ItemUseText.Outcome(outcome), ToastKind.Danger);
         }
 
         private void OnClaimNotice(PlayerController pawn, ClaimNotice notice, string name, int number)
         {
-            // The three pick-up refusals share a title. Every other notice that is not handled
+            // The two pick-up refusals share a title. Every other notice that is not handled
             // above is taken as a placement refusal.
             if (_toasts == null || pawn == null || !pawn.IsOwner || pawn.Autopilot || notice == ClaimNotice.None) return;
             switch (notice)
@@ -1677,13 +1677,12 @@ namespace Tellatia
                 case ClaimNotice.PickedUp:
                     _toasts.Push("Claim removed", "The claim beacon is back in your inventory.", ToastKind.Info);
                     break;
-                case ClaimNotice.PickUpNotOwner:
-                case ClaimNotice.PickUpTooFar:
-                case ClaimNotice.PickUpBlocked:
-                    _toasts.Push("Can't pick up claim beacon", ClaimText.Notice(notice, name, number), ToastKind.Error);
+                case ClaimNotice.NotOwner:
+                case ClaimNotice.PiecesInside:
+                    _toasts.Push("Can't pick up claim beacon", ClaimText.Notice(notice, name, number), ToastKind.Danger);
                     break;
                 default:
-                    _toasts.Push("Can't place claim beacon", ClaimText.Notice(notice, name, number), ToastKind.Error);
+                    _toasts.Push("Can't place claim beacon", ClaimText.Notice(notice, name, number), ToastKind.Danger);
                     break;
             }
         }

@@ -132,7 +132,7 @@ namespace Tellatia
 
             // Stagger the new rows in when the tracker is already visible.
             if (_entries.Count > 0 && !UIMotion.IsHidden(_root))
-                UIMotion.Stagger(_root, MotionEnter.Pop, 6);
+                UIMotion.Stagger(_root, MotionEnter.Scale, 6);
         }
 
         private static Entry Create(ContractInfo c, bool first)
@@ -194,7 +194,7 @@ namespace Tellatia
             // completed look.
             bool complete = value >= 1f;
             entry.Root.EnableInClassList("hv-tracker__entry--complete", complete);
-            entry.Bar.fill = complete ? BarFill.Good : BarFill.Accent;
+            entry.Bar.fill = complete ? BarFill.Success : BarFill.Accent;
         }
 
         // Only starts a show or hide when the element is not already heading there.
@@ -202,7 +202,7 @@ namespace Tellatia
         {
             bool shown = !UIMotion.IsHidden(element) && !UIMotion.IsHiding(element);
             if (show == shown) return;
-            if (show) UIMotion.Show(element, MotionEnter.Pop);
+            if (show) UIMotion.Show(element, MotionEnter.Scale);
             else UIMotion.Hide(element);
         }
 

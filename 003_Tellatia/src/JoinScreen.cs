@@ -368,7 +368,7 @@ namespace Tellatia
                 // Focus is dropped before hiding so keyboard or gamepad input does not keep
                 // reaching a button on an invisible screen.
                 _root.panel?.focusController?.focusedElement?.Blur();
-                UIMotion.Hide(_root, exit: MotionExit.Fast);
+                UIMotion.Hide(_root, exit: MotionExit.Fade);
             }
         }
 
@@ -389,23 +389,23 @@ namespace Tellatia
 
             if (view == View.Status)
             {
-                UIMotion.Hide(_primary, exit: MotionExit.Fast);
+                UIMotion.Hide(_primary, exit: MotionExit.Fade);
                 // The guest button is only touched while it is offered; _guestAllowed tracks
                 // whether it is currently shown on the form.
                 if (_guestAllowed)
                 {
-                    UIMotion.Hide(_guest, exit: MotionExit.Fast);
+                    UIMotion.Hide(_guest, exit: MotionExit.Fade);
                 }
                 UIMotion.Show(_cancel);
             }
             else
             {
-                UIMotion.Hide(_cancel, exit: MotionExit.Fast);
+                UIMotion.Hide(_cancel, exit: MotionExit.Fade);
                 // The open-browser button belongs to the status page; it is hidden on the way out
                 // only if RefreshStatus had shown it.
                 if (!_openBrowser.ClassListContains("hv-motion-hidden"))
                 {
-                    UIMotion.Hide(_openBrowser, exit: MotionExit.Fast);
+                    UIMotion.Hide(_openBrowser, exit: MotionExit.Fade);
                 }
                 UIMotion.Show(_primary);
                 if (_guestAllowed)
@@ -484,7 +484,7 @@ namespace Tellatia
                 }
                 else
                 {
-                    UIMotion.Hide(_signOut, exit: MotionExit.Fast);
+                    UIMotion.Hide(_signOut, exit: MotionExit.Fade);
                 }
             }
 
@@ -524,7 +524,7 @@ namespace Tellatia
             }
             else
             {
-                UIMotion.Hide(_guest, exit: MotionExit.Fast);
+                UIMotion.Hide(_guest, exit: MotionExit.Fade);
             }
         }
 
@@ -702,7 +702,7 @@ namespace Tellatia
                 }
                 else
                 {
-                    UIMotion.Hide(_openBrowser, exit: MotionExit.Fast);
+                    UIMotion.Hide(_openBrowser, exit: MotionExit.Fade);
                 }
             }
 
@@ -811,7 +811,7 @@ namespace Tellatia
                 }
                 else
                 {
-                    UIMotion.Hide(_link, exit: MotionExit.Fast);
+                    UIMotion.Hide(_link, exit: MotionExit.Fade);
                 }
             }
         }

@@ -293,7 +293,7 @@ namespace Tellatia
             if (!_open || _toasts == null || pawn == null || !pawn.IsOwner) return;
             // The screen is for this — the HUD toasts sat hidden underneath it.
             _toasts.Push(CrewNotices.Title(notice), CrewNotices.Text(notice, name),
-                CrewNotices.IsRefusal(notice) ? ToastKind.Refused : ToastKind.Info);
+                CrewNotices.IsRefusal(notice) ? ToastKind.Danger : ToastKind.Info);
         }
 
         public void Open(int tab)
@@ -325,8 +325,8 @@ namespace Tellatia
             UpdateWallet(LocalPawn());
             Cursor.lockState = CursorLockMode.None;
             Cursor.visible = true;
-            UIMotion.Show(_root, MotionEnter.DialogRise);
-            UIMotion.Show(_panel, MotionEnter.PanelScale);
+            UIMotion.Show(_root, MotionEnter.Up);
+            UIMotion.Show(_panel, MotionEnter.Scale);
             // Clear any stale text focus while open; keyboard-only players can walk tabs
             // without clicking first, and the edit guard must not steal MenuNextTab.
             _root.panel?.focusController?.focusedElement?.Blur();
@@ -379,7 +379,7 @@ namespace Tellatia
                     // On refusal the screen stays open so the reason toast can be read.
                     if (!pawn.BeginPlacingBeacon(out var refuse))
                     {
-                        _toasts?.Push("Can't place claim beacon", refuse, ToastKind.Refused);
+                        _toasts?.Push("Can't place claim beacon", refuse, ToastKind.Danger);
                         break;
                     }
                     Close();
@@ -390,7 +390,7 @@ namespace Tellatia
                     // Expanding happens in the world, so the screen closes once it begins.
                     if (!pawn.BeginExpandingCrate(itemId, metadata, out var refuse))
                     {
-                        _toasts?.Push("Can't do that", refuse, ToastKind.Refused);
+                        _toasts?.Push("Can't do that", refuse, ToastKind.Danger);
                         break;
                     }
                     Close();
@@ -419,13 +419,13 @@ namespace Tellatia
         {
             // Results arriving while closed are dropped, not queued for the next open.
             if (!_open || pawn == null || !pawn.IsOwner) return;
-            if (outcome == ItemUseOutcome.Accepted)
+            if (outcome == ItemUseOutcome.Done)
             {
                 var (done, ok) = ItemUseText.Done(use, ItemCatalog.Default.NameOf(itemId));
                 // An empty success text means this use has no toast of its own.
-                if (done.Length > 0) _toasts?.Push(done, ok, ToastKind.Ok);
+                if (done.Length > 0) _toasts?.Push(done, ok, ToastKind.Success);
             }
-            else _toasts?.Push("Can't do that", ItemUseText.Outcome(outcome), ToastKind.Refused);
+            else _toasts?.Push("Can't do that", ItemUseText.Outcome(outcome), ToastKind.Danger);
         }
 
         public void Close()
@@ -438,7 +438,7 @@ namespace Tellatia
             _inventory?.Deactivate();
             _root.panel?.focusController?.focusedElement?.Blur();
             UIMotion.Hide(_panel);
-            UIMotion.Hide(_root, null, MotionExit.DialogDismiss);
+            UIMotion.Hide(_root, null, MotionExit.Fade);
             // Give back the cursor and lock only if gameplay still owns it (not autopilot, not the join screen).
             var local = _client != null ? _client.LocalPlayer : null;
             var pawn = local != null ? local.GetComponent<PlayerController>() : null;

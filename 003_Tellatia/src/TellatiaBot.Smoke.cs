@@ -121,7 +121,7 @@ namespace Tellatia
 
             ashore = PawnLocal(ship);
             // Outside the hull but still in the ship's container is a failure.
-            var indoors = SmokeReport.IsInsideStarhopper(ashore);
+            var indoors = SmokeReport.StarhopperInterior.Contains(ashore);
             var whereAsked = indoors ? "in the ship" : "on the ground";
             // Judged by the hull box: a pawn outside it must also have left the ship's container.
             if (whereAsked == "on the ground" && ship.Interior != null && _pawn.Identity.Container == ship.Interior)

@@ -457,7 +457,7 @@ namespace Tellatia
             if (crate.Identity.Container != interior) { Fail("stow", $"let go in the hold, it came to rest outside the ship's container: ship-local {local}, {Where(crate.Identity)}"); yield break; }
             // Checked against the ship's hull box as well as the container, since a crate can rest
             // in the container while outside the hull.
-            if (!SmokeReport.IsInsideStarhopper(local)) { Fail("stow", $"at rest outside the hull: ship-local {local}"); yield break; }
+            if (!SmokeReport.StarhopperInterior.Contains(local)) { Fail("stow", $"at rest outside the hull: ship-local {local}"); yield break; }
             Pass("stow", $"at rest in the hold at ship-local ({local.x:0.00}, {local.y:0.00}, {local.z:0.00})");
 
             // Puts the tractor beam away so it is not left holding or aiming at crates after the
@@ -1064,7 +1064,7 @@ namespace Tellatia
             if (loose == null || !loose.IsSpawned) return "the loose crate is gone";
             if (loose.Identity.Container != ship.Interior) return $"the loose crate left the ship's container: {Where(loose.Identity)}";
             var at = CrateLocal(ship, loose);
-            if (!SmokeReport.IsInsideStarhopper(at)) return $"the loose crate is outside the hull: ship-local {at}";
+            if (!SmokeReport.StarhopperInterior.Contains(at)) return $"the loose crate is outside the hull: ship-local {at}";
             return null;
         }
 

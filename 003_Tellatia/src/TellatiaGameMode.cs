@@ -555,7 +555,7 @@ namespace Tellatia
                 while (!located && Time.unscaledTime < until)
                     yield return null;
                 if (!located)
-                    ship = new ShipLocation(ShipWhereabouts.TimedOut, "", default(Vector3), false);
+                    ship = new ShipLocation(ShipWhereabouts.Unknown, "", default(Vector3), false);
             }
 
             ResumePlan plan = ResumeRules.Decide(join.Place, ship, SystemLayout.IsKnownScope);
