@@ -117,7 +117,7 @@ namespace UnityEngine.UIElements
 
         // ----- dispatch -----
 
-        /// <summary>Trickle-down from the root to the target, then bubble back up; StopPropagation ends after the current element.</summary>
+        /// <summary>Trickle-down from the root to the target, then bubble back up; StopPropagation ends the path after the current element.</summary>
         internal static void Dispatch(EventBase evt, VisualElement target)
         {
             if (target == null) return;
@@ -130,8 +130,9 @@ namespace UnityEngine.UIElements
                 if (evt.tricklesDown)
                     for (int i = path.Count - 1; i > 0 && !evt.isPropagationStopped; i--)
                         Invoke(evt, path[i], PropagationPhase.TrickleDown, true);
+                // At the target both kinds of callback run; only an immediate stop skips the rest.
                 if (!evt.isPropagationStopped) Invoke(evt, target, PropagationPhase.AtTarget, true);
-                if (!evt.isPropagationStopped) Invoke(evt, target, PropagationPhase.AtTarget, false);
+                if (!evt.isImmediatePropagationStopped) Invoke(evt, target, PropagationPhase.AtTarget, false);
                 if (evt.bubbles)
                     for (int i = 1; i < path.Count && !evt.isPropagationStopped; i++)
                         Invoke(evt, path[i], PropagationPhase.BubbleUp, false);
