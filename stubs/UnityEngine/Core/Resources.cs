@@ -1,5 +1,6 @@
 // Stand-in for Unity's Resources and TextAsset: assets read from the "Resources" folder beside the program.
-// A scriptable object is one JSON file (path + ".json", its serialized fields); a TextAsset is a text file;
+// A scriptable object is one JSON file (path + ".json", its serialized fields; "m_Script": "ClassName" when it is
+// of a subclass of the type asked for); a TextAsset is a text file;
 // art (textures, sprites, clips, materials, fonts...) loads as a blank object of the asked type when a file
 // of that name exists. Prefabs and other objects made in code are added with EngineLoop.AddResource.
 using System;
@@ -34,7 +35,7 @@ namespace UnityEngine
         {
             path = Normalize(path);
             if (s_Added.TryGetValue(path, out Object added) && added != null && systemTypeInstance.IsInstanceOfType(added)) return added;
-            if (s_Cache.TryGetValue((path, systemTypeInstance), out Object cached) && cached != null) return cached;
+            foreach (var pair in s_Cache) if (pair.Key.Item1 == path && pair.Value != null && systemTypeInstance.IsInstanceOfType(pair.Value)) return pair.Value;
             Object loaded = FromFile(path, systemTypeInstance);
             if (loaded != null) s_Cache[(path, systemTypeInstance)] = loaded;
             return loaded;
@@ -91,14 +92,18 @@ namespace UnityEngine
             Object asset;
             if (typeof(ScriptableObject).IsAssignableFrom(type))
             {
-                if (!file.EndsWith(".json", StringComparison.OrdinalIgnoreCase) || type.IsAbstract) return null;
-                string json = File.ReadAllText(file);
-                asset = ScriptableObject.CreateInstance(type, so =>
+                if (!file.EndsWith(".json", StringComparison.OrdinalIgnoreCase)) return null;
+                using JsonDocument doc = JsonDocument.Parse(File.ReadAllText(file), new JsonDocumentOptions { AllowTrailingCommas = true, CommentHandling = JsonCommentHandling.Skip });
+                // An asset of a subclass of the asked type names its class, as Unity's asset names its script.
+                if (doc.RootElement.ValueKind == JsonValueKind.Object && doc.RootElement.TryGetProperty("m_Script", out JsonElement script))
                 {
-                    so.name = name;
-                    using JsonDocument doc = JsonDocument.Parse(json, new JsonDocumentOptions { AllowTrailingCommas = true, CommentHandling = JsonCommentHandling.Skip });
-                    JsonUtility.Populate(doc.RootElement, so);
-                });
+                    Type asked = type;
+                    type = null;
+                    foreach (var asm in AppDomain.CurrentDomain.GetAssemblies())
+                        type ??= Array.Find(asm.GetTypes(), t => t.Name == script.GetString() && asked.IsAssignableFrom(t));
+                }
+                if (type == null || type.IsAbstract) return null;
+                asset = ScriptableObject.CreateInstance(type, so => { so.name = name; JsonUtility.Populate(doc.RootElement, so); });
             }
             else if (type == typeof(TextAsset) || type == typeof(Object)) asset = new TextAsset(File.ReadAllText(file));
             else if (typeof(GameObject).IsAssignableFrom(type) || typeof(Component).IsAssignableFrom(type) || type.IsAbstract) return null;
