@@ -18,11 +18,7 @@ namespace Tellatia.Host
         public static int Main(string[] args)
         {
             if (Array.IndexOf(args, "-gallery") >= 0) SceneBuilder.OpenGallery();
-            else
-            {
-                Console.Error.WriteLine("The game's scene comes with a later change; run with -gallery.");
-                return 2;
-            }
+            else SceneBuilder.OpenGame(args);
 
             var session = new HostSession(Console.Out);
             var lines = new ConcurrentQueue<string>();

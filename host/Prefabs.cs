@@ -1,0 +1,308 @@
+using System.Collections.Generic;
+using Nebula;
+using Tellatia;
+using UnityEngine;
+
+namespace Tellatia.Host
+{
+    /// <summary>
+    /// The game's prefabs as blank placeholders (in Unity, editor menus build them): a GameObject outside the
+    /// scene with the game's components, their fields and a collider, and the children the code looks up by name.
+    /// </summary>
+    public static class Prefabs
+    {
+        public sealed class Set
+        {
+            public GameObject Player, Tunnel, Starhopper, Minerva, Pouch, Scavenger, ScavCache, ClaimBeacon, StructureSection;
+            public GameObject[] Crates;
+
+            /// <summary>Nebula's prefab list, as the project's NebulaConfig holds it.</summary>
+            public List<GameObject> NetworkList()
+            {
+                var list = new List<GameObject> { Player, Starhopper, Minerva, Pouch };
+                list.AddRange(Crates);
+                return list;
+            }
+        }
+
+        public static Set Build()
+        {
+            var set = new Set
+            {
+                Player = Player("Player", out _),
+                Tunnel = Tunnel(),
+                Starhopper = Ship("Starhopper", ShipKind.Starhopper, new Vector3(6f, 4f, 12f), new Vector3Int(2, 2, 3)),
+                Minerva = Ship("Minerva", ShipKind.Minerva, new Vector3(14f, 8f, 30f), new Vector3Int(4, 3, 6)),
+                Pouch = Pouch(),
+                Scavenger = Scavenger(),
+                ScavCache = ScavCache(),
+                ClaimBeacon = ClaimBeacon(),
+                StructureSection = StructureSection(),
+                Crates = new[] { Crate(CrateSize.One), Crate(CrateSize.Two), Crate(CrateSize.Four), Crate(CrateSize.Eight) },
+            };
+            EngineLoop.AddResource("Locations/FrontierTown", FrontierTown());
+            EngineLoop.AddResource("Locations/ScavCamp", ScavCamp());
+            EngineLoop.AddResource("Nodes/Rock", Rock());
+            return set;
+        }
+
+        /// <summary>A child made under its parent before any component is added, so nothing on it wakes in a prefab.</summary>
+        static GameObject Child(GameObject parent, string name, Vector3 localPosition = default)
+        {
+            var go = new GameObject(name);
+            go.transform.SetParent(parent.transform, false);
+            go.transform.localPosition = localPosition;
+            return go;
+        }
+
+        static T Box<T>(GameObject go, Vector3 size, Vector3 center = default) where T : Component
+        {
+            var box = go.AddComponent<BoxCollider>();
+            box.size = size;
+            box.center = center;
+            return go.GetComponent<T>();
+        }
+
+        static ItemContainer.Compartment Compartment(string name, string noun, float volume, bool bound = false) =>
+            new ItemContainer.Compartment { Name = name, Noun = noun, Volume = volume, Bound = bound };
+
+        /// <summary>A pawn: the player and the scavenger share it.</summary>
+        static GameObject Player(string name, out PlayerController controller)
+        {
+            var go = EngineLoop.CreatePrefab(name);
+            go.layer = PawnLayer;
+            go.AddComponent<NetworkIdentity>();
+            var capsule = go.AddComponent<CapsuleCollider>();
+            capsule.height = 1.8f;
+            capsule.radius = 0.35f;
+            capsule.center = new Vector3(0f, 0.9f, 0f);
+            go.AddComponent<ItemContainer>().Compartments = new[]
+            {
+                Compartment(ItemContainer.InventoryName, "inventory", 0.5f),
+                Compartment(ItemContainer.GearName, "gear slots", 0.5f),
+                Compartment(ItemContainer.FabricatorInputName, "Fabricator input", 0f, true),
+                Compartment(ItemContainer.FabricatorDataName, "Fabricator data", 0f, true),
+                Compartment(ItemContainer.FabricatorOutputName, "Fabricator output", 0f, true),
+            };
+            go.AddComponent<PlayerWallet>();
+            go.AddComponent<PlayerContracts>();
+            go.AddComponent<PersistentEntity>();
+            var body = Child(go, "Body", new Vector3(0f, 0.9f, 0f));
+            body.layer = PawnLayer;
+            var visuals = go.AddComponent<PlayerVisuals>();
+            visuals.Body = body.AddComponent<MeshRenderer>();
+            visuals.BodyRoot = body.transform;
+            controller = go.AddComponent<PlayerController>();
+            controller.Controls = SceneBuilder.Controls;
+            return go;
+        }
+
+        static GameObject Scavenger()
+        {
+            var go = Player("Scavenger", out _);
+            go.AddComponent<Tellatia.Scavenger>();
+            return go;
+        }
+
+        static GameObject ScavCache()
+        {
+            var go = EngineLoop.CreatePrefab("ScavCache");
+            go.AddComponent<NetworkIdentity>();
+            Box<BoxCollider>(go, new Vector3(1.2f, 0.8f, 0.8f), new Vector3(0f, 0.4f, 0f));
+            go.AddComponent<ItemContainer>().Compartments = new[] { Compartment(ItemContainer.CrateContentsName, "cache", Tellatia.ScavCache.Volume) };
+            go.AddComponent<Tellatia.ScavCache>();
+            return go;
+        }
+
+        static GameObject Pouch()
+        {
+            var go = EngineLoop.CreatePrefab("Pouch");
+            go.AddComponent<NetworkIdentity>();
+            go.AddComponent<SphereCollider>().radius = 0.3f;
+            go.AddComponent<ItemContainer>().Compartments = new[] { Compartment(ItemContainer.CrateContentsName, "pouch", 1f) };
+            go.AddComponent<ItemPouch>();
+            return go;
+        }
+
+        static GameObject Crate(CrateSize size)
+        {
+            var units = (int)size;
+            var go = EngineLoop.CreatePrefab("Crate " + units + " SSU");
+            go.AddComponent<NetworkIdentity>();
+            var extent = new Vector3(1f, units >= 4 ? 2f : 1f, units == 1 ? 1f : units == 8 ? 4f : 2f);
+            Box<BoxCollider>(go, extent, new Vector3(0f, extent.y / 2f, 0f));
+            go.AddComponent<Rigidbody>();
+            go.AddComponent<FrameAttachment>();
+            go.AddComponent<ItemContainer>().Compartments = new[] { Compartment(ItemContainer.CrateContentsName, "crate", units) };
+            go.AddComponent<Tellatia.Crate>().Size = size;
+            Child(go, "Model");
+            return go;
+        }
+
+        static GameObject ClaimBeacon()
+        {
+            var go = EngineLoop.CreatePrefab("ClaimBeacon");
+            go.AddComponent<NetworkIdentity>();
+            go.AddComponent<PersistentEntity>();
+            Box<BoxCollider>(go, new Vector3(0.6f, 1.6f, 0.6f), new Vector3(0f, 0.8f, 0f));
+            go.AddComponent<Tellatia.ClaimBeacon>();
+            Child(go, "Model").AddComponent<MeshRenderer>();
+            return go;
+        }
+
+        static GameObject StructureSection()
+        {
+            var go = EngineLoop.CreatePrefab("StructureSection");
+            go.AddComponent<NetworkIdentity>();
+            go.AddComponent<FrameAttachment>();
+            go.AddComponent<PersistentEntity>();
+            go.AddComponent<Tellatia.StructureSection>();
+            return go;
+        }
+
+        /// <summary>A ship: hull collider, pilot seat, ramp, controls, engine sounds, landing gear, a hold and the
+        /// cargo rack shown once fitted.</summary>
+        static GameObject Ship(string name, ShipKind kind, Vector3 hull, Vector3Int hold)
+        {
+            var go = EngineLoop.CreatePrefab(name);
+            go.layer = VehicleLayer;
+            go.AddComponent<NetworkIdentity>();
+            go.AddComponent<Container>();
+            go.AddComponent<Rigidbody>();
+            go.AddComponent<PersistentEntity>();
+            Box<BoxCollider>(go, hull, new Vector3(0f, hull.y / 2f, 0f));
+
+            var seat = Child(go, "Pilot seat", new Vector3(0f, 1f, hull.z / 2f - 2f));
+            seat.AddComponent<BoxCollider>().size = new Vector3(0.8f, 1.2f, 0.8f);
+            seat.AddComponent<VattalusInteractable>();
+            var pilot = seat.AddComponent<ShipSeat>();
+            pilot.IsPilotSeat = true;
+            pilot.CameraAnchor = Child(seat, "Camera anchor", new Vector3(0f, 0.7f, 0f)).transform;
+            pilot.ExitPoint = Child(seat, "Exit point", new Vector3(0f, 0f, -1.5f)).transform;
+
+            var ramp = Child(go, "Ramp", new Vector3(0f, 0.5f, -hull.z / 2f));
+            ramp.AddComponent<BoxCollider>().size = new Vector3(2f, 0.2f, 2f);
+            ramp.AddComponent<VattalusInteractable>();
+
+            var sounds = Child(go, "EngineSounds");
+            VattalusEngineSoundController Sound(string n) => Child(sounds, n).AddComponent<VattalusEngineSoundController>();
+            var gear = new List<VattalusInteractable>();
+            for (var i = 0; i < 3; i++) gear.Add(Child(go, "Landing gear " + i).AddComponent<VattalusInteractable>());
+            Child(go, "Thruster").AddComponent<VattalusThrusterController>();
+
+            var grid = Child(go, "Hold", new Vector3(-hold.x / 2f, 0.2f, -hull.z / 4f)).AddComponent<CargoGrid>();
+            grid.Cells = hold;
+            var rack = Child(go, ShipController.CargoRackName);
+            rack.SetActive(false);
+
+            var ship = go.AddComponent<ShipController>();
+            ship.Kind = kind;
+            ship.PilotSeat = pilot;
+            ship.Ramp = ramp.AddComponent<ShipInteractable>();
+            ship.Joystick = Child(seat, "Joystick").transform;
+            ship.ThrottleControl = Child(seat, "Throttle").transform;
+            ship.IdlingSound = Sound("Idling");
+            ship.ThrustSound = Sound("Thrust");
+            ship.RevThrustSound = Sound("RevThrust");
+            ship.ManeuverSound = Sound("Maneuver");
+            Sound("HyperspaceSoundController");
+            ship.LandingGear = gear;
+            return go;
+        }
+
+        /// <summary>The hyperspace tunnel the travel overlay shows: its shell and light.</summary>
+        static GameObject Tunnel()
+        {
+            var go = EngineLoop.CreatePrefab("Hyperspace");
+            var effect = go.AddComponent<HyperspaceEffectController>();
+            effect.hyperspaceShellRenderer = Child(go, "Shell").AddComponent<MeshRenderer>();
+            effect.hyperspaceLightSource = Child(go, "Light").AddComponent<Light>();
+            return go;
+        }
+
+        /// <summary>A rock a resource node stands in: a collider to mine.</summary>
+        static GameObject Rock()
+        {
+            var go = EngineLoop.CreatePrefab("Rock");
+            go.AddComponent<SphereCollider>().radius = 0.8f;
+            go.AddComponent<MeshRenderer>();
+            return go;
+        }
+
+        static GameObject ScavCamp()
+        {
+            var go = EngineLoop.CreatePrefab("ScavCamp");
+            var definition = go.AddComponent<LocationDefinition>();
+            definition.Kind = LocationKind.ScavCamp;
+            definition.Footprint = new LocationFootprint { Shape = FootprintShape.Circle, Radius = 20f, Blend = 8f, ClaimRadius = 30f };
+            return go;
+        }
+
+        /// <summary>Frontier Town, the starting settlement: the vendor, the job board, the Fabricator, the crate
+        /// dispenser with a button per size, a cargo grid on the ground, four public pads with their call buttons,
+        /// and spawn points, on flat streets at y 0.</summary>
+        static GameObject FrontierTown()
+        {
+            var go = EngineLoop.CreatePrefab("FrontierTown");
+            var definition = go.AddComponent<LocationDefinition>();
+            definition.Kind = LocationKind.Settlement;
+            definition.Footprint = new LocationFootprint { Shape = FootprintShape.Circle, Radius = 90f, Blend = 20f, ClaimRadius = 110f };
+
+            var stand = Child(go, "Vendor", new Vector3(12f, 0f, 0f));
+            Box<BoxCollider>(stand, new Vector3(2f, 2f, 1f), new Vector3(0f, 1f, 0f));
+            var vendor = stand.AddComponent<Vendor>();
+            vendor.TradeSpot = Child(stand, "Trade spot", new Vector3(-1.5f, 0f, 0f)).transform;
+            vendor.SellPad = Child(stand, "Sell pad", new Vector3(-1.5f, 0f, 4f)).transform;
+            stand.AddComponent<VendorKiosk>().Vendor = vendor;
+
+            var boardObject = Child(go, "Job board", new Vector3(-12f, 0f, 0f));
+            Box<BoxCollider>(boardObject, new Vector3(2f, 2f, 0.3f), new Vector3(0f, 1f, 0f));
+            var board = boardObject.AddComponent<JobBoard>();
+            board.UseSpot = Child(boardObject, "Use spot", new Vector3(1.5f, 0f, 0f)).transform;
+            board.DeliveryPad = Child(go, "Delivery pad", new Vector3(-12f, 0f, 6f)).transform;
+            boardObject.AddComponent<JobBoardKiosk>().Board = board;
+
+            var bench = Child(go, "Fabricator", new Vector3(0f, 0f, 12f));
+            Box<BoxCollider>(bench, new Vector3(2f, 1.2f, 1f), new Vector3(0f, 0.6f, 0f));
+            var fabricator = bench.AddComponent<Fabricator>();
+            fabricator.UseSpot = Child(bench, "Use spot", new Vector3(0f, 0f, -1.5f)).transform;
+            bench.AddComponent<FabricatorKiosk>().Fabricator = fabricator;
+
+            var dispenserObject = Child(go, "Crate dispenser", new Vector3(0f, 0f, -12f));
+            var dispenser = dispenserObject.AddComponent<CrateDispenser>();
+            dispenser.DropSpot = Child(dispenserObject, "Drop spot", new Vector3(0f, 0f, -3f)).transform;
+            var sizes = new[] { CrateSize.One, CrateSize.Two, CrateSize.Four, CrateSize.Eight };
+            for (var i = 0; i < sizes.Length; i++)
+            {
+                var button = Child(dispenserObject, "Button " + (int)sizes[i], new Vector3(-1.5f + i, 1f, 0f));
+                Box<BoxCollider>(button, new Vector3(0.4f, 0.4f, 0.2f));
+                var press = button.AddComponent<CrateDispenserButton>();
+                press.Dispenser = dispenser;
+                press.Size = sizes[i];
+            }
+
+            var ground = Child(go, "Cargo grid", new Vector3(-20f, 0f, -20f)).AddComponent<CargoGrid>();
+            ground.Cells = new Vector3Int(4, 2, 4);
+            ground.LocalId = "town-ground-1";
+
+            var pads = new[] { new Vector3(40f, 0f, 40f), new Vector3(-40f, 0f, 40f), new Vector3(40f, 0f, -40f), new Vector3(-40f, 0f, -40f) };
+            for (var i = 0; i < pads.Length; i++)
+            {
+                var padObject = Child(go, "Pad " + (i + 1), pads[i]);
+                var pad = padObject.AddComponent<ShipPad>();
+                pad.PadId = (i + 1).ToString();
+                pad.VolumeHalfExtents = new Vector3(15f, 8f, 22f);
+                pad.MaxShipSize = i == 0 ? ShipSize.Small : ShipSize.Large;
+                var terminal = Child(go, "Pad " + (i + 1) + " button", pads[i] + new Vector3(pads[i].x > 0 ? -17f : 17f, 1f, 0f));
+                Box<BoxCollider>(terminal, new Vector3(0.8f, 1.1f, 0.8f));
+                terminal.AddComponent<ShipPadButton>().Pad = pad;
+            }
+
+            Child(go, "Spawn A", new Vector3(3f, 0f, 3f)).AddComponent<SpawnPoint>();
+            Child(go, "Spawn B", new Vector3(-3f, 0f, 3f)).AddComponent<SpawnPoint>();
+            return go;
+        }
+
+        public const int PawnLayer = 8, VehicleLayer = 9;
+    }
+}
