@@ -263,7 +263,7 @@ namespace Tellatia.Host
             boardObject.AddComponent<JobBoardKiosk>().Board = board;
 
             var bench = Child(go, "Fabricator", new Vector3(0f, 0f, 12f));
-            Box<BoxCollider>(bench, new Vector3(2f, 1.2f, 1f), new Vector3(0f, 0.6f, 0f));
+            Box<BoxCollider>(bench, new Vector3(2f, 2f, 1f), new Vector3(0f, 1f, 0f));
             var fabricator = bench.AddComponent<Fabricator>();
             fabricator.UseSpot = Child(bench, "Use spot", new Vector3(0f, 0f, -1.5f)).transform;
             bench.AddComponent<FabricatorKiosk>().Fabricator = fabricator;
@@ -274,7 +274,7 @@ namespace Tellatia.Host
             var sizes = new[] { CrateSize.One, CrateSize.Two, CrateSize.Four, CrateSize.Eight };
             for (var i = 0; i < sizes.Length; i++)
             {
-                var button = Child(dispenserObject, "Button " + (int)sizes[i], new Vector3(-1.5f + i, 1f, 0f));
+                var button = Child(dispenserObject, "Button " + (int)sizes[i], new Vector3(-1.5f + i, 1.5f, 0f));
                 Box<BoxCollider>(button, new Vector3(0.4f, 0.4f, 0.2f));
                 var press = button.AddComponent<CrateDispenserButton>();
                 press.Dispenser = dispenser;
@@ -293,7 +293,7 @@ namespace Tellatia.Host
                 pad.PadId = (i + 1).ToString();
                 pad.VolumeHalfExtents = new Vector3(15f, 8f, 22f);
                 pad.MaxShipSize = i == 0 ? ShipSize.Small : ShipSize.Large;
-                var terminal = Child(go, "Pad " + (i + 1) + " button", pads[i] + new Vector3(pads[i].x > 0 ? -17f : 17f, 1f, 0f));
+                var terminal = Child(go, "Pad " + (i + 1) + " button", pads[i] + new Vector3(pads[i].x > 0 ? -17f : 17f, 1.2f, 0f));
                 Box<BoxCollider>(terminal, new Vector3(0.8f, 1.1f, 0.8f));
                 terminal.AddComponent<ShipPadButton>().Pad = pad;
             }
