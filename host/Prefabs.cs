@@ -216,6 +216,7 @@ namespace Tellatia.Host
             var go = EngineLoop.CreatePrefab("Hyperspace");
             var effect = go.AddComponent<HyperspaceEffectController>();
             effect.hyperspaceShellRenderer = Child(go, "Shell").AddComponent<MeshRenderer>();
+            effect.hyperspaceShellRenderer.sharedMaterial = new Material((Shader)null) { name = "Hyperspace shell" };
             effect.hyperspaceLightSource = Child(go, "Light").AddComponent<Light>();
             return go;
         }

@@ -28,11 +28,10 @@ namespace Nebula
     [AttributeUsage(AttributeTargets.Field)]
     public sealed class PersistAttribute : Attribute { }
 
-    [RequireComponent(typeof(NetworkIdentity))]
     public abstract class NetworkBehaviour : MonoBehaviour
     {
         NetworkIdentity _identity;
-        public NetworkIdentity Identity => _identity != null ? _identity : (_identity = GetComponent<NetworkIdentity>());
+        public NetworkIdentity Identity => _identity != null ? _identity : (_identity = GetComponentInParent<NetworkIdentity>());
 
         public Container Container => Identity != null ? Identity.Container : null;
         public ulong NetId => Identity != null ? Identity.NetId : 0;

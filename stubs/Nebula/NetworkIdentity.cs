@@ -53,10 +53,14 @@ namespace Nebula
         {
             get
             {
-                if (_behaviours == null || !IsSpawned) _behaviours = GetComponents<NetworkBehaviour>();
+                if (_behaviours == null || !IsSpawned) _behaviours = OwnBehaviours();
                 return _behaviours;
             }
         }
+
+        /// <summary>The entity's behaviours: its own and its children's, but not those of an entity nested in it.</summary>
+        NetworkBehaviour[] OwnBehaviours() =>
+            System.Array.FindAll(GetComponentsInChildren<NetworkBehaviour>(true), b => b.Identity == this);
 
         public PhysicsScene PhysicsScene => gameObject.scene.GetPhysicsScene();
 
@@ -97,7 +101,7 @@ namespace Nebula
         {
             NetId = netId;
             _scopeKey = scopeKey ?? "";
-            _behaviours = GetComponents<NetworkBehaviour>();
+            _behaviours = OwnBehaviours();
             for (int i = 0; i < _behaviours.Length; i++) _behaviours[i].BehaviourIndex = (byte)i;
             _container = ContainerAround();
             if (_container != null) _container.Add(this);
