@@ -221,33 +221,43 @@ namespace Tellatia.Host
             return go;
         }
 
-        /// <summary>A rock a resource node stands in: a collider to mine.</summary>
+        /// <summary>A rock a resource node stands in: its model (a mesh the size of the rock) and a collider to mine.</summary>
         static GameObject Rock()
         {
             var go = EngineLoop.CreatePrefab("Rock");
-            go.AddComponent<SphereCollider>().radius = 0.8f;
+            go.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = "Rock", vertices = new[] { new Vector3(-0.8f, 0f, -0.8f), new Vector3(0.8f, 1.2f, 0.8f) } };
             go.AddComponent<MeshRenderer>();
+            Box<BoxCollider>(go, new Vector3(1.6f, 1.2f, 1.6f), new Vector3(0f, 0.6f, 0f));
             return go;
         }
 
+        /// <summary>A scav camp: its guards (a spawn marker with its group) and its cache (a container marker with
+        /// its loot), which opens once the camp is cleared.</summary>
         static GameObject ScavCamp()
         {
             var go = EngineLoop.CreatePrefab("ScavCamp");
             var definition = go.AddComponent<LocationDefinition>();
             definition.Kind = LocationKind.ScavCamp;
-            definition.Footprint = new LocationFootprint { Shape = FootprintShape.Circle, Radius = 20f, Blend = 8f, ClaimRadius = 30f };
+            definition.Footprint = new LocationFootprint { Shape = FootprintShape.Circle, Radius = 20f, Blend = 8f };
+            var guards = Child(go, "Guards", new Vector3(0f, 0f, 4f)).AddComponent<SpawnMarker>();
+            guards.Id = "guards";
+            guards.Group = Resources.Load<SpawnGroup>("Locations/ScavCampGuards");
+            var cache = Child(go, "Cache", new Vector3(0f, 0f, -4f)).AddComponent<ContainerMarker>();
+            cache.Id = "cache";
+            cache.Loot = Resources.Load<LootTable>("Loot/ScavCache");
             return go;
         }
 
         /// <summary>Frontier Town, the starting settlement: the vendor, the job board, the Fabricator, the crate
         /// dispenser with a button per size, a cargo grid on the ground, four public pads with their call buttons,
-        /// and spawn points, on flat streets at y 0.</summary>
+        /// spawn points and its landing zone (no marker), on flat streets at y 0.</summary>
         static GameObject FrontierTown()
         {
             var go = EngineLoop.CreatePrefab("FrontierTown");
             var definition = go.AddComponent<LocationDefinition>();
             definition.Kind = LocationKind.Settlement;
             definition.Footprint = new LocationFootprint { Shape = FootprintShape.Circle, Radius = 90f, Blend = 20f, ClaimRadius = 110f };
+            definition.Zone = new LocationZone { Enabled = true, Offset = new Vector2(0f, 70f), Footprint = LocationFootprint.Circle(15f, 5f, 0f) };
 
             var stand = Child(go, "Vendor", new Vector3(12f, 0f, 0f));
             Box<BoxCollider>(stand, new Vector3(2f, 2f, 1f), new Vector3(0f, 1f, 0f));

@@ -1,0 +1,119 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Nebula;
+using Nebula.World;
+using Tellatia.Economy;
+using Tellatia.Host;
+using UnityEngine;
+using Xunit;
+
+namespace Tellatia.Tests
+{
+    /// <summary>The locations area's jobs as the host runs them: the scav camp the data places (its guards, its cache,
+    /// its clear and payout, its dev commands), the scavengers' fight, the mining nodes of a chunk.</summary>
+    [Collection("Engine")]
+    public sealed class LocationsJobTests : IDisposable
+    {
+        const float Frame = 1f / 60;
+        const string Camp = "ash-camp";
+        HostSession _host;
+
+        public void Dispose()
+        {
+            EngineLoop.Reset();
+            NebulaRuntime.Reset();
+            CommandLine.Set(null);
+        }
+
+        /// <summary>The game as the host starts it, a guest joined in town and the camp's director settled.</summary>
+        PlayerController Join()
+        {
+            SceneBuilder.OpenGame(new[] { "-tellatia-economy", "memory" });
+            _host = new HostSession(new StringWriter());
+            _host.Run(Frame, "wait 0.5", "click join-guest", "wait 5");
+            return NebulaBootstrap.Instance.Client.LocalPlayer.GetComponent<PlayerController>();
+        }
+
+        /// <summary>What the dev console printed.</summary>
+        static string ConsoleLog() => string.Join("\n", UnityEngine.Object.FindAnyObjectByType<QFSW.QC.QuantumConsole>()?.Log ?? Array.Empty<string>());
+
+        static List<Scavenger> Guards() => Scavenger.All.Where(s => s.CampId.Value == Camp && !s.IsDead).ToList();
+
+        [Fact]
+        public void The_placed_camp_is_built_and_kept_manned_with_its_cache_locked()
+        {
+            Join();
+            _host.Run(Frame, "camps");
+
+            Assert.NotNull(GameObject.Find("location " + Camp));
+            Assert.Equal(3, Guards().Count);
+            var cache = ScavCache.Of(Camp, "cache");
+            Assert.NotNull(cache);
+            Assert.False(cache.IsOpen);
+            Assert.Contains(Camp + " near Frontier Town on Tessera at 640, 128: 3 of 3 standing", ConsoleLog());
+        }
+
+        [Fact]
+        public void Clearing_the_camp_pays_the_accepted_contract_opens_the_cache_and_drops_loot()
+        {
+            // Every board offers the camp in its first slot.
+            ContractCatalog.Default.ClearCampShare = 1f;
+            var player = Join();
+            _host.Run(Frame, "teleport 118 0 128", "jobboard", "wait 0.5", "contractaccept 1", "wait 0.5");
+            var contract = player.Contracts.Active.Single();
+            Assert.Equal(ContractKind.ClearCamp, contract.Kind);
+
+            _host.Run(Frame, "campkill 1", "wait 1");
+
+            Assert.Empty(Guards());
+            Assert.True(LocationStates.IsCleared(Locations.Find(Camp)));
+            Assert.Equal(contract.RewardCredits, player.GetComponent<PlayerWallet>().Credits);
+            Assert.Empty(player.Contracts.Active);
+            var cache = ScavCache.Of(Camp, "cache");
+            Assert.True(cache.IsOpen);
+            Assert.False(cache.Contents.IsEmpty);
+            Assert.Equal(3, ItemPouch.All.Count);
+        }
+
+        [Fact]
+        public void Camp_commands_set_the_repopulate_time_and_bring_a_cleared_camp_back()
+        {
+            Join();
+            _host.Run(Frame, "camprepopulate 30", "campkill 1", "wait 0.5", "camps");
+            Assert.Contains("cleared, repopulates in 29 s; repopulates 30 s after a clear", ConsoleLog());
+
+            _host.Run(Frame, "campreset 1", "wait 0.5");
+            Assert.False(LocationStates.IsCleared(Locations.Find(Camp)));
+        }
+
+        [Fact]
+        public void Gotocamp_takes_the_player_to_the_camp_whose_guards_down_them_up_close()
+        {
+            var player = Join();
+            _host.Run(Frame, "gotocamp 1", "wait 1");
+            var camp = Locations.Find(Camp).Point;
+            Vector3 at = SystemLayout.ToAbsolute(NebulaChunks.GridFor(player.Identity.ScopeKey), player.transform.position);
+            Assert.InRange(Vector2.Distance(new Vector2(at.x, at.z), camp), 0f, 100f);
+
+            _host.Run(Frame, "teleport 640 -3 150", "wait 2");
+            Assert.True(player.IsIncapacitated);
+        }
+
+        [Fact]
+        public void A_chunk_holds_full_mining_nodes_clear_of_the_town()
+        {
+            var player = Join();
+            var nodes = ResourceNodes.Near(player.transform.position, 200f);
+            Assert.NotEmpty(nodes);
+            var town = Locations.Find("frontier-town");
+            foreach (var node in nodes)
+            {
+                Assert.Equal(node.Yield, node.Remaining);
+                Vector3 at = SystemLayout.ToAbsolute(NebulaChunks.GridFor(player.Identity.ScopeKey), node.Root.position);
+                Assert.True(Vector2.Distance(new Vector2(at.x, at.z), town.Point) > town.Footprint.Radius);
+            }
+        }
+    }
+}
