@@ -5,6 +5,7 @@ using System.Text.RegularExpressions;
 using QFSW.QC;
 using UnityEngine;
 using UnityEngine.InputSystem;
+using UnityEngine.InputSystem.Controls;
 using UnityEngine.UIElements;
 using Object = UnityEngine.Object;
 
@@ -13,13 +14,16 @@ namespace Tellatia.Host
     /// <summary>
     /// The host's input lines, run on the frame thread: `click NAME`, `press/move/release NAME` (the mouse on an
     /// element), `key KEY` (a key, or an input action such as Player/Jump, for a frame), `type TEXT`,
-    /// `show [NAME]` (the shown UI tree), `wait SECONDS`, `quit`; any other line goes to the dev console.
+    /// `hold KEY SECONDS` (a key, or a mouse button such as leftButton, held down that long), `look DX DY` (the mouse
+    /// moved that much for a frame), `show [NAME]` (the shown UI tree), `wait SECONDS`, `quit`; any other line goes to the dev console.
     /// NAME is an element name, or NAME/Type[i] for the i-th shown element of that type inside it.
     /// </summary>
     public sealed class HostSession
     {
         readonly Queue<string> _pending = new Queue<string>();
         readonly TextWriter _out;
+        readonly List<(ButtonControl button, double until)> _held = new List<(ButtonControl, double)>();
+        bool _looked;
         double _waitUntil;
 
         public HostSession(TextWriter output) => _out = output;
@@ -34,6 +38,14 @@ namespace Tellatia.Host
         /// <summary>Runs the queued lines up to the first `wait` that is not over.</summary>
         public void RunDue()
         {
+            if (_looked) InputTestControls.Set(Mouse.current.delta, Vector2.zero);
+            _looked = false;
+            for (var i = _held.Count - 1; i >= 0; i--)
+                if (Time.realtimeSinceStartupAsDouble >= _held[i].until)
+                {
+                    InputTestControls.Release(_held[i].button);
+                    _held.RemoveAt(i);
+                }
             while (!Quit && _pending.Count > 0 && Time.realtimeSinceStartupAsDouble >= _waitUntil)
                 Execute(_pending.Dequeue().Trim());
         }
@@ -63,6 +75,13 @@ namespace Tellatia.Host
                 case "move":
                 case "release": Pointer(verb, arg); return;
                 case "key": Key(arg); return;
+                case "hold": Hold(arg); return;
+                case "look":
+                    var d = arg.Split(' ');
+                    InputTestControls.Set(Mouse.current.delta, new Vector2(float.Parse(d[0], System.Globalization.CultureInfo.InvariantCulture),
+                        float.Parse(d[1], System.Globalization.CultureInfo.InvariantCulture)));
+                    _looked = true;
+                    return;
                 case "type":
                     foreach (var panel in Panels()) if (panel.focusController.focusedElement != null) panel.Type(arg);
                     return;
@@ -117,6 +136,17 @@ namespace Tellatia.Host
                 known = true;
             }
             if (!known) _out.WriteLine($"unknown key {name}");
+        }
+
+        void Hold(string arg)
+        {
+            var parts = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            var button = parts.Length == 0 ? null
+                : Enum.TryParse(parts[0], true, out Key key) && key != UnityEngine.InputSystem.Key.None ? Keyboard.current[key]
+                : Mouse.current[parts[0]] as ButtonControl;
+            if (button == null || parts.Length < 2) { _out.WriteLine($"hold KEY SECONDS: unknown key {arg}"); return; }
+            InputTestControls.Hold(button);
+            _held.Add((button, Time.realtimeSinceStartupAsDouble + double.Parse(parts[1], System.Globalization.CultureInfo.InvariantCulture)));
         }
 
         static readonly Regex Address = new Regex(@"^(?<name>[^/]+)(/(?<type>\w+)\[(?<index>\d+)\])?$");

@@ -129,8 +129,7 @@ namespace Tellatia.Host
             var units = (int)size;
             var go = EngineLoop.CreatePrefab("Crate " + units + " SSU");
             go.AddComponent<NetworkIdentity>();
-            var extent = new Vector3(1f, units >= 4 ? 2f : 1f, units == 1 ? 1f : units == 8 ? 4f : 2f);
-            Box<BoxCollider>(go, extent, new Vector3(0f, extent.y / 2f, 0f));
+            Box<BoxCollider>(go, Tellatia.Crate.CellsOf(size));
             go.AddComponent<Rigidbody>();
             go.AddComponent<FrameAttachment>();
             go.AddComponent<ItemContainer>().Compartments = new[] { Compartment(ItemContainer.CrateContentsName, "crate", units) };

@@ -60,7 +60,25 @@ namespace UnityEngine
             List<Vector3> tris = Physics.s_TriBuffer;
             tris.Clear();
             Triangles(m, region, tris);
-            if (tris.Count == 0) Triangles(m, WorldBounds(m), tris);
+            float best = Nearest(p, q, tris, out onSeg, out onShape);
+            // None in the region: it grows until the nearest triangle found lies within the margin it grew by (none
+            // outside can be nearer), or holds the whole shape.
+            Bounds all = WorldBounds(m);
+            for (float margin = 1f; tris.Count == 0; margin *= 4f)
+            {
+                Bounds grown = region;
+                grown.Expand(2f * margin);
+                Triangles(m, grown, tris);
+                best = Nearest(p, q, tris, out onSeg, out onShape);
+                if (grown.Contains(all.min) && grown.Contains(all.max)) break;
+                if (best > margin * margin) tris.Clear();
+            }
+            inside = Contains(m, p) || Contains(m, q);
+            return inside ? 0f : Mathf.Sqrt(best);
+        }
+
+        static float Nearest(Vector3 p, Vector3 q, List<Vector3> tris, out Vector3 onSeg, out Vector3 onShape)
+        {
             float best = float.PositiveInfinity;
             onSeg = p; onShape = p;
             for (int i = 0; i + 2 < tris.Count; i += 3)
@@ -69,8 +87,7 @@ namespace UnityEngine
                 float d = (s - t).sqrMagnitude;
                 if (d < best) { best = d; onSeg = s; onShape = t; }
             }
-            inside = Contains(m, p) || Contains(m, q);
-            return inside ? 0f : Mathf.Sqrt(best);
+            return best;
         }
 
         internal virtual bool RaycastShape(Matrix4x4 m, Vector3 o, Vector3 d, float max, out float t, out Vector3 normal)
@@ -206,17 +223,75 @@ namespace UnityEngine
         internal override void Triangles(Matrix4x4 m, Bounds region, List<Vector3> tris)
         {
             if (sharedMesh == null) return;
-            Vector3[] v = sharedMesh.VertexData;
+            Cache(m);
+            if (m_World.Length == 0) return;
             region.Expand(0.01f);
-            foreach (int[] sub in sharedMesh.SubMeshData)
+            Vector3 rlo = region.min, rhi = region.max;
+            Cell(rlo, out int x0, out int z0);
+            Cell(rhi, out int x1, out int z1);
+            m_Query++;
+            for (int x = x0; x <= x1; x++)
+                for (int z = z0; z <= z1; z++)
+                {
+                    List<int> cell = m_Cells[x * Grid + z];
+                    if (cell == null) continue;
+                    foreach (int t in cell)
+                    {
+                        if (m_Seen[t] == m_Query) continue;
+                        m_Seen[t] = m_Query;
+                        Vector3 a = m_World[3 * t], b = m_World[3 * t + 1], c = m_World[3 * t + 2];
+                        Vector3 lo = Vector3.Min(a, Vector3.Min(b, c)), hi = Vector3.Max(a, Vector3.Max(b, c));
+                        if (hi.x < rlo.x || lo.x > rhi.x || hi.y < rlo.y || lo.y > rhi.y || hi.z < rlo.z || lo.z > rhi.z) continue;
+                        tris.Add(a); tris.Add(b); tris.Add(c);
+                    }
+                }
+        }
+
+        // The world-space triangles, kept while the pose and the mesh's arrays stay the same, listed per cell of a
+        // grid over x and z so that a query reads only the triangles near its region.
+        const int Grid = 32;
+        Matrix4x4 m_Pose;
+        Vector3[] m_Verts, m_World;
+        int[][] m_Subs;
+        List<int>[] m_Cells;
+        int[] m_Seen;
+        int m_Query;
+        Bounds m_Extent;
+
+        void Cache(Matrix4x4 m)
+        {
+            Vector3[] v = sharedMesh.VertexData;
+            var subs = new List<int[]>(sharedMesh.SubMeshData);
+            bool same = m_World != null && m == m_Pose && v == m_Verts && subs.Count == m_Subs.Length;
+            for (int i = 0; same && i < subs.Count; i++) same = subs[i] == m_Subs[i];
+            if (same) return;
+            m_Pose = m; m_Verts = v; m_Subs = subs.ToArray();
+            var world = new List<Vector3>();
+            foreach (int[] sub in subs)
                 for (int i = 0; i + 2 < sub.Length; i += 3)
                 {
-                    Vector3 a = m.MultiplyPoint3x4(v[sub[i]]), b = m.MultiplyPoint3x4(v[sub[i + 1]]), c = m.MultiplyPoint3x4(v[sub[i + 2]]);
-                    Vector3 lo = Vector3.Min(a, Vector3.Min(b, c)), hi = Vector3.Max(a, Vector3.Max(b, c));
-                    Vector3 rlo = region.min, rhi = region.max;
-                    if (hi.x < rlo.x || lo.x > rhi.x || hi.y < rlo.y || lo.y > rhi.y || hi.z < rlo.z || lo.z > rhi.z) continue;
-                    tris.Add(a); tris.Add(b); tris.Add(c);
+                    world.Add(m.MultiplyPoint3x4(v[sub[i]])); world.Add(m.MultiplyPoint3x4(v[sub[i + 1]])); world.Add(m.MultiplyPoint3x4(v[sub[i + 2]]));
                 }
+            m_World = world.ToArray();
+            m_Seen = new int[m_World.Length / 3];
+            m_Cells = new List<int>[Grid * Grid];
+            if (m_World.Length == 0) return;
+            m_Extent = Geometry.BoundsOf(m_World);
+            for (int t = 0; t < m_Seen.Length; t++)
+            {
+                Vector3 a = m_World[3 * t], b = m_World[3 * t + 1], c = m_World[3 * t + 2];
+                Cell(Vector3.Min(a, Vector3.Min(b, c)), out int x0, out int z0);
+                Cell(Vector3.Max(a, Vector3.Max(b, c)), out int x1, out int z1);
+                for (int x = x0; x <= x1; x++)
+                    for (int z = z0; z <= z1; z++) (m_Cells[x * Grid + z] ??= new List<int>()).Add(t);
+            }
+        }
+
+        void Cell(Vector3 p, out int x, out int z)
+        {
+            Vector3 lo = m_Extent.min, size = m_Extent.size;
+            x = size.x > 0f ? Mathf.Clamp((int)((p.x - lo.x) / size.x * Grid), 0, Grid - 1) : 0;
+            z = size.z > 0f ? Mathf.Clamp((int)((p.z - lo.z) / size.z * Grid), 0, Grid - 1) : 0;
         }
         internal override bool RaycastShape(Matrix4x4 m, Vector3 o, Vector3 d, float max, out float t, out Vector3 normal)
         {

@@ -1,6 +1,6 @@
 // Stand-in for Unity's 3D physics queries: Physics, PhysicsScene, RaycastHit, LayerMask, QueryTriggerInteraction.
 // Rays, sweeps and overlaps are tested against the colliders' shapes (boxes, spheres, capsules, mesh triangles);
-// rigidbodies integrate their velocity each fixed step (no contact response).
+// rigidbodies integrate their velocity each fixed step and stop at colliders they move into (Rigidbody.cs).
 using System;
 using System.Collections.Generic;
 
@@ -112,7 +112,7 @@ namespace UnityEngine
         internal static readonly List<Collider> s_Colliders = new List<Collider>();
         internal static readonly List<Rigidbody> s_Bodies = new List<Rigidbody>();
         internal static readonly List<Vector3> s_TriBuffer = new List<Vector3>();
-        static readonly bool[,] s_IgnoredLayers = new bool[32, 32];
+        internal static readonly bool[,] s_IgnoredLayers = new bool[32, 32];
 
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
         public static bool queriesHitTriggers { get; set; } = true;

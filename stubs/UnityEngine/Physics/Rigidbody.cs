@@ -1,4 +1,6 @@
-// Stand-in for Unity's Rigidbody: integrates velocity, gravity and forces each fixed step (no contact response).
+// Stand-in for Unity's Rigidbody: integrates velocity, gravity and forces each fixed step, stopping at the colliders it moves into.
+using System.Collections.Generic;
+
 namespace UnityEngine
 {
     public enum ForceMode { Force = 0, Acceleration = 5, Impulse = 1, VelocityChange = 2 }
@@ -20,7 +22,8 @@ namespace UnityEngine
         public int solverIterations = 6;
         public int solverVelocityIterations = 1;
         public Vector3 centerOfMass;
-        public Vector3 linearVelocity;
+        Vector3 m_Velocity;
+        public Vector3 linearVelocity { get => m_Velocity; set { m_Velocity = value; m_Sleeping = false; } }
         public Vector3 angularVelocity;
 
         protected Rigidbody() { Physics.s_Bodies.Add(this); }
@@ -32,7 +35,7 @@ namespace UnityEngine
         public Vector3 worldCenterOfMass => transform.TransformPoint(centerOfMass);
 
         public void WakeUp() => m_Sleeping = false;
-        public void Sleep() { m_Sleeping = true; linearVelocity = angularVelocity = Vector3.zero; }
+        public void Sleep() { m_Velocity = angularVelocity = Vector3.zero; m_Sleeping = true; }
 
         public void AddForce(Vector3 force) => AddForce(force, ForceMode.Force);
         public void AddForce(Vector3 force, ForceMode mode)
@@ -67,10 +70,66 @@ namespace UnityEngine
             if (useGravity) accel += Physics.gravity;
             linearVelocity = (linearVelocity + accel * dt) / (1f + linearDamping * dt);
             angularVelocity = (angularVelocity + angular * dt) / (1f + angularDamping * dt);
-            if (linearVelocity != Vector3.zero) transform.position += linearVelocity * dt;
+            if (linearVelocity != Vector3.zero && Move(linearVelocity * dt) && linearVelocity.sqrMagnitude < 0.01f) Sleep();
             float speed = angularVelocity.magnitude;
             if (speed > 1E-6f)
                 transform.rotation = Quaternion.AngleAxis(speed * dt * Mathf.Rad2Deg, angularVelocity / speed) * transform.rotation;
+        }
+
+        // Axis by axis: a move into a collider it did not already touch stops at the last free point (found by
+        // halving the step), and the speed along that axis is lost; so a body rests on the ground (and sleeps there
+        // once slow) and slides along walls. True when something stopped it.
+        bool Move(Vector3 delta)
+        {
+            var own = new List<Collider>();
+            foreach (Collider c in GetComponentsInChildren<Collider>())
+                if (c.enabled && !c.isTrigger && c.attachedRigidbody == this) own.Add(c);
+            if (own.Count == 0) { transform.position += delta; return false; }
+            List<Collider> touching = Touching(own);
+            bool stopped = false;
+            for (int axis = 0; axis < 3; axis++)
+            {
+                if (delta[axis] == 0f) continue;
+                Vector3 from = transform.position, step = Vector3.zero;
+                step[axis] = delta[axis];
+                transform.position = from + step;
+                if (!Blocked(own, touching)) continue;
+                float free = 0f, blocked = 1f;
+                for (int i = 0; i < 8; i++)
+                {
+                    float mid = (free + blocked) * 0.5f;
+                    transform.position = from + step * mid;
+                    if (Blocked(own, touching)) blocked = mid; else free = mid;
+                }
+                transform.position = from + step * free;
+                m_Velocity[axis] = 0f;
+                stopped = true;
+            }
+            return stopped;
+        }
+
+        bool Blocked(List<Collider> own, List<Collider> touching)
+        {
+            foreach (Collider c in Touching(own)) if (!touching.Contains(c)) return true;
+            return false;
+        }
+
+        // The other solid colliders the body's colliders overlap, on layers that collide with its own.
+        List<Collider> Touching(List<Collider> own)
+        {
+            int mask = 0;
+            for (int layer = 0; layer < 32; layer++) if (!Physics.s_IgnoredLayers[gameObject.layer, layer]) mask |= 1 << layer;
+            int handle = gameObject.scene.GetPhysicsScene().m_Handle;
+            var found = new List<Collider>();
+            foreach (Collider c in own)
+            {
+                Matrix4x4 m = c.transform.localToWorldMatrix;
+                List<Collider> hits = c is BoxCollider box
+                    ? Physics.OverlapBoxCore(handle, m.MultiplyPoint3x4(box.center), Vector3.Scale(box.size * 0.5f, c.transform.lossyScale), c.transform.rotation, mask, QueryTriggerInteraction.Ignore)
+                    : Physics.OverlapBoxCore(handle, c.bounds.center, c.bounds.extents, Quaternion.identity, mask, QueryTriggerInteraction.Ignore);
+                foreach (Collider hit in hits) if (hit.attachedRigidbody != this && !found.Contains(hit)) found.Add(hit);
+            }
+            return found;
         }
     }
 }

@@ -340,6 +340,8 @@ namespace UnityEngine.UIElements
         }
 
         readonly List<Rule> m_Rules = new List<Rule>();
+        // The rules that declare each property, in sheet order.
+        readonly Dictionary<string, List<Rule>> m_ByProperty = new Dictionary<string, List<Rule>>();
 
         /// <summary>Stand-in only: reads a .uss file.</summary>
         public static StyleSheet LoadFromFile(string path) => Parse(File.ReadAllText(path));
@@ -363,7 +365,10 @@ namespace UnityEngine.UIElements
                     var compounds = new string[chain.Length][];
                     for (int i = 0; i < chain.Length; i++)
                         compounds[i] = Array.FindAll(Regex.Split(chain[i], @"(?=[.#:])"), s => s.Length > 0);
-                    sheet.m_Rules.Add(new Rule { chain = compounds, declarations = declarations });
+                    var rule = new Rule { chain = compounds, declarations = declarations };
+                    sheet.m_Rules.Add(rule);
+                    foreach (var property in declarations.Keys)
+                        (sheet.m_ByProperty.TryGetValue(property, out var list) ? list : sheet.m_ByProperty[property] = new List<Rule>()).Add(rule);
                 }
             }
             return sheet;
@@ -408,8 +413,9 @@ namespace UnityEngine.UIElements
                 {
                     if (holder.styleSheets.count == 0) continue;
                     foreach (var sheet in holder.styleSheets.sheets)
-                        foreach (var rule in sheet.m_Rules)
-                            if (rule.declarations.TryGetValue(property, out var v) && Matches(rule, e)) found = v;
+                        if (sheet.m_ByProperty.TryGetValue(property, out var rules))
+                            foreach (var rule in rules)
+                                if (Matches(rule, e)) found = rule.declarations[property];
                     if (found != null) return found;
                 }
             }
