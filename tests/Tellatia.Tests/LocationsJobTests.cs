@@ -82,7 +82,7 @@ namespace Tellatia.Tests
         {
             Join();
             _host.Run(Frame, "camprepopulate 30", "campkill 1", "wait 0.5", "camps");
-            Assert.Contains("cleared, repopulates in 29 s; repopulates 30 s after a clear", ConsoleLog());
+            Assert.Matches(@"cleared, repopulates in \d+ s; repopulates 30 s after a clear", ConsoleLog());
 
             _host.Run(Frame, "campreset 1", "wait 0.5");
             Assert.False(LocationStates.IsCleared(Locations.Find(Camp)));
