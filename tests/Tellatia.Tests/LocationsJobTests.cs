@@ -97,7 +97,9 @@ namespace Tellatia.Tests
             Vector3 at = SystemLayout.ToAbsolute(NebulaChunks.GridFor(player.Identity.ScopeKey), player.transform.position);
             Assert.InRange(Vector2.Distance(new Vector2(at.x, at.z), camp), 0f, 100f);
 
-            _host.Run(Frame, "teleport 640 -3 150", "wait 2");
+            // Strolling guards look round: one of them soon has the player in its cone.
+            _host.Run(Frame, "teleport 640 -3 150");
+            for (var i = 0; i < 20 && !player.IsIncapacitated; i++) _host.Run(Frame, "wait 0.5");
             Assert.True(player.IsIncapacitated);
         }
 
