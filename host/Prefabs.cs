@@ -63,8 +63,8 @@ namespace Tellatia.Host
             return go.GetComponent<T>();
         }
 
-        static ItemContainer.Compartment Compartment(string name, string noun, float volume, bool bound = false) =>
-            new ItemContainer.Compartment { Name = name, Noun = noun, Volume = volume, Bound = bound };
+        static ItemContainer.Compartment Compartment(string name, string noun, float volume, bool bound = false, float data = 50f) =>
+            new ItemContainer.Compartment { Name = name, Noun = noun, Volume = volume, Bound = bound, DataStorage = data };
 
         /// <summary>A pawn: the player and the scavenger share it.</summary>
         static GameObject Player(string name, out PlayerController controller)
@@ -79,7 +79,7 @@ namespace Tellatia.Host
             go.AddComponent<ItemContainer>().Compartments = new[]
             {
                 Compartment(ItemContainer.InventoryName, "inventory", 0.5f),
-                Compartment(ItemContainer.GearName, "gear slots", 0.5f),
+                Compartment(ItemContainer.GearName, "gear slots", 0.5f, data: 0f),   // gear holds things worn, no data
                 Compartment(ItemContainer.FabricatorInputName, "Fabricator input", 0f, true),
                 Compartment(ItemContainer.FabricatorDataName, "Fabricator data", 0f, true),
                 Compartment(ItemContainer.FabricatorOutputName, "Fabricator output", 0f, true),
