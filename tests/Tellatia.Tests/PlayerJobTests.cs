@@ -44,6 +44,15 @@ namespace Tellatia.Tests
             return buddy;
         }
 
+        /// <summary>Turns the view onto the target's chest with the mouse (0.08 degrees a count).</summary>
+        void AimAt(PlayerController player, PlayerController target)
+        {
+            Vector3 to = target.transform.position + Vector3.up - player.EyePosition;
+            float yaw = Mathf.DeltaAngle(player.transform.eulerAngles.y, Mathf.Atan2(to.x, to.z) * Mathf.Rad2Deg);
+            float pitch = -Mathf.Atan2(to.y, new Vector2(to.x, to.z).magnitude) * Mathf.Rad2Deg - player.ViewPitch;
+            Run(FormattableString.Invariant($"look {yaw / 0.08f} {-pitch / 0.08f}"), "wait 0.05");
+        }
+
         [Fact]
         public void Walking_sprinting_jumping_and_looking_move_the_pawn_and_its_camera()
         {
@@ -135,6 +144,24 @@ namespace Tellatia.Tests
             Assert.True(buddy.IsDown.Value);
             Assert.Equal(0f, buddy.Health.Value);
             Assert.Equal(1, player.Kills.Value);
+        }
+
+        [Fact]
+        public void Shots_fell_a_scavenger_of_the_camp_with_the_kill_credited()
+        {
+            var player = Join();
+            Run("gotocamp 1", "wait 0.5", "teleport 640 0 215", "wait 1.5");   // out of the guards' sight, past their spawn protection
+            var scav = Scavenger.All[0].Pawn;
+            for (var i = 0; i < 8 && !scav.IsDead.Value; i++)
+            {
+                AimAt(player, scav);
+                Run("key Player/Attack", "wait 0.15");
+            }
+            Assert.True(scav.IsDead.Value);
+            Assert.False(scav.IsDown.Value);
+            Assert.Equal(1, player.Kills.Value);
+            Run("camps", "wait 0.2");
+            Assert.Contains("2 of 3 standing", string.Join("\n", UnityEngine.Object.FindAnyObjectByType<QFSW.QC.QuantumConsole>().Log));
         }
 
         [Fact]

@@ -114,7 +114,13 @@ namespace UnityEngine
         public Vector3 center;
         public Vector3 size = Vector3.one;
 
-        internal override Bounds WorldBounds(Matrix4x4 m) => Geometry.BoundsOf(Geometry.BoxCorners(m, center, size * 0.5f));
+        // The centre carried over, and the half size along each world axis summed from the matrix's absolute columns.
+        internal override Bounds WorldBounds(Matrix4x4 m)
+        {
+            Vector3 h = size * 0.5f, e = default;
+            for (int i = 0; i < 3; i++) e[i] = Mathf.Abs(m[i, 0]) * h.x + Mathf.Abs(m[i, 1]) * h.y + Mathf.Abs(m[i, 2]) * h.z;
+            return new Bounds(m.MultiplyPoint3x4(center), 2f * e);
+        }
         internal override bool Contains(Matrix4x4 m, Vector3 p)
         {
             Vector3 l = m.inverse.MultiplyPoint3x4(p) - center, h = size * 0.5f;

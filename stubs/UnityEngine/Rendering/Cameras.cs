@@ -54,11 +54,17 @@ namespace UnityEngine
         public int pixelWidth => targetTexture != null ? targetTexture.width : Screen.width;
         public int pixelHeight => targetTexture != null ? targetTexture.height : Screen.height;
 
+        // Every camera made, in order, so that `main` need not look through every object.
+        static readonly List<Camera> s_Cameras = new List<Camera>();
+        protected Camera() { s_Cameras.Add(this); }
+
         public static Camera main
         {
             get
             {
-                foreach (Camera c in Registry.Find<Camera>(false, false)) if (c.enabled && c.CompareTag("MainCamera")) return c;
+                s_Cameras.RemoveAll(c => c.m_Destroyed);
+                foreach (Camera c in s_Cameras)
+                    if (!c.gameObject.IsAsset && c.gameObject.activeInHierarchy && c.enabled && c.CompareTag("MainCamera")) return c;
                 return null;
             }
         }
