@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Nebula;
 using Nebula.World;
 using Tellatia.Economy;
@@ -39,7 +40,7 @@ namespace Tellatia.Tests
         /// <summary>What the dev console printed.</summary>
         static string ConsoleLog() => string.Join("\n", UnityEngine.Object.FindAnyObjectByType<QFSW.QC.QuantumConsole>()?.Log ?? Array.Empty<string>());
 
-        static List<Scavenger> Guards() => Scavenger.All.Where(s => s.CampId.Value == Camp && !s.IsDead).ToList();
+        static List<Scavenger> Guards(string camp = Camp) => Scavenger.All.Where(s => s.CampId.Value == camp && !s.IsDead).ToList();
 
         [Fact]
         public void The_placed_camp_is_built_and_kept_manned_with_its_cache_locked()
@@ -56,25 +57,35 @@ namespace Tellatia.Tests
         }
 
         [Fact]
-        public void Clearing_the_camp_pays_the_accepted_contract_opens_the_cache_and_drops_loot()
+        public void Clearing_a_contracted_camp_pays_the_contract_opens_its_cache_and_drops_loot()
         {
-            // Every board offers the camp in its first slot.
+            // Every board offers camps in its first slots; the first may be a generated one, far off.
             ContractCatalog.Default.ClearCampShare = 1f;
             var player = Join();
             _host.Run(Frame, "teleport 118 0 128", "jobboard", "wait 0.5", "contractaccept 1", "wait 0.5");
             var contract = player.Contracts.Active.Single();
             Assert.Equal(ContractKind.ClearCamp, contract.Kind);
 
-            _host.Run(Frame, "campkill 1", "wait 1");
+            _host.Run(Frame, "gotocamp " + contract.Target, "wait 5", "campkill " + contract.Target, "wait 1");
 
-            Assert.Empty(Guards());
-            Assert.True(LocationStates.IsCleared(Locations.Find(Camp)));
+            Assert.Empty(Guards(contract.Target));
+            Assert.True(LocationStates.IsCleared(Locations.Find(contract.Target)));
             Assert.Equal(contract.RewardCredits, player.GetComponent<PlayerWallet>().Credits);
             Assert.Empty(player.Contracts.Active);
-            var cache = ScavCache.Of(Camp, "cache");
+            var cache = ScavCache.Of(contract.Target, "cache");
             Assert.True(cache.IsOpen);
             Assert.False(cache.Contents.IsEmpty);
             Assert.Equal(3, ItemPouch.All.Count);
+        }
+
+        [Fact]
+        public void Settlement_rules_place_camps_with_named_landing_zones_and_the_nearest_is_manned()
+        {
+            Join();
+            _host.Run(Frame, "settlements 1000");
+            var line = Regex.Match(ConsoleLog(), @"1\. (gen:\S+)  scav-camp \(ScavCamp\)  \d+ m, bearing \d+  at -?\d+, -?\d+, landing zone [A-Z]\w+ [A-Z]\w+: 3 of 3 standing");
+            Assert.True(line.Success, ConsoleLog());
+            Assert.Equal(3, Guards(line.Groups[1].Value).Count);
         }
 
         [Fact]
