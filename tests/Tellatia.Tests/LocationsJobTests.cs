@@ -37,6 +37,12 @@ namespace Tellatia.Tests
             return NebulaBootstrap.Instance.Client.LocalPlayer.GetComponent<PlayerController>();
         }
 
+        /// <summary>Game time runs on until the condition holds (at most ten seconds of it).</summary>
+        void WaitFor(Func<bool> done)
+        {
+            for (var i = 0; i < 20 && !done(); i++) _host.Run(Frame, "wait 0.5");
+        }
+
         /// <summary>What the dev console printed.</summary>
         static string ConsoleLog() => string.Join("\n", UnityEngine.Object.FindAnyObjectByType<QFSW.QC.QuantumConsole>()?.Log ?? Array.Empty<string>());
 
@@ -66,7 +72,10 @@ namespace Tellatia.Tests
             var contract = player.Contracts.Active.Single();
             Assert.Equal(ContractKind.ClearCamp, contract.Kind);
 
-            _host.Run(Frame, "gotocamp " + contract.Target, "wait 5", "campkill " + contract.Target, "wait 1");
+            _host.Run(Frame, "gotocamp " + contract.Target);
+            WaitFor(() => Guards(contract.Target).Count == 3);
+            // Past the guards' spawn protection.
+            _host.Run(Frame, "wait 2", "campkill " + contract.Target, "wait 1");
 
             Assert.Empty(Guards(contract.Target));
             Assert.True(LocationStates.IsCleared(Locations.Find(contract.Target)));
@@ -110,7 +119,7 @@ namespace Tellatia.Tests
 
             // Strolling guards look round: one of them soon has the player in its cone.
             _host.Run(Frame, "teleport 640 -3 150");
-            for (var i = 0; i < 20 && !player.IsIncapacitated; i++) _host.Run(Frame, "wait 0.5");
+            WaitFor(() => player.IsIncapacitated);
             Assert.True(player.IsIncapacitated);
         }
 
