@@ -159,8 +159,9 @@ namespace Tellatia.Host
             return go;
         }
 
-        /// <summary>A ship: hull collider, pilot seat, ramp, controls, engine sounds, landing gear, a hold and the
-        /// cargo rack shown once fitted.</summary>
+        /// <summary>A ship: a hollow hull (deck, roof, side and front walls; the ramp closes the back) whose origin
+        /// stands GearClearance above the ground with the belly BellyClearance below it, a pilot seat at the front of
+        /// the deck, controls, engine sounds, landing gear, a hold and the cargo rack shown once fitted.</summary>
         static GameObject Ship(string name, ShipKind kind, Vector3 hull, Vector3Int hold)
         {
             var go = EngineLoop.CreatePrefab(name);
@@ -169,19 +170,28 @@ namespace Tellatia.Host
             go.AddComponent<Container>();
             go.AddComponent<Rigidbody>();
             go.AddComponent<PersistentEntity>();
-            Box<BoxCollider>(go, hull, new Vector3(0f, hull.y / 2f, 0f));
+            const float belly = 2f, skin = 0.2f;
+            float middle = hull.y / 2f - belly, deck = -belly + skin;
+            void Panel(string part, Vector3 size, Vector3 center) => Box<BoxCollider>(Child(go, part, center), size);
+            Panel("Deck", new Vector3(hull.x, skin, hull.z), new Vector3(0f, -belly + skin / 2f, 0f));
+            Panel("Roof", new Vector3(hull.x, skin, hull.z), new Vector3(0f, hull.y - belly - skin / 2f, 0f));
+            Panel("Port wall", new Vector3(skin, hull.y, hull.z), new Vector3(-hull.x / 2f + skin / 2f, middle, 0f));
+            Panel("Starboard wall", new Vector3(skin, hull.y, hull.z), new Vector3(hull.x / 2f - skin / 2f, middle, 0f));
+            Panel("Bow", new Vector3(hull.x, hull.y, skin), new Vector3(0f, middle, hull.z / 2f - skin / 2f));
 
-            var seat = Child(go, "Pilot seat", new Vector3(0f, 1f, hull.z / 2f - 2f));
+            var seat = Child(go, "Pilot seat", new Vector3(0f, deck + 0.5f, hull.z / 2f - 2f));
             seat.AddComponent<BoxCollider>().size = new Vector3(0.8f, 1.2f, 0.8f);
-            seat.AddComponent<VattalusInteractable>();
+            seat.AddComponent<VattalusInteractable>().isSeat = true;
             var pilot = seat.AddComponent<ShipSeat>();
             pilot.IsPilotSeat = true;
-            pilot.CameraAnchor = Child(seat, "Camera anchor", new Vector3(0f, 0.7f, 0f)).transform;
-            pilot.ExitPoint = Child(seat, "Exit point", new Vector3(0f, 0f, -1.5f)).transform;
+            pilot.CameraAnchor = Child(seat, "Camera anchor", new Vector3(0f, 1.2f, 0f)).transform;
+            pilot.ExitPoint = Child(seat, "Exit point", new Vector3(0f, -0.5f, -1.5f)).transform;
 
-            var ramp = Child(go, "Ramp", new Vector3(0f, 0.5f, -hull.z / 2f));
-            ramp.AddComponent<BoxCollider>().size = new Vector3(2f, 0.2f, 2f);
-            ramp.AddComponent<VattalusInteractable>();
+            var ramp = Child(go, "Ramp", new Vector3(0f, middle, -hull.z / 2f + skin / 2f));
+            ramp.AddComponent<BoxCollider>().size = new Vector3(hull.x, hull.y, skin);
+            var door = ramp.AddComponent<VattalusInteractable>();
+            door.activateText = "Lower ramp";
+            door.deactivateText = "Raise ramp";
 
             var sounds = Child(go, "EngineSounds");
             VattalusEngineSoundController Sound(string n) => Child(sounds, n).AddComponent<VattalusEngineSoundController>();
@@ -189,7 +199,7 @@ namespace Tellatia.Host
             for (var i = 0; i < 3; i++) gear.Add(Child(go, "Landing gear " + i).AddComponent<VattalusInteractable>());
             Child(go, "Thruster").AddComponent<VattalusThrusterController>();
 
-            var grid = Child(go, "Hold", new Vector3(-hold.x / 2f, 0.2f, -hull.z / 4f)).AddComponent<CargoGrid>();
+            var grid = Child(go, "Hold", new Vector3(-hold.x / 2f, deck, -hull.z / 4f)).AddComponent<CargoGrid>();
             grid.Cells = hold;
             var rack = Child(go, ShipController.CargoRackName);
             rack.SetActive(false);
