@@ -258,7 +258,7 @@ namespace Tellatia.Host
         }
 
         /// <summary>Frontier Town, the starting settlement: the vendor, the job board, the Fabricator, the crate
-        /// dispenser with a button per size, a cargo grid on the ground, four public pads with their call buttons,
+        /// dispenser with a button per size, a cargo grid on the ground, four public pads with their call buttons, a parking pad,
         /// spawn points and its landing zone (no marker), on flat streets at y 0.</summary>
         static GameObject FrontierTown()
         {
@@ -317,6 +317,11 @@ namespace Tellatia.Host
                 Box<BoxCollider>(terminal, new Vector3(0.8f, 1.1f, 0.8f));
                 terminal.AddComponent<ShipPadButton>().Pad = pad;
             }
+
+            // A parking pad with no call button, where the ship director parks an unowned ship at start.
+            var parking = Child(go, "Pad 5", new Vector3(-70f, 0f, 0f)).AddComponent<ShipPad>();
+            parking.PadId = "5";
+            parking.ParkShipOnStart = true;
 
             Child(go, "Spawn A", new Vector3(3f, 0f, 3f)).AddComponent<SpawnPoint>();
             Child(go, "Spawn B", new Vector3(-3f, 0f, 3f)).AddComponent<SpawnPoint>();
