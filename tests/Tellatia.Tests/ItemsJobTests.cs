@@ -42,16 +42,20 @@ namespace Tellatia.Tests
         void Hold(string button, float seconds = 1.2f) => Run($"press {button}", $"wait {seconds}", $"release {button}", "wait 0.3");
 
         [Fact]
-        public void The_vendor_screen_sells_the_inventory_ore_for_credits()
+        public void The_vendor_screen_sells_one_of_the_inventory_ore_and_then_all_the_rest_for_credits()
         {
             var player = Join();
             Run("give iron_ore 5", AtVendor);
             Use(90);
+            Run("click vendor-sale-one");
             Hold("vendor-sell");
+            Assert.Equal(10, player.Wallet.Credits);
+            Assert.Equal(4, player.Inventory.Count(ItemIds.IronOre));
+            Hold("vendor-sources/CapsButton[0]");   // the inventory's "Sell all"
             Run("show vendor-toasts");
             Assert.Equal(50, player.Wallet.Credits);
             Assert.Equal(0, player.Inventory.Count(ItemIds.IronOre));
-            Assert.Contains("5 items for 50 credits.", _out.ToString());
+            Assert.Contains("4 items for 40 credits.", _out.ToString());
         }
 
         [Fact]
@@ -170,15 +174,17 @@ namespace Tellatia.Tests
         }
 
         [Fact]
-        public void The_inventory_page_equips_gear_and_takes_all_back_from_a_dropped_pouch()
+        public void The_inventory_page_equips_gear_and_takes_all_back_from_a_dropped_pouch_picked_among_its_side_tabs()
         {
             var player = Join();
-            Run("give small_backpack 1", "give iron_ore 4", "wait 0.3", "key Tab", "wait 0.3", "click tabscreen-tabs/Button[1]",
+            Run("give small_backpack 1", "give iron_ore 4", "crate 1", "wait 0.5", "key Tab", "wait 0.3", "click tabscreen-tabs/Button[1]",
                 "wait 0.3", "click inv-left/ItemRow[1]", "click inv-details-place", "wait 0.5");
             Assert.Equal(1, player.Gear.Count("small_backpack"));
             Assert.Equal(750000, player.Inventory.VolumeCapacity);   // 0.25 m³ more
 
-            Run("move inv-left/ItemRow[0]", "key G", "wait 0.5", "click inv-take-all", "wait 0.5");
+            Run("move inv-left/ItemRow[0]", "key G", "wait 0.5", "show inv-right");
+            Assert.Contains("\"1 SSU CRATE\"", _out.ToString());   // the crate stays on the right until the pouch's tab is picked
+            Run("click inv-right-tabs/CapsLabel[1]", "wait 0.3", "click inv-take-all", "wait 0.5");
             Assert.Equal(4, player.Inventory.Count(ItemIds.IronOre));
             Assert.Null(UnityEngine.Object.FindAnyObjectByType<ItemPouch>());
         }
@@ -232,6 +238,23 @@ namespace Tellatia.Tests
             var payees = ContractRules.Payees(new[] { "a", "b", "a" }, new PlayerKey("c"));
             Assert.Equal(3, payees.Count);
             Assert.Equal(34, ContractRules.Share(100, payees.Count));
+        }
+
+        [Fact]
+        public void A_loot_roll_repeats_for_its_seed_merges_ids_and_stops_a_table_that_holds_itself()
+        {
+            EngineLoop.RunStartupHooks(RuntimeInitializeLoadType.SubsystemRegistration);
+            var cache = Resources.Load<LootTable>("Loot/ScavCache");   // 2 or 3 picks of iron ore 5-10, boards 1-2, cells 1-2
+            string Rolled(ulong seed) => string.Join(",", cache.Roll(seed).Select(a => a.ItemId + " " + a.Quantity));
+            Assert.Equal(Rolled(7), Rolled(7));
+            var roll = cache.Roll(7);
+            Assert.Equal(roll.Count, roll.Select(a => a.ItemId).Distinct().Count());
+            Assert.InRange(roll.Sum(a => (long)a.Quantity), 2, 30);
+
+            var loop = ScriptableObject.CreateInstance<LootTable>();
+            loop.Entries.Add(new LootTable.Entry { Table = loop, Min = 2, Max = 2 });
+            loop.Extras.Add(new LootTable.Entry { Item = ItemCatalog.Default.Find(ItemIds.IronOre) });
+            Assert.Equal(255u, Assert.Single(loop.Roll(1)).Quantity);   // two rolls a level, eight levels deep
         }
     }
 }
