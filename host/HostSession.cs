@@ -132,7 +132,8 @@ namespace Tellatia.Host
             }
             if (Enum.TryParse(name == "Enter" ? "Return" : name, true, out KeyCode code))
             {
-                foreach (var panel in Panels()) panel.PressKey(code);
+                // In the frame the input system sees the press, as Unity's UI gets it.
+                EngineLoop.Post(() => { foreach (var panel in Panels()) panel.PressKey(code); });
                 known = true;
             }
             if (!known) _out.WriteLine($"unknown key {name}");

@@ -23,8 +23,9 @@ namespace UnityEngine
 
         static readonly System.Collections.Concurrent.ConcurrentQueue<Action> s_Posted = new System.Collections.Concurrent.ConcurrentQueue<Action>();
 
-        // Work finished on another thread (web requests) is handed to the frame loop's thread through this.
-        internal static void Post(Action action) => s_Posted.Enqueue(action);
+        /// <summary>Runs `action` on the frame loop's thread in the next frame, before Update (work finished on
+        /// another thread, such as web requests; the host's key events, which Unity's UI gets in the same frame).</summary>
+        public static void Post(Action action) => s_Posted.Enqueue(action);
 
         /// <summary>
         /// Runs every static method marked [RuntimeInitializeOnLoadMethod(type)] in the loaded assemblies
@@ -167,7 +168,13 @@ namespace UnityEngine
         /// <summary>Names a layer, as the project's layer settings do (LayerMask.NameToLayer finds it).</summary>
         public static void SetLayerName(int layer, string name) => LayerMask.SetName(layer, name);
 
-        /// <summary>Makes `asset` (a prefab or any object made in code) what Resources.Load(path) returns.</summary>
-        public static void AddResource(string path, Object asset) => Resources.s_Added[Resources.Normalize(path)] = asset;
+        /// <summary>Makes `asset` (a prefab or any object made in code) what Resources.Load(path) returns. Assets loaded
+        /// when it was asked for and missing (data read ahead of the scene) are read again, so their references resolve.</summary>
+        public static void AddResource(string path, Object asset)
+        {
+            path = Resources.Normalize(path);
+            Resources.s_Added[path] = asset;
+            if (Resources.s_Missed.Remove(path)) Resources.s_Cache.Clear();
+        }
     }
 }

@@ -23,9 +23,11 @@ namespace UnityEngine
     public static class Resources
     {
         internal static readonly Dictionary<string, Object> s_Added = new Dictionary<string, Object>();
-        static readonly Dictionary<(string, Type), Object> s_Cache = new Dictionary<(string, Type), Object>();
+        internal static readonly Dictionary<(string, Type), Object> s_Cache = new Dictionary<(string, Type), Object>();
+        // Paths asked for and not found, so adding one of them later reloads the assets that referred to it.
+        internal static readonly HashSet<string> s_Missed = new HashSet<string>();
 
-        internal static void Reset() { s_Added.Clear(); s_Cache.Clear(); }
+        internal static void Reset() { s_Added.Clear(); s_Cache.Clear(); s_Missed.Clear(); }
 
         internal static string Normalize(string path) => (path ?? "").Replace('\\', '/').Trim('/');
 
@@ -38,6 +40,7 @@ namespace UnityEngine
             foreach (var pair in s_Cache) if (pair.Key.Item1 == path && pair.Value != null && systemTypeInstance.IsInstanceOfType(pair.Value)) return pair.Value;
             Object loaded = FromFile(path, systemTypeInstance);
             if (loaded != null) s_Cache[(path, systemTypeInstance)] = loaded;
+            else s_Missed.Add(path);
             return loaded;
         }
 
