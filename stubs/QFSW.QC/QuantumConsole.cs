@@ -31,6 +31,15 @@ namespace QFSW.QC
         /// <summary>The lines printed so far, oldest first.</summary>
         public IReadOnlyList<string> Log => _log ?? (IReadOnlyList<string>)Array.Empty<string>();
 
+        /// <summary>The back-quote key shows or hides the console.</summary>
+        private void Update()
+        {
+            var keyboard = UnityEngine.InputSystem.Keyboard.current;
+            if (keyboard == null || !keyboard[UnityEngine.InputSystem.Key.Backquote].wasPressedThisFrame) return;
+            if (_active) Deactivate();
+            else Activate();
+        }
+
         public void Activate()
         {
             _active = true;
