@@ -1,0 +1,340 @@
+using System;
+using System.IO;
+using System.Linq;
+using Nebula;
+using QFSW.QC;
+using Tellatia.Host;
+using Tellatia.UI;
+using UnityEngine;
+using UnityEngine.UIElements;
+using Xunit;
+using Object = UnityEngine.Object;
+
+namespace Tellatia.Tests
+{
+    /// <summary>The HUD, the tab screen, the dev console, chat and the join screen, as a guest joined through the host
+    /// sees them.</summary>
+    [Collection("Engine")]
+    public sealed class HudJobTests : IDisposable
+    {
+        HostSession _host;
+
+        public void Dispose()
+        {
+            EngineLoop.Reset();
+            NebulaRuntime.Reset();
+            CommandLine.Set(null);
+        }
+
+        /// <summary>Opens the game and joins as a guest.</summary>
+        HostSession Join(params string[] lines)
+        {
+            SceneBuilder.OpenGame(new[] { "-tellatia-economy", "memory" });
+            _host = new HostSession(new StringWriter());
+            Run("wait 0.5", "click join-guest", "wait 2");
+            Run(lines);
+            return _host;
+        }
+
+        void Run(params string[] lines) => _host.Run(1f / 60, lines);
+
+        static PlayerController Pawn => NebulaBootstrap.Instance.Client.LocalPlayer.GetComponent<PlayerController>();
+
+        static T Q<T>(string name) where T : VisualElement =>
+            Object.FindObjectsByType<UIDocument>(FindObjectsSortMode.None)
+                .Select(d => d.rootVisualElement.Q<T>(name)).FirstOrDefault(e => e != null);
+
+        static string Text(string name) => Q<TextElement>(name).text;
+
+        static bool Hidden(string name) => Q<VisualElement>(name).ClassListContains("hv-motion-hidden");
+
+        static string Texts(string name) =>
+            string.Join("|", Q<VisualElement>(name).Query<TextElement>().ToList().Select(t => t.text));
+
+        static T Find<T>() where T : Object => Object.FindAnyObjectByType<T>();
+
+        // ---- HUD ----
+
+        [Fact]
+        public void Vitals_show_full_health_and_the_held_tool()
+        {
+            Join();
+            Assert.True(Find<Hud>().Shown);
+            Assert.Equal("100", Text("hud-health-value"));
+            Assert.Equal("WEAPON", Text("hud-tool"));
+        }
+
+        [Fact]
+        public void Death_card_names_the_killer_and_counts_down_to_the_respawn()
+        {
+            Join("killme", "wait 0.5");
+            Assert.False(Hidden("hud-death"));
+            Assert.Equal("YOU DIED", Texts("hud-death-header"));
+            Assert.Equal("Killed by Guest", Text("hud-death-killer"));
+            Assert.Equal("RESPAWN IN", Text("hud-death-caption"));
+        }
+
+        [Fact]
+        public void Prompt_names_the_use_of_what_the_player_looks_at()
+        {
+            Join("gotofabricator", "wait 0.5");
+            Assert.Equal("USE FABRICATOR", Q<InputHint>("hud-prompt").label.ToUpperInvariant());
+            Assert.True(Q<Reticle>("hud-reticle").interactable);
+        }
+
+        [Fact]
+        public void Pickup_feed_shows_what_arrived()
+        {
+            Join("give iron_ore 5", "wait 0.3");
+            Assert.Equal("+5|Iron ore", Texts("hud-pickups"));
+        }
+
+        [Fact]
+        public void A_refused_item_use_is_toasted()
+        {
+            Join("equip iron_ore", "wait 0.3");
+            Assert.Contains("CAN'T DO THAT", Texts("hud-toasts"));
+        }
+
+        [Fact]
+        public void Compass_points_at_the_own_ship_once_away_from_it()
+        {
+            Join("warp 151 0.2 169.4", "wait 1");
+            Pawn.RequestPressPadButton("1");
+            Run("wait 2", "warp 128 0 60", "wait 1.5");
+            Assert.True(Q<Compass>("hud-compass").TryGetMarker(Hud.ShipMarker, out _));
+        }
+
+        [Fact]
+        public void Contract_tracker_lists_an_accepted_contract_and_marks_its_pad_on_the_compass()
+        {
+            Join("warp 117.5 0 128", "wait 0.5", "jobboard", "wait 1", "contractaccept 1", "wait 1");
+            var contract = Pawn.Contracts.Active.Single();
+            Assert.Contains(ContractObjectives.Title(contract), Texts("hud-contracts"));
+            Assert.True(Q<Compass>("hud-compass").TryGetMarker(Hud.WorldMarkerPrefix + "contract:" + contract.Id, out _));
+        }
+
+        [Fact]
+        public void Claim_banner_names_the_claim_entered()
+        {
+            // The town is entered while the join screen is still up; a beacon placed outside it is the next claim.
+            Join("give claim_beacon 1", "warp 400 0 400", "wait 1", "look 0 -400", "wait 0.3", "beaconhere", "wait 0.6");
+            Assert.Equal("GUEST'S OUTPOST", Text("hud-claim-banner-title").ToUpperInvariant());
+        }
+
+        // ---- tab screen ----
+
+        [Fact]
+        public void Tab_opens_the_remembered_tab_E_switches_and_Tab_closes()
+        {
+            Join("key Tab", "wait 0.2");
+            var screen = Find<TabScreen>();
+            Assert.True(screen.IsOpen);
+            Assert.Equal(TabScreen.MapTab, screen.SelectedTab);
+            Run("key E", "wait 0.2", "key Tab", "wait 0.2");
+            Assert.False(screen.IsOpen);
+            Run("key Tab", "wait 0.2");
+            Assert.Equal(TabScreen.InventoryTab, screen.SelectedTab);
+            Assert.Equal(TabScreen.InventoryTab, PlayerPrefs.GetInt(TabScreen.PrefLastTab));
+        }
+
+        [Fact]
+        public void Wallet_tab_shows_the_credits()
+        {
+            Join("givecredits 250", "wait 0.3", "key Tab", "wait 0.5");
+            Assert.Equal("250 CREDITS", Text("inv-credits").ToUpperInvariant());
+        }
+
+        [Fact]
+        public void Inventory_tab_lists_what_the_player_carries()
+        {
+            Join("give iron_ore 5", "wait 0.3", "key Tab", "wait 0.3", "click tabscreen-tabs/Button[1]", "wait 0.3");
+            Assert.Contains("Iron ore|RESOURCE|5|50 L", Texts("inv-left"));
+        }
+
+        [Fact]
+        public void Crafting_tab_lists_a_bought_blueprint_and_shows_its_recipe()
+        {
+            Join("givecredits 500", "warp 138.5 0 128", "wait 0.5", "vendorbuy blueprint_copper_wire", "wait 1",
+                "key Tab", "wait 0.3", "click tabscreen-tabs/Button[3]", "wait 0.3", "click craft-blueprints/ItemRow[0]", "wait 0.3");
+            Assert.Equal("1", Text("craft-blueprints-count"));
+            Assert.False(Hidden("craft-recipe"));
+            Assert.Equal("COPPER WIRE", Text("craft-recipe-title").ToUpperInvariant());
+        }
+
+        [Fact]
+        public void Crew_tab_says_how_to_invite_while_alone()
+        {
+            Join("key Tab", "wait 0.3", "click tabscreen-tabs/Button[4]", "wait 0.3");
+            Assert.Equal("0/4", Text("crew-count"));
+            Assert.False(Hidden("crew-empty"));
+        }
+
+        [Fact]
+        public void Quit_dialog_asks_then_quits()
+        {
+            Join("key Tab", "wait 0.3", "click tabscreen-quit", "wait 0.3");
+            Assert.True(Find<TabScreen>().IsQuitDialogOpen);
+            Run("click tabscreen-quit-confirm");
+            Assert.True(EngineLoop.QuitRequested);
+        }
+
+        // ---- dev console ----
+
+        [Fact]
+        public void Console_opens_over_the_game_and_help_lists_the_commands()
+        {
+            Join("key Backquote", "wait 0.2");
+            Assert.True(DevConsole.IsOpen);
+            Assert.False(Find<Hud>().Shown);
+            Run("help");
+            var help = Find<QuantumConsole>().Log.Last();
+            Assert.Contains("whoami", help);
+            Run("key Backquote", "wait 0.2");
+            Assert.False(DevConsole.IsOpen);
+            Assert.True(Find<Hud>().Shown);
+        }
+
+        // ---- chat ----
+
+        [Fact]
+        public void Chat_refuses_a_sixth_line_sent_at_once()
+        {
+            Join();
+            for (int i = 1; i <= 6; i++) Run("key Enter", "wait 0.05", "type line " + i, "key Enter", "wait 0.05");
+            Run("wait 0.2");
+            var log = Texts("hud-chat-log");
+            Assert.Contains("line 5", log);
+            Assert.DoesNotContain("line 6", log);
+            Assert.EndsWith("You're sending messages too fast. Wait a moment, then try again.", log);
+        }
+
+        [Theory]
+        [InlineData(1.9f, false)]
+        [InlineData(2f, true)]
+        public void Chat_limiter_gives_back_one_line_every_two_seconds(float later, bool taken)
+        {
+            var limiter = new ChatRateLimiter();
+            for (int i = 0; i < ChatRateLimiter.Burst; i++) Assert.True(limiter.TryTake(10f));
+            Assert.Equal(taken, limiter.TryTake(10f + later));
+        }
+
+        [Fact]
+        public void One_menu_at_a_time_the_tab_screen_stays_shut_while_chat_holds_the_menu()
+        {
+            Join("key Enter", "wait 0.2", "key Tab", "wait 0.2");
+            Assert.IsType<ChatPanel>(GameMenu.Owner);
+            Assert.False(Find<TabScreen>().IsOpen);
+        }
+
+        [Fact]
+        public void Global_chat_reaches_the_log()
+        {
+            Join("key Enter", "wait 0.2", "type hello there", "key Enter", "wait 0.3");
+            Assert.Equal("Guest|hello there", Texts("hud-chat-log"));
+        }
+
+        // ---- join, sign-in, resume ----
+
+        [Fact]
+        public void Signing_in_is_refused_with_no_identity_provider()
+        {
+            SceneBuilder.OpenGame(new[] { "-tellatia-economy", "memory" });
+            _host = new HostSession(new StringWriter());
+            Run("wait 0.5", "click join-primary", "wait 0.5");
+            Assert.Equal(TellatiaAccount.Status.SignedOut, TellatiaAccount.State);
+            Assert.Equal("Sign-in isn't available right now. Try again later.", Text("join-message"));
+            Assert.Null(NebulaBootstrap.Instance.Client.LocalPlayer);
+        }
+
+        [Fact]
+        public void A_launcher_sign_in_token_is_refused_by_the_gateway()
+        {
+            // Readable but unsigned: the gateway has no identity provider to check it with.
+            var claims = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("{\"sub\":\"user_test\",\"exp\":4102444800,\"name\":\"Tester\"}"))
+                .TrimEnd('=').Replace('+', '-').Replace('/', '_');
+            SceneBuilder.OpenGame(new[] { "-tellatia-economy", "memory", "-nebula-auth-token", "eyJhbGciOiJub25lIn0." + claims + ".unsigned" });
+            _host = new HostSession(new StringWriter());
+            Run("wait 0.5", "click join-primary", "wait 1");
+            Assert.Equal("JOIN", Q<CapsButton>("join-primary").text.ToUpperInvariant());
+            Assert.Equal("The server couldn't check your sign-in. Try again in a moment.", Text("join-message"));
+            Assert.Null(NebulaBootstrap.Instance.Client.LocalPlayer);
+        }
+
+        [Theory]
+        [InlineData("join rejected: token has expired", JoinScreen.Problem.SignInExpired)]
+        [InlineData("join rejected: bad token audience", JoinScreen.Problem.SignInRejected)]
+        [InlineData("join rejected: world full", JoinScreen.Problem.Refused)]
+        [InlineData("Could not reach 127.0.0.1", JoinScreen.Problem.Unreachable)]
+        [InlineData("something new", JoinScreen.Problem.Other)]
+        public void Join_failures_are_told_apart(string error, JoinScreen.Problem problem) =>
+            Assert.Equal(problem, JoinScreen.Classify(error));
+
+        [Fact]
+        public void A_guest_who_relogs_resumes_where_they_logged_out()
+        {
+            Join("warp 200 0 140", "wait 1");
+            var left = Pawn.transform.position;
+            NebulaBootstrap.Instance.Client.Disconnect();
+            Run("wait 1", "click join-guest", "wait 2");
+            Assert.True(Vector3.Distance(left, Pawn.transform.position) < 0.5f);
+        }
+
+        public static TheoryData<ResumePlace, ShipLocation, string> Refusals => new TheoryData<ResumePlace, ShipLocation, string>
+        {
+            { new ResumePlace { Scope = SystemLayout.PlanetKey, Dead = true }, default, "they logged out dead" },
+            { new ResumePlace { Scope = "planet/9/9" }, default, "'planet/9/9' is not a place in this system" },
+            { new ResumePlace { Scope = SystemLayout.PlanetKey, ShipKey = "ship:a" }, new ShipLocation(ShipWhereabouts.Stored), "the ship ship:a was stored" },
+            { new ResumePlace { Scope = SystemLayout.PlanetKey, ShipKey = "ship:a" },
+              new ShipLocation(ShipWhereabouts.Parked, SystemLayout.PlanetKey, new Vector3(4, 0, 0), true), "the ship ship:a moved 4.0 m" },
+        };
+
+        [Theory]
+        [MemberData(nameof(Refusals))]
+        public void Resume_sends_to_town_when_the_saved_place_no_longer_holds(ResumePlace place, ShipLocation ship, string reason)
+        {
+            var plan = ResumeRules.Decide(place, ship, scope => scope == SystemLayout.PlanetKey);
+            Assert.True(plan.IsTown);
+            Assert.Equal(reason, plan.Reason);
+        }
+
+        [Theory]
+        [InlineData(true, false, false, 0f, 0f, false)]   // no floor under the spot
+        [InlineData(true, true, true, 0f, 0f, false)]     // something in the way
+        [InlineData(true, false, true, 0f, 31f, false)]   // a drop of 31 m
+        [InlineData(false, false, false, 0f, 7f, false)]  // 3 m under the terrain (at 10)
+        [InlineData(false, false, false, 0f, 8f, true)]   // 2 m under it: lifted to the surface
+        public void Resume_stands_only_on_a_standable_spot(bool colliders, bool blocked, bool floor, float floorY, float savedY, bool standable) =>
+            Assert.Equal(standable, ResumeRules.CheckSpot(colliders, blocked, floor, floorY, savedY, 10f, out _, out _));
+
+        // ---- the bot ----
+
+        [Fact]
+        public void A_bot_client_joins_by_itself_and_runs_its_script()
+        {
+            var output = Path.GetTempFileName();
+            SceneBuilder.OpenGame(new[] { "-tellatia-economy", "memory", "-nebula-bot", "-tellatia-bot", "idle", "-tellatia-bot-out", output });
+            _host = new HostSession(new StringWriter());
+            Run("wait 4");
+            var lines = File.ReadAllText(output);
+            File.Delete(output);
+            Assert.Contains("[bot] Guest spawned: scope 'planet/1/0'", lines);
+            Assert.Contains("in town True", lines);
+            Assert.Contains("[bot] script idle, pad 1\n[bot] script done", lines.Replace("\r", ""));
+            Assert.True(Pawn.Autopilot);
+            Assert.False(Find<Hud>().enabled);
+        }
+
+        [Theory]
+        [InlineData(new[] { "a", "b" }, new[] { "a", "b" }, "PASS")]
+        [InlineData(new[] { "a", "b" }, new[] { "a" }, "FAIL")]        // ran out of time
+        [InlineData(new[] { "a", "b" }, new[] { "b", "a" }, "FAIL")]   // out of order
+        [InlineData(new[] { "a" }, new[] { "a", "a" }, "FAIL")]        // a step twice
+        public void Smoke_verdict_passes_only_every_step_in_order(string[] steps, string[] passed, string verdict)
+        {
+            var report = new SmokeReport(steps);
+            foreach (var step in passed) report.Pass(step, 1f);
+            Assert.Equal("[smoke] RESULT " + verdict, report.Result());
+        }
+    }
+}
