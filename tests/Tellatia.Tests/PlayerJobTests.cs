@@ -45,9 +45,11 @@ namespace Tellatia.Tests
         }
 
         /// <summary>Turns the view onto the target's chest with the mouse (0.08 degrees a count).</summary>
-        void AimAt(PlayerController player, PlayerController target)
+        void AimAt(PlayerController player, PlayerController target) => AimAt(player, target.transform.position + Vector3.up);
+
+        void AimAt(PlayerController player, Vector3 point)
         {
-            Vector3 to = target.transform.position + Vector3.up - player.EyePosition;
+            Vector3 to = point - player.EyePosition;
             float yaw = Mathf.DeltaAngle(player.transform.eulerAngles.y, Mathf.Atan2(to.x, to.z) * Mathf.Rad2Deg);
             float pitch = -Mathf.Atan2(to.y, new Vector2(to.x, to.z).magnitude) * Mathf.Rad2Deg - player.ViewPitch;
             Run(FormattableString.Invariant($"look {yaw / 0.08f} {-pitch / 0.08f}"), "wait 0.05");
@@ -125,6 +127,45 @@ namespace Tellatia.Tests
             Assert.Equal(0UL, player.HeldCrateNetId.Value);
             Assert.Equal(0UL, crate.HolderNetId.Value);
             Assert.InRange(crate.transform.position.y, 0.9f, 1.1f);   // resting on the ground
+        }
+
+        [Fact]
+        public void The_mining_laser_held_on_a_node_puts_its_ore_in_the_inventory()
+        {
+            var player = Join();
+            var node = ResourceNodes.Near(player.transform.position, 150f)[0];
+            var grid = Nebula.World.NebulaChunks.GridFor(player.Identity.ScopeKey);
+            Vector3 stand = SystemLayout.ToAbsolute(grid, node.Root.position + (player.transform.position - node.Root.position).normalized * 4f);
+            Run(FormattableString.Invariant($"teleport {stand.x} {stand.y + 1f} {stand.z}"), "wait 0.5", "key Digit3", "wait 0.1");
+            AimAt(player, node.Root.position);
+            Run("hold leftButton 1.5", "wait 1.6");
+            Assert.InRange(player.Items.Primary.Count(node.ItemId), 1, node.Yield);
+            Assert.Equal(node.Yield - player.Items.Primary.Count(node.ItemId), node.Remaining);
+        }
+
+        [Fact]
+        public void A_claim_beacon_is_placed_on_open_ground_and_picked_up_again()
+        {
+            var player = Join();
+            Run("give claim_beacon 1", "teleport 128 0 300", "wait 1", "placebeacon", "look 0 -500", "wait 0.1", "key Player/Attack", "wait 1");
+            Assert.NotNull(UnityEngine.Object.FindAnyObjectByType<ClaimBeacon>());
+            Assert.Equal(0, player.Inventory.Count("claim_beacon"));
+            Run("key E", "wait 1");
+            Assert.Null(UnityEngine.Object.FindAnyObjectByType<ClaimBeacon>());
+            Assert.Equal(1, player.Inventory.Count("claim_beacon"));
+        }
+
+        [Fact]
+        public void The_build_tool_places_a_chosen_piece_in_the_own_claim_and_a_held_take_down_returns_it()
+        {
+            var player = Join();
+            Run("give claim_beacon 1", "buildkit", "teleport 128 0 300", "wait 1", "look 0 -500", "wait 0.1", "beaconhere", "wait 1",
+                "look 1125 100", "key Digit4", "wait 0.2", "key V", "wait 0.3", "click buildmenu-choose", "wait 0.3", "key Player/Attack", "wait 1");
+            Assert.Single(StructureSection.All[0].List);
+            Assert.Equal(0, player.Inventory.Count("piece_foundation"));
+            Run("hold X 1", "wait 1.2");
+            Assert.Empty(StructureSection.All[0].List);
+            Assert.Equal(1, player.Inventory.Count("piece_foundation"));
         }
 
         [Fact]
@@ -214,6 +255,45 @@ namespace Tellatia.Tests
             Assert.Equal(0, player.Items.Primary.Count(ItemIds.CopperOre));
             var pouch = UnityEngine.Object.FindAnyObjectByType<ItemPouch>();
             Assert.Equal(3, pouch.GetComponent<ItemContainer>().Primary.Count(ItemIds.CopperOre));
+        }
+
+        [Theory]
+        [InlineData(false, false, true, false, 3.5f, true)]   // the reach is inclusive
+        [InlineData(false, false, true, false, 3.6f, false)]
+        [InlineData(true, false, true, false, 1f, false)]     // the reviver is down itself
+        [InlineData(false, true, true, false, 1f, false)]     // or seated
+        [InlineData(false, false, false, false, 1f, false)]   // the target is up
+        [InlineData(false, false, true, true, 1f, false)]     // no reviving oneself
+        public void A_revive_needs_a_reviver_up_on_foot_within_reach_of_someone_else_who_is_down(
+            bool reviverDown, bool seated, bool targetDown, bool self, float distance, bool allowed) =>
+            Assert.Equal(allowed, DownedRules.CanRevive(reviverDown, seated, targetDown, self, distance));
+
+        [Theory]
+        [InlineData(50f, 4.9f, false, 50f)]   // not quiet long enough
+        [InlineData(50f, 5f, false, 52f)]     // 20 a second
+        [InlineData(99f, 9f, false, 100f)]    // never past the max
+        [InlineData(50f, 9f, true, 50f)]      // not while down
+        public void Health_regenerates_after_five_quiet_seconds_up_to_the_max(float health, float quiet, bool down, float after) =>
+            Assert.Equal(after, DownedRules.Regenerate(health, 100f, quiet, 0.1f, down), 3);
+
+        [Theory]
+        [InlineData(MultitoolMode.Build, true, true, false, false, false, MultitoolMode.Weapon)]   // the first-named key wins
+        [InlineData(MultitoolMode.Weapon, false, true, true, false, true, MultitoolMode.TractorBeam)]   // a mode key beats the cycle
+        [InlineData(MultitoolMode.MiningLaser, false, false, false, false, true, MultitoolMode.Build)]
+        [InlineData(MultitoolMode.Build, false, false, false, false, true, MultitoolMode.Weapon)]   // the cycle wraps
+        public void Tool_keys_resolve_toward_the_first_named_mode_and_the_cycle_wraps(MultitoolMode current, bool weapon,
+            bool tractor, bool mining, bool build, bool cycle, MultitoolMode chosen) =>
+            Assert.Equal(chosen, Multitool.Resolve(current, weapon, tractor, mining, build, cycle));
+
+        [Theory]
+        [InlineData(1f, 0, 2f)]      // held no nearer than 2 m
+        [InlineData(5f, 120, 5f)]
+        [InlineData(30f, 240, 8f)]   // nor further than 8 m
+        public void The_held_distance_goes_over_the_wire_in_a_byte_within_its_clamp(float metres, byte wire, float back)
+        {
+            Assert.Equal(wire, TractorBeam.EncodeDistance(metres));
+            Assert.Equal(back, TractorBeam.DecodeDistance(wire), 3);
+            Assert.Equal(8f, TractorBeam.DecodeDistance(255), 3);
         }
     }
 }
