@@ -88,7 +88,7 @@ namespace Tellatia.Host
 
                 var world = new GameObject("World");
                 world.SetActive(false);
-                world.AddComponent<SpacePlanets>();
+                world.AddComponent<SpacePlanets>().SphereMaterial = new Material((Shader)null) { name = "PlanetSphere" };
                 world.AddComponent<FarScatter>();
                 world.AddComponent<DistantGround>();
                 world.SetActive(true);
