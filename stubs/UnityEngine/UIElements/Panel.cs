@@ -251,6 +251,7 @@ namespace UnityEngine.UIElements
         /// </summary>
         public void Layout()
         {
+            m_Measured.Clear();
             var changed = new List<(VisualElement, Rect)>();
             Place(visualTree, new Rect(0, 0, size.x, size.y), changed);
             foreach (var (e, old) in changed)
@@ -289,7 +290,16 @@ namespace UnityEngine.UIElements
             }
         }
 
-        static float Measure(VisualElement e, float width)
+        // Heights measured in this layout pass, by element and width: a parent's measure already walked its children.
+        readonly Dictionary<(VisualElement, float), float> m_Measured = new Dictionary<(VisualElement, float), float>();
+
+        float Measure(VisualElement e, float width)
+        {
+            if (m_Measured.TryGetValue((e, width), out var measured)) return measured;
+            return m_Measured[(e, width)] = MeasureOnce(e, width);
+        }
+
+        float MeasureOnce(VisualElement e, float width)
         {
             var style = (ResolvedStyle)e.resolvedStyle;
             var fixedHeight = style.Length("height");
