@@ -59,6 +59,31 @@ namespace Tellatia.Tests
         }
 
         [Fact]
+        public void Pointed_at_the_economy_keeper_the_game_keeps_the_sale_there()
+        {
+            var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            var info = new System.Diagnostics.ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
+                { RedirectStandardOutput = true, UseShellExecute = false };
+            foreach (var a in new[] { Path.Combine(AppContext.BaseDirectory, "SpacetimeServer.dll"), port.ToString(), "--secret", "s", "--db", "t" })
+                info.ArgumentList.Add(a);
+            using var keeper = System.Diagnostics.Process.Start(info);
+            try
+            {
+                for (string line; (line = keeper.StandardOutput.ReadLine()) != null && !line.StartsWith("listening");) { }
+                _ = keeper.StandardOutput.ReadToEndAsync();
+                SceneBuilder.OpenGame(new[] { "-tellatia-economy-uri", $"http://127.0.0.1:{port}", "-tellatia-economy-db", "t", "-tellatia-economy-secret", "s" });
+                _host = new HostSession(_out);
+                Run("wait 2", "click join-guest", "wait 2", "give iron_ore 5", "wait 0.5", AtVendor, "wait 0.2", "vendorsell", "wait 1");
+                Assert.StartsWith("SpacetimeDB", EconomyService.Router.Description);
+                Assert.Equal(50, NebulaBootstrap.Instance.Client.LocalPlayer.GetComponent<PlayerController>().Wallet.Credits);
+            }
+            finally { keeper.Kill(); keeper.WaitForExit(); }
+        }
+
+        [Fact]
         public void The_vendor_screen_sells_a_crate_on_its_sell_pad_with_sell_all()
         {
             var player = Join();
