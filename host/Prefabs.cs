@@ -43,6 +43,8 @@ namespace Tellatia.Host
             EngineLoop.AddResource("Locations/FrontierTown", FrontierTown());
             EngineLoop.AddResource("Locations/ScavCamp", ScavCamp());
             EngineLoop.AddResource("Nodes/Rock", Rock());
+            EngineLoop.AddResource("Zones/Marker", ZoneMarker());
+            EngineLoop.AddResource("Zones/Beacon", ZoneBeacon());
             return set;
         }
 
@@ -230,13 +232,31 @@ namespace Tellatia.Host
             return go;
         }
 
-        /// <summary>A rock a resource node stands in: its model (a mesh the size of the rock) and a collider to mine.</summary>
+        /// <summary>A rock a resource node or a scattered boulder stands in: its model (a mesh the size of the rock, its
+        /// material) and its collider.</summary>
         static GameObject Rock()
         {
             var go = EngineLoop.CreatePrefab("Rock");
             go.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = "Rock", vertices = new[] { new Vector3(-0.8f, 0f, -0.8f), new Vector3(0.8f, 1.2f, 0.8f) } };
-            go.AddComponent<MeshRenderer>();
+            go.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = "Rock" };
             Box<BoxCollider>(go, new Vector3(1.6f, 1.2f, 1.6f), new Vector3(0f, 0.6f, 0f));
+            return go;
+        }
+
+        /// <summary>A landing zone's marker: a pad a ship lands on and a player walks on.</summary>
+        static GameObject ZoneMarker()
+        {
+            var go = EngineLoop.CreatePrefab("ZoneMarker");
+            Box<BoxCollider>(go, new Vector3(16f, 0.2f, 16f), new Vector3(0f, 0.1f, 0f));
+            go.AddComponent<MeshRenderer>();
+            return go;
+        }
+
+        /// <summary>A beacon post round a landing zone.</summary>
+        static GameObject ZoneBeacon()
+        {
+            var go = EngineLoop.CreatePrefab("ZoneBeacon");
+            go.AddComponent<MeshRenderer>();
             return go;
         }
 

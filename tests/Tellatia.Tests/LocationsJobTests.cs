@@ -137,5 +137,19 @@ namespace Tellatia.Tests
                 Assert.True(Vector2.Distance(new Vector2(at.x, at.z), town.Point) > town.Footprint.Radius);
             }
         }
+
+        [Fact]
+        public void Chunks_carry_collider_boulders_drawn_instanced_and_marked_landing_zones()
+        {
+            Join();
+            _host.Run(Frame, "scatter");
+            var built = Regex.Match(ConsoleLog(), @"(\d+) collider props, (\d+) props drawn instanced");
+            Assert.True(int.Parse(built.Groups[1].Value) > 0 && int.Parse(built.Groups[2].Value) > 0, ConsoleLog());
+
+            // A generated camp's zone gets the biome's marker to land on; the town's asks for none.
+            var zones = UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsSortMode.None).Where(t => t.name.StartsWith("landing zone ")).ToList();
+            Assert.Contains(zones, z => z.name.StartsWith("landing zone gen:") && z.Find("marker")?.GetComponentInChildren<Collider>() != null);
+            Assert.Null(zones.Single(z => z.name == "landing zone frontier-town").Find("marker"));
+        }
     }
 }
