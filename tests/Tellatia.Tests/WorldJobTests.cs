@@ -172,5 +172,118 @@ namespace Tellatia.Tests
             host.Run(Frame, "key M", "wait 0.2");
             Assert.False(nav.IsOpen);
         }
+
+        [Fact]
+        public void Holding_the_travel_key_in_orbit_descends_to_the_courses_landing_zone()
+        {
+            Start();
+            var ship = Board();
+            _host.Run(Frame, "travel tessera orbit", "wait 1", "course tessera 1", "wait 0.3", "hold B 2", "wait 5");
+            var zone = SystemLayout.FindZone(SystemLayout.Tessera, "1");
+            var at = TravelRules.AbsoluteOf(ship);
+            Assert.Equal(("planet/1/0", "Frontier Town"), (ship.Identity.ScopeKey, zone.DisplayName));
+            Assert.InRange(Vector2.Distance(new Vector2(at.x, at.z), zone.Position), 0f, 100f);
+            Assert.InRange(TravelRules.HeightAboveGround(ship), 200f, 500f);
+        }
+
+        [Fact]
+        public void The_tab_star_map_finds_a_system_by_name_and_opens_it()
+        {
+            Start();
+            var output = new StringWriter();
+            var host = new HostSession(output);
+            host.Run(Frame, "key Tab", "wait 0.3", "click tabscreen-tabs/Button[0]", "wait 0.3", "click starmap-search", "type norm",
+                "wait 0.3", "show starmap-count", "click starmap-results/ItemRow[0]", "wait 0.3", "show starmap-details-stats",
+                "click starmap-open", "wait 0.3", "show starmap-crumbs");
+            var text = output.ToString();
+            Assert.Contains("#starmap-count \"4\"", text);   // Normira and its three planets
+            Assert.Contains("\"JUMPS\"\n  Label \"1 jump away\"\n  CapsLabel \"JUMP RANGE\"\n  Label \"In range\"", text.Replace("\r", ""));
+            Assert.Contains("CapsButton \"NORMIRA\"", text);
+        }
+
+        [Theory]
+        [InlineData("tessera", "tessera", 0)]
+        [InlineData("tes", "tessera", 100)]
+        [InlineData("town", "frontier town", 100)]
+        [InlineData("era", "tessera", 304)]
+        [InlineData("tsr", "tessera", 403)]
+        [InlineData("ts", "tessera", StarMapDirectory.NoMatch)]
+        [InlineData("xyz", "tessera", StarMapDirectory.NoMatch)]
+        public void The_directory_ranks_exact_then_word_start_then_inside_then_scattered_letters(string query, string name, int score)
+        {
+            Assert.Equal(score, StarMapDirectory.Score(query, name));
+        }
+
+        [Fact]
+        public void The_map_context_and_planet_data_of_a_guest_in_town()
+        {
+            Start();
+            var context = new StarMapContext();
+            StarMapContext.FromPawn(Pawn, context);
+            var id = Pawn.Identity;
+            var at = SystemLayout.ToAbsolute(NebulaChunks.GridFor(id.ScopeKey), id.ToScope(Pawn.transform.position));
+            Assert.Equal((Galaxy.Home, SystemLayout.Tessera, true), (context.System, context.Planet, context.HasPosition));
+            Assert.Equal(new Vector2(at.x, at.z), context.Position);
+
+            var data = PlanetMapData.Of(SystemLayout.Tessera);
+            Assert.Equal(SystemLayout.ZonesOf(SystemLayout.Tessera).Count, data.LandingZones);
+            Assert.Equal(1 + Settlements.CampsOn(SystemLayout.Tessera).Count, data.ScavCamps);   // Ash camp and the generated ones
+            Assert.Contains(data.Locations, item => item.Kind == MapItemKind.Town && item.Name == "Frontier Town");
+        }
+
+        [Theory]
+        [InlineData("system:1", DestinationKind.System, "Hearth")]
+        [InlineData("planet:planet/1/1", DestinationKind.Planet, "Cinder")]
+        [InlineData("zone:nowhere", DestinationKind.Zone, "")]
+        [InlineData("system:007", DestinationKind.None, "")]
+        [InlineData("moon:1", DestinationKind.None, "")]
+        public void A_destination_reads_back_from_its_saved_text(string text, DestinationKind kind, string name)
+        {
+            var destination = Destination.Parse(text);
+            Assert.Equal((kind, name), (destination.Kind, destination.Name));
+            Assert.Equal(kind == DestinationKind.None ? "" : text, destination.Encode());
+        }
+
+        [Theory]
+        [InlineData("planet/1/2", true)]
+        [InlineData("planet/01/2", false)]
+        [InlineData("planet/1", false)]
+        [InlineData("planet/1/2/3", false)]
+        [InlineData("space/1/2", false)]
+        public void Scope_keys_have_one_spelling(string key, bool planet)
+        {
+            Assert.Equal(planet, SystemLayout.TryParsePlanetKey(key, out _, out _));
+            Assert.False(SystemLayout.TryParseSpaceKey(key, out _));
+        }
+
+        [Fact]
+        public void An_orbit_arrival_is_in_orbit_of_its_planet_and_the_planets_look_is_drawn_from_its_key()
+        {
+            var arrival = SystemLayout.OrbitArrival(Cinder, Vector3.right).position;
+            Assert.Equal(Cinder, SystemLayout.OrbitingPlanet("space/1", arrival));
+            var planet = Ardar.Planets[0].Ref;
+            var look = SystemLayout.VariationOf(planet);
+            Assert.Equal(look.TerrainScale, new PlanetVariation(SystemLayout.Biome(planet), planet.Key, Ardar.Star).TerrainScale);
+            var range = SystemLayout.Biome(planet).Variation.ScaleRange;
+            Assert.InRange(look.TerrainScale, range.x, range.y);
+        }
+
+        [Fact]
+        public void The_compass_reads_bearings_clockwise_from_north_on_the_ground_plane()
+        {
+            Assert.Equal(270f, CompassProjection.Bearing(Vector3.zero, Vector3.left));
+            Assert.Equal(90f, CompassProjection.Bearing(Vector3.zero, new Vector3(5f, 9f, 0f)));
+            Assert.Equal(5f, CompassProjection.Distance(Vector3.zero, new Vector3(3f, 10f, 4f)));
+        }
+
+        [Fact]
+        public void The_region_list_opens_on_the_saved_region_and_refuses_an_address_with_a_port()
+        {
+            var regions = RegionList.Load();
+            Assert.Empty(regions.Validate());
+            Assert.Equal(0, regions.InitialIndex("gone", isEditor: false));
+            regions.regions[0].address = "127.0.0.1:7600";
+            Assert.Contains("region 'local' needs a host name or IP address without a port", regions.Validate());
+        }
     }
 }
