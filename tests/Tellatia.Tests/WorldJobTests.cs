@@ -178,7 +178,10 @@ namespace Tellatia.Tests
         {
             Start();
             var ship = Board();
-            _host.Run(Frame, "travel tessera orbit", "wait 1", "course tessera 1", "wait 0.3", "hold B 2", "wait 5");
+            var output = new StringWriter();
+            new HostSession(output).Run(Frame, "travel tessera orbit", "wait 1", "course tessera 1", "wait 0.3", "show");
+            Assert.Contains("CapsLabel \"HOLD TO DESCEND TO FRONTIER TOWN\"", output.ToString());   // the pilot HUD's prompt
+            _host.Run(Frame, "hold B 2", "wait 5");
             var zone = SystemLayout.FindZone(SystemLayout.Tessera, "1");
             var at = TravelRules.AbsoluteOf(ship);
             Assert.Equal(("planet/1/0", "Frontier Town"), (ship.Identity.ScopeKey, zone.DisplayName));
