@@ -1286,6 +1286,7 @@ namespace Tellatia
             // The flags are cleared at subsystem registration, before the first scene loads, so
             // the next session hooks its events again.
             _regrowHooked = _itemsHooked = _travelHooked = _gotoHooked = _crewHooked = _whereShipHooked = false;
+            _claimsHooked = _craftHooked = _useHooked = _structuresHooked = _contractsHooked = false;
         }
 
         static bool _crewHooked;
