@@ -64,14 +64,17 @@ namespace Tellatia.Tests
             Assert.Equal("WEAPON", Text("hud-tool"));
         }
 
-        [Fact]
-        public void Death_card_names_the_killer_and_counts_down_to_the_respawn()
+        [Theory]
+        [InlineData("killme", "YOU DIED", "Killed by Guest", "RESPAWN IN")]
+        [InlineData("down", "YOU'RE DOWN", "Downed by Guest", "WAIT FOR A REVIVE")]
+        public void Death_card_names_the_killer_and_what_comes_next(string command, string header, string killer, string caption)
         {
-            Join("killme", "wait 0.5");
+            Join(command, "wait 0.5");
             Assert.False(Hidden("hud-death"));
-            Assert.Equal("YOU DIED", Texts("hud-death-header"));
-            Assert.Equal("Killed by Guest", Text("hud-death-killer"));
-            Assert.Equal("RESPAWN IN", Text("hud-death-caption"));
+            Assert.True(Hidden("hud-vitals"));
+            Assert.Equal(header, Texts("hud-death-header"));
+            Assert.Equal(killer, Text("hud-death-killer"));
+            Assert.Equal(caption, Text("hud-death-caption").ToUpperInvariant());
         }
 
         [Fact]
@@ -193,6 +196,15 @@ namespace Tellatia.Tests
             Run("key Backquote", "wait 0.2");
             Assert.False(DevConsole.IsOpen);
             Assert.True(Find<Hud>().Shown);
+        }
+
+        [Fact]
+        public void Answers_that_come_back_later_still_print_in_a_second_session()
+        {
+            Join("equip iron_ore", "wait 0.3");
+            Dispose();
+            Join("equip iron_ore", "wait 0.3");
+            Assert.Contains("Equip iron_ore: Can't do that right now. Try again in a moment.", Find<QuantumConsole>().Log);
         }
 
         // ---- chat ----
