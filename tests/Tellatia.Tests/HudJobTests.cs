@@ -125,6 +125,18 @@ namespace Tellatia.Tests
             Assert.Equal("GUEST'S OUTPOST", Text("hud-claim-banner-title").ToUpperInvariant());
         }
 
+        [Fact]
+        public void Crew_invite_card_names_who_invites_and_when_it_expires()
+        {
+            Join();
+            CrewService.SendInvite(Pawn.CrewIdentity, "crew-buddy", "player-buddy", "Buddy", _ => { });
+            Run("wait 0.5");
+            Assert.False(Hidden("hud-invite"));
+            Assert.Equal("Buddy invites you to their crew", Text("hud-invite-text"));
+            Assert.StartsWith("Expires in ", Text("hud-invite-detail"));
+            Assert.Equal("HOLD TO ACCEPT", Q<InputHint>("hud-invite-accept").label.ToUpperInvariant());
+        }
+
         // ---- tab screen ----
 
         [Fact]
@@ -171,6 +183,16 @@ namespace Tellatia.Tests
             Join("key Tab", "wait 0.3", "click tabscreen-tabs/Button[4]", "wait 0.3");
             Assert.Equal("0/4", Text("crew-count"));
             Assert.False(Hidden("crew-empty"));
+        }
+
+        [Fact]
+        public void Opening_a_pouch_opens_the_inventory_tab_with_the_pouch_beside_it()
+        {
+            Join("give iron_ore 4", "wait 0.3", "key Tab", "wait 0.3", "click tabscreen-tabs/Button[1]", "wait 0.3",
+                "move inv-left/ItemRow[0]", "key G", "wait 0.5", "key Tab", "wait 0.5", "look 0 -700", "wait 0.3", "key E", "wait 0.5");
+            Assert.True(Find<TabScreen>().IsOpen);
+            Assert.Equal(TabScreen.InventoryTab, Find<TabScreen>().SelectedTab);
+            Assert.StartsWith("ITEM POUCH|TAKE ALL", Texts("inv-right").ToUpperInvariant());
         }
 
         [Fact]
