@@ -220,13 +220,16 @@ namespace Tellatia.Tests
         [Fact]
         public void The_map_context_and_planet_data_of_a_guest_in_town()
         {
+            ContractCatalog.Default.ClearCampShare = 1f;   // the board offers camps
             Start();
+            _host.Run(Frame, "teleport 118 0 128", "jobboard", "wait 0.5", "contractaccept 1", "wait 0.5");
             var context = new StarMapContext();
             StarMapContext.FromPawn(Pawn, context);
             var id = Pawn.Identity;
             var at = SystemLayout.ToAbsolute(NebulaChunks.GridFor(id.ScopeKey), id.ToScope(Pawn.transform.position));
             Assert.Equal((Galaxy.Home, SystemLayout.Tessera, true), (context.System, context.Planet, context.HasPosition));
             Assert.Equal(new Vector2(at.x, at.z), context.Position);
+            Assert.Equal(Pawn.Contracts.Active.Single().Target, context.Contracts.Single().Id);   // the contracted camp's pin
 
             var data = PlanetMapData.Of(SystemLayout.Tessera);
             Assert.Equal(SystemLayout.ZonesOf(SystemLayout.Tessera).Count, data.LandingZones);
