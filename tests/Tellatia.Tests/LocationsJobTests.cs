@@ -151,5 +151,86 @@ namespace Tellatia.Tests
             Assert.Contains(zones, z => z.name.StartsWith("landing zone gen:") && z.Find("marker")?.GetComponentInChildren<Collider>() != null);
             Assert.Null(zones.Single(z => z.name == "landing zone frontier-town").Find("marker"));
         }
+        [Fact]
+        public void A_location_holds_at_most_sixteen_guards_and_skips_a_marker_without_a_group()
+        {
+            var prefab = new GameObject("camp");
+            prefab.AddComponent<LocationDefinition>();
+            var group = ScriptableObject.CreateInstance<SpawnGroup>();
+            group.Entries.Add(new SpawnGroup.Entry { Count = 10 });
+            foreach (var (name, withGroup) in new[] { ("a", true), ("none", false), ("b", true) })
+            {
+                var marker = new GameObject(name);
+                marker.transform.SetParent(prefab.transform, false);
+                marker.AddComponent<SpawnMarker>().Group = withGroup ? group : null;
+            }
+
+            var blocks = LocationBlocks.Resolve(prefab, p => p, Quaternion.identity, "camp");
+
+            Assert.Equal(16, blocks.Spawns.Count);
+            Assert.Equal(new[] { "a", "b" }, blocks.Spawns.Select(s => s.MarkerId).Distinct());
+            Assert.Equal(Enumerable.Range(0, 16), blocks.Spawns.Select(s => s.Slot));
+        }
+    }
+
+    /// <summary>The rules a camp's and a run's recorded state, its clear and its payees follow.</summary>
+    public sealed class CampRuleTests
+    {
+        const long Now = 1_000_000, Regroup = 5_000, Camp = 60_000;
+
+        [Fact]
+        public void A_fall_counts_once_regroups_and_the_last_one_clears_the_camp_until_it_repopulates()
+        {
+            var first = ScavCampRules.AfterFall(null, 0, 2, Now, Regroup, Camp, out bool cleared);
+            Assert.False(cleared);
+            Assert.Equal(1, ScavCampRules.AliveCount(first, 2, Now));
+            Assert.Equal(2, ScavCampRules.AliveCount(first, 2, Now + Regroup));
+            Assert.Null(ScavCampRules.AfterFall(first, 0, 2, Now, Regroup, Camp, out _));
+
+            var last = ScavCampRules.AfterFall(first, 1, 2, Now, Regroup, Camp, out cleared);
+            Assert.True(cleared);
+            Assert.True(ScavCampRules.IsCleared(last, Now + Camp - 1));
+            Assert.Null(ScavCampRules.AfterFall(last, 0, 2, Now, Regroup, Camp, out _));
+            Assert.Equal(2, ScavCampRules.AliveCount(last, 2, Now + Camp));
+            Assert.Null(ScavCampRules.AfterFall(null, 2, 2, Now, Regroup, Camp, out _));
+        }
+
+        [Theory]
+        [InlineData(20f, null, 1_200_000L)]
+        [InlineData(20f, "30", 30_000L)]
+        [InlineData(20f, "0", 1_200_000L)]
+        [InlineData(20f, "soon", 1_200_000L)]
+        [InlineData(0f, null, 1_000L)]
+        public void The_mesh_setting_overrides_a_camps_repopulate_time_only_when_positive(float minutes, string seconds, long ms)
+        {
+            Assert.Equal(ms, ScavCampRules.RepopulateMs(minutes, seconds));
+            Assert.Equal(Math.Min(ms, 300_000L), ScavCampRules.RegroupMs(5f, ms));
+        }
+
+        [Fact]
+        public void A_crew_shares_one_credit_and_a_lone_player_has_their_own()
+        {
+            var crew = new List<string> { "ann", "bob" };
+            var credits = ScavCampRules.Credits(new List<CampWitness>
+            {
+                new CampWitness("ann", "c1", crew), new CampWitness("bob", "c1", crew), new CampWitness("cy", "", null), new CampWitness("", "", null),
+            });
+            Assert.Equal(2, credits.Count);
+            Assert.Equal(new[] { "ann", "bob" }, credits[0].Payees.Select(p => p.Value));
+            Assert.Equal(new[] { "cy" }, credits[1].Payees.Select(p => p.Value));
+        }
+
+        [Theory]
+        [InlineData("dungeon/Bunker/old-bunker|solo:ann", true)]
+        [InlineData("dungeon/Bunker/old-bunker", false)]
+        [InlineData("dungeon/Bunker/old-bunker|", false)]
+        [InlineData("dungeon/Bunker/old-bunker|a|b", false)]
+        [InlineData("dungeon//old-bunker|crew:c1", false)]
+        [InlineData("planet/1/0", false)]
+        public void A_run_scope_parses_only_as_the_key_a_run_builds(string scope, bool run)
+        {
+            Assert.Equal(run, Dungeons.TryParse(scope, out var parsed));
+            if (run) Assert.Equal(("Bunker", "old-bunker", "solo:ann"), (parsed.Variant, parsed.LocationId, parsed.Party));
+        }
     }
 }
