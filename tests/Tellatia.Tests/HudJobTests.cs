@@ -145,6 +145,7 @@ namespace Tellatia.Tests
             Join("key Tab", "wait 0.2");
             var screen = Find<TabScreen>();
             Assert.True(screen.IsOpen);
+            Assert.False(Find<Hud>().Shown);
             Assert.Equal(TabScreen.MapTab, screen.SelectedTab);
             Run("key E", "wait 0.2", "key Tab", "wait 0.2");
             Assert.False(screen.IsOpen);
@@ -218,6 +219,18 @@ namespace Tellatia.Tests
             Run("key Backquote", "wait 0.2");
             Assert.False(DevConsole.IsOpen);
             Assert.True(Find<Hud>().Shown);
+        }
+
+        [Fact]
+        public void Debug_commands_tell_who_and_where_the_player_is_and_time_the_frames()
+        {
+            Join("whoami", "where", "rendercheck", "scatter", "wait 0.5", "scatter");
+            var log = string.Join("\n", Find<QuantumConsole>().Log);
+            Assert.Matches(@"client (\d+) 'Guest'\nidentity \nsaved as player:Guest\npawn Player Guest \(\1\)", log);
+            Assert.Contains("planet/1/0 absolute (", log);
+            Assert.Contains("every renderer and camera is finite", log);
+            Assert.Contains("timing frames: ask again in a few seconds", log);
+            Assert.Matches(@"last \d+ frames: [\d.]+ ms average", log);
         }
 
         [Fact]
