@@ -27,13 +27,12 @@ namespace Tellatia.Tests
         }
 
         /// <summary>Opens the game and joins as a guest.</summary>
-        HostSession Join(params string[] lines)
+        void Join(params string[] lines)
         {
             SceneBuilder.OpenGame(new[] { "-tellatia-economy", "memory" });
             _host = new HostSession(new StringWriter());
             Run("wait 0.5", "click join-guest", "wait 2");
             Run(lines);
-            return _host;
         }
 
         void Run(params string[] lines) => _host.Run(1f / 60, lines);
