@@ -19,6 +19,7 @@ namespace Tellatia.Tests
     {
         const float Frame = 1f / 60;
         const string Camp = "ash-camp";
+        readonly StringWriter _screen = new StringWriter();
         HostSession _host;
 
         public void Dispose()
@@ -32,7 +33,7 @@ namespace Tellatia.Tests
         PlayerController Join()
         {
             SceneBuilder.OpenGame(new[] { "-tellatia-economy", "memory" });
-            _host = new HostSession(new StringWriter());
+            _host = new HostSession(_screen);
             _host.Run(Frame, "wait 0.5", "click join-guest", "wait 5");
             return NebulaBootstrap.Instance.Client.LocalPlayer.GetComponent<PlayerController>();
         }
@@ -65,17 +66,18 @@ namespace Tellatia.Tests
         [Fact]
         public void Clearing_a_contracted_camp_pays_the_contract_opens_its_cache_and_drops_loot()
         {
+            var player = Join();
             // Every board offers camps in its first slots; the first may be a generated one, far off.
             ContractCatalog.Default.ClearCampShare = 1f;
-            var player = Join();
-            _host.Run(Frame, "teleport 118 0 128", "jobboard", "wait 0.5", "contractaccept 1", "wait 0.5");
+            _host.Run(Frame, "teleport 118 0 128", "jobboard", "wait 0.5", "contractaccept 1", "wait 0.5", "contracts");
             var contract = player.Contracts.Active.Single();
             Assert.Equal(ContractKind.ClearCamp, contract.Kind);
+            Assert.Contains(": Scavengers still hold the camp, pays", ConsoleLog());
 
             _host.Run(Frame, "gotocamp " + contract.Target);
             WaitFor(() => Guards(contract.Target).Count == 3);
             // Past the guards' spawn protection.
-            _host.Run(Frame, "wait 2", "campkill " + contract.Target, "wait 1");
+            _host.Run(Frame, "wait 2", "campkill " + contract.Target, "wait 1", "show hud-toasts");
 
             Assert.Empty(Guards(contract.Target));
             Assert.True(LocationStates.IsCleared(Locations.Find(contract.Target)));
@@ -85,6 +87,7 @@ namespace Tellatia.Tests
             Assert.True(cache.IsOpen);
             Assert.False(cache.Contents.IsEmpty);
             Assert.Equal(3, ItemPouch.All.Count);
+            Assert.Matches("CapsLabel \"SCAV CAMP NEAR [A-Z ]+ CLEARED\"", _screen.ToString());
         }
 
         [Fact]
@@ -136,6 +139,14 @@ namespace Tellatia.Tests
                 Vector3 at = SystemLayout.ToAbsolute(NebulaChunks.GridFor(player.Identity.ScopeKey), node.Root.position);
                 Assert.True(Vector2.Distance(new Vector2(at.x, at.z), town.Point) > town.Footprint.Radius);
             }
+        }
+
+        [Fact]
+        public void A_placed_outpost_is_kept_in_its_owners_outpost_directory()
+        {
+            Join();
+            _host.Run(Frame, "give claim_beacon 1", "teleport 128 0 300", "wait 1", "placebeacon", "look 0 -500", "wait 0.1", "key Player/Attack", "wait 2", "outposts");
+            Assert.Contains("Guest's outpost on planet/1/0 at (128.00, ", ConsoleLog());
         }
 
         [Fact]
