@@ -142,6 +142,26 @@ namespace Tellatia.Tests
         }
 
         [Fact]
+        public void A_node_mined_out_shrinks_until_it_regrows()
+        {
+            var player = Join();
+            var node = ResourceNodes.Near(player.transform.position, 200f)[0];
+            var scale = node.Root.localScale.x;
+            // What the mining laser's last pulse writes: nothing left, until the regrow time.
+            NebulaBootstrap.Instance.Worker.ChunkStates.CompareAndSet(node.ContainerId, node.ObjectId, null,
+                new ObjectState(0, ChunkState.NowUnixMs + 600_000), _ => { }, 5f);
+            _host.Run(Frame, "wait 0.2");
+            Assert.True(node.Depleted);
+            Assert.Equal(0, node.Remaining);
+            Assert.True(node.Root.localScale.x < scale);
+
+            Vector3 at = SystemLayout.ToAbsolute(NebulaChunks.GridFor(player.Identity.ScopeKey), node.Root.position);
+            _host.Run(Frame, FormattableString.Invariant($"teleport {at.x:0} {at.y + 1:0} {at.z + 3:0}"), "wait 0.5", "regrow 10", "wait 0.5");
+            Assert.False(node.Depleted);
+            Assert.Equal(node.Yield, node.Remaining);
+        }
+
+        [Fact]
         public void A_placed_outpost_is_kept_in_its_owners_outpost_directory()
         {
             Join();
