@@ -8,8 +8,10 @@ using Xunit;
 
 namespace Tellatia.Tests
 {
-    /// <summary>The claim and building jobs through the host: settlement claims and the entry banner, placing and
-    /// picking up a claim beacon, the build menu, placing, switching and taking down pieces, and who may build.</summary>
+    /// <summary>The claim and building jobs through the host: the seeded settlement claim and the entry banner, an
+    /// outpost's claim, the build menu's card, a landing pad piece that calls the owner's ship, a door piece opened, and
+    /// building refused in the town. (Placing and picking up a beacon, and the build tool's place and take down, are
+    /// PlayerJobTests'.)</summary>
     [Collection("Engine")]
     public sealed class ClaimJobTests : IDisposable
     {
@@ -50,10 +52,6 @@ namespace Tellatia.Tests
             return count;
         }
 
-        /// <summary>Places the player's outpost 172 m east of the town (absolute 300, 128), looking down at the ground.</summary>
-        void PlaceOutpost() => Run("give claim_beacon 1", "warp 300 0 128", "wait 0.3", "look 0 -500", "wait 0.2",
-            "placebeacon", "wait 0.2", "hold leftButton 0.1", "wait 1");
-
         [Fact]
         public void The_town_is_a_seeded_settlement_claim_whose_banner_shows_on_arrival()
         {
@@ -65,41 +63,42 @@ namespace Tellatia.Tests
         }
 
         [Fact]
-        public void A_beacon_placed_with_the_placing_mode_claims_an_outpost_and_picking_it_up_gives_it_back()
+        public void An_outpost_landing_pad_from_the_build_menu_calls_the_owners_ship_and_a_door_piece_opens()
         {
             var player = Join();
-            PlaceOutpost();
+            Run("give claim_beacon 1", "buildkit landing_pad 1", "buildkit door 1", "warp 300 0 128", "wait 0.3", "look 0 -500",
+                "wait 0.2", "beaconhere", "wait 1");
             var outpost = Claim("Guest's outpost").Value;
-            Assert.Equal((Tellatia.Economy.ClaimKind.Outpost, "name:Guest", 35f), (outpost.Kind, outpost.Owner, outpost.Radius));
-            Assert.Equal(outpost.Id, ClaimTracker.Instance.Inside);
+            Assert.Equal((Tellatia.Economy.ClaimKind.Outpost, "name:Guest", outpost.Id), (outpost.Kind, outpost.Owner, ClaimTracker.Instance.Inside));
             Assert.Contains("Guest's outpost: " + ClaimRules.Caption(ClaimRelation.Own), _banners);
-            Assert.Equal(0, player.Inventory.Count(ItemIds.ClaimBeacon));
-            Assert.NotNull(UnityEngine.Object.FindAnyObjectByType<ClaimBeacon>());
 
-            Run("key E", "wait 1");
-            Assert.Null(Claim("Guest's outpost"));
-            Assert.Equal(1, player.Inventory.Count(ItemIds.ClaimBeacon));
-            Assert.Null(UnityEngine.Object.FindAnyObjectByType<ClaimBeacon>());
+            Run("warp 308 0 118", "wait 0.3", "key Digit4", "wait 0.2", "key V", "wait 0.3", "move buildmenu-list/ItemRow[1]", "wait 0.2",
+                "show buildmenu-card");
+            Assert.Contains("Label #buildmenu-size \"8 × 1 × 14 m\"", _out.ToString());
+            Run("click buildmenu-list/ItemRow[1]", "wait 0.2", "key Player/Attack", "wait 1");
+            Assert.Equal(new[] { StructureResult.Done }, _results);
+            var pad = ShipPad.All.Find(p => p != null && !p.Public);
+            Assert.False(pad.ClearIdleShips);
+
+            var button = Array.Find(UnityEngine.Object.FindObjectsByType<ShipPadButton>(FindObjectsSortMode.None), b => b.Pad == pad);
+            var at = button.transform.position + new Vector3(126f, 0f, 128f);
+            Run("key Digit1", FormattableString.Invariant($"warp {at.x} 0 {at.z}"), "wait 0.2", "look 0 500", "walk 0 0 0.2 90", "wait 0.3",
+                "key E", "wait 0.3", "click ship-picker-rows/ListRow[0]", "wait 1");
+            var ship = Array.Find(UnityEngine.Object.FindObjectsByType<ShipController>(FindObjectsSortMode.None), s => s.OwnerIdentity.Value != "");
+            Assert.Equal("name:Guest", ship.OwnerIdentity.Value);
+            Assert.True(Vector3.Distance(ship.transform.position, pad.transform.position) < 4f);
+
+            Run("warp 294 0 110", "walk 0 0 0.2 0", "wait 0.3", "look 0 -500", "wait 0.2", "piece door", "wait 0.5",
+                "warp 294.6 0 110", "look 0 500", "wait 0.3", "piecetoggle", "wait 0.5");
+            Assert.Contains(Door(), p => p.Has(BuildPieceState.Open));
         }
 
-        [Fact]
-        public void In_the_outpost_the_build_menu_picks_a_piece_fire_places_it_and_holding_x_takes_it_down()
+        static List<StructurePiece> Door()
         {
-            var player = Join();
-            PlaceOutpost();
-            Run("warp 306 0 128", "buildkit 2", "wait 0.5", "key Digit4", "wait 0.3", "key V", "wait 0.5", "show buildmenu-card");
-            var card = _out.ToString();
-            Assert.Contains("Label #buildmenu-size \"4 × 1 × 4 m\"", card);
-            Assert.Contains("Label #buildmenu-have \"2\"", card);
-
-            Run("click buildmenu-choose", "wait 0.3", "look 0 200", "wait 0.2", "hold leftButton 0.1", "wait 1");
-            Assert.Equal(new[] { StructureResult.Done }, _results);
-            Assert.Equal(1, Pieces());
-            Assert.Equal(1, player.Inventory.Count("piece_foundation"));
-
-            Run("hold X 2", "wait 2.5");
-            Assert.Equal(0, Pieces());
-            Assert.Equal(2, player.Inventory.Count("piece_foundation"));
+            var doors = new List<StructurePiece>();
+            foreach (var section in StructureSection.All)
+                foreach (var piece in section.List) if (piece.Type == 3) doors.Add(piece);
+            return doors;
         }
 
         [Fact]
