@@ -53,7 +53,7 @@ namespace Tellatia.Tests
         }
 
         [Fact]
-        public void Inviting_a_player_by_name_founds_a_crew_led_by_the_inviter_and_sends_the_invite()
+        public void Inviting_a_player_by_name_founds_a_crew_that_ends_when_nobody_joins()
         {
             var player = Join();
             var buddy = Buddy(player);
@@ -65,6 +65,10 @@ namespace Tellatia.Tests
 
             Run("crewinvite Nobody", "wait 0.5");
             Assert.Equal(CrewNotice.NoPlayer, _notices[^1]);
+
+            _host.Run(1f / 8, "wait 66");   // nobody joined: the founder's crew of one ends
+            Assert.Equal(CrewNotice.CrewEnded, _notices[^1]);
+            Assert.False(player.InCrew);
         }
 
         [Fact]
