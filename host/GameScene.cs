@@ -23,8 +23,8 @@ namespace Tellatia.Host
 
         /// <summary>
         /// The game's scene, built with the game's arguments (Nebula and the game read them from the command line):
-        /// the game-mode object (Nebula's bootstrap and TellatiaGameMode with its prefabs), the main camera, the
-        /// screens, the dev console, the planets seen from space and the per-client horizon.
+        /// the game-mode object (Nebula's bootstrap and debug overlay, TellatiaGameMode with its prefabs), the main
+        /// camera, the screens, the dev console, the planets seen from space and the per-client horizon.
         /// </summary>
         public static TellatiaGameMode OpenGame(string[] args)
         {
@@ -46,6 +46,7 @@ namespace Tellatia.Host
                 var game = new GameObject("Game");
                 game.SetActive(false);
                 game.AddComponent<NebulaBootstrap>().Config = config;
+                game.AddComponent<NebulaDebugOverlay>();
                 mode = game.AddComponent<TellatiaGameMode>();
                 mode.PlayerPrefab = prefabs.Player;
                 mode.ShipPrefab = prefabs.Starhopper;
@@ -77,7 +78,11 @@ namespace Tellatia.Host
                     var screen = Document(Screens[i].Name, settings, view);
                     screen.GetComponent<UIDocument>().sortingOrder = i;
                     var component = screen.AddComponent(Screens[i]);
-                    if (component is TravelOverlay overlay) overlay.TunnelPrefab = prefabs.Tunnel;
+                    if (component is TravelOverlay overlay)
+                    {
+                        overlay.TunnelPrefab = prefabs.Tunnel;
+                        overlay.TunnelLoop = Resources.Load<AudioClip>("Audio/TunnelLoop");
+                    }
                     screen.SetActive(true);
                 }
 

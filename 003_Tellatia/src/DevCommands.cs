@@ -1784,6 +1784,10 @@ namespace Tellatia
                 frame.Report());
         }
 
+        /// <summary>The frame times of the last ten seconds or so (`fps`), as `scatter` ends with.</summary>
+        [Command("fps")]
+        public static string Fps() => FrameTimes.Ensure().Report();
+
         /// <summary>
         /// What's minable within range, nearest first, with how much of each is left
         /// (`nodes`, or `nodes 30 12` to list up to 30 within 12 metres).

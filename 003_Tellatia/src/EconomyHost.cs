@@ -109,9 +109,9 @@ namespace Tellatia
                     string reason = _backend.Problem;
                     _backend.Dispose();
                     _backend = null;
-                    // A refused connection is the server saying no, and retrying changes nothing; an
-                    // unreachable one might be a server that has not come up yet.
-                    if (reason.Contains("refused") || elapsed >= EconomySettings.ConnectSeconds) UseMemory(reason);
+                    // The store refusing this worker is the server saying no, and retrying changes nothing;
+                    // an unreachable one (a refused connection too) might be a server that has not come up yet.
+                    if (reason.Contains("refused this worker") || elapsed >= EconomySettings.ConnectSeconds) UseMemory(reason);
                     else _retryAt = elapsed + 1f;
                 }
                 else if (elapsed >= EconomySettings.ConnectSeconds)

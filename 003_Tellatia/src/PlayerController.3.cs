@@ -178,12 +178,13 @@ namespace Tellatia
         /// <summary>
         /// Stock a kiosk's open board: a no-op while the board is full and nothing has
         /// expired, debounced otherwise, and a no-op off the server. `now` bypasses the
-        /// debounce. Static so the entry point needs no host.
+        /// debounce. Static so the entry point needs no host. Returns the post, or null when
+        /// nothing is posted.
         /// </summary>
-        public static void StockBoard(JobBoard board, bool now = false)
+        public static System.Threading.Tasks.Task<EconomyResult> StockBoard(JobBoard board, bool now = false)
         {
             // Watching the board keeps the router's view of its offers current for the loop below.
-            if (board == null || string.IsNullOrEmpty(board.BoardId) || !NebulaRuntime.IsServer) return;
+            if (board == null || string.IsNullOrEmpty(board.BoardId) || !NebulaRuntime.IsServer) return null;
             var router = EconomyService.Router;
             router.WatchBoard(board.BoardId);
 
@@ -191,7 +192,7 @@ namespace Tellatia
             // Repeat stocking of one board within 5 seconds is skipped unless `now` is set, which
             // accept uses after it takes an offer.
             if (!now && s_BoardStockedAt.TryGetValue(board.BoardId, out float stockedAt) && now0 - stockedAt < 5f)
-                return;
+                return null;
             // The time is recorded before the early return for a full board, so a full board is
             // also debounced.
             s_BoardStockedAt[board.BoardId] = now0;
@@ -213,7 +214,7 @@ namespace Tellatia
                 offeredKeys.Add(offer.Terms.Kind == ContractKind.ClearCamp ? offer.Terms.Target : offer.Terms.ItemId);
             }
 
-            if (open >= catalog.BoardSize && !haveExpired) return;
+            if (open >= catalog.BoardSize && !haveExpired) return null;
             // The random source is made once and seeded from a fresh Guid, so each run draws
             // different offers.
             if (s_ContractRandom == null) s_ContractRandom = new System.Random(Guid.NewGuid().GetHashCode());
@@ -225,14 +226,15 @@ namespace Tellatia
                 id => LocationStates.IsRecentlyCleared(id, nowMs));
             var terms = ContractRules.GenerateOffers(catalog, VendorCatalog.Default, s_ContractRandom,
                 Math.Max(1, catalog.BoardSize - open), board.BoardId, offeredKeys, targets);
-            router.PostContractOffers(board.BoardId, terms, catalog.BoardSize,
-                    catalog.OfferLifetimeSeconds)
-                .Then(r =>
+            var post = router.PostContractOffers(board.BoardId, terms, catalog.BoardSize,
+                    catalog.OfferLifetimeSeconds);
+            post.Then(r =>
                 {
                     // A failed post is logged only; the next request after the debounce tries
                     // again.
                     if (!r.Ok) NebulaLog.Warn($"[contracts] could not stock board '{board.BoardId}': {r}");
                 });
+            return post;
         }
 
         static List<ContractInfo> OpenOffers(string boardId)
@@ -309,7 +311,9 @@ namespace Tellatia
             // id, so the UI is never left waiting.
             if (board != null && board.InReach(this, 1.5f))
             {
-                StockBoard(board);
+                // A post under way is waited for, so the listing holds the offers it posts.
+                var post = StockBoard(board);
+                if (post != null && !post.IsCompleted) { post.Then(_ => RpcJobBoard(boardId)); return; }
                 listing.Offers.AddRange(OpenOffers(board.BoardId));
                 FillPadStock(board, listing);
             }

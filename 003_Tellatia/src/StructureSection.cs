@@ -246,7 +246,7 @@ namespace Tellatia
 
                 bool openable = def != null && (def.Features & BuildPieceFeatures.Openable) != 0;
                 bool open = openable && p.Has(BuildPieceState.Open);
-                // An open door leaves its gap without collision.
+                // An open door leaves its gap without collision and keeps its frame.
                 if (def != null && def.Collision == BuildPieceCollision.Mesh && def.CollisionMesh != null)
                 {
                     AddMesh(def.CollisionMesh, StructurePieces.PieceToChunk(p));
@@ -255,6 +255,7 @@ namespace Tellatia
                     if (openable && !open && def.DoorSize != Vector3.zero) AddBox(StructurePieces.ToChunk(p, def.DoorBox));
                 }
                 else if (!open) AddBox(StructurePieces.Collider(p, def));
+                else AddFrame(p, def.ColliderBox, def.DoorBox);
             }
 
             if (_collider == null)
@@ -294,6 +295,22 @@ namespace Tellatia
             Verts.Add(new Vector3(max.x, max.y, max.z));
             Verts.Add(new Vector3(min.x, max.y, max.z));
             foreach (int i in BoxTris) Tris.Add(start + i);
+        }
+
+        /// <summary>The boxes round a door's gap in a box piece: either side of it and above it.</summary>
+        private static void AddFrame(in StructurePiece p, Bounds box, Bounds gap)
+        {
+            Vector3 min = box.min, max = box.max;
+            AddBox(StructurePieces.ToChunk(p, Span(min, new Vector3(gap.min.x, max.y, max.z))));
+            AddBox(StructurePieces.ToChunk(p, Span(new Vector3(gap.max.x, min.y, min.z), max)));
+            AddBox(StructurePieces.ToChunk(p, Span(new Vector3(gap.min.x, gap.max.y, min.z), new Vector3(gap.max.x, max.y, max.z))));
+        }
+
+        private static Bounds Span(Vector3 min, Vector3 max)
+        {
+            Bounds b = new Bounds();
+            b.SetMinMax(min, max);
+            return b;
         }
 
         private static void AddMesh(Mesh mesh, Matrix4x4 toChunk)

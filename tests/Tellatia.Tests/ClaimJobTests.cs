@@ -9,8 +9,8 @@ using Xunit;
 namespace Tellatia.Tests
 {
     /// <summary>The claim and building jobs through the host: the seeded settlement claim and the entry banner, an
-    /// outpost's claim, the build menu's card, a landing pad piece that calls the owner's ship, a door piece opened, and
-    /// building refused in the town. (Placing and picking up a beacon, and the build tool's place and take down, are
+    /// outpost's claim, the build menu's card, a landing pad piece that calls the owner's ship, a door piece opened (and
+    /// closed again, aimed at its frame), and building refused in the town. (Placing and picking up a beacon, and the build tool's place and take down, are
     /// PlayerJobTests'.)</summary>
     [Collection("Engine")]
     public sealed class ClaimJobTests : IDisposable
@@ -91,6 +91,18 @@ namespace Tellatia.Tests
             Run("warp 294 0 110", "walk 0 0 0.2 0", "wait 0.3", "look 0 -500", "wait 0.2", "piece door", "wait 0.5",
                 "warp 294.6 0 110", "look 0 500", "wait 0.3", "piecetoggle", "wait 0.5");
             Assert.Contains(Door(), p => p.Has(BuildPieceState.Open));
+        }
+
+        [Fact]
+        public void An_opened_door_keeps_its_frame_and_closes_again()
+        {
+            Join();
+            Run("give claim_beacon 1", "buildkit door 1", "warp 300 0 128", "wait 0.3", "look 0 -500", "wait 0.2", "beaconhere",
+                "wait 1", "look 0 500", "warp 294 0 108", "walk 0 0 0.2 0", "wait 0.3", "look 0 -500", "wait 0.2", "piece door", "wait 0.5",
+                "look 0 500", "warp 293.6 0 106", "walk 0 0 0.2 0", "wait 0.3", "piecetoggle", "wait 0.5");
+            Assert.Contains(Door(), p => p.Has(BuildPieceState.Open));
+            Run("piecetoggle", "wait 0.5");   // aimed at the open door's frame
+            Assert.False(Assert.Single(Door()).Has(BuildPieceState.Open));
         }
 
         static List<StructurePiece> Door()

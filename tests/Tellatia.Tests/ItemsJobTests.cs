@@ -1,7 +1,10 @@
 using System;
 using System.IO;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using Nebula;
 using Tellatia.Economy;
 using Tellatia.Host;
@@ -11,7 +14,8 @@ using Xunit;
 namespace Tellatia.Tests
 {
     /// <summary>The item and trade jobs through the host: the vendor, the job board, the Fabricator, the crate
-    /// dispenser, crates and their cargo grid, gear, pouches. Frontier Town stands at (128, 0, 128).</summary>
+    /// dispenser, crates and their cargo grid, gear, pouches; the economy keeper taken up when it comes up after the
+    /// game. Frontier Town stands at (128, 0, 128).</summary>
     [Collection("Engine")]
     public sealed class ItemsJobTests : IDisposable
     {
@@ -40,6 +44,31 @@ namespace Tellatia.Tests
         void Use(float yaw) => Run($"walk 0 0 0.1 {yaw}", "wait 0.2", "key E", "wait 0.5");
 
         void Hold(string button, float seconds = 1.2f) => Run($"press {button}", $"wait {seconds}", $"release {button}", "wait 0.3");
+
+        [Fact]
+        public void The_economy_keeper_that_comes_up_after_the_game_is_used()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            SceneBuilder.OpenGame(new[] { "-tellatia-economy-uri", "http://127.0.0.1:" + port });
+            _host = new HostSession(_out);
+            var clock = Stopwatch.StartNew();
+            while (clock.Elapsed.TotalSeconds < 2) Run("wait 0.1");   // nothing listens yet: the connection is refused
+            var info = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
+            { RedirectStandardOutput = true, UseShellExecute = false };
+            foreach (var a in new[] { Path.Combine(AppContext.BaseDirectory, "SpacetimeServer.dll"), port.ToString(), "--secret",
+                         EconomySettings.DevWorkerSecret }) info.ArgumentList.Add(a);
+            using var keeper = Process.Start(info);
+            _ = keeper.StandardOutput.ReadToEndAsync();
+            try
+            {
+                while (!EconomyService.Router.IsAttached && clock.Elapsed.TotalSeconds < 25) Run("wait 0.1");
+                Assert.StartsWith("SpacetimeDB", EconomyService.Router.Description);
+            }
+            finally { keeper.Kill(); keeper.WaitForExit(); }
+        }
 
         [Fact]
         public void The_vendor_screen_sells_one_of_the_inventory_ore_and_then_all_the_rest_for_credits()
