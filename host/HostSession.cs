@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text.RegularExpressions;
+using Nebula;
 using QFSW.QC;
 using UnityEngine;
 using UnityEngine.InputSystem;
@@ -15,7 +16,8 @@ namespace Tellatia.Host
     /// The host's input lines, run on the frame thread: `click NAME`, `press/move/release NAME` (the mouse on an
     /// element), `key KEY` (a key, or an input action such as Player/Jump, for a frame), `type TEXT`,
     /// `hold KEY SECONDS` (a key, or a mouse button such as leftButton, held down that long), `look DX DY` (the mouse
-    /// moved that much for a frame), `show [NAME]` (the shown UI tree), `wait SECONDS`, `quit`; any other line goes to the dev console.
+    /// moved that much for a frame), `show [NAME]` (the shown UI tree), `wait SECONDS`, `quit`, `join NAME` (another player
+    /// joins on a connection of its own), `as NAME` (the lines act for that player from then on); any other line goes to the dev console.
     /// NAME is an element name, or NAME/Type[i] for the i-th shown element of that type inside it.
     /// </summary>
     public sealed class HostSession
@@ -84,6 +86,10 @@ namespace Tellatia.Host
                     return;
                 case "type":
                     foreach (var panel in Panels()) if (panel.focusController.focusedElement != null) panel.Type(arg);
+                    return;
+                case "join": NebulaBootstrap.Instance?.Client?.AddPlayer(arg); return;
+                case "as":
+                    if (NebulaBootstrap.Instance?.Client?.ActAs(arg) != true) _out.WriteLine($"no player {arg}");
                     return;
             }
             var console = Object.FindAnyObjectByType<QuantumConsole>();

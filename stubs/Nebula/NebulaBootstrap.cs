@@ -168,7 +168,6 @@ namespace Nebula
         internal static ulong NextNetId() => ++_lastNetId;
         internal static ulong LocalClientId => Client != null ? Client.ClientId : 0;
         internal static bool ClientInWorld => Client != null && Client.ConnectionState == NebulaClient.State.Playing;
-        internal static NetworkIdentity LocalPlayer => Client != null ? Client.LocalPlayer : null;
 
         /// <summary>A copy of the spawned entities, in spawn order.</summary>
         internal static List<NetworkIdentity> Spawned => new List<NetworkIdentity>(Order);

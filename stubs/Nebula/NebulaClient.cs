@@ -1,5 +1,7 @@
-// Stand-in for Nebula's client: connects by logging in to this process's worker (Connecting, Joining, Playing) and tracks the local player.
+// Stand-in for Nebula's client: connects by logging in to this process's worker (Connecting, Joining, Playing) and tracks the local player;
+// the host may add players on connections of their own and act as any of them (AddPlayer, ActAs).
 using System;
+using System.Collections.Generic;
 using UnityEngine;
 using Nebula.World;
 
@@ -14,28 +16,48 @@ namespace Nebula
 
         static ulong _lastClientId;
 
+        /// <summary>One player's connection to this process's worker: the first one, and those the host adds (`join NAME`).</summary>
+        sealed class Connection
+        {
+            internal ulong ClientId;
+            internal string Identity = "", PlayerName, AuthToken = "", SessionToken = "", ScopeKey, LastError = "", Address = "127.0.0.1";
+            internal bool WantsConnection;
+            internal State ConnectionState;
+            internal JoinState Join;
+            internal int JoinEstimatedSeconds, Port;
+            internal NetworkIdentity LocalPlayer;
+            /// <summary>RPCs that reached this client while the host acted as another; run when it acts as this one.</summary>
+            internal readonly List<Action> Inbox = new List<Action>();
+        }
+
+        readonly List<Connection> _connections = new List<Connection>();
+        /// <summary>The connection the host acts as: the one this client's members, IsOwner, the UI and the input see.</summary>
+        Connection _acting;
+        /// <summary>The connection being served (the acting one, but for the per-frame login of each).</summary>
+        Connection _c;
+
         /// <summary>The connection's id: new for every connection.</summary>
-        public ulong ClientId { get; private set; }
+        public ulong ClientId { get => _c.ClientId; private set => _c.ClientId = value; }
         /// <summary>The signed-in account of this connection ("" for a guest).</summary>
-        public string Identity { get; private set; } = "";
-        public string PlayerName { get; private set; }
-        public string AuthToken { get; set; } = "";
-        public string SessionToken { get; set; } = "";
+        public string Identity { get => _c.Identity; private set => _c.Identity = value; }
+        public string PlayerName { get => _c.PlayerName; private set => _c.PlayerName = value; }
+        public string AuthToken { get => _c.AuthToken; set => _c.AuthToken = value; }
+        public string SessionToken { get => _c.SessionToken; set => _c.SessionToken = value; }
         /// <summary>The scope to join (-nebula-scope), read at login.</summary>
-        public string ScopeKey { get; set; }
+        public string ScopeKey { get => _c.ScopeKey; set => _c.ScopeKey = value; }
         public NebulaConfig Config => NebulaRuntime.Config;
         /// <summary>A scripted client (-nebula-bot) connects by itself.</summary>
         public bool ConnectsAutomatically { get; }
         /// <summary>True from Connect until Disconnect (or a refusal): dialling, backing off or in.</summary>
-        public bool WantsConnection { get; private set; }
-        public string LastError { get; private set; } = "";
-        public State ConnectionState { get; private set; }
-        public JoinState Join { get; private set; }
-        public int JoinEstimatedSeconds { get; private set; }
-        public string Address { get; private set; } = "127.0.0.1";
-        public int Port { get; private set; }
+        public bool WantsConnection { get => _c.WantsConnection; private set => _c.WantsConnection = value; }
+        public string LastError { get => _c.LastError; private set => _c.LastError = value; }
+        public State ConnectionState { get => _c.ConnectionState; private set => _c.ConnectionState = value; }
+        public JoinState Join { get => _c.Join; private set => _c.Join = value; }
+        public int JoinEstimatedSeconds { get => _c.JoinEstimatedSeconds; private set => _c.JoinEstimatedSeconds = value; }
+        public string Address { get => _c.Address; private set => _c.Address = value; }
+        public int Port { get => _c.Port; private set => _c.Port = value; }
 
-        public NetworkIdentity LocalPlayer { get; private set; }
+        public NetworkIdentity LocalPlayer { get => _c.LocalPlayer; private set => _c.LocalPlayer = value; }
         public event Action<NetworkIdentity> LocalPlayerSpawned;
         public event Action<NetworkIdentity> EntityDespawned;
 
@@ -43,6 +65,7 @@ namespace Nebula
 
         internal NebulaClient()
         {
+            _connections.Add(_acting = _c = new Connection());
             PlayerName = CommandLine.Get("nebula-name", "Guest");
             ScopeKey = CommandLine.Get("nebula-scope") ?? "";
             ConnectsAutomatically = CommandLine.Has("nebula-bot");
@@ -85,15 +108,68 @@ namespace Nebula
                         NebulaBootstrap.GameMode?.OnPlayerDespawn(worker, owned);
                     }
             LocalPlayer = null;
+            _c.Inbox.Clear();
             NebulaHost.ForgetAudience();
             NebulaLog.Info($"[nebula] client {id} disconnected");
         }
 
-        /// <summary>Per frame: carries a login forward.</summary>
+        /// <summary>Stand-in only: another player logs in on a connection of its own, to the scope this client joins;
+        /// the worker spawns it through the game mode as any join. The host acts as it with ActAs.</summary>
+        public void AddPlayer(string name)
+        {
+            Connection c = new Connection { PlayerName = name, ScopeKey = _acting.ScopeKey };
+            _connections.Add(c);
+            Serve(c, Connect);
+        }
+
+        /// <summary>Stand-in only: from now on this client is the named player's connection (its members, IsOwner, the
+        /// RPCs it hears, the UI and the input); what reached that player meanwhile arrives now. False: no such player.</summary>
+        public bool ActAs(string name)
+        {
+            Connection c = _connections.Find(x => string.Equals(x.PlayerName, name, StringComparison.OrdinalIgnoreCase));
+            if (c == null) return false;
+            _acting = _c = c;
+            NebulaHost.ForgetAudience();
+            if (c.LocalPlayer != null) LocalPlayerSpawned?.Invoke(c.LocalPlayer);
+            List<Action> inbox = new List<Action>(c.Inbox);
+            c.Inbox.Clear();
+            foreach (Action rpc in inbox) rpc();
+            return true;
+        }
+
+        /// <summary>An RPC to clients: every player in the world (0) or one, within radius metres of `at` (0: any distance).
+        /// The acting client runs it now; another runs it when the host acts as it.</summary>
+        internal void Deliver(ulong onlyClientId, Vector3 at, float radius, Action call)
+        {
+            foreach (Connection c in _connections.ToArray())
+            {
+                if (c.ConnectionState != State.Playing || (onlyClientId != 0 && c.ClientId != onlyClientId)) continue;
+                if (radius > 0f && c.LocalPlayer != null && (c.LocalPlayer.transform.position - at).sqrMagnitude > radius * radius) continue;
+                if (c == _acting) call();
+                else c.Inbox.Add(call);
+            }
+        }
+
+        internal string IdentityOf(ulong clientId) => clientId != 0 ? _connections.Find(c => c.ClientId == clientId)?.Identity ?? "" : "";
+
+        /// <summary>Runs an action for one connection: this client's members read and write its state meanwhile.</summary>
+        void Serve(Connection c, Action action)
+        {
+            Connection was = _c;
+            _c = c;
+            try { action(); }
+            finally { _c = was; }
+        }
+
+        /// <summary>Per frame: carries each connection's login forward.</summary>
         internal void Update(NebulaWorker worker, NebulaGameMode mode)
         {
-            if (ConnectionState == State.Connecting && Time.unscaledTime >= _nextTry) TryLogin(worker);
-            if (ConnectionState == State.Joining) TryJoin(worker, mode);
+            foreach (Connection c in _connections.ToArray())
+                Serve(c, () =>
+                {
+                    if (ConnectionState == State.Connecting && Time.unscaledTime >= _nextTry) TryLogin(worker);
+                    if (ConnectionState == State.Joining) TryJoin(worker, mode);
+                });
         }
 
         void TryLogin(NebulaWorker worker)
@@ -130,8 +206,9 @@ namespace Nebula
             JoinEstimatedSeconds = 1;
             ulong id = ClientId;
             bool completed = false;
+            Connection joining = _c;
             PlayerInfo player = new PlayerInfo(id, PlayerName, Identity, ConnectsAutomatically);
-            mode.BeginSpawnPlayer(worker, player, container, factory =>
+            mode.BeginSpawnPlayer(worker, player, container, factory => Serve(joining, () =>
             {
                 if (completed) return;
                 completed = true;
@@ -139,18 +216,19 @@ namespace Nebula
                 NetworkIdentity pawn = factory != null ? factory() : null;
                 if (pawn != null && !pawn.IsSpawned) worker.Spawn(pawn, container, id);
                 if (pawn != null && pawn.IsSpawned && LocalPlayer == null && pawn.OwnerClientId == id) BecomeLocalPlayer(pawn);
-            });
+            }));
         }
 
         internal void OnSpawned(NetworkIdentity identity)
         {
-            if (LocalPlayer == null && Join == JoinState.AwaitingSnapshot && ClientId != 0 && identity.OwnerClientId == ClientId)
-                BecomeLocalPlayer(identity);
+            foreach (Connection c in _connections)
+                if (c.LocalPlayer == null && c.Join == JoinState.AwaitingSnapshot && c.ClientId != 0 && identity.OwnerClientId == c.ClientId)
+                    Serve(c, () => BecomeLocalPlayer(identity));
         }
 
         internal void OnDespawned(NetworkIdentity identity)
         {
-            if (identity == LocalPlayer) LocalPlayer = null;
+            foreach (Connection c in _connections) if (identity == c.LocalPlayer) c.LocalPlayer = null;
             EntityDespawned?.Invoke(identity);
         }
 
@@ -159,7 +237,7 @@ namespace Nebula
             LocalPlayer = pawn;
             Join = JoinState.None;
             JoinEstimatedSeconds = 0;
-            LocalPlayerSpawned?.Invoke(pawn);
+            if (_c == _acting) LocalPlayerSpawned?.Invoke(pawn);
         }
     }
 }

@@ -115,7 +115,7 @@ namespace Nebula
             if (container != null && identity.ContainerAround() != container) identity.transform.SetParent(container.ContentRoot, true);
             NebulaClient client = NebulaHost.Client;
             identity.OwnerClientId = ownerClientId;
-            identity.OwnerIdentity = client != null && ownerClientId != 0 && ownerClientId == client.ClientId ? client.Identity : "";
+            identity.OwnerIdentity = client != null ? client.IdentityOf(ownerClientId) : "";
             identity.IsServerDriven = serverDriven;
             identity.OwnerWorkerIndex = WorkerIndex;
             identity.HasAuthority = true;

@@ -84,28 +84,20 @@ namespace Nebula
         // ---- RPC sends: in one process the call goes straight to the receiving copy ----
         enum Route { Server, Authority, Owner, Clients }
 
-        bool Delivers(Route route, Delegate rpc)
-        {
-            if (!IsSpawned) return false;
-            switch (route)
-            {
-                case Route.Server:
-                case Route.Authority:
-                    return HasAuthority;
-                case Route.Owner:
-                    return IsOwner && NebulaHost.ClientInWorld;
-                default:
-                    if (!NebulaHost.ClientInWorld) return false;
-                    ClientRpcAttribute attribute = rpc.Method.GetCustomAttribute<ClientRpcAttribute>();
-                    NetworkIdentity pawn = NebulaHost.LocalPlayer;
-                    return attribute == null || attribute.Radius <= 0f || pawn == null
-                        || (pawn.transform.position - transform.position).sqrMagnitude <= attribute.Radius * attribute.Radius;
-            }
-        }
-
+        /// <summary>Server and authority RPCs run on this (the authority's) copy; owner and client RPCs reach the clients
+        /// in the world (the owner's, or those within the attribute's radius): the acting one now, another when the host acts as it.</summary>
         void Send(Route route, Delegate rpc, Action call)
         {
-            if (Delivers(route, rpc)) call();
+            if (!IsSpawned) return;
+            if (route == Route.Server || route == Route.Authority)
+            {
+                if (HasAuthority) call();
+                return;
+            }
+            NebulaClient client = NebulaHost.Client;
+            if (client == null || (route == Route.Owner && Identity.OwnerClientId == 0)) return;
+            ClientRpcAttribute attribute = route == Route.Clients ? rpc.Method.GetCustomAttribute<ClientRpcAttribute>() : null;
+            client.Deliver(route == Route.Owner ? Identity.OwnerClientId : 0, transform.position, attribute != null ? attribute.Radius : 0f, call);
         }
 
         protected internal void ServerRpc(Action rpc) => Send(Route.Server, rpc, rpc);
