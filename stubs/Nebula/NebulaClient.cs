@@ -150,6 +150,10 @@ namespace Nebula
             }
         }
 
+        /// <summary>A player in the world on one of this process's connections.</summary>
+        internal bool IsPlaying(ulong clientId) =>
+            clientId != 0 && _connections.Exists(c => c.ClientId == clientId && c.ConnectionState == State.Playing);
+
         internal string IdentityOf(ulong clientId) => clientId != 0 ? _connections.Find(c => c.ClientId == clientId)?.Identity ?? "" : "";
 
         /// <summary>Runs an action for one connection: this client's members read and write its state meanwhile.</summary>

@@ -129,6 +129,8 @@ namespace Nebula
         /// <summary>True while a client re-simulates after a correction; one process never replays.</summary>
         public bool IsReplaying { get; private set; }
 
+        TInput _lastInput;
+
         protected internal virtual TInput GatherInput() => default;
         protected internal virtual TInput GatherServerInput(uint tick) => default;
         protected internal abstract void Simulate(uint tick, in TInput input, float dt);
@@ -139,8 +141,10 @@ namespace Nebula
         {
             if (!HasAuthority) return;
             TInput input;
-            if (IsOwner) input = Wire<TInput>.Copy(GatherInput());      // the owner's row, as the server receives it
+            if (IsOwner) _lastInput = input = Wire<TInput>.Copy(GatherInput());   // the owner's row, as the server receives it
             else if (Identity.IsServerDriven) input = GatherServerInput(tick);
+            else if (NebulaHost.Client != null && NebulaHost.Client.IsPlaying(Identity.OwnerClientId))
+                input = _lastInput;                                      // a player the host does not act as now sends what it last sent
             else return;                                                 // no input from an absent owner
             Simulate(tick, in input, deltaTime);
         }
