@@ -42,6 +42,8 @@ namespace Tellatia.Host
                 var prefabs = Prefabs.Build();
                 var config = ScriptableObject.CreateInstance<NebulaConfig>();
                 config.NetworkPrefabs = prefabs.NetworkList();
+                // The aud the gateway takes sign-in tokens for: the game's (TellatiaAccountSettings' audience).
+                config.AuthAudience = "tellatia";
 
                 var game = new GameObject("Game");
                 game.SetActive(false);

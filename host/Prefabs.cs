@@ -102,6 +102,9 @@ namespace Tellatia.Host
         static GameObject Scavenger()
         {
             var go = Player("Scavenger", out _);
+            // A camp's scavengers are its own (its chunk state tops them up), not saved entities: a store kept between
+            // runs would bring back every one of them beside the camp's new ones.
+            Object.DestroyImmediate(go.GetComponent<PersistentEntity>());
             go.AddComponent<Tellatia.Scavenger>();
             return go;
         }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
+using System.IO;
 using System.Threading;
 using UnityEngine;
 
@@ -17,6 +18,9 @@ namespace Tellatia.Host
 
         public static int Main(string[] args)
         {
+            // What a player keeps between runs, in files beside the program: Unity's preferences and Nebula's store.
+            EngineLoop.PlayerPrefsFile = Path.Combine(AppContext.BaseDirectory, "PlayerPrefs.json");
+            Nebula.NebulaPersistence.StoreFile = Path.Combine(AppContext.BaseDirectory, "nebula-store.json");
             if (Array.IndexOf(args, "-gallery") >= 0) SceneBuilder.OpenGallery();
             else SceneBuilder.OpenGame(args);
 
@@ -45,6 +49,8 @@ namespace Tellatia.Host
                 var sleep = FrameSeconds - (clock.Elapsed.TotalSeconds - now);
                 if (sleep > 0) Thread.Sleep(TimeSpan.FromSeconds(sleep));
             }
+            // The run ends as a player's does: the game quits (what is kept between runs is written).
+            Application.Quit(EngineLoop.ExitCode);
             return EngineLoop.ExitCode;
         }
     }

@@ -104,20 +104,21 @@ namespace Nebula
                 _nextTry = Time.unscaledTime + 2f;
                 return;
             }
-            // This host has no identity provider to check a sign-in token against: a signed-in join is refused.
-            if (!string.IsNullOrEmpty(AuthToken))
+            // A signed-in join: the gateway checks the token (Gateway.cs), and its subject is this client's identity.
+            string identity = "";
+            if (!string.IsNullOrEmpty(AuthToken) && (identity = Gateway.Admit(AuthToken, Config, out string refusal)) == null)
             {
-                LastError = "join rejected: the identity provider cannot verify sign-in tokens on this host";
+                LastError = "join rejected: " + refusal;
                 WantsConnection = false;
                 ConnectionState = State.Disconnected;
                 NebulaLog.Warn("[nebula] " + LastError);
                 return;
             }
             ClientId = ++_lastClientId;
-            Identity = "";
+            Identity = identity;
             LastError = "";
             ConnectionState = State.Joining;
-            NebulaLog.Info($"[nebula] client {ClientId} '{PlayerName}' logged in to {worker.WorkerId}");
+            NebulaLog.Info($"[nebula] client {ClientId} '{PlayerName}' logged in to {worker.WorkerId}" + (identity.Length > 0 ? $" as account {identity}" : ""));
         }
 
         void TryJoin(NebulaWorker worker, NebulaGameMode mode)

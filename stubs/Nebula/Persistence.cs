@@ -1,6 +1,8 @@
-// Stand-in for Nebula's persistence: entity records in an in-memory store, saved at despawn and when dirty, applied and restored.
+// Stand-in for Nebula's persistence: entity records in an in-memory store (kept in a file between runs when
+// NebulaPersistence.StoreFile names one), saved at despawn, when dirty and at quit, applied and restored.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Reflection;
 using UnityEngine;
 
@@ -27,6 +29,7 @@ namespace Nebula
     }
 
     /// <summary>One saved entity (or a plain document the game stores the same way).</summary>
+    [Serializable]
     public sealed class PersistedEntityRecord
     {
         public string Key = "";
@@ -82,19 +85,43 @@ namespace Nebula
         public static bool Failed { get; internal set; }
     }
 
-    /// <summary>The store kept in this process's memory: every write lands at once.</summary>
+    /// <summary>The store kept in this process's memory: every write lands at once. With a file, it starts with the
+    /// records saved there and writes them all back at each flush.</summary>
     sealed class MemoryStore : IPersistenceStore
     {
         internal readonly Dictionary<string, PersistedEntityRecord> Records = new Dictionary<string, PersistedEntityRecord>();
+        readonly string _file;
+        bool _changed;
+
+        [Serializable]
+        sealed class Saved { public List<PersistedEntityRecord> Records = new List<PersistedEntityRecord>(); }
+
+        internal MemoryStore(string file)
+        {
+            _file = file;
+            if (string.IsNullOrEmpty(file) || !File.Exists(file)) return;
+            foreach (PersistedEntityRecord record in JsonUtility.FromJson<Saved>(File.ReadAllText(file)).Records) Records[record.Key] = record;
+            NebulaLog.Info($"[nebula] persistence: {Records.Count} records read from {file}");
+        }
+
+        /// <summary>Writes the records to the file, when there is one and they changed since the last flush.</summary>
+        internal void Flush()
+        {
+            if (!_changed || string.IsNullOrEmpty(_file)) return;
+            _changed = false;
+            File.WriteAllText(_file, JsonUtility.ToJson(new Saved { Records = new List<PersistedEntityRecord>(Records.Values) }));
+        }
 
         public void Save(PersistedEntityRecord record)
         {
-            if (record != null && !string.IsNullOrEmpty(record.Key)) Records[record.Key] = record.Clone();
+            if (record == null || string.IsNullOrEmpty(record.Key)) return;
+            Records[record.Key] = record.Clone();
+            _changed = true;
         }
 
         public void Delete(string key)
         {
-            if (key != null) Records.Remove(key);
+            if (key != null && Records.Remove(key)) _changed = true;
         }
 
         public void Load(string key, Action<PersistedEntityRecord> done)
@@ -106,6 +133,7 @@ namespace Nebula
 
         public void WhenWritten(Action done)
         {
+            Flush();
             PersistenceAnswer.Failed = false;
             done?.Invoke();
         }
@@ -229,9 +257,19 @@ namespace Nebula
     {
         readonly NebulaWorker _worker;
         readonly HashSet<string> _restored = new HashSet<string>();
-        readonly MemoryStore _store = new MemoryStore();
+        readonly MemoryStore _store;
 
-        internal NebulaPersistence(NebulaWorker worker) { _worker = worker; }
+        /// <summary>Stand-in only: the file the store is kept in between runs (the host's: beside the program). Null
+        /// (the default, and tests'): the store lives in the worker's memory only.</summary>
+        public static string StoreFile { get; set; }
+
+        internal NebulaPersistence(NebulaWorker worker)
+        {
+            _worker = worker;
+            _store = new MemoryStore(StoreFile);
+            // Quitting takes the worker down with the process: everything is saved, as at a shutdown.
+            Application.quitting += () => SaveDirty(true);
+        }
 
         public bool IsConnected => true;
         public IPersistenceStore Store => _store;
@@ -363,6 +401,7 @@ namespace Nebula
             if (persistent == null) return;
             if (save) Save(identity);
             else if (!string.IsNullOrEmpty(persistent.Key)) _store.Delete(persistent.Key);
+            _store.Flush();
         }
 
         /// <summary>Saves every entity marked dirty (all persistent ones when everything is going away).</summary>
@@ -373,6 +412,7 @@ namespace Nebula
                 PersistentEntity persistent = identity.Persistent;
                 if (persistent != null && identity.HasAuthority && (all || persistent.Dirty)) Save(identity);
             }
+            _store.Flush();
         }
     }
 }

@@ -111,6 +111,9 @@ namespace Nebula
         /// <summary>Issuers whose sign-in tokens the gateway accepts, split on commas and spaces.</summary>
         public string AuthIssuers = "";
 
+        /// <summary>The aud a sign-in token must carry for the gateway to accept it.</summary>
+        public string AuthAudience = "";
+
         public static NebulaConfig Load() => Resources.Load<NebulaConfig>("NebulaConfig");
     }
 

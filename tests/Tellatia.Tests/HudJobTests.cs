@@ -1,6 +1,12 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
 using Nebula;
 using QFSW.QC;
 using Tellatia.Host;
@@ -283,28 +289,73 @@ namespace Tellatia.Tests
         // ---- join, sign-in, resume ----
 
         [Fact]
-        public void Signing_in_is_refused_with_no_identity_provider()
+        public void Signing_in_through_the_bridge_joins_as_the_account()
         {
-            SceneBuilder.OpenGame(new[] { "-tellatia-economy", "memory" });
-            _host = new HostSession(new StringWriter());
-            Run("wait 0.5", "click join-primary", "wait 0.5");
-            Assert.Equal(TellatiaAccount.Status.SignedOut, TellatiaAccount.State);
-            Assert.Equal("Sign-in isn't available right now. Try again later.", Text("join-message"));
-            Assert.Null(NebulaBootstrap.Instance.Client.LocalPlayer);
+            var bridge = StartBridge(out var url);
+            try
+            {
+                SceneBuilder.OpenGame(new[] { "-tellatia-economy", "memory", "-tellatia-bridge", url });
+                _host = new HostSession(new StringWriter());
+                Run("wait 0.5", "click join-primary");
+                Until(() => TellatiaAccount.UserCode.Length > 0);
+                // Visiting the link with the account's name approves the code.
+                using (var http = new HttpClient()) http.GetStringAsync(TellatiaAccount.LinkUrl + "&name=Ada").Wait();
+                Until(() => Text("join-account-name") == "Ada");
+                Run("click join-primary", "wait 2");
+            }
+            finally
+            {
+                bridge.Kill();
+                bridge.WaitForExit();
+            }
+            var subject = TellatiaAccount.Subject;
+            var player = NebulaBootstrap.Instance.Client.LocalPlayer;
+            Assert.NotNull(player);
+            Assert.StartsWith("user_", subject);
+            Assert.StartsWith("Player Ada (", player.name);
+            Assert.Equal("player:" + subject, player.GetComponent<PersistentEntity>().Key);
+            Assert.Equal(subject, player.GetComponent<PlayerWallet>().Owner.Value);
         }
 
         [Fact]
-        public void A_launcher_sign_in_token_is_refused_by_the_gateway()
+        public void An_expired_launcher_token_is_refused_with_the_expiry_message()
         {
-            // Readable but unsigned: the gateway has no identity provider to check it with.
-            var claims = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("{\"sub\":\"user_test\",\"exp\":4102444800,\"name\":\"Tester\"}"))
+            var claims = Convert.ToBase64String(Encoding.UTF8.GetBytes("{\"sub\":\"user_test\",\"name\":\"Tester\",\"aud\":\"tellatia\",\"exp\":946684800}"))
                 .TrimEnd('=').Replace('+', '-').Replace('/', '_');
-            SceneBuilder.OpenGame(new[] { "-tellatia-economy", "memory", "-nebula-auth-token", "eyJhbGciOiJub25lIn0." + claims + ".unsigned" });
+            SceneBuilder.OpenGame(new[] { "-tellatia-economy", "memory", "-nebula-auth-token", "eyJhbGciOiJub25lIn0." + claims + "." });
             _host = new HostSession(new StringWriter());
-            Run("wait 0.5", "click join-primary", "wait 1");
-            Assert.Equal("JOIN", Q<CapsButton>("join-primary").text.ToUpperInvariant());
-            Assert.Equal("The server couldn't check your sign-in. Try again in a moment.", Text("join-message"));
+            Run("wait 0.5");
+            Assert.Equal("Your sign-in has expired. Sign in again to keep playing.", Text("join-message"));
+            Assert.Equal("SIGN IN", Q<CapsButton>("join-primary").text.ToUpperInvariant());
             Assert.Null(NebulaBootstrap.Instance.Client.LocalPlayer);
+        }
+
+        /// <summary>The stand-in sign-in bridge on a free loopback port, as its own process.</summary>
+        static Process StartBridge(out string url)
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            var info = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
+            { RedirectStandardOutput = true, UseShellExecute = false };
+            foreach (var a in new[] { Path.Combine(AppContext.BaseDirectory, "SignInBridge.dll"), url.Substring(url.LastIndexOf(':') + 1) }) info.ArgumentList.Add(a);
+            var bridge = Process.Start(info);
+            bridge.StandardOutput.ReadLine();   // listening
+            _ = bridge.StandardOutput.ReadToEndAsync();
+            return bridge;
+        }
+
+        /// <summary>Runs frames until `done`: the bridge answers in real time.</summary>
+        void Until(Func<bool> done)
+        {
+            var clock = Stopwatch.StartNew();
+            while (!done())
+            {
+                Assert.True(clock.Elapsed.TotalSeconds < 20, "timed out");
+                Run("wait 0.1");
+                Thread.Sleep(10);
+            }
         }
 
         [Theory]

@@ -40,6 +40,7 @@ namespace UnityEngine
             foreach (MonoBehaviour mb in Registry.s_Behaviours.ToArray())
                 if (!mb.m_Destroyed && mb.m_Awoken) Lifecycle.Send(mb, Magic.OnApplicationQuit);
             quitting?.Invoke();
+            PlayerPrefs.Save();
         }
 
         internal static void RaiseLog(string message, LogType type) => logMessageReceived?.Invoke(message, "", type);

@@ -14,6 +14,16 @@ namespace UnityEngine
         /// <summary>Folder Resources.Load reads (default: "Resources" beside the program).</summary>
         public static string ResourcesFolder { get; set; } = Path.Combine(AppContext.BaseDirectory, "Resources");
 
+        static string s_PrefsFile;
+
+        /// <summary>The file PlayerPrefs are kept in between runs (the host's: beside the program); setting it reads the
+        /// preferences saved there. Null (the default, and tests'): they live in memory only.</summary>
+        public static string PlayerPrefsFile
+        {
+            get => s_PrefsFile;
+            set { s_PrefsFile = value; PlayerPrefs.Load(value); }
+        }
+
         /// <summary>True once Application.Quit was called; the host then stops its loop.</summary>
         public static bool QuitRequested { get; internal set; }
         public static int ExitCode { get; internal set; }

@@ -29,8 +29,11 @@ namespace UnityEngine
             if (string.IsNullOrEmpty(json)) return null;
             if (typeof(Object).IsAssignableFrom(type)) throw new ArgumentException("Cannot deserialize JSON to new instances of type '" + type.Name + ".'");
             object obj = SerializedFields.NewInstance(type);
-            using JsonDocument doc = JsonDocument.Parse(json, new JsonDocumentOptions { AllowTrailingCommas = true, CommentHandling = JsonCommentHandling.Skip });
-            Populate(doc.RootElement, obj);
+            JsonDocument doc;
+            // Text that is not JSON is refused with an ArgumentException, as Unity's JsonUtility refuses it.
+            try { doc = JsonDocument.Parse(json, new JsonDocumentOptions { AllowTrailingCommas = true, CommentHandling = JsonCommentHandling.Skip }); }
+            catch (JsonException e) { throw new ArgumentException("JSON parse error: " + e.Message, nameof(json)); }
+            using (doc) Populate(doc.RootElement, obj);
             return obj;
         }
 
