@@ -299,7 +299,7 @@ namespace Tellatia.Tests
                 Run("wait 0.5", "click join-primary");
                 Until(() => TellatiaAccount.UserCode.Length > 0);
                 // Visiting the link with the account's name approves the code.
-                using (var http = new HttpClient()) http.GetStringAsync(TellatiaAccount.LinkUrl + "&name=Ada").Wait();
+                using (var http = new HttpClient()) http.Send(new HttpRequestMessage(HttpMethod.Get, TellatiaAccount.LinkUrl + "&name=Ada"));
                 Until(() => Text("join-account-name") == "Ada");
                 Run("click join-primary", "wait 2");
             }
