@@ -17,13 +17,17 @@ namespace Tellatia.Host
     /// `hold KEY SECONDS` (a key, or a mouse button such as leftButton, held down that long), `look DX DY` (the mouse
     /// moved that much for a frame), `show [NAME]` (the shown UI tree), `wait SECONDS`, `quit`; any other line goes to the dev console.
     /// NAME is an element name, or NAME/Type[i] for the i-th shown element of that type inside it.
+    /// Also `wheel [NAME] DY` (the mouse wheel turned DY notches, over NAME), `sounds` (the sounds playing); pointer and
+    /// key lines take modifiers (`click NAME shift ctrl`), `key`/`hold` take controls (`<Gamepad>/buttonSouth`). Lines
+    /// wait for the first frame, in which the scene's objects start.
     /// </summary>
     public sealed class HostSession
     {
         readonly Queue<string> _pending = new Queue<string>();
         readonly TextWriter _out;
-        readonly List<(ButtonControl button, double until)> _held = new List<(ButtonControl, double)>();
-        bool _looked;
+        readonly List<(ButtonControl button, double until, KeyCode code)> _held = new List<(ButtonControl, double, KeyCode)>();
+        bool _looked, _wheeled, _letGo;
+        EventModifiers _named;
         double _waitUntil;
 
         public HostSession(TextWriter output) => _out = output;
@@ -38,12 +42,17 @@ namespace Tellatia.Host
         /// <summary>Runs the queued lines up to the first `wait` that is not over.</summary>
         public void RunDue()
         {
+            if (Time.frameCount == 0) return;
             if (_looked) InputTestControls.Set(Mouse.current.delta, Vector2.zero);
-            _looked = false;
+            if (_wheeled) InputTestControls.Set(Mouse.current.scroll, Vector2.zero);
+            if (_letGo) Name(EventModifiers.None);
+            _looked = _wheeled = _letGo = false;
             for (var i = _held.Count - 1; i >= 0; i--)
                 if (Time.realtimeSinceStartupAsDouble >= _held[i].until)
                 {
                     InputTestControls.Release(_held[i].button);
+                    var (code, modifiers) = (_held[i].code, Modifiers());
+                    if (code != KeyCode.None) EngineLoop.Post(() => { foreach (var panel in Panels()) panel.KeyUp(code, modifiers); });
                     _held.RemoveAt(i);
                 }
             while (!Quit && _pending.Count > 0 && Time.realtimeSinceStartupAsDouble >= _waitUntil)
@@ -85,6 +94,8 @@ namespace Tellatia.Host
                 case "type":
                     foreach (var panel in Panels()) if (panel.focusController.focusedElement != null) panel.Type(arg);
                     return;
+                case "wheel": Wheel(arg); return;
+                case "sounds": Sounds(); return;
             }
             var console = Object.FindAnyObjectByType<QuantumConsole>();
             if (console != null) console.InvokeCommand(line);
@@ -102,23 +113,37 @@ namespace Tellatia.Host
             if (name.Length > 0) _out.WriteLine($"no shown element {name}");
         }
 
-        void Pointer(string verb, string name)
+        void Pointer(string verb, string arg)
         {
+            if (!Named(arg, out var name)) return;
+            // Modifiers named on press/move stay down through the drag; click and release let them go after a frame.
+            _letGo = verb == "click" || verb == "release";
+            var modifiers = Modifiers();
             foreach (var panel in Panels())
             {
                 var element = Find(panel, name);
                 if (element == null) continue;
-                if (verb == "click") panel.Click(element);
-                else if (verb == "press") panel.PointerDown(element);
-                else if (verb == "move") panel.PointerMove(element);
-                else panel.PointerUp(element);
+                if (verb == "click") panel.Click(element, 0, modifiers);
+                else if (verb == "press") panel.PointerDown(element, 0, modifiers);
+                else if (verb == "move") panel.PointerMove(element, modifiers);
+                else panel.PointerUp(element, 0, modifiers);
                 return;
             }
             _out.WriteLine($"no shown element {name}");
         }
 
-        void Key(string name)
+        void Key(string arg)
         {
+            if (!Named(arg, out var name)) return;
+            _letGo = true;
+            if (name.StartsWith("<"))
+            {
+                var control = Control(name);
+                if (control == null) { _out.WriteLine($"unknown control {name}"); return; }
+                InputTestControls.Press(control);
+                PadToUI(control);
+                return;
+            }
             if (name.Contains("/"))
             {
                 if (!InputTestControls.Trigger(name)) _out.WriteLine($"no enabled action {name}");
@@ -130,10 +155,11 @@ namespace Tellatia.Host
                 InputTestControls.Press(key);
                 known = true;
             }
-            if (Enum.TryParse(name == "Enter" ? "Return" : name, true, out KeyCode code))
+            if (CodeOf(name, out var code))
             {
                 // In the frame the input system sees the press, as Unity's UI gets it.
-                EngineLoop.Post(() => { foreach (var panel in Panels()) panel.PressKey(code); });
+                var modifiers = Modifiers();
+                EngineLoop.Post(() => { foreach (var panel in Panels()) panel.PressKey(code, modifiers); });
                 known = true;
             }
             if (!known) _out.WriteLine($"unknown key {name}");
@@ -142,12 +168,123 @@ namespace Tellatia.Host
         void Hold(string arg)
         {
             var parts = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            var code = KeyCode.None;
             var button = parts.Length == 0 ? null
+                : parts[0].StartsWith("<") ? Control(parts[0])
                 : Enum.TryParse(parts[0], true, out Key key) && key != UnityEngine.InputSystem.Key.None ? Keyboard.current[key]
                 : Mouse.current[parts[0]] as ButtonControl;
             if (button == null || parts.Length < 2) { _out.WriteLine($"hold KEY SECONDS: unknown key {arg}"); return; }
             InputTestControls.Hold(button);
-            _held.Add((button, Time.realtimeSinceStartupAsDouble + double.Parse(parts[1], System.Globalization.CultureInfo.InvariantCulture)));
+            // A held key reaches the UI as a key down now and a key up when it is let go; a pad button as its navigation event.
+            var modifiers = Modifiers();
+            if (button is KeyControl && CodeOf(parts[0], out code))
+                EngineLoop.Post(() => { foreach (var panel in Panels()) panel.KeyDown(code, modifiers); });
+            else PadToUI(button);
+            _held.Add((button, Time.realtimeSinceStartupAsDouble + double.Parse(parts[1], System.Globalization.CultureInfo.InvariantCulture), code));
+        }
+
+        /// <summary>`wheel [NAME] DY`: the wheel turned DY notches (positive away from the player, up) for a frame,
+        /// over the element NAME (its panel gets the wheel event: 3 a notch, positive down, as UI Toolkit counts).</summary>
+        void Wheel(string arg)
+        {
+            var parts = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            if (parts.Length == 0 || !float.TryParse(parts[^1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var notches))
+            { _out.WriteLine($"wheel [NAME] DY: {arg}"); return; }
+            InputTestControls.Set(Mouse.current.scroll, new Vector2(0f, notches));
+            _wheeled = true;
+            if (parts.Length < 2) return;
+            foreach (var panel in Panels())
+            {
+                var element = Find(panel, parts[0]);
+                if (element == null) continue;
+                panel.Wheel(element, new Vector2(0f, -3f * notches), Modifiers());
+                return;
+            }
+            _out.WriteLine($"no shown element {parts[0]}");
+        }
+
+        /// <summary>The audio sources playing now: their clip, level and pitch, and the mixer they play through.</summary>
+        void Sounds()
+        {
+            var any = false;
+            foreach (var source in Object.FindObjectsByType<AudioSource>(FindObjectsSortMode.None))
+            {
+                if (!source.isPlaying) continue;
+                any = true;
+                var mixer = source.outputAudioMixerGroup != null ? $" through {source.outputAudioMixerGroup.audioMixer}" : "";
+                _out.WriteLine(string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0} plays {1} (volume {2:0.##}, pitch {3:0.##}){4}",
+                    source.gameObject.name, source.clip != null ? source.clip.name : "nothing", source.volume, source.pitch, mixer));
+            }
+            if (!any) _out.WriteLine("no sound playing");
+        }
+
+        /// <summary>A line's first word, and the modifiers after it (shift, ctrl, alt, cmd), which go down on the keyboard.</summary>
+        bool Named(string arg, out string name)
+        {
+            var words = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            name = words.Length > 0 ? words[0] : "";
+            var named = EventModifiers.None;
+            for (var i = 1; i < words.Length; i++)
+            {
+                var modifier = words[i].ToLowerInvariant() switch
+                {
+                    "shift" => EventModifiers.Shift, "ctrl" => EventModifiers.Control, "alt" => EventModifiers.Alt,
+                    "cmd" => EventModifiers.Command, _ => EventModifiers.None
+                };
+                if (modifier == EventModifiers.None) { _out.WriteLine($"unknown modifier {words[i]} (shift, ctrl, alt, cmd)"); return false; }
+                named |= modifier;
+            }
+            Name(named);
+            return true;
+        }
+
+        static readonly (EventModifiers modifier, Key key)[] ModifierKeys =
+        {
+            (EventModifiers.Shift, UnityEngine.InputSystem.Key.LeftShift), (EventModifiers.Shift, UnityEngine.InputSystem.Key.RightShift),
+            (EventModifiers.Control, UnityEngine.InputSystem.Key.LeftCtrl), (EventModifiers.Control, UnityEngine.InputSystem.Key.RightCtrl),
+            (EventModifiers.Alt, UnityEngine.InputSystem.Key.LeftAlt), (EventModifiers.Alt, UnityEngine.InputSystem.Key.RightAlt),
+            (EventModifiers.Command, UnityEngine.InputSystem.Key.LeftMeta), (EventModifiers.Command, UnityEngine.InputSystem.Key.RightMeta),
+        };
+
+        /// <summary>Puts the named modifiers' keys down on the keyboard (at once, as keys already held), the others up.</summary>
+        void Name(EventModifiers modifiers)
+        {
+            _named = modifiers;
+            foreach (var (modifier, key) in ModifierKeys)
+                InputTestControls.Set(Keyboard.current[key], (modifiers & modifier) != 0 ? 1f : 0f);
+        }
+
+        /// <summary>The modifiers of the UI's events: those named on the line and the modifier keys `hold` holds.</summary>
+        EventModifiers Modifiers()
+        {
+            var modifiers = _named;
+            foreach (var (button, _, _) in _held)
+                foreach (var (modifier, key) in ModifierKeys)
+                    if (button == Keyboard.current[key]) modifiers |= modifier;
+            return modifiers;
+        }
+
+        static bool CodeOf(string name, out KeyCode code)
+            => Enum.TryParse(name == "Enter" ? "Return" : name.Replace("Ctrl", "Control"), true, out code);
+
+        /// <summary>A control by path (a gamepad is connected when one is named), or null.</summary>
+        static ButtonControl Control(string path)
+        {
+            if (path.StartsWith("<Gamepad>", StringComparison.OrdinalIgnoreCase)) InputTestControls.ConnectGamepad();
+            return InputSystem.FindControl(path) as ButtonControl;
+        }
+
+        /// <summary>What the UI input module makes of a pad button, in the frame the input system sees it: south
+        /// submits, east cancels, the d-pad and the left stick navigate.</summary>
+        static void PadToUI(ButtonControl button)
+        {
+            if (!(button.device is Gamepad pad)) return;
+            Action<Panel> send = button == pad.buttonSouth ? p => p.Submit()
+                : button == pad.buttonEast ? p => p.Cancel()
+                : button.parent == pad.dpad || button.parent == pad.leftStick
+                    ? p => p.Navigate(Enum.Parse<NavigationMoveEvent.Direction>(button.name, true))
+                : null;
+            if (send != null) EngineLoop.Post(() => { foreach (var panel in Panels()) send(panel); });
         }
 
         static readonly Regex Address = new Regex(@"^(?<name>[^/]+)(/(?<type>\w+)\[(?<index>\d+)\])?$");

@@ -35,11 +35,13 @@ namespace Tellatia.Host
             EngineLoop.RunStartupHooks(RuntimeInitializeLoadType.AfterSceneLoad);
         }
 
-        /// <summary>The panel settings the views share, with the UI library's theme.</summary>
+        /// <summary>The panel settings the views share, with the UI library's theme and the text settings a scene's panel
+        /// settings hold (where UIFontFallback adds the installed fonts).</summary>
         static PanelSettings Settings()
         {
             var settings = ScriptableObject.CreateInstance<PanelSettings>();
             settings.themeStyleSheet = ThemeStyleSheet.LoadFromFile(Path.Combine(AppContext.BaseDirectory, "Theme/Tellatia.uss"));
+            settings.textSettings = ScriptableObject.CreateInstance<PanelTextSettings>();
             return settings;
         }
 

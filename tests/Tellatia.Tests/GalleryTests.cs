@@ -1,7 +1,9 @@
 using System;
 using System.IO;
 using Tellatia.Host;
+using Tellatia.UI;
 using UnityEngine;
+using UnityEngine.UIElements;
 using Xunit;
 
 namespace Tellatia.Tests
@@ -31,6 +33,29 @@ namespace Tellatia.Tests
             host.Run(1f / 60, "release drag-backpack", "wait 0.5", "show drag-backpack");
             Assert.Contains("\"0.25 / 0.25 m³\"", output.ToString());
             Assert.Contains("\"23\"", output.ToString());
+        }
+
+        [Fact]
+        public void Auditioning_an_event_plays_its_clip_from_the_sound_bank()
+        {
+            // UISound reads the settings asset once a process; a stand-in restart destroys what an earlier test read.
+            UISound.bank = Resources.Load<UISoundSettings>(UISound.SettingsResource).bank;
+            SceneBuilder.OpenGallery();
+            new HostSession(new StringWriter()).Run(1f / 60, "click screen-tabs/Button[1]", "click sound-events/CapsButton[2]");
+            var sources = UnityEngine.Object.FindObjectsByType<AudioSource>(FindObjectsSortMode.None);
+            Assert.Contains(sources, s => s.isPlaying && s.clip.name == UISoundEvent.Press);
+        }
+
+        [Fact]
+        public void The_wheel_scrolls_the_backpack_list_smoothly()
+        {
+            var gallery = SceneBuilder.OpenGallery();
+            var scroll = gallery.GetComponent<UIDocument>().rootVisualElement.Q("drag-backpack").Q<SmoothScrollView>();
+            var host = new HostSession(new StringWriter());
+            host.Run(1f / 60, "click screen-tabs/Button[2]", "wheel drag-backpack/SmoothScrollView[0] -1");
+            Assert.Equal((0f, 96f), (scroll.scrollOffset.y, scroll.scroller.targetOffset.y));
+            host.Run(1f / 60, "wait 0.5");
+            Assert.Equal(96f, scroll.scrollOffset.y, 0.5f);
         }
     }
 }

@@ -7,7 +7,9 @@ using Xunit;
 
 namespace Tellatia.Tests
 {
-    // The UI library's jobs, driven through a stand-in panel the way a player would.
+    // The UI library's jobs, driven through a stand-in panel the way a player would. Apart from the engine's tests, as
+    // one of them sets UISound's bank, which the gallery and the game play through.
+    [Collection("Engine")]
     public class UILibraryTests
     {
         readonly Panel m_Panel = new Panel();

@@ -1,6 +1,8 @@
 // Stand-in for Unity's AudioClip, AudioSource and AudioListener: they hold their values and play nothing;
-// a playing source counts as playing until its clip's length has passed (unless it loops).
+// a playing source counts as playing until its clip's length has passed (unless it loops). A clip loaded from a .wav
+// in Resources has that file's length.
 using System;
+using System.Buffers.Binary;
 using UnityEngine.Audio;
 
 namespace UnityEngine
@@ -17,6 +19,30 @@ namespace UnityEngine
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
             new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency, m_Data = new float[lengthSamples * channels] };
+
+        /// <summary>Stand-in only: a clip file as Resources loads it. A PCM .wav gives its channels, rate and length
+        /// (from its "fmt " and "data" chunks); the samples are not read, the clip stays silent.</summary>
+        internal static AudioClip Load(string path)
+        {
+            var clip = new AudioClip();
+            var data = System.IO.File.ReadAllBytes(path);
+            if (data.Length < 12 || System.Text.Encoding.ASCII.GetString(data, 8, 4) != "WAVE") return clip;
+            int blockAlign = 0;
+            for (int at = 12, size; at + 8 <= data.Length; at += 8 + size + (size & 1))
+            {
+                var id = System.Text.Encoding.ASCII.GetString(data, at, 4);
+                size = BinaryPrimitives.ReadInt32LittleEndian(data.AsSpan(at + 4));
+                if (id == "fmt ")
+                {
+                    clip.channels = BinaryPrimitives.ReadUInt16LittleEndian(data.AsSpan(at + 10));
+                    clip.frequency = BinaryPrimitives.ReadInt32LittleEndian(data.AsSpan(at + 12));
+                    blockAlign = BinaryPrimitives.ReadUInt16LittleEndian(data.AsSpan(at + 20));
+                }
+                else if (id == "data" && blockAlign > 0) clip.samples = Math.Min(size, data.Length - at - 8) / blockAlign;
+            }
+            clip.m_Data = new float[clip.samples * clip.channels];
+            return clip;
+        }
 
         public bool SetData(float[] data, int offsetSamples)
         {

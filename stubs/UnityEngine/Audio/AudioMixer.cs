@@ -10,6 +10,10 @@ namespace UnityEngine.Audio
         public bool SetFloat(string name, float value) { m_Values[name] = value; return true; }
         public bool GetFloat(string name, out float value) => m_Values.TryGetValue(name, out value);
         public AudioMixerGroup[] FindMatchingGroups(string subPath) => new AudioMixerGroup[0];
+
+        /// <summary>Stand-in only: the mixer's name and its exposed parameters' values, e.g. "UI (UIVolume -6)".</summary>
+        public override string ToString()
+            => $"{name} ({string.Join(", ", System.Linq.Enumerable.Select(m_Values, v => $"{v.Key} {v.Value.ToString("0.#", System.Globalization.CultureInfo.InvariantCulture)}"))})";
     }
 
     public class AudioMixerGroup : Object

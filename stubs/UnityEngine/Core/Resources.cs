@@ -2,7 +2,7 @@
 // A scriptable object is one JSON file (path + ".json", its serialized fields; "m_Script": "ClassName" when it is
 // of a subclass of the type asked for); a TextAsset is a text file;
 // art (textures, sprites, clips, materials, fonts...) loads as a blank object of the asked type when a file
-// of that name exists. Prefabs and other objects made in code are added with EngineLoop.AddResource.
+// of that name exists (a clip has its .wav file's length). Prefabs and other objects made in code are added with EngineLoop.AddResource.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -110,6 +110,7 @@ namespace UnityEngine
             }
             else if (type == typeof(TextAsset) || type == typeof(Object)) asset = new TextAsset(File.ReadAllText(file));
             else if (typeof(GameObject).IsAssignableFrom(type) || typeof(Component).IsAssignableFrom(type) || type.IsAbstract) return null;
+            else if (type == typeof(AudioClip)) asset = AudioClip.Load(file);
             else asset = (Object)Activator.CreateInstance(type, true);
             asset.name = name;
             return asset;

@@ -12,7 +12,8 @@ namespace UnityEngine.InputSystem
         public string name { get; internal set; }
         public string displayName { get; internal set; }
         public InputControl parent { get; private set; }
-        public InputDevice device { get; internal set; }
+        // A control's device is the one at the top of its parents (scroll/y's too, not only a device's direct children).
+        public InputDevice device => this as InputDevice ?? parent?.device;
         public IReadOnlyList<InputControl> children => m_Children;
         public string path => parent == null ? "/" + name : parent.path + "/" + name;
 
@@ -21,7 +22,6 @@ namespace UnityEngine.InputSystem
             control.name = controlName;
             control.displayName ??= InputControlPath.Humanize(controlName);
             control.parent = this;
-            control.device = device ?? this as InputDevice;
             m_Children.Add(control);
             return control;
         }
@@ -55,7 +55,6 @@ namespace UnityEngine.InputSystem
         protected InputDevice(string layout)
         {
             name = layout;
-            device = this;
         }
     }
 

@@ -315,6 +315,9 @@ namespace UnityEngine.InputSystem
         /// <summary>The project-wide actions; null unless the host sets them.</summary>
         public static InputActionAsset actions { get; set; }
 
+        /// <summary>The current device's control a path such as "&lt;Gamepad&gt;/leftStick/up" names, or null.</summary>
+        public static InputControl FindControl(string path) => InputControlPath.Resolve(path);
+
         // A start (or a restart of the stand-in engine) begins with fresh devices and no enabled actions.
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.SubsystemRegistration)]
         static void ResetDevices()

@@ -282,6 +282,18 @@ namespace UnityEngine.UIElements
         {
             m_Low = start;
             m_High = end;
+            // A press on the track puts the value where the pointer is (low at the left edge, high at the right), a drag moves it.
+            RegisterCallback<PointerDownEvent>(evt => { if (evt.button == 0) { this.CapturePointer(evt.pointerId); Seek(evt.position.x); } });
+            RegisterCallback<PointerMoveEvent>(evt => { if (this.HasPointerCapture(evt.pointerId)) Seek(evt.position.x); });
+            RegisterCallback<PointerUpEvent>(evt => this.ReleasePointer(evt.pointerId));
+        }
+
+        void Seek(float x)
+        {
+            var bound = worldBound;
+            if (!(bound.width > 0f)) return;
+            float low = Convert.ToSingle(m_Low), high = Convert.ToSingle(m_High);
+            value = (TValueType)Convert.ChangeType(low + Mathf.Clamp01((x - bound.x) / bound.width) * (high - low), typeof(TValueType));
         }
 
         public TValueType lowValue { get => m_Low; set { m_Low = value; SetValueWithoutNotify(this.value); } }

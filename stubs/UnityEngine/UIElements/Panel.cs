@@ -444,12 +444,12 @@ namespace UnityEngine.UIElements
             return true;
         }
 
-        public void Wheel(VisualElement element, Vector2 delta)
+        public void Wheel(VisualElement element, Vector2 delta, EventModifiers modifiers = EventModifiers.None)
         {
             Layout();
             var position = Centre(element);
-            PointerMove(position);
-            Dispatch(new WheelEvent { delta = delta, mousePosition = position }, PointerTarget(position, out _));
+            PointerMove(position, modifiers);
+            Dispatch(new WheelEvent { delta = delta, mousePosition = position, modifiers = modifiers }, PointerTarget(position, out _));
         }
 
         VisualElement KeyTarget => focusController.focusedElement as VisualElement ?? visualTree;
@@ -459,6 +459,13 @@ namespace UnityEngine.UIElements
         /// navigation event it stands for: Return/Enter/Space submit, Escape cancels, arrows and Tab move focus.
         /// </summary>
         public void PressKey(KeyCode key, EventModifiers modifiers = EventModifiers.None, char character = '\0')
+        {
+            KeyDown(key, modifiers, character);
+            KeyUp(key, modifiers);
+        }
+
+        /// <summary>Puts a key down on the focused element, with the navigation event it stands for (PressKey's first half: a held key).</summary>
+        public void KeyDown(KeyCode key, EventModifiers modifiers = EventModifiers.None, char character = '\0')
         {
             Dispatch(new KeyDownEvent { keyCode = key, character = character, modifiers = modifiers }, KeyTarget);
             switch (key)
@@ -480,8 +487,15 @@ namespace UnityEngine.UIElements
                 case KeyCode.UpArrow: Navigate(NavigationMoveEvent.Direction.Up, modifiers); break;
                 case KeyCode.DownArrow: Navigate(NavigationMoveEvent.Direction.Down, modifiers); break;
             }
-            Dispatch(new KeyUpEvent { keyCode = key, modifiers = modifiers }, KeyTarget);
         }
+
+        /// <summary>Lets a key go on the focused element.</summary>
+        public void KeyUp(KeyCode key, EventModifiers modifiers = EventModifiers.None)
+            => Dispatch(new KeyUpEvent { keyCode = key, modifiers = modifiers }, KeyTarget);
+
+        /// <summary>A navigation submit or cancel on the focused element, as a gamepad's south or east button sends.</summary>
+        public void Submit() => Dispatch(new NavigationSubmitEvent(), KeyTarget);
+        public void Cancel() => Dispatch(new NavigationCancelEvent(), KeyTarget);
 
         /// <summary>Sends a navigation move to the focused element; unless a handler ignores it, focus moves.</summary>
         public void Navigate(NavigationMoveEvent.Direction direction, EventModifiers modifiers = EventModifiers.None)
@@ -521,6 +535,7 @@ namespace UnityEngine.UIElements
                 TextElement t => t.text,
                 Toggle t => t.value ? "[x] " + t.label : "[ ] " + t.label,
                 Slider s => s.value.ToString(System.Globalization.CultureInfo.InvariantCulture),
+                ScrollView v when v.scrollOffset.y != 0f => $"scrolled to {v.scrollOffset.y.ToString("0.#", System.Globalization.CultureInfo.InvariantCulture)}",
                 _ => null
             };
             var named = !string.IsNullOrEmpty(e.name) && !e.name.StartsWith("unity-");
@@ -533,7 +548,7 @@ namespace UnityEngine.UIElements
                 if (!string.IsNullOrEmpty(text)) sb.Append(" \"").Append(text).Append('"');
                 sb.Append('\n');
             }
-            if (text != null && !(e is TextElement)) return;    // a field's own parts are in its line
+            if (text != null && !(e is TextElement) && !(e is ScrollView)) return;    // a field's own parts are in its line
             for (int i = 0; i < e.hierarchy.childCount; i++) Dump(e.hierarchy[i], shown ? depth + 1 : depth, sb);
         }
     }
