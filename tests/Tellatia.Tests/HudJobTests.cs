@@ -301,7 +301,8 @@ namespace Tellatia.Tests
                 // Visiting the link with the account's name approves the code.
                 using (var http = new HttpClient()) http.Send(new HttpRequestMessage(HttpMethod.Get, TellatiaAccount.LinkUrl + "&name=Ada"));
                 Until(() => Text("join-account-name") == "Ada");
-                Run("click join-primary", "wait 2");
+                Run("click join-primary");
+                Until(() => NebulaBootstrap.Instance.Client.LocalPlayer != null);
             }
             finally
             {
