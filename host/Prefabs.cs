@@ -42,6 +42,8 @@ namespace Tellatia.Host
             };
             EngineLoop.AddResource("Locations/FrontierTown", FrontierTown());
             EngineLoop.AddResource("Locations/ScavCamp", ScavCamp());
+            EngineLoop.AddResource("Dungeons/Bunker", BunkerInterior());
+            EngineLoop.AddResource("Locations/BunkerEntrance", BunkerEntrance());
             EngineLoop.AddResource("Nodes/Rock", Rock());
             EngineLoop.AddResource("Zones/Marker", ZoneMarker());
             EngineLoop.AddResource("Zones/Beacon", ZoneBeacon());
@@ -260,8 +262,9 @@ namespace Tellatia.Host
             return go;
         }
 
-        /// <summary>A scav camp: its guards (a spawn marker with its group) and its cache (a container marker with
-        /// its loot), which opens once the camp is cleared.</summary>
+        /// <summary>A scav camp: its guards (a spawn marker with its group), its cache (a container marker with its
+        /// loot), which opens once the camp is cleared, and its supply crate, open and restocked every 5 minutes; and the
+        /// optional pieces a camp may lack: cover either side and a second cache.</summary>
         static GameObject ScavCamp()
         {
             var go = EngineLoop.CreatePrefab("ScavCamp");
@@ -274,6 +277,81 @@ namespace Tellatia.Host
             var cache = Child(go, "Cache", new Vector3(0f, 0f, -4f)).AddComponent<ContainerMarker>();
             cache.Id = "cache";
             cache.Loot = Resources.Load<LootTable>("Loot/ScavCache");
+            var supply = Child(go, "Supply crate", new Vector3(-6f, 0f, -4f)).AddComponent<ContainerMarker>();
+            supply.Id = "supply";
+            supply.DisplayName = "Supply crate";
+            supply.Loot = cache.Loot;
+            supply.OpensWhenCleared = false;
+            supply.RestockMinutes = 5f;
+
+            // What not every camp has: cover on either side and a crate of spoils, each rolled per camp.
+            void Optional(string id, Vector3 at, Vector3 size) =>
+                Box<BoxCollider>(Child(go, id, at), size, new Vector3(0f, size.y / 2f, 0f)).gameObject.AddComponent<OptionalContent>().Id = id;
+            Optional("cover-west", new Vector3(-12f, 0f, 0f), new Vector3(1f, 1.2f, 4f));
+            Optional("cover-east", new Vector3(12f, 0f, 0f), new Vector3(1f, 1.2f, 4f));
+            var crates = Child(go, "crates", new Vector3(6f, 0f, -8f));
+            crates.AddComponent<OptionalContent>().Id = "crates";
+            var spoils = Child(crates, "Crate").AddComponent<ContainerMarker>();
+            spoils.Id = "crate";
+            spoils.Loot = cache.Loot;
+            return go;
+        }
+
+        /// <summary>A bunker's way in: the concrete block and, before its door, the boundary into the Bunker variant's
+        /// instance (its interior, Dungeons/Bunker); a player stands outside 6 m north of the door, facing away.</summary>
+        static GameObject BunkerEntrance()
+        {
+            var go = EngineLoop.CreatePrefab("BunkerEntrance");
+            var definition = go.AddComponent<LocationDefinition>();
+            definition.Kind = LocationKind.Dungeon;
+            definition.Footprint = new LocationFootprint { Shape = FootprintShape.Circle, Radius = 12f, Blend = 6f };
+            Box<BoxCollider>(Child(go, "Bunker"), new Vector3(6f, 3f, 5f), new Vector3(0f, 1.5f, -3.1f));
+            var door = Child(go, "Door");
+            var boundary = Child(door, "Boundary");
+            Box<BoxCollider>(boundary, new Vector3(2.4f, 3f, 1.2f), new Vector3(0f, 1.25f, 0f)).isTrigger = true;
+            boundary.AddComponent<InstanceBoundary>().Template = new InstanceTemplate
+            {
+                TemplateId = Dungeons.TemplateIdOf("Bunker"),
+                Parts = { new InstancePart { PartId = Dungeons.PartId, Prefab = Resources.Load<GameObject>(Dungeons.ContentResourceOf("Bunker")) } },
+            };
+            var entrance = door.AddComponent<DungeonEntrance>();
+            entrance.Style = DungeonStyle.Bunker;
+            entrance.Boundary = boundary.GetComponent<InstanceBoundary>();
+            return go;
+        }
+
+        /// <summary>The Bunker variant's interior: a walled hall south of the way in (arrivals stand at the origin, the
+        /// way out 2.5 m north of it), a partition hiding the far end, its guards, its strongbox (open once they're
+        /// down) and a supply crate, and a lamp.</summary>
+        static GameObject BunkerInterior()
+        {
+            var go = EngineLoop.CreatePrefab("Bunker");
+            var interior = go.AddComponent<DungeonInterior>();
+            interior.Style = DungeonStyle.Bunker;
+            interior.Rooms = 2;
+            void Slab(string name, Vector3 size, Vector3 center) => Box<BoxCollider>(Child(go, name, center), size);
+            Slab("Floor", new Vector3(16f, 1f, 44f), new Vector3(0f, -0.5f, -18f));
+            Slab("West wall", new Vector3(0.5f, 4f, 44f), new Vector3(-8f, 2f, -18f));
+            Slab("East wall", new Vector3(0.5f, 4f, 44f), new Vector3(8f, 2f, -18f));
+            Slab("North wall", new Vector3(16f, 4f, 0.5f), new Vector3(0f, 2f, 4f));
+            Slab("South wall", new Vector3(16f, 4f, 0.5f), new Vector3(0f, 2f, -40f));
+            Slab("Partition", new Vector3(13f, 4f, 0.5f), new Vector3(-1.5f, 2f, -8f));
+            var exit = Child(go, "Way out", new Vector3(0f, 0f, 2.5f));
+            Box<BoxCollider>(exit, new Vector3(3f, 3f, 1f), new Vector3(0f, 1.25f, 0f)).isTrigger = true;
+            exit.AddComponent<InstanceBoundary>();
+            var guards = Child(go, "Guards", new Vector3(0f, 0f, -28f)).AddComponent<SpawnMarker>();
+            guards.Id = "guards";
+            guards.Group = Resources.Load<SpawnGroup>("Locations/ScavCampGuards");
+            var strongbox = Child(go, "Strongbox", new Vector3(0f, 0f, -37f)).AddComponent<ContainerMarker>();
+            strongbox.Id = "strongbox";
+            strongbox.DisplayName = DungeonText.StrongboxName;
+            strongbox.Loot = Resources.Load<LootTable>("Loot/ScavCache");
+            var crate = Child(go, "Supply crate", new Vector3(5f, 0f, -4f)).AddComponent<ContainerMarker>();
+            crate.Id = "crate";
+            crate.DisplayName = "Supply crate";
+            crate.Loot = strongbox.Loot;
+            crate.OpensWhenCleared = false;
+            Child(go, "Lamp", new Vector3(0f, 3.5f, -18f)).AddComponent<Light>();
             return go;
         }
 

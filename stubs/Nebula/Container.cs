@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 
 namespace Nebula
 {
@@ -290,24 +291,146 @@ namespace Nebula
         public Vector3 SimulationToLocal(Vector3 position) => position;
     }
 
-    /// <summary>Physics scenes of instances: every instance shares the scene's physics here.</summary>
+    /// <summary>Physics scenes of instances: an instance's own scene; chunks share their scope's.</summary>
     public static class InstanceScenes
     {
-        public static PhysicsScene PhysicsFor(ulong instanceId) => Physics.defaultPhysicsScene;
+        public static PhysicsScene PhysicsFor(ulong instanceId) =>
+            Instances.SceneOf(instanceId, out Scene scene) ? scene.GetPhysicsScene() : Physics.defaultPhysicsScene;
     }
 
-    /// <summary>The template an instance is built from.</summary>
+    /// <summary>The template an instance is built from: its parts, each a prefab built into a container of its own.</summary>
     [Serializable]
     public sealed class InstanceTemplate
     {
         public string TemplateId = "";
+        public List<InstancePart> Parts = new List<InstancePart>();
     }
 
-    /// <summary>A door into instances: which instance an entity enters and whether it may.</summary>
+    /// <summary>One part of an instance: its id (the container's is the instance's scope, a slash and this) and its content.</summary>
+    [Serializable]
+    public sealed class InstancePart
+    {
+        public string PartId = "";
+        public GameObject Prefab;
+    }
+
+    /// <summary>
+    /// A door into instances, on a collider: an entity this worker simulates that walks into it is given a key
+    /// (ResolveKey; none: no entry), checked (CanEnter) and moved into the instance of the template and that key (scope
+    /// "template id/key", one instance per key), arriving at its first part's origin. A door with no template is the way
+    /// out of the instance it stands in: an entity that came in by a door is put back where it stood outside that door.
+    /// </summary>
     public sealed class InstanceBoundary : MonoBehaviour
     {
         public InstanceTemplate Template;
         public Func<NetworkIdentity, string> ResolveKey;
         public Func<NetworkIdentity, string, bool> CanEnter;
+
+        /// <summary>Where each entity of this door's scene was last seen outside it: only walking in counts.</summary>
+        readonly Dictionary<NetworkIdentity, Vector3> _outside = new Dictionary<NetworkIdentity, Vector3>();
+
+        void Update()
+        {
+            Collider area = GetComponent<Collider>();
+            if (NebulaHost.Worker == null || area == null) return;
+            Bounds bounds = area.bounds;
+            foreach (NetworkIdentity entity in NebulaHost.Spawned)
+            {
+                if (entity == null) continue;
+                if (!entity.HasAuthority || entity.gameObject.scene != gameObject.scene) { _outside.Remove(entity); continue; }
+                Vector3 at = entity.transform.position;
+                if (!bounds.Contains(at)) _outside[entity] = at;
+                else if (_outside.Remove(entity, out Vector3 from))
+                {
+                    if (Template != null && !string.IsNullOrEmpty(Template.TemplateId)) Instances.Enter(this, entity, from);
+                    else Instances.Leave(entity);
+                }
+            }
+        }
+    }
+
+    /// <summary>This worker's instances by scope: their parts' containers, in a scene (and physics) of their own well
+    /// away from every grid's chunks, and where each entity that came in by a door goes back to.</summary>
+    static class Instances
+    {
+        sealed class Live
+        {
+            public ulong Id;
+            public Scene Scene;
+            public Container Entry;
+            public readonly Dictionary<NetworkIdentity, (Transform Door, Vector3 Local)> Returns =
+                new Dictionary<NetworkIdentity, (Transform, Vector3)>();
+        }
+
+        static readonly Dictionary<string, Live> ByScope = new Dictionary<string, Live>();
+
+        internal static bool SceneOf(ulong instanceId, out Scene scene)
+        {
+            foreach (Live live in ByScope.Values)
+                if (live.Id == instanceId && live.Entry != null) { scene = live.Scene; return true; }
+            scene = default;
+            return false;
+        }
+
+        internal static void Enter(InstanceBoundary door, NetworkIdentity entity, Vector3 from)
+        {
+            string key = door.ResolveKey != null ? door.ResolveKey(entity) : null;
+            if (key == null || (door.CanEnter != null && !door.CanEnter(entity, key))) return;
+            string scope = door.Template.TemplateId + "/" + key;
+            Live live = Open(door.Template, scope);
+            if (live == null) return;
+            live.Returns[entity] = (door.transform, door.transform.InverseTransformPoint(from));
+            Move(entity, live.Entry, live.Entry.ContentRoot.position);
+            NebulaLog.Info($"[nebula] {entity.name} went through {door.name} into {scope}");
+        }
+
+        internal static void Leave(NetworkIdentity entity)
+        {
+            Container inside = entity.Container;
+            if (inside == null || !ByScope.TryGetValue(inside.ScopeKey, out Live live)
+                || !live.Returns.TryGetValue(entity, out var back) || back.Door == null) return;
+            Container outside = back.Door.GetComponentInParent<Container>();
+            if (outside == null) return;
+            live.Returns.Remove(entity);
+            Move(entity, outside, back.Door.TransformPoint(back.Local));
+            NebulaLog.Info($"[nebula] {entity.name} left {inside.ScopeKey} by {back.Door.name}");
+        }
+
+        static void Move(NetworkIdentity entity, Container into, Vector3 position)
+        {
+            entity.transform.SetParent(into.ContentRoot, true);
+            entity.transform.position = position;
+            entity.RefreshContainer();
+        }
+
+        /// <summary>The instance of a scope, made the first time: a container per part, leased here, its content built in it.</summary>
+        static Live Open(InstanceTemplate template, string scope)
+        {
+            if (ByScope.TryGetValue(scope, out Live live) && live.Entry != null) return live;
+            NebulaWorker worker = NebulaHost.Worker;
+            live = new Live { Id = NebulaWorker.InstanceKey(scope), Scene = SceneManager.CreateScene("instance " + scope,
+                new CreateSceneParameters(LocalPhysicsMode.Physics3D)) };
+            Vector3 origin = new Vector3(2048f * ByScope.Count, -10000f, 0f);
+            foreach (InstancePart part in template.Parts)
+            {
+                GameObject go = new GameObject("Instance " + scope + "/" + part.PartId);
+                go.transform.position = origin;
+                SceneManager.MoveGameObjectToScene(go, live.Scene);
+                Container container = go.AddComponent<Container>();
+                if (part.Prefab != null) UnityEngine.Object.Instantiate(part.Prefab, go.transform, false);
+                Bounds bounds = new Bounds(origin, Vector3.zero);
+                foreach (Collider c in go.GetComponentsInChildren<Collider>()) bounds.Encapsulate(c.bounds);
+                bounds.Expand(8f);
+                container.Configure(NebulaWorker.InstanceKey(scope + "/" + part.PartId), scope, live.Id,
+                    new Bounds(bounds.center - origin, bounds.size));
+                container.Lease(worker, LeaseState.Phase.Owning);
+                ((ControlPlane)worker.ControlPlane).AddLease(scope, container.ContainerId);
+                if (live.Entry == null) live.Entry = container;
+            }
+            if (live.Entry == null) { NebulaLog.Warn($"[nebula] template {template.TemplateId} has no parts: no instance {scope}"); return null; }
+            ByScope[scope] = live;
+            NebulaLog.Info($"[nebula] {worker.WorkerId} opened instance {scope} ({template.Parts.Count} part(s))");
+            return live;
+        }
     }
 }
