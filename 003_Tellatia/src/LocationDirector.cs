@@ -738,11 +738,8 @@ namespace Tellatia
 
         static string RestockText(Site site, long now) => RestockText(site.Location, site.Blocks, now);
 
-        string List()
+        List<Site> Listed()
         {
-            var sb = new StringBuilder();
-            long now = ChunkState.NowUnixMs;
-
             // The system's camps first, then the other sites with spawns, then the generated settlements.
             var camps = new List<Site>();
             foreach (ScavCampSite definition in SystemLayout.Camps)
@@ -759,6 +756,18 @@ namespace Tellatia
             {
                 if (site.Blocks.HasSpawns) camps.Add(site);
             }
+            return camps;
+        }
+
+        /// <summary>The camps as 'camps' numbers them (null before the first site scan).</summary>
+        internal ScavCampSite[] ListedCamps() =>
+            _sites == null ? null : Listed().ConvertAll(s => s.Location.Camp ?? new ScavCampSite(s.Location)).ToArray();
+
+        string List()
+        {
+            var sb = new StringBuilder();
+            long now = ChunkState.NowUnixMs;
+            List<Site> camps = Listed();
 
             for (int i = 0; i < camps.Count; i++)
             {

@@ -490,16 +490,18 @@ namespace Tellatia
             return camps;
         }
 
-        /// <summary>Generated ids first, then number, id, or the name of the camp's zone.</summary>
+        /// <summary>Generated ids first, then number or id in the list 'camps' prints, or the name of a camp's zone
+        /// (that list's, then the contract planets' authored and generated camps).</summary>
         public static ScavCampSite FindCamp(string idNameOrNumber)
         {
             // Generated ids are checked on the trimmed raw text before Squash. Squash would strip
             // the spaces, dashes and underscores such an id may contain.
             if (Settlements.IsGeneratedId((idNameOrNumber ?? "").Trim()))
                 return FindCampById(idNameOrNumber.Trim());
-            ScavCampSite[] camps = Camps;
+            // The list 'camps' prints, where a location director runs; else the authored camps.
+            ScavCampSite[] camps = LocationDirector.Instance?.ListedCamps() ?? Camps;
             string key = Squash(idNameOrNumber);
-            // With no key, the first authored camp is returned, or null when there are none.
+            // With no key, the first listed camp is returned, or null when there are none.
             if (key.Length == 0) return camps.Length == 0 ? null : camps[0];
             int number;
             if (int.TryParse(key, NumberStyles.None, CultureInfo.InvariantCulture, out number))
@@ -510,7 +512,9 @@ namespace Tellatia
             // The raw id is compared first, then the squashed form, so "camp-1" and "Camp 1" both
             // match.
             foreach (ScavCampSite camp in camps) if (camp.Id == idNameOrNumber || Squash(camp.Id) == key) return camp;
-            foreach (ScavCampSite camp in camps)
+            var named = new List<ScavCampSite>(camps);
+            named.AddRange(AllCamps());
+            foreach (ScavCampSite camp in named)
             {
                 LandingZone zone = FindZoneById(camp.ZoneId);
                 if (zone != null && (Squash(zone.DisplayName).StartsWith(key, StringComparison.Ordinal)
