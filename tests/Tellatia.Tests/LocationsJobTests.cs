@@ -183,6 +183,38 @@ namespace Tellatia.Tests
             Assert.Null(zones.Single(z => z.name == "landing zone frontier-town").Find("marker"));
         }
         [Fact]
+        public void Walking_through_the_bunkers_door_enters_its_run_with_guards_and_crates_and_the_way_out_returns_beside_it()
+        {
+            var player = Join();
+            _host.Run(Frame, "dungeons", "teleport 128 3 -146", "wait 0.5", "walk 0 1 1 180", "wait 1.2");
+            Assert.Contains("1. old-bunker  bunker (Bunker)", ConsoleLog());
+            Assert.True(Dungeons.TryParse(player.Identity.ScopeKey, out var run), player.Identity.ScopeKey);
+            Assert.Equal(("Bunker", "old-bunker"), (run.Variant, run.LocationId));
+            WaitFor(() => Guards(run.ScopeKey).Count == 3 && ScavCache.Of(run.ScopeKey, "strongbox") != null);
+            Assert.Equal(3, Guards(run.ScopeKey).Count);
+            Assert.False(ScavCache.Of(run.ScopeKey, "strongbox").IsOpen);
+            Assert.True(ScavCache.Of(run.ScopeKey, "crate").IsOpen);
+
+            _host.Run(Frame, "walk 0 1 1.5 0", "wait 1.7");
+            Assert.Equal("planet/1/0", player.Identity.ScopeKey);
+            Vector3 at = SystemLayout.ToAbsolute(NebulaChunks.GridFor("planet/1/0"), player.transform.position);
+            Assert.InRange(Vector2.Distance(new Vector2(at.x, at.z), Locations.Find("old-bunker").Point), 0f, 12f);
+        }
+
+        [Fact]
+        public void Camp_numbers_are_those_the_camps_list_prints_generated_camps_included()
+        {
+            Join();
+            _host.Run(Frame, "camps", "wait 0.5");
+            var second = Regex.Match(ConsoleLog(), @"\n2\. (gen:\S+) near").Groups[1].Value;
+            WaitFor(() => Guards(second).Count == 3);
+            _host.Run(Frame, "wait 2", "campkill 2", "wait 1");
+            Assert.Empty(Guards(second));
+            Assert.True(LocationStates.IsCleared(Locations.Find(second)));
+            Assert.Equal(3, Guards().Count);
+        }
+
+        [Fact]
         public void A_location_holds_at_most_sixteen_guards_and_skips_a_marker_without_a_group()
         {
             var prefab = new GameObject("camp");
