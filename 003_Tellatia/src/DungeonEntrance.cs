@@ -61,7 +61,7 @@ namespace Tellatia
             if (player == null || player.IsScav) return null;
             // Passes the scope the entity is in now, so a player already inside a run can keep its
             // key.
-            return KeyFor(entity.ScopeKey, player.CrewId.Value, player.CrewIdentity);
+            return KeyFor(entity.ScopeKey, player.CrewId.Value, entity.OwnerIdentity);
         }
 
         // A player already in a run of this door keeps that run's key; otherwise the key is made

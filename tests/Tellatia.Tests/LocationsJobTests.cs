@@ -182,10 +182,13 @@ namespace Tellatia.Tests
             Assert.Contains(zones, z => z.name.StartsWith("landing zone gen:") && z.Find("marker")?.GetComponentInChildren<Collider>() != null);
             Assert.Null(zones.Single(z => z.name == "landing zone frontier-town").Find("marker"));
         }
+
         [Fact]
         public void Walking_through_the_bunkers_door_enters_its_run_with_guards_and_crates_and_the_way_out_returns_beside_it()
         {
             var player = Join();
+            // A guest enters with a party: the crew its invite founds.
+            _host.Run(Frame, "join Buddy", "wait 1", "crewinvite Buddy", "wait 0.5");
             _host.Run(Frame, "dungeons", "teleport 128 3 -146", "wait 0.5", "walk 0 1 1 180", "wait 1.2");
             Assert.Contains("1. old-bunker  bunker (Bunker)", ConsoleLog());
             Assert.True(Dungeons.TryParse(player.Identity.ScopeKey, out var run), player.Identity.ScopeKey);
