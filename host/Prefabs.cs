@@ -31,8 +31,16 @@ namespace Tellatia.Host
             {
                 Player = Player("Player", out _),
                 Tunnel = Tunnel(),
-                Starhopper = Ship("Starhopper", ShipKind.Starhopper, new Vector3(6f, 4f, 12f), new Vector3Int(2, 2, 3)),
-                Minerva = Ship("Minerva", ShipKind.Minerva, new Vector3(14f, 8f, 30f), new Vector3Int(4, 3, 6)),
+                // The Starhopper as the bot scripts walk it: up the ramp from z -7.6, the cockpit door at z 4.5,
+                // the pilot seat at z 8.15, the hold's cell (0, 0, 2) at z 0; a passenger seat in the cockpit.
+                Starhopper = Ship("Starhopper", ShipKind.Starhopper, new Hull { HalfWidth = 1.6f, Deck = -1.2f, Roof = 1.5f, Bow = 9.4f,
+                    Hinge = -3.2f, Ramp = 3.6f, Bulkhead = 4.5f, Pilot = 8.15f, Hold = new Vector3Int(2, 2, 3), HoldZ = -1f,
+                    Seats = new[] { new Vector2(1f, 5.4f) } }),
+                // The Minerva: its lounge (TellatiaBot.LoungeA/LoungeB, x -2 at z 3.5 and 6.5) on the deck, with seats
+                // beside it and across the aisle.
+                Minerva = Ship("Minerva", ShipKind.Minerva, new Hull { HalfWidth = 6f, Deck = 0.5f, Roof = 5f, Bow = 22f,
+                    Hinge = -15f, Ramp = 7.5f, Bulkhead = 16f, Pilot = 20f, Hold = new Vector3Int(4, 3, 6), HoldZ = -10f,
+                    Seats = new[] { new Vector2(-3.2f, 3.5f), new Vector2(-3.2f, 6.5f), new Vector2(3.2f, 3.5f), new Vector2(3.2f, 6.5f) } }),
                 Pouch = Pouch(),
                 Scavenger = Scavenger(),
                 ScavCache = ScavCache(),
@@ -134,6 +142,7 @@ namespace Tellatia.Host
             Box<BoxCollider>(go, Tellatia.Crate.CellsOf(size));
             go.AddComponent<Rigidbody>();
             go.AddComponent<FrameAttachment>();
+            go.AddComponent<PersistentEntity>();   // its contents and snap are saved, and go with a stored ship
             go.AddComponent<ItemContainer>().Compartments = new[] { Compartment(ItemContainer.CrateContentsName, "crate", units) };
             go.AddComponent<Tellatia.Crate>().Size = size;
             Child(go, "Model");
@@ -161,10 +170,21 @@ namespace Tellatia.Host
             return go;
         }
 
-        /// <summary>A ship: a hollow hull (deck, roof, side and front walls; the ramp closes the back) whose origin
-        /// stands GearClearance above the ground with the belly BellyClearance below it, a pilot seat at the front of
-        /// the deck, controls, engine sounds, landing gear, a hold and the cargo rack shown once fitted.</summary>
-        static GameObject Ship(string name, ShipKind kind, Vector3 hull, Vector3Int hold)
+        /// <summary>A ship's placeholder shape in its own frame (x across, y up, z forward; metres): the inside's half
+        /// width, the deck's top and the roof's underside, the bow's inner face, the ramp's hinge at the deck's back edge
+        /// and its length, the cockpit bulkhead, the pilot seat, the hold's cells and centre, and the other seats (x, z).</summary>
+        sealed class Hull
+        {
+            public float HalfWidth, Deck, Roof, Bow, Hinge, Ramp, Bulkhead, Pilot, HoldZ;
+            public Vector3Int Hold;
+            public Vector2[] Seats;
+        }
+
+        /// <summary>A ship: a hollow hull (deck, roof, side walls, bow) whose origin stands GearClearance above the
+        /// ground with the belly BellyClearance below it; the ramp, hinged at the deck's back edge, closes the tail
+        /// leaning up aft and lowers to the ground; a bulkhead with the cockpit door, a pilot seat and other seats,
+        /// controls, engine sounds, landing gear, a hold and the cargo rack shown once fitted.</summary>
+        static GameObject Ship(string name, ShipKind kind, Hull h)
         {
             var go = EngineLoop.CreatePrefab(name);
             go.layer = VehicleLayer;
@@ -172,28 +192,52 @@ namespace Tellatia.Host
             go.AddComponent<Container>();
             go.AddComponent<Rigidbody>();
             go.AddComponent<PersistentEntity>();
-            const float belly = 2f, skin = 0.2f;
-            float middle = hull.y / 2f - belly, deck = -belly + skin;
-            void Panel(string part, Vector3 size, Vector3 center) => Box<BoxCollider>(Child(go, part, center), size);
-            Panel("Deck", new Vector3(hull.x, skin, hull.z), new Vector3(0f, -belly + skin / 2f, 0f));
-            Panel("Roof", new Vector3(hull.x, skin, hull.z), new Vector3(0f, hull.y - belly - skin / 2f, 0f));
-            Panel("Port wall", new Vector3(skin, hull.y, hull.z), new Vector3(-hull.x / 2f + skin / 2f, middle, 0f));
-            Panel("Starboard wall", new Vector3(skin, hull.y, hull.z), new Vector3(hull.x / 2f - skin / 2f, middle, 0f));
-            Panel("Bow", new Vector3(hull.x, hull.y, skin), new Vector3(0f, middle, hull.z / 2f - skin / 2f));
+            var ship = go.AddComponent<ShipController>();
+            const float skin = 0.2f, closed = 26.6f;   // the closed ramp leans up aft: the tail's underside
+            float belly = ship.BellyClearance, w = h.HalfWidth + skin, top = h.Roof + skin, bow = h.Bow + skin;
+            float tail = h.Hinge - h.Ramp * Mathf.Cos(closed * Mathf.Deg2Rad), rampEnd = h.Deck + h.Ramp * Mathf.Sin(closed * Mathf.Deg2Rad);
+            void Panel(string part, Vector3 min, Vector3 max) => Box<BoxCollider>(Child(go, part, (min + max) / 2f), max - min);
+            Panel("Deck", new Vector3(-w, -belly, h.Hinge), new Vector3(w, h.Deck, bow));
+            Panel("Roof", new Vector3(-w, h.Roof, tail - skin), new Vector3(w, top, bow));
+            Panel("Port wall", new Vector3(-w, -belly, tail - skin), new Vector3(-h.HalfWidth, top, bow));
+            Panel("Starboard wall", new Vector3(h.HalfWidth, -belly, tail - skin), new Vector3(w, top, bow));
+            Panel("Bow", new Vector3(-w, -belly, h.Bow), new Vector3(w, top, bow));
+            Panel("Tail", new Vector3(-w, rampEnd, tail - skin), new Vector3(w, top, tail));
+            Panel("Bulkhead port", new Vector3(-h.HalfWidth, h.Deck, h.Bulkhead - skin / 2f), new Vector3(-0.6f, h.Roof, h.Bulkhead + skin / 2f));
+            Panel("Bulkhead starboard", new Vector3(0.6f, h.Deck, h.Bulkhead - skin / 2f), new Vector3(h.HalfWidth, h.Roof, h.Bulkhead + skin / 2f));
 
-            var seat = Child(go, "Pilot seat", new Vector3(0f, deck + 0.5f, hull.z / 2f - 2f));
-            seat.AddComponent<BoxCollider>().size = new Vector3(0.8f, 1.2f, 0.8f);
-            seat.AddComponent<VattalusInteractable>().isSeat = true;
-            var pilot = seat.AddComponent<ShipSeat>();
+            ShipSeat Seat(string part, Vector3 at, Vector3 exit)
+            {
+                var seat = Child(go, part, at);
+                seat.AddComponent<BoxCollider>().size = new Vector3(0.8f, 1.2f, 0.8f);
+                seat.AddComponent<VattalusInteractable>().isSeat = true;
+                var chair = seat.AddComponent<ShipSeat>();
+                chair.CameraAnchor = Child(seat, "Camera anchor", new Vector3(0f, 1f, 0f)).transform;   // the eyes 1.6 m over the deck
+                chair.ExitPoint = Child(seat, "Exit point", exit).transform;
+                return chair;
+            }
+            var pilot = Seat("Pilot seat", new Vector3(0f, h.Deck + 0.6f, h.Pilot), new Vector3(0f, -0.55f, -1.15f));
             pilot.IsPilotSeat = true;
-            pilot.CameraAnchor = Child(seat, "Camera anchor", new Vector3(0f, 1.2f, 0f)).transform;
-            pilot.ExitPoint = Child(seat, "Exit point", new Vector3(0f, -0.5f, -1.5f)).transform;
+            for (var i = 0; i < h.Seats.Length; i++)
+                Seat("Seat " + (i + 1), new Vector3(h.Seats[i].x, h.Deck + 0.6f, h.Seats[i].y), new Vector3(-Mathf.Sign(h.Seats[i].x), -0.55f, 0f));
 
-            var ramp = Child(go, "Ramp", new Vector3(0f, middle, -hull.z / 2f + skin / 2f));
-            ramp.AddComponent<BoxCollider>().size = new Vector3(hull.x, hull.y, skin);
-            var door = ramp.AddComponent<VattalusInteractable>();
-            door.activateText = "Lower ramp";
-            door.deactivateText = "Raise ramp";
+            // Parts that open turn about their hinge: the ramp down to the ground, the door into the cockpit.
+            ShipInteractable Opening(string part, Vector3 hinge, Vector3 rest, Vector3 size, Vector3 center, Vector3 turn, string open, string shut)
+            {
+                var moving = Child(go, part, hinge);
+                moving.transform.localRotation = Quaternion.Euler(rest);
+                Box<BoxCollider>(moving, size, center);
+                var vattalus = moving.AddComponent<VattalusInteractable>();
+                vattalus.activatedRotation = turn;
+                vattalus.activateText = open;
+                vattalus.deactivateText = shut;
+                return moving.AddComponent<ShipInteractable>();
+            }
+            float lowered = Mathf.Asin(Mathf.Min(1f, (h.Deck + ship.GearClearance) / h.Ramp)) * Mathf.Rad2Deg;
+            ship.Ramp = Opening("Ramp", new Vector3(0f, h.Deck, h.Hinge), new Vector3(closed, 0f, 0f), new Vector3(2f * h.HalfWidth, skin, h.Ramp),
+                new Vector3(0f, -skin / 2f, -h.Ramp / 2f), new Vector3(-closed - lowered, 0f, 0f), "Lower ramp", "Raise ramp");
+            Opening("Cockpit door", new Vector3(-0.6f, (h.Deck + h.Roof) / 2f, h.Bulkhead), Vector3.zero, new Vector3(1.2f, h.Roof - h.Deck, 0.1f),
+                new Vector3(0.6f, 0f, 0f), new Vector3(0f, -90f, 0f), "Open door", "Close door");
 
             var sounds = Child(go, "EngineSounds");
             VattalusEngineSoundController Sound(string n) => Child(sounds, n).AddComponent<VattalusEngineSoundController>();
@@ -201,17 +245,14 @@ namespace Tellatia.Host
             for (var i = 0; i < 3; i++) gear.Add(Child(go, "Landing gear " + i).AddComponent<VattalusInteractable>());
             Child(go, "Thruster").AddComponent<VattalusThrusterController>();
 
-            var grid = Child(go, "Hold", new Vector3(-hold.x / 2f, deck, -hull.z / 4f)).AddComponent<CargoGrid>();
-            grid.Cells = hold;
+            Child(go, "Hold", new Vector3(0f, h.Deck, h.HoldZ)).AddComponent<CargoGrid>().Cells = h.Hold;
             var rack = Child(go, ShipController.CargoRackName);
             rack.SetActive(false);
 
-            var ship = go.AddComponent<ShipController>();
             ship.Kind = kind;
             ship.PilotSeat = pilot;
-            ship.Ramp = ramp.AddComponent<ShipInteractable>();
-            ship.Joystick = Child(seat, "Joystick").transform;
-            ship.ThrottleControl = Child(seat, "Throttle").transform;
+            ship.Joystick = Child(pilot.gameObject, "Joystick").transform;
+            ship.ThrottleControl = Child(pilot.gameObject, "Throttle").transform;
             ship.IdlingSound = Sound("Idling");
             ship.ThrustSound = Sound("Thrust");
             ship.RevThrustSound = Sound("RevThrust");
@@ -321,7 +362,10 @@ namespace Tellatia.Host
                 press.Size = sizes[i];
             }
 
-            var ground = Child(go, "Cargo grid", new Vector3(-20f, 0f, -20f)).AddComponent<CargoGrid>();
+            // Beside the dispenser, within the tractor's reach of its drop spot, its rim (-z) toward the pads.
+            var yard = Child(go, "Cargo grid", new Vector3(6f, 0f, -16f));
+            yard.transform.localRotation = Quaternion.Euler(0f, 180f, 0f);
+            var ground = yard.AddComponent<CargoGrid>();
             ground.Cells = new Vector3Int(4, 2, 4);
             ground.LocalId = "town-ground-1";
 

@@ -32,9 +32,10 @@ namespace Tellatia
             MillisecondsTotal = MillisecondsMax = 0;
         }
 
-        /// <summary>Joins the content builder to the world's chunks, once the statics are reset.</summary>
+        /// <summary>Joins the content builder (and the grid of each planet and system space) to the world's chunks, once
+        /// the statics are reset.</summary>
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.BeforeSceneLoad)]
-        static void Register() => NebulaChunkedWorld.RegisterContent(WorldName, Build, Unload);
+        static void Register() => NebulaChunkedWorld.RegisterContent(WorldName, Build, Unload, SystemLayout.GridDefinitionOf);
 
         /// <summary>Builds one chunk's content under its root.</summary>
         public static void Build(in ChunkContext chunk)

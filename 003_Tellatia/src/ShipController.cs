@@ -593,6 +593,7 @@ namespace Tellatia
             if (!HasAuthority) return;
             NebulaWorker worker = NebulaBootstrap.Instance != null ? NebulaBootstrap.Instance.Worker : null;
             if (worker == null) return;
+            ShipStorage.StandUpSeated(this);
             Container mine = Identity.Carried;
             NebulaLog.Info($"{name} scrapped with {(mine != null ? mine.Entities.Count : 0)} aboard; they are set down in {(Identity.Container != null ? Identity.Container.ContainerId : "no container")}");
             worker.Despawn(Identity, release: false);

@@ -148,7 +148,7 @@ namespace Tellatia
 
         /// <summary>Stands up every seated pawn aboard the ship's interior that this
         /// worker has authority over.</summary>
-        private static void StandUpSeated(ShipController ship)
+        internal static void StandUpSeated(ShipController ship)
         {
             var interior = ship.Interior;
             if (interior == null) return;

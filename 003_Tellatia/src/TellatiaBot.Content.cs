@@ -568,7 +568,7 @@ namespace Tellatia
         VendorResult _vendorResult;
 
         /// <summary>
-        /// Accepts the first contract at the town's board, has a crate put on the delivery pad and filled with the
+        /// Accepts the first delivery contract at the town's board, has a crate put on the delivery pad and filled with the
         /// goods, delivers and checks the payment on this client's own wallet, then buys the cheapest blueprint from
         /// the town's vendor.
         /// </summary>
@@ -603,7 +603,7 @@ namespace Tellatia
             }
             if (_listing == null || _listing.Offers.Count == 0) { Log("FAIL the job board listed no offers"); yield break; }
             Log($"job board: {_listing.Offers.Count} offers");
-            var offer = _listing.Offers[0];
+            var offer = _listing.Offers.Find(o => o.Kind == Tellatia.Economy.ContractKind.Delivery) ?? _listing.Offers[0];
             var creditsBefore = _pawn.Wallet.Credits;
             _contractResult = null;
             _pawn.RequestContractAccept(board.BoardId, offer.Id);

@@ -56,15 +56,18 @@ namespace Nebula
         internal void Add(NetworkIdentity identity) { if (!_entities.Contains(identity)) _entities.Add(identity); }
         internal void Remove(NetworkIdentity identity) => _entities.Remove(identity);
 
-        /// <summary>Its bounds: the tile's cell, or for a carried container the colliders it is made of.</summary>
+        /// <summary>Its bounds: the tile's cell, or for a carried container the colliders it is made of (not those of
+        /// the entities aboard).</summary>
         public Bounds WorldBounds
         {
             get
             {
                 if (_hasBounds) return new Bounds(transform.TransformPoint(_localBounds.center), _localBounds.size);
                 Bounds bounds = new Bounds(transform.position, Vector3.zero);
+                NetworkIdentity carrier = Carrier;
                 foreach (Collider c in GetComponentsInChildren<Collider>())
-                    if (c.GetComponentInParent<Container>() == this) bounds.Encapsulate(c.bounds);
+                    if (c.enabled && c.GetComponentInParent<Container>() == this && c.GetComponentInParent<NetworkIdentity>() == carrier)
+                        bounds.Encapsulate(c.bounds);
                 return bounds;
             }
         }
@@ -258,10 +261,16 @@ namespace Nebula
             if (identity != null && identity.HasAuthority) Detach();
         }
 
+        bool _wasKinematic;
+
         void SetAttached(bool attached)
         {
             if (Attached == attached) return;
             Attached = attached;
+            // Held rigidly at its pose: its body does not simulate while attached.
+            Rigidbody body = GetComponent<Rigidbody>();
+            if (body != null && attached) { _wasKinematic = body.isKinematic; body.isKinematic = true; }
+            else if (body != null) body.isKinematic = _wasKinematic;
             AttachedChanged?.Invoke(attached);
         }
     }

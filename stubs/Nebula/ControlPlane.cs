@@ -69,7 +69,17 @@ namespace Nebula
         internal readonly Dictionary<string, LeaseInfo> Leases = new Dictionary<string, LeaseInfo>();
         internal readonly NebulaWorker Worker;
 
-        internal ControlPlane(NebulaWorker worker) { Worker = worker; }
+        /// <summary>The settings a real control plane would hold come from the command line here:
+        /// -nebula-setting KEY=VALUE, once per setting.</summary>
+        internal ControlPlane(NebulaWorker worker)
+        {
+            Worker = worker;
+            foreach (string setting in CommandLine.GetAll("nebula-setting"))
+            {
+                int eq = setting.IndexOf('=');
+                if (eq > 0) _settings[setting.Substring(0, eq).Trim()] = setting.Substring(eq + 1).Trim();
+            }
+        }
 
         public IReadOnlyDictionary<string, string> Settings => Worker.IsRegistered ? _settings : null;
         public bool IsConnected => Worker.IsRegistered;

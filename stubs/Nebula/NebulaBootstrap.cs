@@ -83,6 +83,7 @@ namespace Nebula
             foreach (NetworkIdentity identity in entities)
             {
                 if (identity == null || !identity.IsSpawned) continue;
+                NebulaChunks.Follow(identity);
                 identity.RefreshContainer();
                 foreach (NetworkBehaviour behaviour in identity.Behaviours)
                     if (behaviour != null && identity.IsSpawned) behaviour.PredictTick(tick, dt);

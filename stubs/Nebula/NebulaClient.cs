@@ -122,7 +122,7 @@ namespace Nebula
 
         void TryJoin(NebulaWorker worker, NebulaGameMode mode)
         {
-            RuntimeGrid grid = NebulaChunks.GridFor(ScopeKey);
+            RuntimeGrid grid = NebulaChunks.GridFor(ScopeKey) ?? NebulaChunkedWorld.BringUp(ScopeKey);
             Container container = grid != null ? ContainerRegistry.GetRuntime(grid.IdOf(grid.Definition.Anchor)) : null;
             if (container == null || mode == null) return;   // the scope (or the game) is not up yet
             ConnectionState = State.Playing;

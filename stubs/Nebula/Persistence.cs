@@ -44,6 +44,8 @@ namespace Nebula
         public bool ServerDriven;
         /// <summary>A client owned it (a player): it comes back through its owner's login, not with its container.</summary>
         public bool Owned;
+        /// <summary>Its FrameAttachment held it at its pose: it comes back attached there.</summary>
+        public bool Attached;
         public string Name = "";
         public byte[] State = Array.Empty<byte>();
 
@@ -293,6 +295,7 @@ namespace Nebula
             identity.Motion.Velocity = record.Velocity;
             if (!string.IsNullOrEmpty(record.Name)) identity.name = record.Name;
             _worker.SpawnServerDriven(identity, container);
+            if (record.Attached) identity.GetComponent<FrameAttachment>()?.Attach(container, record.LocalPosition, record.LocalRotation, false);
             EntityRestored?.Invoke(identity);
             foreach (PersistedEntityRecord aboard in new List<PersistedEntityRecord>(_store.Records.Values))
                 if (aboard.CarrierKey == record.Key) Restore(aboard);
@@ -324,6 +327,7 @@ namespace Nebula
                 Epoch = identity.Epoch,
                 ServerDriven = identity.IsServerDriven,
                 Owned = identity.OwnerClientId != 0,
+                Attached = identity.GetComponent<FrameAttachment>()?.Attached == true,
                 Name = identity.name,
                 Velocity = identity.Motion.Velocity,
                 State = PersistentStateCodec.Write(identity),

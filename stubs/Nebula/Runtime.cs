@@ -57,6 +57,22 @@ namespace Nebula
             string value = Get(name);
             return string.IsNullOrEmpty(value) ? fallback : value;
         }
+
+        /// <summary>Every value of a flag that may be given more than once ("-name a -name=b").</summary>
+        public static List<string> GetAll(string name)
+        {
+            List<string> values = new List<string>();
+            string[] args = Args;
+            for (int i = 0; i < args.Length; i++)
+            {
+                string bare = args[i] != null && args[i].StartsWith("-") ? args[i].TrimStart('-') : null;
+                int eq = bare != null ? bare.IndexOf('=') : -1;
+                if (bare == null || !string.Equals(eq >= 0 ? bare.Substring(0, eq) : bare, name, StringComparison.OrdinalIgnoreCase)) continue;
+                if (eq >= 0) values.Add(bare.Substring(eq + 1));
+                else if (i + 1 < args.Length) values.Add(args[++i]);
+            }
+            return values;
+        }
     }
 
     /// <summary>Nebula's log, written into the engine's log.</summary>

@@ -136,8 +136,8 @@ namespace Nebula.World
     /// <summary>Brings a scope's grid up on the worker of a control plane.</summary>
     public static class NebulaChunkedWorld
     {
-        static readonly Dictionary<string, (ChunkContentHandler Build, ChunkContentHandler Unload)> Content =
-            new Dictionary<string, (ChunkContentHandler, ChunkContentHandler)>();
+        static readonly Dictionary<string, (ChunkContentHandler Build, ChunkContentHandler Unload, Func<string, ChunkGridDefinition> Grids)> Content =
+            new Dictionary<string, (ChunkContentHandler, ChunkContentHandler, Func<string, ChunkGridDefinition>)>();
 
         public static void ActivateGrid(IControlPlane controlPlane, string scopeKey, ChunkGridDefinition grid, string worldName, string preferredWorkerId)
         {
@@ -148,9 +148,28 @@ namespace Nebula.World
         /// <summary>
         /// The world's content builder (stand-in hook): build runs when a chunk container of a grid activated under
         /// this world name comes up, before saved entities are restored into it; unload runs before it is destroyed.
+        /// grids names the grid of a scope of this world (null: not one of its scopes), for a scope a client joins
+        /// before any worker activated it.
         /// </summary>
-        public static void RegisterContent(string worldName, ChunkContentHandler build, ChunkContentHandler unload) =>
-            Content[worldName ?? ""] = (build, unload);
+        public static void RegisterContent(string worldName, ChunkContentHandler build, ChunkContentHandler unload,
+            Func<string, ChunkGridDefinition> grids = null) =>
+            Content[worldName ?? ""] = (build, unload, grids);
+
+        /// <summary>Brings up on this worker the scope a client joins, when no worker runs it yet; null when no
+        /// registered world knows the scope.</summary>
+        internal static RuntimeGrid BringUp(string scopeKey)
+        {
+            if (!(NebulaHost.Worker?.ControlPlane is ControlPlane plane) || string.IsNullOrEmpty(scopeKey)) return null;
+            foreach (var world in Content)
+            {
+                ChunkGridDefinition grid = world.Value.Grids?.Invoke(scopeKey);
+                if (grid == null) continue;
+                NebulaLog.Info($"[nebula] bringing up scope '{scopeKey}' for a joining client");
+                NebulaChunks.Activate(plane, scopeKey, grid, world.Key);
+                return NebulaChunks.GridFor(scopeKey);
+            }
+            return null;
+        }
 
         internal static void Load(string worldName, Container container, RuntimeGrid grid, Vector3Int coord)
         {
@@ -227,6 +246,31 @@ namespace Nebula.World
         {
             Container container = scopeKey != null && Grids.TryGetValue(scopeKey, out Live live) ? Lease(live.Grid, coord) : null;
             if (done != null) NebulaHost.Later(() => done(container));
+        }
+
+        /// <summary>
+        /// Each tick, as Nebula's worker tracks the entities it simulates: one that moved out of its chunk or ship is
+        /// handed on, into the ship whose inside it now stands in (a carried container of its scope; ships board no
+        /// ships), else into the chunk under it, leased (and its content built) first when nobody holds it. Attached
+        /// entities, and those in other containers (an instance's inside), stay where they were put.
+        /// </summary>
+        internal static void Follow(NetworkIdentity identity)
+        {
+            Container current = identity.Container;
+            RuntimeGrid grid = GridFor(identity.ScopeKey);
+            if (!identity.HasAuthority || grid == null || (current != null && !current.IsDynamic && !grid.Owns(current))) return;
+            FrameAttachment attachment = identity.GetComponent<FrameAttachment>();
+            Vector3 at = identity.transform.position;
+            if ((attachment != null && attachment.Attached) || (current != null && current.IsDynamic && current.Contains(at))) return;
+            Container target = null;
+            if (identity.Carried == null)
+                foreach (Container ship in ContainerRegistry.Runtime)
+                    if (ship.IsDynamic && ship.Carrier.IsSpawned && ship.isActiveAndEnabled && ship.ScopeKey == identity.ScopeKey
+                        && ship.InstanceId == identity.InstanceId && ship.Contains(at)) { target = ship; break; }
+            if (target == null) target = Lease(grid, grid.CoordOf(at));
+            if (target == null || target == current) return;
+            identity.transform.SetParent(target.ContentRoot, true);
+            identity.RefreshContainer();
         }
 
         internal static Container Lease(RuntimeGrid grid, Vector3Int coord)

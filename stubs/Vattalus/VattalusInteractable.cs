@@ -1,4 +1,5 @@
-// Stand-in for the ship asset pack's interactable part (door, ramp, landing leg, seat): holds its texts, clips, links and state.
+// Stand-in for the ship asset pack's interactable part (door, ramp, landing leg, seat): holds its texts, clips, links and
+// state, and turns its part between its rest pose and its open pose (no animation).
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -14,12 +15,22 @@ public class VattalusInteractable : MonoBehaviour
     public bool conformLinked;
     /// <summary>The state the part is in (open, extended, occupied).</summary>
     public bool activated;
+    /// <summary>The turn (local Euler angles) from its rest pose the part makes when activated: a ramp lowered,
+    /// a door swung open. Zero: the part does not move.</summary>
+    public Vector3 activatedRotation;
+
+    Quaternion? _rest;
 
     public void InteractForceToState(bool state, bool instant)
     {
         if (activated == state)
             return;
         activated = state;
+        if (activatedRotation != Vector3.zero)
+        {
+            _rest ??= transform.localRotation;   // built at rest
+            transform.localRotation = state ? _rest.Value * Quaternion.Euler(activatedRotation) : _rest.Value;
+        }
         if (conformLinked)
             foreach (VattalusInteractable linked in linkedInteractables)
                 if (linked != null)

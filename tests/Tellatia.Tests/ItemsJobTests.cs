@@ -191,7 +191,7 @@ namespace Tellatia.Tests
         public void A_crate_let_go_over_the_town_cargo_grid_snaps_into_it()
         {
             Join();
-            Run("warp 108 0.2 103", "walk 0 0 0.1 0", "crate 1", "wait 0.5", "key Digit2", "look 0 -250", "wait 0.2",
+            Run("warp 134 0.2 107", "walk 0 0 0.1 0", "crate 1", "wait 0.5", "key Digit2", "look 0 -250", "wait 0.2",
                 "key Player/Attack", "wait 0.3", "hold W 0.4", "wait 0.8", "key Player/Attack", "wait 0.5");
             var crate = Assert.Single(Crate.All);
             Assert.Equal("town-ground-1", crate.SnapGridId.Value);

@@ -91,7 +91,7 @@ namespace Tellatia.Tests
             var player = Join();
             Run("ship", "wait 1");
             var ship = Newest();
-            Run(WarpInto(ship, new Vector3(0f, -1.6f, 2.5f)), "wait 0.3", "sit", "wait 0.3");
+            Run(WarpInto(ship, new Vector3(0f, -1.1f, 7f)), "wait 0.3", "sit", "wait 0.3");
             Assert.True(player.IsSeated);
             Assert.Equal(player.NetId, ship.PilotNetId.Value);
 
@@ -140,6 +140,38 @@ namespace Tellatia.Tests
 
             Run("scrapship", "wait 0.5");
             Assert.False(ship.IsSpawned);
+        }
+
+        [Fact]
+        public void Scrapping_an_unowned_ship_while_seated_in_it_sets_the_pawn_down_beside_it()
+        {
+            var player = Join();
+            Run("ship", "wait 1");
+            var ship = Newest();
+            Run(WarpInto(ship, new Vector3(0f, -1.1f, 7f)), "wait 0.3", "sit", "wait 0.3");
+            Assert.True(player.IsPiloting);
+
+            Run("scrapship", "wait 1");
+            Assert.False(ship.IsSpawned);
+            Assert.True(player != null && player.IsSpawned && !player.IsSeated);
+            Assert.Same(player.Identity, NebulaBootstrap.Instance.Client.LocalPlayer);
+            Assert.True(player.IsGrounded);
+        }
+
+        [Fact]
+        public void A_crate_with_iron_ore_in_the_hold_comes_back_with_the_stored_ship()
+        {
+            var player = Join();
+            CallAtPad1();
+            Run(WarpInto(ShipOf(player), new Vector3(-0.45f, -0.55f, 1.5f)), "walk 0 0 0.3 180", "wait 0.5", "crate 1", "wait 0.5",
+                "crategive iron_ore 5", "wait 0.5", "warp 149 0 168", "wait 0.3", "scrapship", "wait 1");
+            Assert.Null(ShipOf(player));
+            Assert.Empty(Crate.All);
+
+            CallAtPad1();
+            var crate = Assert.Single(Crate.All);
+            Assert.Same(ShipOf(player).Interior, crate.Identity.Container);
+            Assert.Equal(5, crate.GetComponent<ItemContainer>().Primary.Count(ItemIds.IronOre, ""));
         }
 
         [Fact]

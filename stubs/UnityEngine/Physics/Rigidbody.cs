@@ -70,22 +70,51 @@ namespace UnityEngine
             if (useGravity) accel += Physics.gravity;
             linearVelocity = (linearVelocity + accel * dt) / (1f + linearDamping * dt);
             angularVelocity = (angularVelocity + angular * dt) / (1f + angularDamping * dt);
-            if (linearVelocity != Vector3.zero && Move(linearVelocity * dt) && linearVelocity.sqrMagnitude < 0.01f) Sleep();
+            if (linearVelocity != Vector3.zero && Move(linearVelocity * dt, out bool resting))
+            {
+                // Resting on what stopped its fall: friction takes its sliding speed, and it stops turning.
+                if (resting)
+                {
+                    m_Velocity -= Vector3.ClampMagnitude(new Vector3(m_Velocity.x, 0f, m_Velocity.z), Friction * Physics.gravity.magnitude * dt);
+                    angularVelocity = Vector3.zero;
+                }
+                if (linearVelocity.sqrMagnitude < 0.01f) Sleep();
+            }
             float speed = angularVelocity.magnitude;
-            if (speed > 1E-6f)
-                transform.rotation = Quaternion.AngleAxis(speed * dt * Mathf.Rad2Deg, angularVelocity / speed) * transform.rotation;
+            if (speed > 1E-6f) Turn(Quaternion.AngleAxis(speed * dt * Mathf.Rad2Deg, angularVelocity / speed));
         }
 
-        // Axis by axis: a move into a collider it did not already touch stops at the last free point (found by
-        // halving the step), and the speed along that axis is lost; so a body rests on the ground (and sleeps there
-        // once slow) and slides along walls. True when something stopped it.
-        bool Move(Vector3 delta)
+        const float Friction = 0.6f;
+
+        // A turn into a collider it did not already touch does not happen, and the body stops turning.
+        void Turn(Quaternion turn)
+        {
+            List<Collider> own = Own();
+            List<Collider> touching = Touching(own, Skin);
+            Quaternion from = transform.rotation;
+            transform.rotation = turn * from;
+            if (own.Count == 0 || !Blocked(own, touching)) return;
+            transform.rotation = from;
+            angularVelocity = Vector3.zero;
+        }
+
+        List<Collider> Own()
         {
             var own = new List<Collider>();
             foreach (Collider c in GetComponentsInChildren<Collider>())
                 if (c.enabled && !c.isTrigger && c.attachedRigidbody == this) own.Add(c);
+            return own;
+        }
+
+        // Axis by axis: a move into a collider it did not already touch stops at the last free point (found by
+        // halving the step), and the speed along that axis is lost; so a body rests on the ground (and sleeps there
+        // once slow) and slides along walls. True when something stopped it; resting when it stopped a fall.
+        bool Move(Vector3 delta, out bool resting)
+        {
+            resting = false;
+            List<Collider> own = Own();
             if (own.Count == 0) { transform.position += delta; return false; }
-            List<Collider> touching = Touching(own);
+            List<Collider> touching = Touching(own, Skin);
             bool stopped = false;
             for (int axis = 0; axis < 3; axis++)
             {
@@ -104,6 +133,7 @@ namespace UnityEngine
                 transform.position = from + step * free;
                 m_Velocity[axis] = 0f;
                 stopped = true;
+                resting |= axis == 1 && delta.y < 0f;
             }
             return stopped;
         }
@@ -114,8 +144,9 @@ namespace UnityEngine
             return false;
         }
 
-        // The other solid colliders the body's colliders overlap, on layers that collide with its own.
-        List<Collider> Touching(List<Collider> own)
+        // The other solid colliders the body's colliders overlap, on layers that collide with its own. What it
+        // starts a move in is what it sinks into deeper than a skin: one resting flush on the ground still stands on it.
+        List<Collider> Touching(List<Collider> own, float skin = 0f)
         {
             int mask = 0;
             for (int layer = 0; layer < 32; layer++) if (!Physics.s_IgnoredLayers[gameObject.layer, layer]) mask |= 1 << layer;
@@ -125,11 +156,15 @@ namespace UnityEngine
             {
                 Matrix4x4 m = c.transform.localToWorldMatrix;
                 List<Collider> hits = c is BoxCollider box
-                    ? Physics.OverlapBoxCore(handle, m.MultiplyPoint3x4(box.center), Vector3.Scale(box.size * 0.5f, c.transform.lossyScale), c.transform.rotation, mask, QueryTriggerInteraction.Ignore)
-                    : Physics.OverlapBoxCore(handle, c.bounds.center, c.bounds.extents, Quaternion.identity, mask, QueryTriggerInteraction.Ignore);
+                    ? Physics.OverlapBoxCore(handle, m.MultiplyPoint3x4(box.center), Shrunk(Vector3.Scale(box.size * 0.5f, c.transform.lossyScale), skin), c.transform.rotation, mask, QueryTriggerInteraction.Ignore)
+                    : Physics.OverlapBoxCore(handle, c.bounds.center, Shrunk(c.bounds.extents, skin), Quaternion.identity, mask, QueryTriggerInteraction.Ignore);
                 foreach (Collider hit in hits) if (hit.attachedRigidbody != this && !found.Contains(hit)) found.Add(hit);
             }
             return found;
         }
+
+        static Vector3 Shrunk(Vector3 half, float skin) => Vector3.Max(Vector3.zero, half - Vector3.one * skin);
+
+        const float Skin = 0.01f;
     }
 }
