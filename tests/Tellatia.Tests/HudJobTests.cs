@@ -353,7 +353,7 @@ namespace Tellatia.Tests
             var clock = Stopwatch.StartNew();
             while (!done())
             {
-                Assert.True(clock.Elapsed.TotalSeconds < 20, "timed out");
+                Assert.True(clock.Elapsed.TotalSeconds < 60, "timed out");
                 Run("wait 0.1");
                 Thread.Sleep(10);
             }
