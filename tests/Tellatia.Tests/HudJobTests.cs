@@ -116,7 +116,9 @@ namespace Tellatia.Tests
         [Fact]
         public void Contract_tracker_lists_an_accepted_contract_and_marks_its_pad_on_the_compass()
         {
-            Join("warp 117.5 0 128", "wait 0.5", "jobboard", "wait 1", "contractaccept 1", "wait 1");
+            Join();
+            ContractCatalog.Default.ClearCampShare = 0f;   // a delivery: a camp offered may lie on another planet, off the compass
+            Run("warp 117.5 0 128", "wait 0.5", "jobboard", "wait 1", "contractaccept 1", "wait 1");
             var contract = Pawn.Contracts.Active.Single();
             Assert.Contains(ContractObjectives.Title(contract), Texts("hud-contracts"));
             Assert.True(Q<Compass>("hud-compass").TryGetMarker(Hud.WorldMarkerPrefix + "contract:" + contract.Id, out _));
@@ -301,7 +303,7 @@ namespace Tellatia.Tests
                 // Visiting the link with the account's name approves the code.
                 using (var http = new HttpClient()) http.Send(new HttpRequestMessage(HttpMethod.Get, TellatiaAccount.LinkUrl + "&name=Ada"));
                 Until(() => Text("join-account-name") == "Ada");
-                Run("click join-primary");
+                Run("wait 0.5", "click join-primary");   // the form crossfades back in first
                 Until(() => NebulaBootstrap.Instance.Client.LocalPlayer != null);
             }
             finally
@@ -353,7 +355,7 @@ namespace Tellatia.Tests
             var clock = Stopwatch.StartNew();
             while (!done())
             {
-                Assert.True(clock.Elapsed.TotalSeconds < 60, "timed out");
+                Assert.True(clock.Elapsed.TotalSeconds < 20, "timed out");
                 Run("wait 0.1");
                 Thread.Sleep(10);
             }

@@ -76,7 +76,9 @@ namespace Tellatia.Tests
 
             // The camp is built once its own chunk is held; the landing spot 70 m out may lie in the next one.
             var point = Locations.Find(contract.Target).Point;
-            _host.Run(Frame, "gotocamp " + contract.Target, "wait 0.5", FormattableString.Invariant($"teleport {point.x} 0 {point.y}"));
+            _host.Run(Frame, "gotocamp " + contract.Target);
+            WaitFor(() => ConsoleLog().Contains("arrived by the scav camp"));   // it may lie on another planet
+            _host.Run(Frame, FormattableString.Invariant($"teleport {point.x} 0 {point.y}"));
             WaitFor(() => Guards(contract.Target).Count == 3);
             // Past the guards' spawn protection.
             _host.Run(Frame, "wait 2", "campkill " + contract.Target, "wait 1", "show hud-toasts");
