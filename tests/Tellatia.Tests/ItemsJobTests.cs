@@ -143,6 +143,7 @@ namespace Tellatia.Tests
         public void The_job_board_screen_accepts_a_delivery_and_a_crate_on_its_pad_delivers_it_for_the_reward()
         {
             var player = Join();
+            ContractCatalog.Default.ClearCampShare = 0f;   // every offer a delivery
             // A crate on the delivery pad with enough of every resource the board asks for.
             Run("warp 116 0.2 130", "walk 0 0 0.1 0", "crate 8", "wait 0.5",
                 "crategive iron_ore 200", "crategive copper_ore 200", "crategive quartz_crystal 100", AtBoard);
