@@ -28,6 +28,16 @@ namespace UnityEngine
         public static bool QuitRequested { get; internal set; }
         public static int ExitCode { get; internal set; }
 
+        /// <summary>The thread the scene was started on (0: none since Reset): Resources answers on it alone, as Unity's
+        /// main thread rule has it, so work a closed scene left running on other threads loads nothing into the next.</summary>
+        internal static int s_MainThread;
+
+        internal static void RequireMainThread(string api)
+        {
+            if (s_MainThread != 0 && Environment.CurrentManagedThreadId != s_MainThread)
+                throw new UnityException(api + " can be called only on the main thread");
+        }
+
         /// <summary>Raised at the end of Reset, so other stand-ins can clear their own static state.</summary>
         public static event Action AfterReset;
 
@@ -44,6 +54,7 @@ namespace UnityEngine
         /// </summary>
         public static void RunStartupHooks(RuntimeInitializeLoadType type)
         {
+            s_MainThread = Environment.CurrentManagedThreadId;
             if (type == RuntimeInitializeLoadType.AfterSceneLoad)
                 SceneManager.RaiseSceneLoaded(SceneManager.GetActiveScene(), LoadSceneMode.Single);
             foreach (Assembly asm in GameAssemblies())
@@ -169,6 +180,7 @@ namespace UnityEngine
             Application.ResetEvents();
             QuitRequested = false;
             ExitCode = 0;
+            s_MainThread = 0;
             AfterReset?.Invoke();
         }
 

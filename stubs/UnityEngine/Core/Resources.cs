@@ -20,6 +20,11 @@ namespace UnityEngine
         public override string ToString() => m_Text;
     }
 
+    public class UnityException : Exception
+    {
+        public UnityException(string message) : base(message) { }
+    }
+
     public static class Resources
     {
         internal static readonly Dictionary<string, Object> s_Added = new Dictionary<string, Object>();
@@ -35,6 +40,7 @@ namespace UnityEngine
         public static Object Load(string path) => Load(path, typeof(Object));
         public static Object Load(string path, Type systemTypeInstance)
         {
+            EngineLoop.RequireMainThread("Resources.Load");
             path = Normalize(path);
             if (s_Added.TryGetValue(path, out Object added) && added != null && systemTypeInstance.IsInstanceOfType(added)) return added;
             foreach (var pair in s_Cache) if (pair.Key.Item1 == path && pair.Value != null && systemTypeInstance.IsInstanceOfType(pair.Value)) return pair.Value;
@@ -52,6 +58,7 @@ namespace UnityEngine
         }
         public static Object[] LoadAll(string path, Type systemTypeInstance)
         {
+            EngineLoop.RequireMainThread("Resources.LoadAll");
             path = Normalize(path);
             string prefix = path.Length == 0 ? "" : path + "/";
             var paths = new SortedSet<string>(StringComparer.Ordinal);
