@@ -124,8 +124,13 @@ namespace Tellatia.Tests
             Vector3 at = SystemLayout.ToAbsolute(NebulaChunks.GridFor(player.Identity.ScopeKey), player.transform.position);
             Assert.InRange(Vector2.Distance(new Vector2(at.x, at.z), camp), 0f, 100f);
 
-            // Strolling guards look round: one of them soon has the player in its cone.
+            // A guard sees only inside its cone, and its strolls and glances are rolled afresh each run: the
+            // player steps in up close before one, whose camp then takes the fight up.
             _host.Run(Frame, "teleport 640 -3 150");
+            WaitFor(() => Guards().Count == 3);
+            Transform guard = Guards()[0].transform;
+            Vector3 before = SystemLayout.ToAbsolute(NebulaChunks.GridFor(player.Identity.ScopeKey), guard.position + guard.forward * 6f);
+            _host.Run(Frame, FormattableString.Invariant($"teleport {before.x} {before.y} {before.z}"));
             WaitFor(() => player.IsIncapacitated);
             Assert.True(player.IsIncapacitated);
         }
