@@ -169,8 +169,10 @@ namespace Tellatia.Tests
             Assert.Equal(TravelPhase.Idle, ship.TravelPhase);
             Assert.Contains("#starmap-action \"SET COURSE\"", output.ToString());
             Assert.Contains("#navmap-status \"Take off and climb above 300 m to jump.\"", output.ToString());
-            host.Run(Frame, "key M", "wait 0.2");
+            // The pad's start is the pilot's nav map button: it closes the map, and no tab screen opens.
+            host.Run(Frame, "key <Gamepad>/start", "wait 0.2");
             Assert.False(nav.IsOpen);
+            Assert.False(Object.FindAnyObjectByType<TabScreen>().IsOpen);
         }
 
         [Fact]
