@@ -96,7 +96,10 @@ namespace Tellatia.Host
                 case "type":
                     foreach (var panel in Panels()) if (panel.focusController.focusedElement != null) panel.Type(arg);
                     return;
-                case "join": NebulaBootstrap.Instance?.Client?.AddPlayer(arg); return;
+                case "join":
+                    if (arg.Length == 0) _out.WriteLine("usage: join NAME");
+                    else if (NebulaBootstrap.Instance?.Client?.AddPlayer(arg) == false) _out.WriteLine($"player {arg} is here already");
+                    return;
                 case "as":
                     if (NebulaBootstrap.Instance?.Client?.ActAs(arg) != true) _out.WriteLine($"no player {arg}");
                     return;

@@ -114,19 +114,24 @@ namespace Nebula
         }
 
         /// <summary>Stand-in only: another player logs in on a connection of its own, to the scope this client joins;
-        /// the worker spawns it through the game mode as any join. The host acts as it with ActAs.</summary>
-        public void AddPlayer(string name)
+        /// the worker spawns it through the game mode as any join. The host acts as it with ActAs. False: a player of
+        /// that name is here already.</summary>
+        public bool AddPlayer(string name)
         {
+            if (Named(name) != null) return false;
             Connection c = new Connection { PlayerName = name, ScopeKey = _acting.ScopeKey };
             _connections.Add(c);
             Serve(c, Connect);
+            return true;
         }
+
+        Connection Named(string name) => _connections.Find(x => string.Equals(x.PlayerName, name, StringComparison.OrdinalIgnoreCase));
 
         /// <summary>Stand-in only: from now on this client is the named player's connection (its members, IsOwner, the
         /// RPCs it hears, the UI and the input); what reached that player meanwhile arrives now. False: no such player.</summary>
         public bool ActAs(string name)
         {
-            Connection c = _connections.Find(x => string.Equals(x.PlayerName, name, StringComparison.OrdinalIgnoreCase));
+            Connection c = Named(name);
             if (c == null) return false;
             _acting = _c = c;
             NebulaHost.ForgetAudience();
