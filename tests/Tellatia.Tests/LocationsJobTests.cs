@@ -75,10 +75,11 @@ namespace Tellatia.Tests
             Assert.Contains(": Scavengers still hold the camp, pays", ConsoleLog());
 
             // The camp is built once its own chunk is held; the landing spot 70 m out may lie in the next one.
-            var point = Locations.Find(contract.Target).Point;
+            // Its ground may stand above 0: the pawn is set down a metre over it, not under it.
+            var ground = Locations.Find(contract.Target).Ground;
             _host.Run(Frame, "gotocamp " + contract.Target);
             WaitFor(() => ConsoleLog().Contains("arrived by the scav camp"));   // it may lie on another planet
-            _host.Run(Frame, FormattableString.Invariant($"teleport {point.x} 0 {point.y}"));
+            _host.Run(Frame, FormattableString.Invariant($"teleport {ground.x} {ground.y + 1} {ground.z}"));
             WaitFor(() => Guards(contract.Target).Count == 3);
             // Past the guards' spawn protection.
             _host.Run(Frame, "wait 2", "campkill " + contract.Target, "wait 1", "show hud-toasts");
