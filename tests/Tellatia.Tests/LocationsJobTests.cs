@@ -131,7 +131,7 @@ namespace Tellatia.Tests
             WaitFor(() => Guards().Count == 3);
             Transform guard = Guards()[0].transform;
             Vector3 before = SystemLayout.ToAbsolute(NebulaChunks.GridFor(player.Identity.ScopeKey), guard.position + guard.forward * 6f);
-            _host.Run(Frame, FormattableString.Invariant($"teleport {before.x} {before.y} {before.z}"));
+            _host.Run(Frame, FormattableString.Invariant($"teleport {before.x} {before.y + 0.5f} {before.z}"));
             WaitFor(() => player.IsIncapacitated);
             Assert.True(player.IsIncapacitated);
         }
