@@ -35,6 +35,7 @@ namespace Tellatia.Economy
         private readonly Dictionary<ulong, Box> _boxJournal = new Dictionary<ulong, Box>();
         private readonly Dictionary<PlayerKey, long?> _walletJournal = new Dictionary<PlayerKey, long?>();
         private readonly HashSet<PlayerKey> _blueprintsTouched = new HashSet<PlayerKey>();
+        private readonly List<(PlayerKey, string)> _blueprintsLearned = new List<(PlayerKey, string)>();
         private readonly HashSet<string> _boardsTouched = new HashSet<string>();
         private readonly HashSet<ContractOwner> _ownersTouched = new HashSet<ContractOwner>();
         private Dictionary<ulong, ContractOfferSnapshot> _offersJournal;
@@ -82,6 +83,7 @@ namespace Tellatia.Economy
             _boxJournal.Clear();
             _walletJournal.Clear();
             _blueprintsTouched.Clear();
+            _blueprintsLearned.Clear();
             _offersJournal = null;
             _contractsJournal = null;
             _claimsJournal = null;
@@ -155,6 +157,8 @@ namespace Tellatia.Economy
             if (_contractsJournal != null) _contracts = _contractsJournal;
             if (_claimsJournal != null) _claims = _claimsJournal;
             if (_bonusesJournal != null) _bonuses = _bonusesJournal;
+            foreach (var l in _blueprintsLearned)
+                if (_blueprints.TryGetValue(l.Item1, out var learned)) learned.Remove(l.Item2);
         }
 
         #region Claims
@@ -635,7 +639,7 @@ namespace Tellatia.Economy
                         foreach (var p in who)
                         {
                             if (!_blueprints.TryGetValue(p, out var set)) _blueprints[p] = set = new HashSet<string>();
-                            if (set.Add(blueprint)) _blueprintsTouched.Add(p);
+                            if (set.Add(blueprint)) { _blueprintsTouched.Add(p); _blueprintsLearned.Add((p, blueprint)); }
                         }
                     }
                     _contracts.Remove(x.Id);

@@ -168,6 +168,13 @@ namespace Tellatia.Tests
             Assert.Equal(new ulong[] { 2 }, Ids(R.ContractsOf(crew)));
             Ok(R.ClearCamp("camp", "x2", credit));
             Assert.Equal((30L, 30L), (Cr(P), Cr(Q)));
+
+            // A clear refused at a later credit takes back the blueprint an earlier one taught.
+            var solo = ContractOwner.Solo(W);
+            Ok(R.PostContractOffers("c", new[] { new ContractTerms(ContractKind.ClearCamp, "", 1, 30, "bp", "camp") }, 1, 60));
+            Ok(R.AcceptContract(3, solo, W, 5));
+            Fails(InvalidArgument, R.ClearCamp("camp", "x3", new[] { new CampCredit(solo, new[] { W }, ContainerId.None), new CampCredit(crew, null, ContainerId.None) }));
+            Assert.Empty(R.BlueprintsOf(W));
         }
 
         [Fact]
