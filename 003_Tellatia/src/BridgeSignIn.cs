@@ -176,6 +176,7 @@ namespace Tellatia
             // Each callback holds the attempt number it started under. Any later Begin, Cancel,
             // SignOut or Dispose bumps _attempt, and the stale reply is then ignored.
             int attempt = ++_attempt;
+            _pollInFlight = false;
             ClearLink();
             Current = Phase.Starting;
             _http.Post(_base + "/api/link/start", "{}", response =>
