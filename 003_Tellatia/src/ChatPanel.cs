@@ -64,6 +64,7 @@ namespace Tellatia
         /// </summary>
         private int _closedFrame = -1;  // a press that closed the chat spends this frame's Chat
         private int _openedFrame = -1;  // the key that opened it may still be "pressed" — no send yet
+        private int _submittedFrame = -1;  // one press submits once, whether seen as a key or as Chat
 
         private bool _hintsGamepad;
         private bool _hintsSet;
@@ -146,6 +147,9 @@ namespace Tellatia
                 // Leaving a crew while crew-targeted is settled the same frame it happens.
                 if (_channel == ChatChannel.Crew && !pawn.InCrew) SetChannel(ChatChannel.Global);
                 UpdateHints();
+                // The chat control sends too, so gamepads and non-Enter bindings have a send.
+                if (GameControls.Ready && GameControls.Chat != null && GameControls.Chat.WasPressedThisFrame()
+                    && Time.frameCount != _openedFrame) Submit();
             }
 
             // The log stays awake while the input is open and for a while after the last
@@ -280,7 +284,8 @@ namespace Tellatia
         /// just closes.</summary>
         private void Submit()
         {
-            if (!_open) return;
+            if (!_open || Time.frameCount == _submittedFrame) return;
+            _submittedFrame = Time.frameCount;
             ChatRules.ParseInput(_field.value, _channel, out ChatChannel msgChannel, out string text, out bool toggle);
 
             // Switching the target keeps the window open; every sent message closes it.

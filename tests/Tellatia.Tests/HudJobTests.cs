@@ -286,6 +286,9 @@ namespace Tellatia.Tests
         {
             Join("key Enter", "wait 0.2", "type hello there", "key Enter", "wait 0.3");
             Assert.Equal("Guest|hello there", Texts("hud-chat-log"));
+            // The chat control sends too, as the send hint shows, whatever key or pad button it is bound to.
+            Run("key Enter", "wait 0.2", "type by the control", "key Menu/Chat", "wait 0.3");
+            Assert.Equal("Guest|hello there|Guest|by the control", Texts("hud-chat-log"));
         }
 
         // ---- join, sign-in, resume ----
