@@ -90,10 +90,14 @@ namespace Tellatia
         {
             PlayerController.FabricatorOpened -= OnOpened;
             PlayerController.CraftResultReceived -= OnResult;
-            _backend?.Dispose();
-            _backend = null;
             if (_open) GameMenu.Close(this);
             _open = false;
+        }
+
+        void OnDestroy()
+        {
+            _backend?.Dispose();
+            _backend = null;
         }
 
         /// <summary>
