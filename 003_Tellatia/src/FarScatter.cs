@@ -223,6 +223,8 @@ namespace Tellatia
                 _chunks[coord] = chunk;
                 if (placeNow)
                     chunk.Groups = Prepare(scope, coord, shape, table);
+                else if (Application.platform == RuntimePlatform.WebGLPlayer)
+                    _mainThreadQueue.Enqueue(chunk);
                 else
                     chunk.Job = Task.Run(() => Prepare(scope, coord, shape, table));
             }
