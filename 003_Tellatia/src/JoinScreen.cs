@@ -138,7 +138,14 @@ namespace Tellatia
 
         private bool Bind()
         {
-            _root = GetComponent<UIDocument>().rootVisualElement?.Q("join");
+            var root = GetComponent<UIDocument>().rootVisualElement?.Q("join");
+            // The same tree is already bound, and its handlers are still registered.
+            if (root != null && root == _root)
+            {
+                return true;
+            }
+
+            _root = root;
             if (_root == null)
             {
                 return false;
