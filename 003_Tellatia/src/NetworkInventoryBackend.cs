@@ -73,6 +73,7 @@ namespace Tellatia
                 _nouns.Clear();
                 _indices.Clear();
                 _titles.Clear();
+                _readOnlyList.Clear();
                 foreach (var part in Tellatia.Fabricator.Parts)
                 {
                     var index = _pawn.FabricatorIndex(part);
@@ -82,6 +83,8 @@ namespace Tellatia
                     _storages.Add(container.Storage(index));
                     _nouns.Add("Fabricator");
                     _indices.Add(index);
+                    // Here the list holds the data-only flags, which only the Blueprints section has.
+                    _readOnlyList.Add(part == FabricatorPart.Data);
                     _titles.Add(part switch
                     {
                         FabricatorPart.Input => "Input",
@@ -96,7 +99,7 @@ namespace Tellatia
                     container, InventoryTargetKind.Fabricator, "Fabricator",
                     _storages, _nouns,
                     () => pawn != null && !string.IsNullOrEmpty(pawn.FabricatorInUse.Value),
-                    _indices, _titles, new[] { true, false, false }, null);
+                    _indices, _titles, _readOnlyList, null);
             }
         }
 
