@@ -153,7 +153,7 @@ namespace Tellatia
                         if (version >= 2)
                         {
                             int pads = reader.ReadInt32();
-                            for (int p = 0; p < pads && p < 64; p++) // a cap so a torn count can't run the count off the end of the file
+                            for (int p = 0; p < pads; p++) // a torn count runs off the end of the file and is caught below
                             {
                                 // Pads stays null for an entry with no pads.
                                 e.Pads ??= new List<Vector3>();

@@ -105,6 +105,18 @@ namespace Tellatia.Tests
             Assert.False(Assert.Single(Door()).Has(BuildPieceState.Open));
         }
 
+        [Fact]
+        public void The_outpost_directory_reads_back_every_pad_and_the_outposts_after_them()
+        {
+            var entries = new List<OutpostEntry>();
+            var outpost = new OutpostEntry { ClaimId = 1, Scope = "tessera", Name = "Guest's outpost" };
+            for (int i = 0; i < 65; i++) OutpostDirectory.AddPad(entries, outpost, new Vector3(i, 0f, 0f));
+            entries.Add(new OutpostEntry { ClaimId = 2, Scope = "tessera", Name = "Bob's outpost" });
+
+            var read = OutpostDirectory.Decode(OutpostDirectory.Encode(entries));
+            Assert.Equal((65, 2ul), (read[0].PadCount, read[1].ClaimId));
+        }
+
         static List<StructurePiece> Door()
         {
             var doors = new List<StructurePiece>();
