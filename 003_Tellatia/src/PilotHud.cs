@@ -173,6 +173,10 @@ namespace Tellatia
             // Bails out before creating anything, so a later call can try again.
             if (shader == null || template == null) return false;
 
+            // Anything left from an earlier build, such as when the eye the quad hung from was
+            // destroyed, is released before it is rebuilt.
+            Release();
+
             _texture = new RenderTexture(Width, Height, 0, RenderTextureFormat.ARGB32)
             {
                 name = "Pilot HUD",
@@ -268,7 +272,9 @@ namespace Tellatia
             if (_view != null) _view.style.display = DisplayStyle.None;
         }
 
-        void OnDestroy()
+        void OnDestroy() => Release();
+
+        void Release()
         {
             if (_quad != null) Destroy(_quad);
             if (_host != null) Destroy(_host);
