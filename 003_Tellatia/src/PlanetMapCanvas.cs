@@ -379,6 +379,12 @@ namespace Tellatia
             if (m_TerrainKey == null || !s_Baking.TryGetValue(m_TerrainKey, out Task<byte[]> bake))
             {
                 m_TerrainPoll?.Pause();  // Nothing left to wait for.
+                // Another canvas may have finished the same bake and stored the texture already.
+                if (m_TerrainKey != null && s_Terrains.TryGetValue(m_TerrainKey, out Texture2D baked) && baked != null)
+                {
+                    m_Terrain = baked;
+                    ViewChanged();
+                }
                 return;
             }
             if (!bake.IsCompleted) return;
