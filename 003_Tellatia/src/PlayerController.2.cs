@@ -635,7 +635,7 @@ namespace Tellatia
                     }
                     else
                     {
-                        Vector3 position = SystemLayout.ToFrame(grid, absolute);
+                        Vector3 position = this.Identity.FromScope(SystemLayout.ToFrame(grid, absolute));
                         RaycastHit hitInfo;
                         if (!this.Identity.PhysicsScene.Raycast(position + Vector3.up * 2f, Vector3.down, out hitInfo, 4f, PlayerController.LevelMask, QueryTriggerInteraction.Ignore))
                         {
@@ -646,7 +646,7 @@ namespace Tellatia
                             // From here the ground hit replaces the client's point, so the chunk
                             // lookup, the charged claim and the spawned beacon all use the same
                             // corrected position.
-                            absolute = SystemLayout.ToAbsolute(grid, hitInfo.point);
+                            absolute = SystemLayout.ToAbsolute(grid, this.Identity.ToScope(hitInfo.point));
                             if ((UnityEngine.Object)ClaimBeacon.ChunkAt(scope, absolute) == (UnityEngine.Object)null)
                             {
                                 this.SendClaimNotice(ClaimNotice.Unavailable);
