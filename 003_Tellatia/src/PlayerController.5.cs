@@ -69,7 +69,7 @@ namespace Tellatia
                         $"{PlayerName.Value} used scrapcrate");
         }
 
-        // Authority side of a single item transfer. Count, storage and reach
+        // Authority side of a single item transfer. Count, storage, reach and a cache's lock
         // are checked here, and every outcome is reported to the initiating pawn.
         [ServerRpc]
         private void RpcTransferItems(ItemMove request, bool toContainer)
@@ -95,7 +95,7 @@ namespace Tellatia
             else if (request.Count <= 0) why = ItemRefusal.InvalidCount;
             else if (local == null || other == null || other.Storage(otherIndex) == null || other.GetComponent<PlayerController>() != null)
                 why = ItemRefusal.NoContainer;
-            else if (!other.InReachOf(this)) why = ItemRefusal.OutOfReach;
+            else if (!CanUseContainer(other, out var refusal)) why = refusal;
 
             if (why != ItemRefusal.None)
             {
