@@ -53,6 +53,8 @@ namespace Tellatia
         private Vector3 _progressPos;
         private uint _progressTick;
         private int _stuckStrikes;
+        private float _glanceYaw;
+        private bool _glancing;
 
         // AGGRO state.
         private ScavTarget _enemy;
@@ -271,6 +273,7 @@ namespace Tellatia
             _progressTick = tick;
             _progressPos = position;
             _hasGoal = false;
+            _glancing = false;
             return input;
         }
 
@@ -296,6 +299,7 @@ namespace Tellatia
                 var a = (float)(_rng.NextDouble() * System.Math.PI * 2.0);
                 _goal = spot + new Vector3(Mathf.Cos(a) * r, 0f, Mathf.Sin(a) * r);
                 _hasGoal = true;
+                _glancing = false;
                 _progressTick = tick;
                 _progressPos = position;
             }
@@ -319,8 +323,11 @@ namespace Tellatia
             else if ((tick + _phase) % 180 == 0)
             {
                 // Idle glance every 180 ticks, staggered by phase, up to 70° either way.
-                wantYaw = _yaw + _rng.Next(-70, 71);
+                _glanceYaw = _yaw + _rng.Next(-70, 71);
+                _glancing = true;
             }
+            // The glance target is held across ticks so the amble rate can carry the whole turn.
+            if (_glancing && !_hasGoal) wantYaw = _glanceYaw;
 
             // Alerted (shot): face where the shot came from and step toward it, unless
             // that step would leave the leash.
@@ -335,6 +342,7 @@ namespace Tellatia
                 // Dropping the stroll goal keeps the scav from resuming a stale stroll when the
                 // alert ends.
                 _hasGoal = false;
+                _glancing = false;
             }
 
             var rate = alerted ? ScanRate : AmbleRate;
