@@ -289,6 +289,8 @@ namespace Tellatia
             bool boundsSet = false;
             foreach (MeshRenderer mesh in ship.GetComponentsInChildren<MeshRenderer>(true))
             {
+                // An inactive renderer reports empty bounds at the world origin, so it is skipped.
+                if (!mesh.gameObject.activeInHierarchy) continue;
                 Bounds b = mesh.bounds;
                 // Each bit of corner picks min or max on one axis, giving all eight corners of the
                 // world-space box. They are taken into ship space so the hull stays valid as the
