@@ -295,6 +295,10 @@ namespace Tellatia
                                 {
                                     reply(PadRestoreOutcome.Unavailable, "the ship came back here meanwhile");
                                 }
+                                else if (pad == null || !pad.Container.IsOwnedBy(_worker.WorkerId))
+                                {
+                                    reply(PadRestoreOutcome.Unavailable, "the pad moved to another worker");
+                                }
                                 else if (pad == null || !pad.IsClear)
                                 {
                                     reply(PadRestoreOutcome.Busy, "a ship landed on the pad meanwhile");
