@@ -299,7 +299,7 @@ namespace Tellatia
             }
 
             // The reply's field order must match what OnShotResult reads.
-            reply.WriteBool(hit != null);
+            reply.WriteBool(hit != null || t < remainingDistance);
             reply.WriteFloat(t);
             reply.WriteByte((byte)outcome);
         }
