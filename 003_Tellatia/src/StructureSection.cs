@@ -229,7 +229,7 @@ namespace Tellatia
         private static readonly List<Vector3> Verts = new List<Vector3>();
         private static readonly List<int> Tris = new List<int>();
         // A box is eight corners and twelve triangles.
-        private static readonly int[] BoxTris = new int[] { 0,2,1, 0,3,2, 4,5,6, 4,6,7, 0,1,5, 0,5,4, 3,7,6, 3,6,2, 0,4,7, 0,7,3, 1,2,6, 1,6,5 };
+        private static readonly int[] BoxTris = new int[] { 0,1,2, 0,2,3, 4,6,5, 4,7,6, 0,5,1, 0,4,5, 3,6,7, 3,2,6, 0,7,4, 0,3,7, 1,6,2, 1,5,6 };
         private static readonly List<Vector3> MeshVerts = new List<Vector3>();
         private static readonly List<int> MeshTris = new List<int>();
         private static readonly List<PlacedPiece> PowerScratch = new List<PlacedPiece>();
