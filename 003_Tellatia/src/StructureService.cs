@@ -48,8 +48,9 @@ public sealed class StructureService : MonoBehaviour
 
     void OnDestroy()
     {
-        if (Instance == this) Instance = null;
-        // Clear the hook only if it still points here, so a newer service's hook is not wiped out.
+        if (Instance != this) return;
+        Instance = null;
+        // Clear the hook only while this is the current service, so a newer service's hook is not wiped out.
         if (ClaimBeacon.PiecesInside == (Func<KnownClaim, int>)CountPiecesInside) ClaimBeacon.PiecesInside = null;
     }
 
