@@ -220,7 +220,7 @@ namespace Tellatia
             if (State != Status.SigningIn) return;
 
             _flow?.Cancel();
-            State = Status.SignedOut;
+            State = Token.Length > 0 ? Status.SignedIn : Status.SignedOut;
             Resuming = false;
             LastProblem = Problem.None;
             Debug.Log("[tellatia] account: sign-in cancelled");
@@ -391,7 +391,7 @@ namespace Tellatia
                 // A token with the wrong audience ends her session whether she was signing in or
                 // already in, and the flow is signed out too.
                 _flow?.SignOut();
-                if (State == Status.SignedIn)
+                if (State == Status.SignedIn || Token.Length > 0)
                     SignOut(Problem.NotSetUp);
                 else
                     Fail(Problem.NotSetUp);
@@ -451,7 +451,8 @@ namespace Tellatia
 
         private static void Fail(Problem problem)
         {
-            State = Status.SignedOut;
+            // A player who still holds her token stays signed in.
+            State = Token.Length > 0 ? Status.SignedIn : Status.SignedOut;
             Resuming = false;
             LastProblem = problem;
             Changed?.Invoke();
