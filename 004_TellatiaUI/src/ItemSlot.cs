@@ -6,7 +6,7 @@ using UnityEngine.UIElements;
 namespace Tellatia.UI
 {
     [UxmlElement]
-    public class ItemSlot : VisualElement, IUISoundSource
+    public partial class ItemSlot : VisualElement, IUISoundSource
     {
         public const string ussClassName = "hv-slot";
         public const string iconUssClassName = ussClassName + "__icon";
