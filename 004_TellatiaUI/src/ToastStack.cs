@@ -72,7 +72,17 @@ namespace Tellatia.UI
 
             // Drop the oldest rather than queue: a stale toast erodes trust in a live one.
             if (m_Slots.Count > MaxVisible)
-                Dismiss(m_Slots[m_Slots.Count - 1]);
+            {
+                int visible = 0;
+                foreach (var s in m_Slots)
+                    if (s.childCount > 0 && !UIMotion.IsHiding(s[0])) visible++;
+                for (int i = m_Slots.Count - 1; i >= 0 && visible > MaxVisible; i--)
+                {
+                    if (m_Slots[i].childCount == 0 || UIMotion.IsHiding(m_Slots[i][0])) continue;
+                    Dismiss(m_Slots[i]);
+                    visible--;
+                }
+            }
 
             return toast;
         }
