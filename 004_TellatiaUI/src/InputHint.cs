@@ -4,7 +4,7 @@ using UnityEngine.UIElements;
 namespace Tellatia.UI
 {
     [UxmlElement]
-    public class InputHint : VisualElement
+    public partial class InputHint : VisualElement
     {
         public const string ussClassName = "hv-hint";
         public const string keyUssClassName = ussClassName + "__key";

@@ -6,7 +6,7 @@ using UnityEngine.UIElements;
 namespace Tellatia.UI
 {
     [UxmlElement]
-    public class ItemRow : VisualElement, IUISoundSource
+    public partial class ItemRow : VisualElement, IUISoundSource
     {
         public const string ussClassName = "hv-item-row";
         public const string iconUssClassName = ussClassName + "__icon";
