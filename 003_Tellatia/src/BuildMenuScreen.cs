@@ -70,6 +70,8 @@ namespace Tellatia
         private bool Bind()
         {
             var document = GetComponent<UIDocument>();
+            // The same tree is already bound, and its handlers are still registered.
+            if (_root != null && _root == document.rootVisualElement?.Q("buildmenu")) return true;
             _root = document.rootVisualElement?.Q("buildmenu");
             if (_root == null) return false;
             _panel = _root.Q("buildmenu-panel");

@@ -106,6 +106,8 @@ namespace Tellatia
         /// </summary>
         bool Bind()
         {
+            // The same tree is already bound, and its handlers are still registered.
+            if (_root != null && _root == GetComponent<UIDocument>().rootVisualElement?.Q("fabricator")) return true;
             _root = GetComponent<UIDocument>().rootVisualElement?.Q("fabricator");
             if (_root == null) return false;
 

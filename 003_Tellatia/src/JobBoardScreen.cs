@@ -79,6 +79,8 @@ namespace Tellatia
         {
             // The root may be missing before the document builds. Bind then returns false and is
             // retried on the next Update or Open.
+            // The same tree is already bound, and its handlers are still registered.
+            if (_root != null && _root == GetComponent<UIDocument>().rootVisualElement?.Q("jobboard")) return true;
             _root = GetComponent<UIDocument>().rootVisualElement?.Q("jobboard");
             if (_root == null) return false;
 

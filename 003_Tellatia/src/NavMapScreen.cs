@@ -113,6 +113,8 @@ namespace Tellatia
         bool Bind()
         {
             var ui = GetComponent<UIDocument>();
+            // The same tree is already bound, and its handlers are still registered.
+            if (_root != null && _root == ui.rootVisualElement?.Q("navmap")) return true;
             _root = ui.rootVisualElement?.Q("navmap");
             if (_root == null) return false;
 

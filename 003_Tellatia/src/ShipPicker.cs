@@ -90,6 +90,8 @@ namespace Tellatia
         {
             // The root can be null before the panel is ready. Update keeps retrying Bind until
             // this succeeds.
+            // The same tree is already bound, and its handlers are still registered.
+            if (_root != null && _root == GetComponent<UIDocument>().rootVisualElement?.Q("ship-picker")) return true;
             _root = GetComponent<UIDocument>().rootVisualElement?.Q("ship-picker");
             if (_root == null) return false;
 

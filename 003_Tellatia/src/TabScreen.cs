@@ -114,6 +114,8 @@ namespace Tellatia
         {
             // Returns false while the document has no "tabscreen" element yet; Update keeps
             // calling until it does, and nothing else here runs before that.
+            // The same tree is already bound, and its handlers are still registered.
+            if (_root != null && _root == GetComponent<UIDocument>().rootVisualElement?.Q("tabscreen")) return true;
             _root = GetComponent<UIDocument>().rootVisualElement?.Q("tabscreen");
             if (_root == null) return false;
             _panel = _root.Q("tabscreen-panel");

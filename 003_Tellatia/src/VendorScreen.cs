@@ -73,6 +73,8 @@ public sealed class VendorScreen : MonoBehaviour, IVendorModel
     private bool Bind()
     {
         var doc = GetComponent<UIDocument>();
+        // The same tree is already bound, and its handlers are still registered.
+        if (_root != null && _root == doc.rootVisualElement?.Q("vendor")) return true;
         _root = doc.rootVisualElement?.Q("vendor");
         if (_root == null)
             return false;
