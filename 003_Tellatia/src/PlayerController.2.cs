@@ -22,60 +22,58 @@ namespace Tellatia
                 Refusal = ""
             };
             BuildPieceDefinition buildSelection = this._buildSelection;
-            string str1 = this.Identity.ScopeKey ?? "";
-            RuntimeGrid runtimeGrid = NebulaChunks.GridFor(str1);
-            if ((UnityEngine.Object)buildSelection == (UnityEngine.Object)null || runtimeGrid == null || !SystemLayout.IsAnyPlanet(str1))
+            string scopeKey = this.Identity.ScopeKey ?? "";
+            RuntimeGrid runtimeGrid = NebulaChunks.GridFor(scopeKey);
+            if (buildSelection == null || runtimeGrid == null || !SystemLayout.IsAnyPlanet(scopeKey))
                 return;
-            if ((UnityEngine.Object)this.ShipAboard() != (UnityEngine.Object)null)
+            if (this.ShipAboard() != null)
             {
                 this._buildGhost.Refusal = "You can't build aboard a ship.";
             }
             else
             {
-                RaycastHit hitInfo;
-                if (!this.Identity.PhysicsScene.Raycast(this.EyePosition, this.AimDirection, out hitInfo, 8f, PlayerController.LevelMask, QueryTriggerInteraction.Ignore))
+                if (!this.Identity.PhysicsScene.Raycast(this.EyePosition, this.AimDirection, out RaycastHit hitInfo, 8f, PlayerController.LevelMask, QueryTriggerInteraction.Ignore))
                     return;
-                Vector3 vector3 = SystemLayout.ToAbsolute(runtimeGrid, this.Identity.ToScope(hitInfo.point));
+                Vector3 absolute = SystemLayout.ToAbsolute(runtimeGrid, this.Identity.ToScope(hitInfo.point));
                 // Nearby placed pieces within 200 units are gathered first; the snap, support and
                 // overlap checks below all read this list.
-                StructureSection.Collect(str1, this._placedScratch, new Vector3?(vector3), 200f);
+                StructureSection.Collect(scopeKey, this._placedScratch, absolute, 200f);
                 StructureSection structureSection = StructureSection.ForCollider(PhysicsFrames.SourceOf(hitInfo.collider));
-                bool flag1 = false;
-                Vector3Int origin;
-                origin = new Vector3Int();
-                if ((UnityEngine.Object)structureSection != (UnityEngine.Object)null && (UnityEngine.Object)structureSection.PiecesRoot != (UnityEngine.Object)null)
+                bool snapped = false;
+                Vector3Int origin = new Vector3Int();
+                if (structureSection != null && structureSection.PiecesRoot != null)
                 {
                     // The hit point is pushed 0.05 inward along the normal so the lookup lands
                     // inside the piece that was hit, not on its surface.
-                    int num = StructurePieces.PieceAt(structureSection.List, structureSection.PiecesRoot.InverseTransformPoint(hitInfo.point - hitInfo.normal * 0.05f), BuildPieceCatalog.Default, 0.05f);
+                    int hitIndex = StructurePieces.PieceAt(structureSection.List, structureSection.PiecesRoot.InverseTransformPoint(hitInfo.point - hitInfo.normal * 0.05f), BuildPieceCatalog.Default, 0.05f);
                     foreach (PlacedPiece placedScratch in this._placedScratch)
                     {
-                        if ((UnityEngine.Object)placedScratch.Section == (UnityEngine.Object)structureSection && placedScratch.Index == num)
+                        if (placedScratch.Section == structureSection && placedScratch.Index == hitIndex)
                         {
-                            flag1 = BuildRules.TrySnap(placedScratch, vector3, buildSelection, this._buildTurns, this._placedScratch, out origin);
+                            snapped = BuildRules.TrySnap(placedScratch, absolute, buildSelection, this._buildTurns, this._placedScratch, out origin);
                             break;
                         }
                     }
                 }
-                if (!flag1)
+                if (!snapped)
                 {
                     // With no snap, the point is pushed 0.05 outward so the new piece goes in the
                     // empty cell next to the hit face.
-                    Vector3 vector3_1 = SystemLayout.ToAbsolute(runtimeGrid, this.Identity.ToScope(hitInfo.point + hitInfo.normal * 0.05f));
+                    Vector3 outside = SystemLayout.ToAbsolute(runtimeGrid, this.Identity.ToScope(hitInfo.point + hitInfo.normal * 0.05f));
                     // On a structure the floor of the offset height gives the layer above the hit
                     // face, and the 0.001 absorbs float error just under a whole number; on bare
                     // ground the height is rounded to the nearest cell.
-                    int y = (UnityEngine.Object)structureSection != (UnityEngine.Object)null ? Mathf.FloorToInt(vector3_1.y + 0.001f) : Mathf.RoundToInt(vector3.y);
-                    origin = BuildRules.GridOrigin(new Vector3Int(Mathf.FloorToInt(vector3_1.x), y, Mathf.FloorToInt(vector3_1.z)), buildSelection, this._buildTurns);
+                    int y = structureSection != null ? Mathf.FloorToInt(outside.y + 0.001f) : Mathf.RoundToInt(absolute.y);
+                    origin = BuildRules.GridOrigin(new Vector3Int(Mathf.FloorToInt(outside.x), y, Mathf.FloorToInt(outside.z)), buildSelection, this._buildTurns);
                 }
                 this._buildGhost.HasSpot = true;
                 this._buildGhost.Origin = origin;
                 // The piece turns in 90-degree steps about the centre of its origin cell: move to
                 // the cell centre (+0.5, +0.5), rotate, then undo the half-cell offset.
-                Matrix4x4 matrix4x4 = Matrix4x4.TRS(new Vector3((float)origin.x + 0.5f, (float)origin.y, (float)origin.z + 0.5f), Quaternion.Euler(0.0f, (float)((int)this._buildTurns * 90), 0.0f), Vector3.one) * Matrix4x4.Translate(new Vector3(-0.5f, 0.0f, -0.5f));
-                this._buildGhost.Position = this.Identity.FromScope(SystemLayout.ToFrame(runtimeGrid, (Vector3)matrix4x4.GetColumn(3)));
-                this._buildGhost.Pose = matrix4x4.rotation;
-                this._buildGhost.Refusal = this.GhostRefusal(str1, buildSelection, origin);
+                Matrix4x4 pose = Matrix4x4.TRS(new Vector3(origin.x + 0.5f, origin.y, origin.z + 0.5f), Quaternion.Euler(0.0f, this._buildTurns * 90, 0.0f), Vector3.one) * Matrix4x4.Translate(new Vector3(-0.5f, 0.0f, -0.5f));
+                this._buildGhost.Position = this.Identity.FromScope(SystemLayout.ToFrame(runtimeGrid, pose.GetColumn(3)));
+                this._buildGhost.Pose = pose.rotation;
+                this._buildGhost.Refusal = this.GhostRefusal(scopeKey, buildSelection, origin);
                 this._buildGhost.Valid = this._buildGhost.Refusal.Length == 0;
             }
         }
@@ -84,24 +82,24 @@ namespace Tellatia
         {
             Bounds cells = BuildRules.CellsAt(origin, this._buildTurns, def);
             // Support is checked against nearby pieces and the terrain height under each cell.
-            BuildCheck buildCheck = BuildRules.CheckSupport(def, cells, this._placedScratch, (Func<float, float, float>)((x, z) => SystemLayout.Height(scope, x, z)));
+            BuildCheck buildCheck = BuildRules.CheckSupport(def, cells, this._placedScratch, (x, z) => SystemLayout.Height(scope, x, z));
             if (buildCheck != BuildCheck.Ok)
                 return BuildText.Check(buildCheck);
-            ClaimTracker instance = ClaimTracker.Instance;
-            if ((UnityEngine.Object)instance != (UnityEngine.Object)null)
+            ClaimTracker tracker = ClaimTracker.Instance;
+            if (tracker != null)
             {
-                int num = ClaimRules.IndexAt(instance.Claims, scope, cells.center.x, cells.center.z, 0f);
+                int index = ClaimRules.IndexAt(tracker.Claims, scope, cells.center.x, cells.center.z, 0f);
                 // A negative index means no known claim covers the centre of the piece.
-                if (num < 0)
+                if (index < 0)
                     return "You can only build inside your claim or your crew's. Place a claim beacon first.";
-                KnownClaim knownClaim = instance.Claims[num];
-                HashSet<string> stringSet = new HashSet<string>();
-                foreach (CrewRoster.SummaryMember crewMember in (IEnumerable<CrewRoster.SummaryMember>)this.CrewMembers)
+                KnownClaim knownClaim = tracker.Claims[index];
+                HashSet<string> crewmates = new HashSet<string>();
+                foreach (CrewRoster.SummaryMember crewMember in this.CrewMembers)
                 {
                     if (!string.IsNullOrEmpty(crewMember.Identity))
-                        stringSet.Add(crewMember.Identity);
+                        crewmates.Add(crewMember.Identity);
                 }
-                ClaimRelation claimRelation = ClaimRules.RelationOf(knownClaim, this.CrewIdentity, stringSet);
+                ClaimRelation claimRelation = ClaimRules.RelationOf(knownClaim, this.CrewIdentity, crewmates);
                 // Only own or crew claims allow building; unknown and stranger relations are
                 // refused.
                 if (claimRelation == ClaimRelation.World || claimRelation == ClaimRelation.Stranger)
@@ -129,21 +127,21 @@ namespace Tellatia
             // Server-driven players have no owning client to answer, so nothing is counted.
             if (!this.HasAuthority || this.Identity.IsServerDriven)
                 return;
-            Dictionary<string, int> dictionary = new Dictionary<string, int>();
-            this.CountBuildStock(dictionary, (List<Crate>)null);
-            this.OwnerRpc<string>(new Action<string>(this.RpcBuildStockAnswer), BuildStockCodec.Encode(dictionary));
+            Dictionary<string, int> counts = new Dictionary<string, int>();
+            this.CountBuildStock(counts, null);
+            this.OwnerRpc(this.RpcBuildStockAnswer, BuildStockCodec.Encode(counts));
         }
 
         private void CountBuildStock(Dictionary<string, int> counts, List<Crate> crates)
         {
-            BuildPieceCatalog buildPieceCatalog = BuildPieceCatalog.Default;
+            BuildPieceCatalog catalog = BuildPieceCatalog.Default;
             ItemStorage inventory = this.Inventory;
             if (inventory != null)
             {
-                foreach (BuildPieceDefinition all in buildPieceCatalog.All)
+                foreach (BuildPieceDefinition def in catalog.All)
                 {
-                    if ((UnityEngine.Object)all.Item != (UnityEngine.Object)null)
-                        PlayerController.Add(counts, all.Item.Id, inventory.CountAll(all.Item.Id));
+                    if (def.Item != null)
+                        PlayerController.Add(counts, def.Item.Id, inventory.CountAll(def.Item.Id));
                 }
             }
             string scopeKey = this.Identity.ScopeKey ?? "";
@@ -151,39 +149,38 @@ namespace Tellatia
             if (grid == null)
                 return;
             Vector3 center = SystemLayout.ToAbsolute(grid, this.Identity.ToScope(this.transform.position));
-            KnownClaim outpost;
             // Crates count only when the player stands inside an own or crew outpost claim, and
             // then only crates inside that same claim.
-            if (!this.OutpostClaimAt(scopeKey, center.x, center.z, out outpost))
+            if (!this.OutpostClaimAt(scopeKey, center.x, center.z, out KnownClaim outpost))
                 return;
-            List<(float, Crate)> valueTupleList = new List<(float, Crate)>();
+            List<(float, Crate)> nearest = new List<(float, Crate)>();
             foreach (Crate crate in Crate.All)
             {
-                if (!((UnityEngine.Object)crate == (UnityEngine.Object)null) && crate.IsSpawned && !((UnityEngine.Object)crate.Identity == (UnityEngine.Object)null) && !(crate.Identity.ScopeKey != scopeKey) && !((UnityEngine.Object)crate.Items == (UnityEngine.Object)null))
+                if (crate != null && crate.IsSpawned && crate.Identity != null && crate.Identity.ScopeKey == scopeKey && crate.Items != null)
                 {
-                    Vector3 vector3 = SystemLayout.ToAbsolute(grid, crate.Identity.ToScope(crate.transform.position));
-                    if ((double)outpost.DistanceFrom(vector3.x, vector3.z) <= (double)outpost.Radius)
+                    Vector3 at = SystemLayout.ToAbsolute(grid, crate.Identity.ToScope(crate.transform.position));
+                    if (outpost.DistanceFrom(at.x, at.z) <= outpost.Radius)
                     {
                         ItemStorage itemStorage = crate.Items.Storage(0);
                         if (itemStorage != null)
                         {
-                            bool flag = false;
-                            foreach (BuildPieceDefinition all in buildPieceCatalog.All)
+                            bool holdsPieces = false;
+                            foreach (BuildPieceDefinition def in catalog.All)
                             {
-                                if (!((UnityEngine.Object)all.Item == (UnityEngine.Object)null))
+                                if (def.Item != null)
                                 {
-                                    int n = itemStorage.CountAll(all.Item.Id);
+                                    int n = itemStorage.CountAll(def.Item.Id);
                                     if (n > 0)
                                     {
-                                        PlayerController.Add(counts, all.Item.Id, n);
-                                        flag = true;
+                                        PlayerController.Add(counts, def.Item.Id, n);
+                                        holdsPieces = true;
                                     }
                                 }
                             }
                             // Only crates holding at least one build piece are kept for taking
                             // items.
-                            if (flag)
-                                valueTupleList.Add(((vector3 - center).sqrMagnitude, crate));
+                            if (holdsPieces)
+                                nearest.Add(((at - center).sqrMagnitude, crate));
                         }
                     }
                 }
@@ -192,9 +189,9 @@ namespace Tellatia
                 return;
             // Closest crates come first, so a build item is taken from the nearest crate that has
             // one.
-            valueTupleList.Sort((Comparison<(float, Crate)>)((a, b) => a.Item1.CompareTo(b.Item1)));
-            foreach ((float, Crate) valueTuple in valueTupleList)
-                crates.Add(valueTuple.Item2);
+            nearest.Sort((a, b) => a.Item1.CompareTo(b.Item1));
+            foreach ((float, Crate) entry in nearest)
+                crates.Add(entry.Item2);
         }
 
         private static void Add(Dictionary<string, int> counts, string id, int n)
@@ -203,29 +200,28 @@ namespace Tellatia
             // positive total.
             if (n <= 0)
                 return;
-            int num;
-            counts.TryGetValue(id, out num);
-            counts[id] = num + n;
+            counts.TryGetValue(id, out int had);
+            counts[id] = had + n;
         }
 
         private bool OutpostClaimAt(string scope, float x, float z, out KnownClaim claim)
         {
             claim = new KnownClaim();
             string crewIdentity = this.CrewIdentity;
-            HashSet<string> stringSet = new HashSet<string>();
-            foreach (CrewRoster.SummaryMember crewMember in (IEnumerable<CrewRoster.SummaryMember>)this.CrewMembers)
+            HashSet<string> crewmates = new HashSet<string>();
+            foreach (CrewRoster.SummaryMember crewMember in this.CrewMembers)
             {
                 if (!string.IsNullOrEmpty(crewMember.Identity))
-                    stringSet.Add(crewMember.Identity);
+                    crewmates.Add(crewMember.Identity);
             }
-            foreach (ClaimBeacon all in ClaimBeacon.All)
+            foreach (ClaimBeacon beacon in ClaimBeacon.All)
             {
-                if (!((UnityEngine.Object)all == (UnityEngine.Object)null) && all.IsSpawned && !(all.Scope != scope))
+                if (beacon != null && beacon.IsSpawned && beacon.Scope == scope)
                 {
-                    KnownClaim known = all.Known;
-                    if ((double)known.DistanceFrom(x, z) <= (double)known.Radius)
+                    KnownClaim known = beacon.Known;
+                    if (known.DistanceFrom(x, z) <= known.Radius)
                     {
-                        ClaimRelation claimRelation = ClaimRules.RelationOf(known, crewIdentity, stringSet);
+                        ClaimRelation claimRelation = ClaimRules.RelationOf(known, crewIdentity, crewmates);
                         if (claimRelation == ClaimRelation.Own || claimRelation == ClaimRelation.Crew)
                         {
                             claim = known;
@@ -240,11 +236,11 @@ namespace Tellatia
         private void TakeBuildItem(string itemId, Action<ContainerId> done)
         {
             ItemAmount amount = new ItemAmount(itemId, 1U);
-            ContainerId containerId = (UnityEngine.Object)this.Items != (UnityEngine.Object)null ? this.Items.ContainerIdOf(this.InventoryIndex) : ContainerId.None;
+            ContainerId containerId = this.Items != null ? this.Items.ContainerIdOf(this.InventoryIndex) : ContainerId.None;
             // The player's own inventory is used before any crate.
             if (!containerId.IsNone && this.Inventory != null && this.Inventory.CountAll(itemId) > 0)
             {
-                EconomyTaskExtensions.Then(EconomyService.Store.Remove(containerId, amount), (Action<EconomyResult>)(r => done(r.Ok ? containerId : ContainerId.None)));
+                EconomyService.Store.Remove(containerId, amount).Then(r => done(r.Ok ? containerId : ContainerId.None));
             }
             else
             {
@@ -257,7 +253,7 @@ namespace Tellatia
                         ContainerId from = crate.Items.ContainerIdOf(0);
                         if (!from.IsNone)
                         {
-                            EconomyTaskExtensions.Then(EconomyService.Store.Remove(from, amount), (Action<EconomyResult>)(r => done(r.Ok ? from : ContainerId.None)));
+                            EconomyService.Store.Remove(from, amount).Then(r => done(r.Ok ? from : ContainerId.None));
                             return;
                         }
                     }
@@ -271,29 +267,28 @@ namespace Tellatia
         {
             if (!this.IsOwner)
                 return;
-            this.ServerRpc<byte>(new Action<byte>(this.RpcSpawnCrate), (byte)size);
+            this.ServerRpc(this.RpcSpawnCrate, (byte)size);
         }
 
         [ServerRpc]
-        private void RpcSpawnCrate(byte ssu)
+        private void RpcSpawnCrate(byte sizeCode)
         {
             if (!this.HasAuthority || this.IsIncapacitated)
                 return;
-            CrateSize s;
-            if (!Crate.TryParseSize(ssu, out s))
+            if (!Crate.TryParseSize(sizeCode, out CrateSize s))
                 return;
-            Vector3 vector3 = (Vector3)Crate.CellsOf(s);
+            Vector3 cells = Crate.CellsOf(s);
             Vector3 forward = this.transform.forward;
             forward.y = 0.0f;
             // A forward vector that is almost vertical has no usable flat direction, so world
             // forward is used instead.
-            forward = (double)forward.sqrMagnitude > 1.0000000116860974E-06 ? forward.normalized : Vector3.forward;
+            forward = forward.sqrMagnitude > 1E-06f ? forward.normalized : Vector3.forward;
             // The crate is placed 1.5 units plus half its depth ahead and half its height plus 0.2
             // up, so it starts clear of the player and above the ground.
-            Vector3 position = this.transform.position + forward * (1.5f + vector3.z * 0.5f) + Vector3.up * (vector3.y * 0.5f + 0.2f);
-            Quaternion quaternion = Quaternion.LookRotation(forward, Vector3.up);
-            NetworkIdentity spawned = Crate.Spawn(s, position, quaternion, this.Container);
-            NebulaLog.Info("[crate] " + this.PlayerName.Value + " asked for a " + Crate.DisplayNameOf(s) + ": " + ((UnityEngine.Object)spawned != (UnityEngine.Object)null ? spawned.ToString() : "failed"));
+            Vector3 position = this.transform.position + forward * (1.5f + cells.z * 0.5f) + Vector3.up * (cells.y * 0.5f + 0.2f);
+            Quaternion rotation = Quaternion.LookRotation(forward, Vector3.up);
+            NetworkIdentity spawned = Crate.Spawn(s, position, rotation, this.Container);
+            NebulaLog.Info("[crate] " + this.PlayerName.Value + " asked for a " + Crate.DisplayNameOf(s) + ": " + (spawned != null ? spawned.ToString() : "failed"));
         }
 
         public static event Action<PlayerController, string, CrateSize, DispenseResult> DispenseResultReceived;
@@ -302,22 +297,21 @@ namespace Tellatia
         {
             if (!this.IsOwner || string.IsNullOrEmpty(dispenserId))
                 return;
-            this.ServerRpc<string, byte>(new Action<string, byte>(this.RpcPressCrateButton), dispenserId, (byte)size);
+            this.ServerRpc(this.RpcPressCrateButton, dispenserId, (byte)size);
         }
 
         [ServerRpc]
-        private void RpcPressCrateButton(string dispenserId, byte ssu)
+        private void RpcPressCrateButton(string dispenserId, byte sizeCode)
         {
             if (!this.HasAuthority || this.IsIncapacitated || this.IsSeated)
                 return;
-            CrateSize s;
-            if (!Crate.TryParseSize(ssu, out s))
+            if (!Crate.TryParseSize(sizeCode, out CrateSize s))
                 return;
             CrateDispenser crateDispenser = CrateDispenser.Find(dispenserId);
-            CrateDispenserButton crateDispenserButton = (UnityEngine.Object)crateDispenser != (UnityEngine.Object)null ? crateDispenser.Button(s) : (CrateDispenserButton)null;
+            CrateDispenserButton crateDispenserButton = crateDispenser != null ? crateDispenser.Button(s) : null;
             // The server allows twice the button's reach (four times the squared reach) to allow
             // for movement between client and server.
-            if ((UnityEngine.Object)crateDispenserButton == (UnityEngine.Object)null || (this.EyePosition - this.Identity.FromScope(crateDispenserButton.transform.position)).sqrMagnitude > crateDispenserButton.Reach * crateDispenserButton.Reach * 4f)
+            if (crateDispenserButton == null || (this.EyePosition - this.Identity.FromScope(crateDispenserButton.transform.position)).sqrMagnitude > crateDispenserButton.Reach * crateDispenserButton.Reach * 4f)
                 return;
             crateDispenser.Dispense(this, s);
         }
@@ -326,17 +320,17 @@ namespace Tellatia
         {
             if (!this.IsSpawned || !this.HasAuthority || this.Identity.IsServerDriven)
                 return;
-            this.OwnerRpc<string, byte, byte>(new Action<string, byte, byte>(this.RpcDispenseResult), dispenserId ?? "", (byte)size, (byte)result);
+            this.OwnerRpc(this.RpcDispenseResult, dispenserId ?? "", (byte)size, (byte)result);
         }
 
         [ClientRpc]
-        private void RpcDispenseResult(string dispenserId, byte ssu, byte result)
+        private void RpcDispenseResult(string dispenserId, byte sizeCode, byte result)
         {
             if (!this.IsOwner)
                 return;
-            CrateSize size = (CrateSize)ssu;
+            CrateSize size = (CrateSize)sizeCode;
             DispenseResult dispenseResult = (DispenseResult)result;
-            NebulaLog.Info(string.Format("[crate] result for {0} at '{1}' ({2}): {3}", (object)this.PlayerName.Value, (object)dispenserId, (object)Crate.DisplayNameOf(size), (object)dispenseResult));
+            NebulaLog.Info(string.Format("[crate] result for {0} at '{1}' ({2}): {3}", this.PlayerName.Value, dispenserId, Crate.DisplayNameOf(size), dispenseResult));
             if (dispenseResult == DispenseResult.Blocked)
             {
                 this._crateRefusalDispenser = dispenserId;
@@ -350,7 +344,7 @@ namespace Tellatia
 
         private InteractionPrompt CrateButtonPrompt(CrateDispenserButton button)
         {
-            if ((UnityEngine.Object)button.Dispenser != (UnityEngine.Object)null && this._crateRefusalDispenser == button.Dispenser.DispenserId && this._crateRefusalSize == button.Size && (double)Time.unscaledTime < (double)this._crateRefusalUntil)
+            if (button.Dispenser != null && this._crateRefusalDispenser == button.Dispenser.DispenserId && this._crateRefusalSize == button.Size && Time.unscaledTime < this._crateRefusalUntil)
                 return button.Refused("Drop spot blocked");
             return button.Prompt;
         }
@@ -364,7 +358,7 @@ namespace Tellatia
             text = ChatRules.Sanitize(text);
             if (text.Length == 0)
                 return;
-            this.ServerRpc<byte, string>(new Action<byte, string>(this.RpcChat), (byte)channel, text);
+            this.ServerRpc(this.RpcChat, (byte)channel, text);
         }
 
         [ServerRpc]
@@ -403,7 +397,7 @@ namespace Tellatia
                         SenderName = ChatRules.SanitizeName(this.PlayerName.Value),
                         Text = text
                     };
-                    NebulaLog.Info(string.Format("[chat] {0}{1}", (object)chatLine, chatChannel == ChatChannel.Crew ? (object)(" (crew " + this.CrewId.Value + ")") : (object)""));
+                    NebulaLog.Info(string.Format("[chat] {0}{1}", chatLine, chatChannel == ChatChannel.Crew ? " (crew " + this.CrewId.Value + ")" : ""));
                     // Crew lines are relayed with the crew id; an empty id relays to everyone.
                     ChatService.Relay(chatLine, chatChannel == ChatChannel.Crew ? this.CrewId.Value : "");
                 }
@@ -412,9 +406,9 @@ namespace Tellatia
 
         internal void DeliverChat(ChatLine line)
         {
-            if (line == null || !this.IsSpawned || !this.HasAuthority || (UnityEngine.Object)this.Identity == (UnityEngine.Object)null || this.Identity.IsServerDriven)
+            if (line == null || !this.IsSpawned || !this.HasAuthority || this.Identity == null || this.Identity.IsServerDriven)
                 return;
-            this.OwnerRpc<ChatLine>(new Action<ChatLine>(this.RpcChatLine), line);
+            this.OwnerRpc(this.RpcChatLine, line);
         }
 
         private void SendChatNotice(string text)
@@ -438,7 +432,7 @@ namespace Tellatia
         public static event Action<PlayerController, ClaimNotice, string, int> ClaimNoticeReceived;
 
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.SubsystemRegistration)]
-        private static void ResetClaimStatics() => PlayerController.ClaimNoticeReceived = (Action<PlayerController, ClaimNotice, string, int>)null;
+        private static void ResetClaimStatics() => PlayerController.ClaimNoticeReceived = null;
 
         public PlayerController.BeaconPlacement Placement => this._placement;
 
@@ -503,16 +497,15 @@ namespace Tellatia
                     this._placement.Refusal = "";
                     string scopeKey = this.Identity.ScopeKey ?? "";
                     RuntimeGrid runtimeGrid = NebulaChunks.GridFor(scopeKey);
-                    if (SystemLayout.PlanetOf(scopeKey) != claimCatalog.BeaconPlanet || runtimeGrid == null || (UnityEngine.Object)this.ShipAboard() != (UnityEngine.Object)null)
+                    if (SystemLayout.PlanetOf(scopeKey) != claimCatalog.BeaconPlanet || runtimeGrid == null || this.ShipAboard() != null)
                     {
                         this._placement.Refusal = "Claim beacons only work on Tessera.";
                     }
                     else
                     {
-                        RaycastHit hitInfo;
                         // The hit normal must be within about 53 degrees of straight up (dot
                         // product of at least 0.6), so walls and steep slopes are refused.
-                        if (!this.Identity.PhysicsScene.Raycast(this.EyePosition, this.AimDirection, out hitInfo, claimCatalog.BeaconReach, PlayerController.LevelMask, QueryTriggerInteraction.Ignore) || (double)Vector3.Dot(hitInfo.normal, Vector3.up) < 0.60000002384185791)
+                        if (!this.Identity.PhysicsScene.Raycast(this.EyePosition, this.AimDirection, out RaycastHit hitInfo, claimCatalog.BeaconReach, PlayerController.LevelMask, QueryTriggerInteraction.Ignore) || Vector3.Dot(hitInfo.normal, Vector3.up) < 0.6f)
                         {
                             this._placement.Refusal = "Aim at open ground to place it.";
                         }
@@ -525,15 +518,15 @@ namespace Tellatia
                             // The yaw points the beacon back toward the player: facing along +z
                             // gives atan2(-0, -1) = 180 degrees.
                             this._placement.Yaw = Mathf.Atan2(-forward.x, -forward.z) * 57.29578f;
-                            IReadOnlyList<KnownClaim> claims = (UnityEngine.Object)ClaimTracker.Instance != (UnityEngine.Object)null ? ClaimTracker.Instance.Claims : (IReadOnlyList<KnownClaim>)null;
+                            IReadOnlyList<KnownClaim> claims = ClaimTracker.Instance != null ? ClaimTracker.Instance.Claims : null;
                             if (claims != null)
                             {
-                                foreach (KnownClaim knownClaim in (IEnumerable<KnownClaim>)claims)
+                                foreach (KnownClaim knownClaim in claims)
                                 {
                                     // Overlap is checked only against claims this client knows of
                                     // in the same scope; the economy service checks it again when
                                     // the claim is placed.
-                                    if (!(knownClaim.Scope != scopeKey) && ClaimGeometry.Overlaps(knownClaim.X, knownClaim.Z, knownClaim.Radius, this._placement.Absolute.x, this._placement.Absolute.z, this._placement.Radius))
+                                    if (knownClaim.Scope == scopeKey && ClaimGeometry.Overlaps(knownClaim.X, knownClaim.Z, knownClaim.Radius, this._placement.Absolute.x, this._placement.Absolute.z, this._placement.Radius))
                                     {
                                         this._placement.Refusal = ClaimText.Notice(ClaimNotice.Overlap, knownClaim.Name, 0);
                                         break;
@@ -548,7 +541,7 @@ namespace Tellatia
                     // A placement request is sent at most once every 5 seconds; a claim notice
                     // other than Placed clears the wait, so the player can retry right away after
                     // a refusal.
-                    if (!GameControls.Attack.WasPressedThisFrame() || !this._placement.Valid || (double)Time.unscaledTime < (double)this._placePendingUntil)
+                    if (!GameControls.Attack.WasPressedThisFrame() || !this._placement.Valid || Time.unscaledTime < this._placePendingUntil)
                         return;
                     this._placePendingUntil = Time.unscaledTime + 5f;
                     this.RequestPlaceBeacon(this._placement.Absolute, this._placement.Yaw);
@@ -560,20 +553,20 @@ namespace Tellatia
         {
             if (!this.IsOwner)
                 return;
-            this.ServerRpc<Vector3, float>(new Action<Vector3, float>(this.RpcPlaceBeacon), absolute, yaw);
+            this.ServerRpc(this.RpcPlaceBeacon, absolute, yaw);
         }
 
         public void RequestPickUpBeacon(ClaimBeacon beacon)
         {
-            if (!this.IsOwner || (UnityEngine.Object)beacon == (UnityEngine.Object)null || !beacon.IsSpawned)
+            if (!this.IsOwner || beacon == null || !beacon.IsSpawned)
                 return;
-            this.ServerRpc<ulong>(new Action<ulong>(this.RpcPickUpBeacon), beacon.NetId);
+            this.ServerRpc(this.RpcPickUpBeacon, beacon.NetId);
         }
 
         private ClaimBeacon BeaconUnder(Collider hit)
         {
             ClaimBeacon claimBeacon = ClaimBeacon.ForCollider(hit);
-            return !((UnityEngine.Object)claimBeacon != (UnityEngine.Object)null) || !claimBeacon.IsSpawned ? (ClaimBeacon)null : claimBeacon;
+            return claimBeacon == null || !claimBeacon.IsSpawned ? null : claimBeacon;
         }
 
         [ClientRpc]
@@ -582,7 +575,7 @@ namespace Tellatia
             if (!this.IsOwner)
                 return;
             ClaimNotice claimNotice = (ClaimNotice)notice;
-            NebulaLog.Info(string.Format("[claims] {0}: {1} {2} {3}", (object)this.PlayerName.Value, (object)claimNotice, (object)name, (object)number));
+            NebulaLog.Info(string.Format("[claims] {0}: {1} {2} {3}", this.PlayerName.Value, claimNotice, name, number));
             // Placed ends placement mode; any other notice keeps the preview open and only clears
             // the pending wait.
             if (claimNotice == ClaimNotice.Placed)
@@ -596,12 +589,12 @@ namespace Tellatia
         {
             // A destroyed controller compares equal to null in Unity, so notices from late
             // callbacks are ignored.
-            if ((UnityEngine.Object)this == (UnityEngine.Object)null)
+            if (this == null)
                 return;
-            NebulaLog.Info(string.Format("[claims] {0}: {1}{2}", (object)this.PlayerName.Value, (object)notice, string.IsNullOrEmpty(name) ? (object)"" : (object)(" " + name)));
+            NebulaLog.Info(string.Format("[claims] {0}: {1}{2}", this.PlayerName.Value, notice, string.IsNullOrEmpty(name) ? "" : " " + name));
             if (!this.IsSpawned || !this.HasAuthority || this.Identity.IsServerDriven)
                 return;
-            this.OwnerRpc<byte, string, int>(new Action<byte, string, int>(this.RpcClaimNotice), (byte)notice, name ?? "", number);
+            this.OwnerRpc(this.RpcClaimNotice, (byte)notice, name ?? "", number);
         }
 
         [ServerRpc]
@@ -609,18 +602,18 @@ namespace Tellatia
         {
             if (!this.HasAuthority)
                 return;
-            ClaimCatalog claim = ClaimCatalog.Default;
+            ClaimCatalog catalog = ClaimCatalog.Default;
             string scope = this.Identity.ScopeKey ?? "";
             RuntimeGrid grid = NebulaChunks.GridFor(scope);
-            ContainerId inv = (UnityEngine.Object)this.Items != (UnityEngine.Object)null ? this.Items.ContainerIdOf(this.InventoryIndex) : ContainerId.None;
-            string itemId = claim.BeaconItemId;
+            ContainerId inv = this.Items != null ? this.Items.ContainerIdOf(this.InventoryIndex) : ContainerId.None;
+            string itemId = catalog.BeaconItemId;
             if (this.IsIncapacitated || this.IsSeated || grid == null || inv.IsNone || string.IsNullOrEmpty(itemId))
             {
                 this.SendClaimNotice(ClaimNotice.Unavailable);
             }
             else
             {
-                if (SystemLayout.PlanetOf(scope) != claim.BeaconPlanet || (UnityEngine.Object)this.ShipAboard() != (UnityEngine.Object)null)
+                if (SystemLayout.PlanetOf(scope) != catalog.BeaconPlanet || this.ShipAboard() != null)
                 {
                     this.SendClaimNotice(ClaimNotice.WrongPlanet);
                 }
@@ -629,15 +622,14 @@ namespace Tellatia
                     // The server allows two units beyond the client's reach, so small drift
                     // between the client's aim and the server's eye position does not refuse a
                     // placement the client showed as valid.
-                    if ((SystemLayout.ToAbsolute(grid, this.Identity.ToScope(this.EyePosition)) - absolute).sqrMagnitude > (claim.BeaconReach + 2f) * (claim.BeaconReach + 2f))
+                    if ((SystemLayout.ToAbsolute(grid, this.Identity.ToScope(this.EyePosition)) - absolute).sqrMagnitude > (catalog.BeaconReach + 2f) * (catalog.BeaconReach + 2f))
                     {
                         this.SendClaimNotice(ClaimNotice.TooFar);
                     }
                     else
                     {
                         Vector3 position = this.Identity.FromScope(SystemLayout.ToFrame(grid, absolute));
-                        RaycastHit hitInfo;
-                        if (!this.Identity.PhysicsScene.Raycast(position + Vector3.up * 2f, Vector3.down, out hitInfo, 4f, PlayerController.LevelMask, QueryTriggerInteraction.Ignore))
+                        if (!this.Identity.PhysicsScene.Raycast(position + Vector3.up * 2f, Vector3.down, out RaycastHit hitInfo, 4f, PlayerController.LevelMask, QueryTriggerInteraction.Ignore))
                         {
                             this.SendClaimNotice(ClaimNotice.NoGround);
                         }
@@ -647,7 +639,7 @@ namespace Tellatia
                             // lookup, the charged claim and the spawned beacon all use the same
                             // corrected position.
                             absolute = SystemLayout.ToAbsolute(grid, this.Identity.ToScope(hitInfo.point));
-                            if ((UnityEngine.Object)ClaimBeacon.ChunkAt(scope, absolute) == (UnityEngine.Object)null)
+                            if (ClaimBeacon.ChunkAt(scope, absolute) == null)
                             {
                                 this.SendClaimNotice(ClaimNotice.Unavailable);
                             }
@@ -655,18 +647,18 @@ namespace Tellatia
                             {
                                 PlayerKey owner = new PlayerKey(this.CrewIdentity);
                                 string playerName = this.PlayerName.Value;
-                                ClaimSpec spec = new ClaimSpec(EconomyIds.NewRandom().Value, ClaimKind.Outpost, owner, ClaimRules.OutpostName(playerName), scope, absolute.x, absolute.y, absolute.z, claim.BeaconRadius);
+                                ClaimSpec spec = new ClaimSpec(EconomyIds.NewRandom().Value, ClaimKind.Outpost, owner, ClaimRules.OutpostName(playerName), scope, absolute.x, absolute.y, absolute.z, catalog.BeaconRadius);
                                 ItemAmount amount = new ItemAmount(itemId, 1U);
-                                EconomyTaskExtensions.Then(EconomyService.Store.PlaceClaim(spec, inv, amount), (Action<EconomyResult>)(r =>
+                                EconomyService.Store.PlaceClaim(spec, inv, amount).Then(r =>
                                 {
                                     // The store call finishes later; by then the player may have
                                     // left or been destroyed, so nothing is spawned or sent for a
                                     // controller that is gone.
-                                    if ((UnityEngine.Object)this == (UnityEngine.Object)null || !this.IsSpawned)
+                                    if (this == null || !this.IsSpawned)
                                         return;
                                     if (!r.Ok)
                                     {
-                                        NebulaLog.Info(string.Format("[claims] {0}'s claim at {1} refused: {2}", (object)playerName, (object)absolute, (object)r));
+                                        NebulaLog.Info(string.Format("[claims] {0}'s claim at {1} refused: {2}", playerName, absolute, r));
                                         // Only overlap and a missing beacon item get their own notice;
                                         // every other store error is reported as unavailable.
                                         if (r.Error == EconomyError.ClaimOverlap)
@@ -679,20 +671,20 @@ namespace Tellatia
                                     else
                                     {
                                         ClaimBeacon beacon = ClaimBeacon.Create(in spec, this.CrewIdentity, playerName, SystemLayout.ToFrame(grid, absolute), Quaternion.Euler(0.0f, yaw, 0.0f));
-                                        if ((UnityEngine.Object)beacon == (UnityEngine.Object)null || !beacon.Spawn(ClaimBeacon.ChunkAt(scope, absolute)))
+                                        if (beacon == null || !beacon.Spawn(ClaimBeacon.ChunkAt(scope, absolute)))
                                         {
-                                            if ((UnityEngine.Object)beacon != (UnityEngine.Object)null)
-                                                UnityEngine.Object.Destroy((UnityEngine.Object)beacon.gameObject);
+                                            if (beacon != null)
+                                                Destroy(beacon.gameObject);
                                             // A spawn failure after the charge succeeded is undone
                                             // by removing the claim and returning the beacon item
                                             // to the same inventory container, so the player is
                                             // not charged for a beacon that never appeared.
-                                            EconomyTaskExtensions.Then(EconomyService.Store.RemoveClaim(spec.Id, owner, inv, amount), (Action<EconomyResult>)(undo => NebulaLog.Warn(string.Format("[claims] could not spawn the beacon for {0}; claim removed and beacon returned: {1}", (object)spec, (object)undo))));
+                                            EconomyService.Store.RemoveClaim(spec.Id, owner, inv, amount).Then(undo => NebulaLog.Warn(string.Format("[claims] could not spawn the beacon for {0}; claim removed and beacon returned: {1}", spec, undo)));
                                             this.SendClaimNotice(ClaimNotice.Unavailable);
                                         }
                                         else
                                         {
-                                            NebulaLog.Info(string.Format("[claims] {0} placed {1}", (object)playerName, (object)spec));
+                                            NebulaLog.Info(string.Format("[claims] {0} placed {1}", playerName, spec));
                                             this.NoteOutpost(new OutpostEntry()
                                             {
                                                 ClaimId = spec.Id,
@@ -703,7 +695,7 @@ namespace Tellatia
                                             this.SendClaimNotice(ClaimNotice.Placed, spec.Name, Mathf.RoundToInt(spec.Radius));
                                         }
                                     }
-                                }));
+                                });
                             }
                         }
                     }
