@@ -5,7 +5,7 @@ using UnityEngine;
 namespace Tellatia
 {
     /// <summary>
-    /// What the job board can offer (HVR-47). All of it is authored: which resources are wanted,
+    /// What the job board can offer. All of it is authored: which resources are wanted,
     /// how long an offer stays, and what one pays reward-wise. What it costs is read live, never
     /// snapshotted into an offer (see EconomyCatalog.DeliveryReward).
     ///
@@ -53,7 +53,7 @@ namespace Tellatia
         [Min(1)] public int MaxActive = 2;
 
         /// <summary>How long an offer stays on the board if nobody takes it, in minutes. Taken offers
-        /// are replaced straight away (HVR-47).</summary>
+        /// are replaced straight away.</summary>
         [Tooltip("How long an offer stays on the board if nobody takes it, in minutes. Taken offers are replaced straight away.")]
         [Min(1f)] public float OfferLifetimeMinutes = 30f;
 
@@ -66,7 +66,7 @@ namespace Tellatia
         [Tooltip("Rewards round up to a multiple of this many credits.")]
         [Min(1)] public int RoundTo = 50;
 
-        /// <summary>HVR-32: chance (0 to 1) that an offer also rewards a blueprint from the pool below.</summary>
+        /// <summary>Chance (0 to 1) that an offer also rewards a blueprint from the pool below.</summary>
         [Tooltip("Chance (0 to 1) that an offer also rewards a blueprint from the pool.")]
         [Range(0f, 1f)] public float BlueprintChance = 0.25f;
 
@@ -78,15 +78,15 @@ namespace Tellatia
         [Tooltip("The delivery contracts the board draws from.")]
         public List<Delivery> Deliveries = new List<Delivery>();
 
-        // ----- scav camps (HVR-36) ---------------------------------------------------------------
+        // ----- scav camps ---------------------------------------------------------------
 
         /// <summary>Chance (0 to 1) that a new offer is to clear a scav camp rather than a delivery,
-        /// while a camp isn't already on the board (HVR-36).</summary>
+        /// while a camp isn't already on the board.</summary>
         [Header("Clear camp (HVR-36)")]
         [Tooltip("Chance (0 to 1) that a new offer is to clear a scav camp rather than a delivery, while a camp isn't already on the board.")]
         [Range(0f, 1f)] public float ClearCampShare = 0.3f;
 
-        /// <summary>What clearing a camp pays, before the split. HVR-58: a camp of more or fewer
+        /// <summary>What clearing a camp pays, before the split. A camp of more or fewer
         /// scavengers than ClearCampBaseScavengers pays more or less — see
         /// EconomyCatalog.ClearCampReward.</summary>
         [Tooltip("What clearing a camp pays, before the split.")]
@@ -96,7 +96,7 @@ namespace Tellatia
         [Tooltip("Chance (0 to 1) that a clear-camp offer also rewards a blueprint from the pool.")]
         [Range(0f, 1f)] public float ClearCampBlueprintChance = 0.4f;
 
-        /// <summary>HVR-58: a camp of this many scavengers pays ClearCampReward exactly; each
+        /// <summary>A camp of this many scavengers pays ClearCampReward exactly; each
         /// scavenger more or fewer adds or takes away ClearCampRewardPerScavenger.</summary>
         [Tooltip("HVR-58: a camp of this many scavengers pays the reward above; each scavenger more or fewer adds or takes away Reward Per Scavenger.")]
         [Min(1)] public int ClearCampBaseScavengers = 4;
@@ -106,8 +106,8 @@ namespace Tellatia
         [Tooltip("What each scavenger more (or fewer) than the base adds to (or takes from) a clear-camp reward. 0: every camp pays the same.")]
         [Min(0)] public long ClearCampRewardPerScavenger;
 
-        /// <summary>HVR-58: only camps within this many metres of a landing zone are offered, so a
-        /// crew can land and walk or fly there. 0: any distance, the pre-HVR-58 behaviour.</summary>
+        /// <summary>Only camps within this many metres of a landing zone are offered, so a
+        /// crew can land and walk or fly there. 0: any distance.</summary>
         [Tooltip("HVR-58: only camps within this many metres of a landing zone are offered, so a crew can land and walk or fly there. 0: any distance.")]
         [Min(0f)] public float ClearCampMaxZoneDistance = 1_500f;
 

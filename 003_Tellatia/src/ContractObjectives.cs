@@ -6,8 +6,8 @@ using UnityEngine;
 namespace Tellatia
 {
     /// <summary>
-    /// The registry of contract kinds (HVR-59). Registration happens in scripts' static constructors,
-    /// so nothing needs a monobehaviour to wire it up the way SystemContent does (HVR-17a): a kind
+    /// The registry of contract kinds. Registration happens in scripts' static constructors,
+    /// so nothing needs a monobehaviour to wire it up the way SystemContent does: a kind
     /// exists or it doesn't, and a headless profile registers exactly what runs there.
     /// </summary>
     public static class ContractObjectives
@@ -69,7 +69,7 @@ namespace Tellatia
             c.Quantity > 0 ? Mathf.Clamp01((float)c.Progress / c.Quantity) : 0f;
 
         /// <summary>
-        /// The delivery board's pad (HVR-56), in the viewer's scope; they're both on the same star
+        /// The delivery board's pad, in the viewer's scope; they're both on the same star
         /// system grid, so that's the only pose this can be. Absolute: the pad's position is turned
         /// from its scope's grid into galaxy coordinates for the map marker.
         /// </summary>
@@ -98,7 +98,7 @@ namespace Tellatia
         }
 
         /// <summary>
-        /// The crates on a board's pad that hold itemId, for the HUD's take-from list (HVR-47).
+        /// The crates on a board's pad that hold itemId, for the HUD's take-from list.
         /// Empty when none do.
         /// </summary>
         public static List<DeliverySource> Sources(JobBoard board, string itemId)

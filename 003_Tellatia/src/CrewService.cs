@@ -6,12 +6,12 @@ using UnityEngine;
 namespace Tellatia
 {
     /// <summary>
-    /// HVR-37: the crew backend, once per world.
+    /// The crew backend, once per world.
     ///
     /// A crew is a shared save document: its own key, read and written only through here, so two
     /// crew members changing it at once serialise on one handler instead of overwriting each other.
-    /// What lives outside that document ships do, they store the identity of the pilot they list
-    /// (HVR-33), so when the crew changes every one of that crew's ships is told where to look.
+    /// What lives outside that document ships do, they store the identity of the pilot they list,
+    /// so when the crew changes every one of that crew's ships is told where to look.
     /// Whoever's client triggers a change tells the worker afterwards so those ships hear it even
     /// when their controller is out of scope; PlayerController re-asks on its own every so often,
     /// in case even that message lost the race.
@@ -80,8 +80,8 @@ namespace Tellatia
             _worker.RegisterEntityRequestHandler(InviteRequest, OnInviteRequest);
             _worker.RegisterEntityRequestHandler(ChangedRequest, OnChangedRequest);
             _worker.RegisterEntityRequestHandler(ShipCrewRequest, OnShipCrewRequest);
-            // HVR-58: a ship that re-registers comes back with its state empty; the hook fills its
-            // crew in from the owner's record (HVR-33).
+            // A ship that re-registers comes back with its state empty; the hook fills its
+            // crew in from the owner's record.
             if (_worker.Persistence != null)
             {
                 _worker.Persistence.EntityRestored += OnEntityRestored;
@@ -106,7 +106,7 @@ namespace Tellatia
 
         // ----- worker to worker ---------------------------------------------
 
-        // HVR-37: an invite is relayed to the target player's entity. They may be offline (answered
+        // An invite is relayed to the target player's entity. They may be offline (answered
         // as not online), they may already have a crew (they stay in it), or they may be asked twice.
         static void OnInviteRequest(NetworkIdentity entity, ArraySegment<byte> payload,
             Action<byte[]> reply)
@@ -128,7 +128,7 @@ namespace Tellatia
             reply(new[] { (byte)player.ReceiveCrewInvite(crewId, fromIdentity, fromName) });
         }
 
-        // HVR-36: "your crew changed, read it again", sent by whatever worker changed the document.
+        // "Your crew changed, read it again", sent by whatever worker changed the document.
         static void OnChangedRequest(NetworkIdentity entity, ArraySegment<byte> payload,
             Action<byte[]> reply)
         {
@@ -140,7 +140,7 @@ namespace Tellatia
             reply(Array.Empty<byte>());
         }
 
-        // HVR-37: "your crew is X now", sent for every ship a pilot has when their crew changes.
+        // "Your crew is X now", sent for every ship a pilot has when their crew changes.
         static void OnShipCrewRequest(NetworkIdentity entity, ArraySegment<byte> payload,
             Action<byte[]> reply)
         {
@@ -154,7 +154,7 @@ namespace Tellatia
 
         /// <summary>
         /// Record a ship's crew. Only the pilot's own worker, the one hosting the ship, does it: that
-        /// is the simulation (HVR-32).
+        /// is the simulation.
         /// </summary>
         public static bool SetShipCrew(ShipController ship, string crewId)
         {
@@ -204,9 +204,9 @@ namespace Tellatia
 
         /// <summary>
         /// Tell every ship a pilot owns what their crew is now. The shared document already says so,
-        /// and HVR-30 rereads it every so often, so a ship whose entity cannot be found here just
+        /// and PlayerController rereads it every so often, so a ship whose entity cannot be found here just
         /// catches up a few seconds later instead of failing outright.
-        /// HVR-62: the caller is a message's own worker, often not the one hosting those ships; every
+        /// The caller is a message's own worker, often not the one hosting those ships; every
         /// hosting worker does the same write, so the worker that does hold it carries it out.
         /// </summary>
         public static void SyncShip(string ownerIdentity, string crewId)
@@ -218,7 +218,7 @@ namespace Tellatia
             if (crewId == null)
                 crewId = "";
 
-            // HVR-66: the owner's record first, so every ship that restores from now on comes back
+            // The owner's record first, so every ship that restores from now on comes back
             // with the crew rather than the one it last saved; the requests below set the ships a
             // live worker hosts and live ships keep their own saves.
             IPersistenceStore chore = worker.Persistence?.Store;
@@ -267,7 +267,7 @@ namespace Tellatia
 
         // ----- operations the four chores call ------------------------------
 
-        /// <summary>HVR-37: ask another player to join our crew.</summary>
+        /// <summary>Ask another player to join our crew.</summary>
         public static void SendInvite(string targetIdentity, string crewId,
             string fromIdentity, string fromName, Action<CrewNotice> done)
         {
@@ -299,7 +299,7 @@ namespace Tellatia
         /// <summary>
         /// Read a crew for display. null with done(true): no worker, no database or nothing to
         /// read; fall back to whatever the controller already knows.
-        /// null with done(false): the crew is definitely gone (HVR-37, disbanded elsewhere), so a
+        /// null with done(false): the crew is definitely gone (disbanded elsewhere), so a
         /// stale copy must not be shown as if still real.
         /// </summary>
         public static void Load(string crewId, Action<CrewRoster, bool> done)
@@ -319,7 +319,7 @@ namespace Tellatia
                 record => done(CrewDocs.ReadRoster(record), PersistenceAnswer.Failed));
         }
 
-        /// <summary>HVR-37: found a new crew with its first member already in it. One write.</summary>
+        /// <summary>Found a new crew with its first member already in it. One write.</summary>
         public static void Create(CrewRoster roster, Action<bool> done)
         {
             IPersistenceStore store = Worker != null && Worker.Persistence != null
@@ -343,11 +343,11 @@ namespace Tellatia
         public enum ChangeStatus : byte { Done, Refused, NoCrew, Failed }
 
         /// <summary>
-        /// HVR-37: change a crew's roster. The only safe shape: re-read the crew right before
+        /// Change a crew's roster. The only safe shape: re-read the crew right before
         /// writing, apply the change to that fresh copy, write it back, wait for the write, and
         /// re-read to check nobody wrote over it meanwhile. There is no common worker to own one
         /// crew, so this is the lock: it narrows the window to one write's round trip, and the
-        /// callers survive the residual loss (HVR-30, every member rereads the document).
+        /// callers survive the residual loss (every member rereads the document).
         ///
         /// change decides what the roster becomes (and keeps the controller in step); verify,
         /// when given, is asked of the re-read copy and reports trouble when it answers "no"
@@ -447,8 +447,8 @@ namespace Tellatia
         }
 
         /// <summary>
-        /// Same root as the controllers (HVR-36): a static copy has to write where they read. Nobody
-        /// reads the result back: this is a convenience upkeep write, and HVR-30 reconciles from the
+        /// Same root as the controllers: a static copy has to write where they read. Nobody
+        /// reads the result back: this is a convenience upkeep write, and the periodic refresh reconciles from the
         /// roster the controllers themselves keep current.
         /// </summary>
         public static void SaveQuietly(CrewRoster roster)

@@ -10,7 +10,7 @@ namespace Tellatia
 {
     /// <summary>
     /// A location as authored: a prefab, a place and a heading (CONTENT_GUIDE.md). These are
-    /// the universe's asset data (HVR-56): a procedural settlement (<see cref="Settlement"/>) has
+    /// the universe's asset data: a procedural settlement (<see cref="Settlement"/>) has
     /// none, its <see cref="Settlement.Definition"/> stands in.
     /// </summary>
     [CreateAssetMenu(menuName = "Tellatia/World/Location Placement", fileName = "Placement")]
@@ -54,7 +54,7 @@ namespace Tellatia
         }
     }
 
-    /// <summary>A location's persisted save state (HVR-56): its world objects ride
+    /// <summary>A location's persisted save state: its world objects ride
     /// on the planet's chunk containers (<see cref="LocationStates.ChunkContainerId"/>), each
     /// container holding one marker's occupant.</summary>
     public static class LocationStates
@@ -130,7 +130,7 @@ namespace Tellatia
         public static bool IsKnown(PlacedLocation location) =>
             location != null && ChunkState.Holds(ChunkContainerId(location));
 
-        /// <summary>Records that a location was cleared (HVR-56), with the time it
+        /// <summary>Records that a location was cleared, with the time it
         /// repopulates at. Keyed by location id: session state, not the chunk file.</summary>
         public static void RecordClear(string locationId, long repopulatesAtUnixMs)
         {
@@ -315,7 +315,7 @@ namespace Tellatia
             }
         }
 
-        /// <summary>Every Scav camp's site (HVR-9), in catalog order.</summary>
+        /// <summary>Every Scav camp's site, in catalog order.</summary>
         public static ScavCampSite[] Camps
         {
             get
@@ -364,7 +364,7 @@ namespace Tellatia
             var perPlanet = new List<(GalaxyPlanet Planet, List<PlacedLocation> List)>();
             var assigned = new HashSet<string>();
             // A placement listed twice (two planets, or twice on one) would spawn two objects
-            // with one id (HVR-50): first owner wins.
+            // with one id: first owner wins.
             var seenPlacements = new HashSet<LocationPlacement>();
 
             foreach (var galaxyPlanet in Galaxy.Planets)
@@ -467,7 +467,7 @@ namespace Tellatia
             // may point into another planet's list.
             foreach (var camp in _camps) camp.ResolveZone();
 
-            // The procedural settlements (HVR-56).
+            // The procedural settlements.
             Settlements.Prepare();
         }
 
@@ -475,7 +475,7 @@ namespace Tellatia
         /// Resolves the planet's flat areas: first the placements that don't snap to the terrain
         /// (their fixed height), then the snapping ones that flatten (the terrain's height with the
         /// flats made so far), then the snapping ones that don't flatten, and last each landing
-        /// zone's footprint (HVR-41).
+        /// zone's footprint.
         /// </summary>
         private static FlatArea[] BuildGround(GalaxyPlanet planet, PlacedLocation[] locations)
         {
@@ -544,7 +544,7 @@ namespace Tellatia
     /// positioned on the ground and turned (the footprint's math is <see cref="LocationFootprint"/>'s).
     /// <see cref="Locations"/> lists them all.
     ///
-    /// A GENERATED settlement (HVR-56) is one too (<see cref="IsGenerated"/>): its placement is
+    /// A GENERATED settlement is one too (<see cref="IsGenerated"/>): its placement is
     /// null and <see cref="Generated"/> holds its <see cref="Settlement"/>.
     /// </summary>
     public sealed class PlacedLocation
@@ -570,7 +570,7 @@ namespace Tellatia
         public readonly bool SnapToTerrain;
         public readonly float FixedHeight;
 
-        /// True on a procedurally generated settlement (HVR-56).
+        /// True on a procedurally generated settlement.
         public bool IsGenerated => Generated != null;
 
         public LocationKind Kind => Definition.Kind;
@@ -598,11 +598,11 @@ namespace Tellatia
         /// Set by <see cref="Locations"/>.</summary>
         public LandingZone Zone { get; internal set; }
 
-        /// <summary>The Scav camp's site (HVR-9), or null when this location isn't one.
+        /// <summary>The Scav camp's site, or null when this location isn't one.
         /// Set by <see cref="Locations"/>.</summary>
         public ScavCampSite Camp { get; internal set; }
 
-        /// <summary>A generated settlement's marker loot tables (HVR-57).</summary>
+        /// <summary>A generated settlement's marker loot tables.</summary>
         internal LocationBlocks Blocks;
 
         internal PlacedLocation(LocationPlacement placement, LocationDefinition definition, PlanetRef planet)
@@ -628,7 +628,7 @@ namespace Tellatia
             else { _cos = Mathf.Cos(Heading * Mathf.Deg2Rad); _sin = Mathf.Sin(Heading * Mathf.Deg2Rad); }
         }
 
-        /// <summary>A generated settlement (HVR-56): its definition, prefab, point, heading and
+        /// <summary>A generated settlement: its definition, prefab, point, heading and
         /// already-resolved ground height come from the settlement.</summary>
         internal PlacedLocation(Settlement settlement, in LocationFootprint footprint)
         {
@@ -728,7 +728,7 @@ namespace Tellatia
             Center = center;
             Radius = radius;
             HalfExtents = halfExtents;
-            if (heading == 0f) { Cos = 1f; Sin = 0f; } // no trig per sampled vertex (HVR-69)
+            if (heading == 0f) { Cos = 1f; Sin = 0f; } // no trig per sampled vertex
             else { Cos = Mathf.Cos(heading * Mathf.Deg2Rad); Sin = Mathf.Sin(heading * Mathf.Deg2Rad); }
             // Blend is floored at 0.01, so the divisions by Blend in Apply never divide by zero,
             // and a zero authored blend still gives a near-hard edge.
@@ -813,7 +813,7 @@ namespace Tellatia
     }
 
     /// <summary>
-    /// A planet as an asset (HVR-40): its name, archetype, look, settlement rules, marker and
+    /// A planet as an asset: its name, archetype, look, settlement rules, marker and
     /// the locations placed on it. A new planet is a new asset in the editor
     /// (Tellatia/World/Planet), not code.
     /// </summary>
@@ -851,7 +851,7 @@ namespace Tellatia
     }
 
     /// <summary>
-    /// What one procedural settlement build may use (HVR-54, HVR-57): the location prefabs
+    /// What one procedural settlement build may use: the location prefabs
     /// (with a Circle or Rectangle footprint) it draws from, each with its weight
     /// (CONTENT_GUIDE.md).
     /// </summary>

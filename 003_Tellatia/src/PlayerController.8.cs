@@ -115,7 +115,7 @@ public sealed partial class PlayerController : PredictedBehaviour<GameInput> {
     public bool IsJetpacking { get; private set; }
 
     /// <summary>True while airborne on jetpack-earned height — the suit flare holds a
-    /// lighter flicker through a glide (SuitFlow.Glide, playtest 2026-07-09).</summary>
+    /// lighter flicker through a glide (SuitFlow.Glide).</summary>
     public bool IsGliding => _jetpackUsed && !IsGrounded;
 
     public float RespawnSecondsRemaining {
@@ -181,7 +181,7 @@ public sealed partial class PlayerController : PredictedBehaviour<GameInput> {
 
     /// <summary>The ship's heading this pawn's input is turned by: `Container.Rotation`
     /// when its shell is moving, and the REST pose when the shell is fixed there with
-    /// `Container.PhysicsRotation` rolling through it (playtest-2026-07-10). The inner
+    /// `Container.PhysicsRotation` rolling through it. The inner
     /// `ShipSpace` is that same body unrotated, so it wins whenever its frame is rolling —
     /// this is the pawn's counterpart to `ShipController.Heading`, and the two must read
     /// the same heading or the bow and its last rider turn apart.</summary>
@@ -210,7 +210,7 @@ public sealed partial class PlayerController : PredictedBehaviour<GameInput> {
         if (Identity != null && Identity.IsServerDriven) return;
         // A change that lands inside a beat already authored prints on the row after its
         // own — every other player's hold corrects it, the owner's copy does not, and the
-        // buttons swing until prediction wears off (playtest-2026-07-10 08:21). Name the
+        // buttons swing until prediction wears off. Name the
         // frame it landed in and let this frame's row say it once; retired on use, and by
         // every frame after the beat's.
         if (_hasInputFrame && delta != 0f) { _stalePending = true; _staleFrame = _lastInputFrame; _staleDelta = delta; }
@@ -220,8 +220,8 @@ public sealed partial class PlayerController : PredictedBehaviour<GameInput> {
     }
 
     /// <summary>The yaw this row turns by — the container delta landed since the last
-    /// row read, exactly once. Direction one line from the server's apply
-    /// (playtest-2026-07-10 11:00): the server heading rides the row, and each side
+    /// row read, exactly once. Direction one line from the server's apply:
+    /// the server heading rides the row, and each side
     /// carries the frame a change was seen in, so the holder's row re-adds the hop on
     /// the row after its own while the server's fires on that one. Applying it inside
     /// OnContainerChanged — the old direction — put both sides on their own row and the
@@ -355,7 +355,7 @@ public sealed partial class PlayerController : PredictedBehaviour<GameInput> {
         if (IsSpawned && HasAuthority && NebulaRuntime.IsServer) UpdateOutpostsAuthority();
         // Every simulating client's own sphere — a hold the screen never sees would force
         // and sink at speed 0 and hover; the follower body lands the same hold the server
-        // handed it (playtest-2026-07-13 12:58).
+        // handed it.
         if (IsOwner && IsSpawned) UpdateTractorLocal();
 
         // Everything below is local control input, skipped for remote copies, bots, an open dev

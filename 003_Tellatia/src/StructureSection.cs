@@ -6,7 +6,7 @@ using UnityEngine;
 namespace Tellatia
 {
     /// <summary>
-    /// One build square's construction as a network object (DD-028).
+    /// One build square's construction as a network object.
     ///
     /// Everything here is mirror-driven. On a client the <see cref="Pieces"/> arrival replaces
     /// the copy's pieces wholesale and rebuilds the collider and the geometry, so a late join
@@ -206,7 +206,7 @@ namespace Tellatia
             BuildCollider(catalog);
             BuildFunctions(catalog);
             // Headless hosts build no geometry; the baked collider above is the whole
-            // server-side presence (DD-028).
+            // server-side presence.
             if (NebulaRuntime.IsClient) BuildVisuals(catalog);
             // Raised after every rebuild on this peer, including the host's direct ones, so lamps
             // across the scope re-evaluate.
@@ -327,7 +327,7 @@ namespace Tellatia
         /// <summary>The drawn pieces: each one's prefab under the section's visuals root, at its
         /// own pose. They drop every collider a prefab brings — the section's mesh collider is
         /// the whole collision story, and two owners of one surface is the single-owner rule
-        /// broken (DD-028). Rebuilt wholesale on every change.</summary>
+        /// broken. Rebuilt wholesale on every change.</summary>
         private void BuildVisuals(BuildPieceCatalog catalog)
         {
             // Destroy is deferred to frame end, so the old visuals briefly coexist with the new
@@ -341,7 +341,7 @@ namespace Tellatia
             {
                 BuildPieceDefinition def = catalog.Find(p.Type);
                 if (def == null || def.Prefab == null) continue;
-                // One pose authority with the collider (DD-057).
+                // One pose authority with the collider.
                 Matrix4x4 toChunk = StructurePieces.PieceToChunk(p);
                 GameObject instance = Instantiate(def.Prefab, _visuals);
                 instance.transform.localPosition = toChunk.GetColumn(3);
@@ -386,7 +386,7 @@ namespace Tellatia
                     _functions.SetParent(_root, false);
                 }
                 // The same matrix the collider pass used, so a function volume straddles
-                // exactly the material that built it (DD-028, DD-035).
+                // exactly the material that built it.
                 Matrix4x4 toChunk = StructurePieces.PieceToChunk(p);
                 // Rotation counts quarter turns about Y: 3 gives 270°.
                 Quaternion rot = Quaternion.Euler(0f, p.Rotation * 90f, 0f);
@@ -395,7 +395,7 @@ namespace Tellatia
 
                 if (def.Has(BuildPieceFunction.CargoGrid))
                 {
-                    // The cargo piece becomes a grid whose container is the section's (DD-035).
+                    // The cargo piece becomes a grid whose container is the section's.
                     GameObject garage = new GameObject("Cargo grid " + pieceId);
                     garage.transform.SetParent(_functions, false);
                     garage.transform.localPosition = toChunk.MultiplyPoint3x4(def.GridFloor);
@@ -408,7 +408,7 @@ namespace Tellatia
 
                 if (def.Has(BuildPieceFunction.LandingPad))
                 {
-                    // Landing pad plus its call button (DD-136).
+                    // Landing pad plus its call button.
                     GameObject padObject = new GameObject("Landing pad " + pieceId);
                     padObject.transform.SetParent(_functions, false);
                     padObject.transform.localPosition = toChunk.MultiplyPoint3x4(def.PadOrigin);
@@ -440,7 +440,7 @@ namespace Tellatia
 
                 if (def.Has(BuildPieceFunction.Fabricator))
                 {
-                    // The building kit's recipe suite as a workstation shared by the claim (DD-153).
+                    // The building kit's recipe suite as a workstation shared by the claim.
                     GameObject bench = new GameObject("Fabricator " + pieceId);
                     bench.transform.SetParent(_functions, false);
                     Bounds bounds = StructurePieces.Collider(p, def);
@@ -514,7 +514,7 @@ namespace Tellatia
         }
 
         /// <summary>Flips a stored toggle state bit of a piece — the host's answer to the
-        /// panel prompt (DD-037).</summary>
+        /// panel prompt.</summary>
         public StructureResult TryToggle(int index, in StructurePiece expected, byte bit)
         {
             if (!HasAuthority) return StructureResult.Unavailable;

@@ -30,23 +30,23 @@ namespace Tellatia
         [Tooltip("Material for the shot bolts on clients (Assets/Tellatia/Materials/Tracer.mat).")]
         public Material TracerMaterial;
 
-        /// <summary>The item pouch prefab (NEB-275): where dropped items land. WorldSetup fills it.</summary>
+        /// <summary>The item pouch prefab: where dropped items land. WorldSetup fills it.</summary>
         [Tooltip("The item pouch prefab (NEB-275): where dropped items land. WorldSetup fills it.")]
         public GameObject PouchPrefab;
 
-        /// <summary>The scavenger prefab (HVR-36): a server-driven pawn of a scav camp. Tellatia > Scavs > Build Scav Prefabs fills it.</summary>
+        /// <summary>The scavenger prefab: a server-driven pawn of a scav camp. Tellatia > Scavs > Build Scav Prefabs fills it.</summary>
         [Tooltip("The scavenger prefab (HVR-36): a server-driven pawn of a scav camp. Tellatia > Scavs > Build Scav Prefabs fills it.")]
         public GameObject ScavengerPrefab;
 
-        /// <summary>A scav camp's cache (HVR-36). Tellatia > Scavs > Build Scav Prefabs fills it.</summary>
+        /// <summary>A scav camp's cache. Tellatia > Scavs > Build Scav Prefabs fills it.</summary>
         [Tooltip("A scav camp's cache (HVR-36). Tellatia > Scavs > Build Scav Prefabs fills it.")]
         public GameObject ScavCachePrefab;
 
-        /// <summary>A placed claim beacon (HVR-35). Tellatia > Claims > Build Claim Assets fills it.</summary>
+        /// <summary>A placed claim beacon. Tellatia > Claims > Build Claim Assets fills it.</summary>
         [Tooltip("A placed claim beacon (HVR-35). Tellatia > Claims > Build Claim Assets fills it.")]
         public GameObject ClaimBeaconPrefab;
 
-        /// <summary>An outpost's structure section, one per planet chunk it touches (HVR-49). Tellatia > Structures > Build Structure Assets fills it.</summary>
+        /// <summary>An outpost's structure section, one per planet chunk it touches. Tellatia > Structures > Build Structure Assets fills it.</summary>
         [Tooltip("An outpost's structure section, one per planet chunk it touches (HVR-49). Tellatia > Structures > Build Structure Assets fills it.")]
         public GameObject StructureSectionPrefab;
 
@@ -63,7 +63,7 @@ namespace Tellatia
         public const float ResumeLeaseTimeoutSeconds = 8f;
 
         /// <summary>Longest a resume to a ship waits for the ship to be live on this worker: it has to
-        /// be placed and brought up (NEB-282) before the pilot can board, and never longer than the
+        /// be placed and brought up before the pilot can board, and never longer than the
         /// pad wait the ship would have used.</summary>
         public const float ResumeShipWaitSeconds = 6f;
 
@@ -77,7 +77,7 @@ namespace Tellatia
 
         /// <summary>One player's arriving prepared on the server: loaded from the store, the place that
         /// decides where they spawn (or null: town), and the ship or chunk it resumes in already leased
-        /// and live when there is one (NEB-318/NEB-319): spawning straight into the mounted ship or the
+        /// and live when there is one: spawning straight into the mounted ship or the
         /// leased chunk reads them and their age exactly once instead of spawning in town and waiting
         /// out a second read on the video.</summary>
         sealed class PendingJoin
@@ -122,7 +122,7 @@ namespace Tellatia
         /// Set in Awake.</summary>
         public static TellatiaGameMode Instance { get; private set; }
 
-        // ---- scope: planets and system spaces (HVR-LORE-1) ----
+        // ---- scope: planets and system spaces ----
 
         /// <summary>A joining client with no -nebula-scope joins the starting planet. Set once on the first
         /// <see cref="Update"/>: <see cref="NebulaClient.ScopeKey"/> is read at login time, which is
@@ -151,7 +151,7 @@ namespace Tellatia
         }
         static int _vehicleLayer = -1;
 
-        /// <summary>Reload hygiene (NEB-112): statics leaking into a new play session on a kept domain
+        /// <summary>Reload hygiene: statics leaking into a new play session on a kept domain
         /// are reset here.
         /// </summary>
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.SubsystemRegistration)]
@@ -180,7 +180,7 @@ namespace Tellatia
                 Application.targetFrameRate = Mathf.Max(30, Mathf.CeilToInt(60f));
             }
 
-            // NEB-337: the headless simulation maker (workflow-only handle): a client that joins,
+            // The headless simulation maker (workflow-only handle): a client that joins,
             // plays with real input and a real camera. A normal client never carries it.
             if (NebulaRuntime.IsClient && CommandLine.Has("nebula-bot"))
                 gameObject.AddComponent<TellatiaBot>();
@@ -216,11 +216,11 @@ namespace Tellatia
             }
 
             // The world presentation has to be idempotent: a hot reload or a second Boot in one process builds
-            // a second one otherwise, and a second set of body and marker views (NEB-198).
+            // a second one otherwise, and a second set of body and marker views.
             if (NebulaRuntime.IsClient && GetComponent<WorldPresentation>() == null)
                 gameObject.AddComponent<WorldPresentation>();
 
-            // The claims on the planet under the player (HVR-43): a client asks, the server answers.
+            // The claims on the planet under the player: a client asks, the server answers.
             if (NebulaRuntime.IsClient && GetComponent<ClaimTracker>() == null)
                 gameObject.AddComponent<ClaimTracker>();
 
@@ -228,20 +228,20 @@ namespace Tellatia
             if (NebulaRuntime.IsClient && FindAnyObjectByType<CombatFeedback>() == null)
                 gameObject.AddComponent<CombatFeedback>().TracerMaterial = TracerMaterial;
 
-            // A salvage shot travels to the wreck (NEB-191): one beam per client, same material.
+            // A salvage shot travels to the wreck: one beam per client, same material.
             if (NebulaRuntime.IsClient && FindAnyObjectByType<TractorBeamView>() == null)
                 gameObject.AddComponent<TractorBeamView>().BeamMaterial = TracerMaterial;
 
-            // The mining laser draws a beam per cutting miner (HVR-19): the snapshot's target flag
+            // The mining laser draws a beam per cutting miner: the snapshot's target flag
             // names the rock the ore comes out of.
             if (NebulaRuntime.IsClient && FindAnyObjectByType<MiningLaserView>() == null)
                 gameObject.AddComponent<MiningLaserView>().BeamMaterial = TracerMaterial;
 
-            // The ghost of what the player is stowing into the hold they are looking at (NEB-245): one per client.
+            // The ghost of what the player is stowing into the hold they are looking at: one per client.
             if (NebulaRuntime.IsClient && FindAnyObjectByType<CargoGridView>() == null)
                 gameObject.AddComponent<CargoGridView>().GhostMaterial = TracerMaterial;
 
-            // The ring around the claim the player is pointed at (HVR-35): one per client.
+            // The ring around the claim the player is pointed at: one per client.
             if (NebulaRuntime.IsClient && FindAnyObjectByType<ClaimBoundaryView>() == null)
                 gameObject.AddComponent<ClaimBoundaryView>().RingMaterial = TracerMaterial;
 
@@ -249,7 +249,7 @@ namespace Tellatia
             if (NebulaRuntime.IsClient && FindAnyObjectByType<CratePlacementView>() == null)
                 gameObject.AddComponent<CratePlacementView>().GhostMaterial = TracerMaterial;
 
-            // The placement ghost of the multitool's build panel (NEB-252): what the build would touch.
+            // The placement ghost of the multitool's build panel: what the build would touch.
             if (NebulaRuntime.IsClient && FindAnyObjectByType<BuildGhostView>() == null)
                 gameObject.AddComponent<BuildGhostView>().GhostMaterial = TracerMaterial;
 
@@ -260,11 +260,11 @@ namespace Tellatia
             if (NebulaRuntime.IsClient && GetComponent<StructureFeedback>() == null)
                 gameObject.AddComponent<StructureFeedback>();
 
-            // The ship foley (HVR-55): the spawn gush, the breach alarm, the crew chime.
+            // The ship foley: the spawn gush, the breach alarm, the crew chime.
             if (NebulaRuntime.IsClient && GetComponent<ShipEffects>() == null)
                 gameObject.AddComponent<ShipEffects>();
 
-            // The planet's air (HVR-57).
+            // The planet's air.
             if (NebulaRuntime.IsClient && GetComponent<Ambience>() == null)
                 gameObject.AddComponent<Ambience>();
         }
@@ -276,7 +276,7 @@ namespace Tellatia
 
         /// <summary>
         /// Append and register the tellatia network prefabs (scav camp, claim beacon, structure section,
-        /// location blocks) if they are not in the list already. Idempotent (NEB-49): <see cref="NetworkPrefabs.Ids"/>
+        /// location blocks) if they are not in the list already. Idempotent: <see cref="NetworkPrefabs.Ids"/>
         /// ids are positions in this exact registration list, so a fresh registration after connect would
         /// break the client's prefab-id validation.
         /// </summary>
@@ -288,7 +288,7 @@ namespace Tellatia
             TellatiaGameMode instance = Instance;
             NebulaConfig config = NebulaRuntime.Config;
             if (instance == null || config == null) return false;
-            // The extras list is the contract: scav camps (HVR-36) spawn server-owned scene objects from
+            // The extras list is the contract: scav camps spawn server-owned scene objects from
             // tellatia-assets prefabs, and the load gate's fingerprint covers the network prefab list,
             // so both roles must list the same files in the same order (ci/testing/scav_camp_runtime.sh).
             List<GameObject> extras = new List<GameObject> {
@@ -307,7 +307,7 @@ namespace Tellatia
                 if (prefab != null && !NetworkPrefabs.TryGetId(prefab, out _)) missing = true;
             if (missing)
             {
-                // Pre-connect only (NEB-49's invariant: register before connect, never after).
+                // Pre-connect only (the registration invariant: register before connect, never after).
                 List<GameObject> prefabs = new List<GameObject>(config.NetworkPrefabs ?? new List<GameObject>());
                 foreach (GameObject prefab in extras)
                     if (prefab != null && !prefabs.Contains(prefab)) prefabs.Add(prefab);
@@ -331,7 +331,7 @@ namespace Tellatia
 
         public override void OnWorkerStarted(NebulaWorker worker)
         {
-            // Every planet and every system's space, activated on every worker (HVR-LORE-1).
+            // Every planet and every system's space, activated on every worker.
             foreach (string key in SystemLayout.StartupScopes())
                 ActivateScope(worker, key);
         }
@@ -339,7 +339,7 @@ namespace Tellatia
         /// <summary>Activates one planet's or a system space's scope key on a worker (docs/world-space.md): the anchor
         /// container every tile always has, the tiling from its floating origin, and through
         /// <see cref="SystemLayout.GridFor"/> the ring back. Workers can spawn these containers
-        /// concurrently (NEB-203).</summary>
+        /// concurrently.</summary>
         public static void ActivateScope(NebulaWorker worker, string key, string preferredWorkerId = "")
         {
             PlanetRef planet = SystemLayout.PlanetOf(key);
@@ -376,7 +376,7 @@ namespace Tellatia
             DefaultClientScope();
 
             // Publish policy (product-plan: the public world is exploratory planet chunks, never every
-            // streamed neighbor), NEB-286: the allocator demands one container per planet cell among
+            // streamed neighbor): the allocator demands one container per planet cell among
             // the ones a join or travel asked for, and the cell ring is streamed interest, not
             // ownership. So ring 0 here.
             RuntimeGridAllocator allocator = NebulaChunks.Allocator;
@@ -439,12 +439,12 @@ namespace Tellatia
 
         /// <summary>
         /// One server-side hop past interest: profile loads are store reads, so the spawn container
-        /// is whatever is leased on the deciding worker right now (NEB-169).
+        /// is whatever is leased on the deciding worker right now.
         /// </summary>
         public override void BeginSpawnPlayer(NebulaWorker worker, PlayerInfo player,
             Container container, Action<Func<NetworkIdentity>> complete)
         {
-            // No durable store on this worker (NEB-179): town spawn.
+            // No durable store on this worker: town spawn.
             if (worker.Persistence == null)
             {
                 // Without a durable store, no profile is read; the player spawns in town.
@@ -452,11 +452,11 @@ namespace Tellatia
                 return;
             }
 
-            // A durable store: prepare the stored profile first (NEB-283).
+            // A durable store: prepare the stored profile first.
             PrepareJoin(worker, player, container, () =>
             {
                 // Resumed straight into the mounted ship (it is live on this worker already) or the leased
-                // chunk near the saved spot (NEB-318): spawn on the spot directly.
+                // chunk near the saved spot: spawn on the spot directly.
                 if (_joins.TryGetValue(player.ClientId, out PendingJoin join) && join.Direct != null)
                 {
                     // The container found is passed on unchanged; OnSpawnPlayer swaps in
@@ -480,7 +480,7 @@ namespace Tellatia
                 complete(() => OnSpawnPlayer(worker, subject, container));
                 return;
             }
-            // Own lease (NEB-168): spawning into a stranger's chunk is a cross-worker edit.
+            // Own lease: spawning into a stranger's chunk is a cross-worker edit.
             // On lease failure the fallback spawns inside whatever chunk was found.
             NebulaChunks.EnsureAt(SystemLayout.TownChunk, key, town =>
                 {
@@ -660,7 +660,7 @@ namespace Tellatia
 
         /// <summary>The durable ledger's owner key: the same account span the store addresses
         /// their one record by, so the wallet persisted under it reads back on every
-        /// machine (HVR-17).</summary>
+        /// machine.</summary>
         public static PlayerKey EconomyKey(in PlayerInfo player)
         {
             // The ledger key uses the identity as it is, or "name:" plus the name. This is not the
@@ -678,7 +678,7 @@ namespace Tellatia
 
             Vector3 spawnPosition;
             Quaternion spawnRotation;
-            // The mounted ship or the leased chunk being the container (NEB-318): spawn on the saved pose.
+            // The mounted ship or the leased chunk being the container: spawn on the saved pose.
             if (join != null && join.Direct != null)
             {
                 container = join.Direct;
@@ -706,7 +706,7 @@ namespace Tellatia
             string displayName = string.IsNullOrEmpty(player.Name) ? $"player{clientId}" : player.Name;
             controller.PlayerName.Value = displayName;
 
-            // The wallet and the pocket ride the player's identity (NEB-179), set before persistence
+            // The wallet and the pocket ride the player's identity, set before persistence
             // apply or spawn.
             PlayerKey economyKey = EconomyKey(in player);
             ItemContainer pocket = identity.GetComponent<ItemContainer>();
@@ -720,7 +720,7 @@ namespace Tellatia
             // The record key is set only when this worker has a durable store.
             if (store != null && worker.Persistence != null) store.Key = recordKey;
 
-            // Profile already here (the join was prepared: NEB-283):
+            // Profile already here (the join was prepared):
             // apply and spawn in the same frame.
             if (join != null && join.Loaded)
             {
@@ -945,7 +945,7 @@ namespace Tellatia
             if (spot != null)
             {
                 // Ground under the pad, not the pad's own height: a floating Y puts the pawn in the air
-                // and the fall race beats the first mover tick every time (NEB-18).
+                // and the fall race beats the first mover tick every time.
                 position = SnapToGround(spot.gameObject.scene.GetPhysicsScene(),
                     spot.transform.position + Vector3.up, 3f, out bool padGrounded);
                 rotation = Quaternion.Euler(0f, spot.transform.eulerAngles.y, 0f);
@@ -964,7 +964,7 @@ namespace Tellatia
         }
 
         /// <summary>
-        /// Spawn pose, plus the container the player spawns in: if the scope has a town (HVR-33) the
+        /// Spawn pose, plus the container the player spawns in: if the scope has a town, the
         /// player joins in it, near its spawn point, whoever won ownership of the anchor chunk. Without
         /// one, if the chosen container has no ground under it (the 9-tile grid's corner tiles hold no
         /// terrain) and another scope container does, the player spawns in that one. Only when no
@@ -973,7 +973,7 @@ namespace Tellatia
         public static void FindGroundedSpawn(NebulaWorker worker, ref Container container,
             out Vector3 position, out Quaternion rotation, string who)
         {
-            // The starting planet has a town (HVR-33): spawn there every time, before any legacy ground
+            // The starting planet has a town: spawn there every time, before any legacy ground
             // search can pick the first chunk that happens to have ground.
             RuntimeGrid scopeGrid = container != null ? NebulaChunks.GridOf(container) : null;
             // On the starting planet the town chunk replaces the container found, but only when
@@ -1029,7 +1029,7 @@ namespace Tellatia
 
         /// <summary>
         /// As <see cref="SnapToGround(Vector3,float)"/>, reporting whether the ray met ground: churn spawns
-        /// (NEB-234) must land on a floor they can wire, since Nebula does not persist late spawns.
+        /// must land on a floor they can wire, since Nebula does not persist late spawns.
         /// </summary>
         public static Vector3 SnapToGround(Vector3 from, float maxDrop, out bool grounded)
         {
