@@ -95,7 +95,7 @@ namespace Tellatia
                 else
                 {
                     float u = within / sing;
-                    float hz = baseHz * (1f + 0.45f * Mathf.Sin(MathF.PI * u)) * (1f + 0.08f * notes) + 60f * Mathf.Sin((float)Math.PI * 76 * within);
+                    float hz = baseHz * (1f + 0.45f * Mathf.Sin(MathF.PI * u)) * (1f + 0.08f * notes) + 60f * Mathf.Sin(Mathf.PI * 76 * within);
                     float shape = Mathf.Sin(MathF.PI * u);
                     b[i] = osc.Sine(hz, r) * shape * shape + n.Next() * 0.01f;
                 }
@@ -110,7 +110,7 @@ namespace Tellatia
             {
                 float t = i / (float)r;
                 // Pitch rises 95→125 Hz and falls back over the clip, with a 3 Hz wobble of ±6 Hz.
-                float hz = 95f + 30f * Mathf.Sin(MathF.PI * t / 2.4f) + 6f * Mathf.Sin((float)Math.PI * 6 * t);
+                float hz = 95f + 30f * Mathf.Sin(MathF.PI * t / 2.4f) + 6f * Mathf.Sin(Mathf.PI * 6 * t);
                 float src = osc.Saw(hz, r, 8);
                 mouth.Set(hz * 3f, 6f, r);
                 mouth.Process(src + n.Next() * 0.3f);
@@ -737,54 +737,54 @@ namespace Tellatia
             _poolNext = 0;
             _shot = Synth("laser", 0.16f, delegate (float t, float d)
             {
-                float num = Mathf.Lerp(1900f, 320f, Mathf.Pow(t / d, 0.55f));
-                float num2 = Mathf.Exp(-t * 22f);
-                float num3 = Mathf.Sin((float)Math.PI * 2f * num * t);
-                num3 = Mathf.Sign(num3) * Mathf.Pow(Mathf.Abs(num3), 0.6f);
-                return num3 * num2;
+                float hz = Mathf.Lerp(1900f, 320f, Mathf.Pow(t / d, 0.55f));
+                float fade = Mathf.Exp(-t * 22f);
+                float tone = Mathf.Sin(Mathf.PI * 2f * hz * t);
+                tone = Mathf.Sign(tone) * Mathf.Pow(Mathf.Abs(tone), 0.6f);
+                return tone * fade;
             });
             _hit = Synth("hit", 0.07f, delegate (float t, float d)
             {
-                float num = Mathf.Exp(-t * 70f);
-                return (Mathf.Sin((float)Math.PI * 4800f * t) * 0.7f + Mathf.Sin((float)Math.PI * 7200f * t) * 0.3f) * num;
+                float fade = Mathf.Exp(-t * 70f);
+                return (Mathf.Sin(Mathf.PI * 4800f * t) * 0.7f + Mathf.Sin(Mathf.PI * 7200f * t) * 0.3f) * fade;
             });
             _kill = Synth("kill", 0.32f, delegate (float t, float d)
             {
-                float num = ((t < 0.12f) ? 880f : 1318f);
-                float num2 = Mathf.Exp(-((t < 0.12f) ? t : (t - 0.12f)) * 14f);
-                return Mathf.Sin((float)Math.PI * 2f * num * t) * num2 * 0.8f;
+                float hz = ((t < 0.12f) ? 880f : 1318f);
+                float fade = Mathf.Exp(-((t < 0.12f) ? t : (t - 0.12f)) * 14f);
+                return Mathf.Sin(Mathf.PI * 2f * hz * t) * fade * 0.8f;
             });
             _hurt = Synth("hurt", 0.18f, delegate (float t, float d)
             {
-                float num = Mathf.Exp(-t * 18f);
-                float num2 = Mathf.PerlinNoise(t * 900f, 0.37f) * 2f - 1f;
-                return (Mathf.Sin((float)Math.PI * 280f * t) * 0.6f + num2 * 0.4f) * num;
+                float fade = Mathf.Exp(-t * 18f);
+                float noise = Mathf.PerlinNoise(t * 900f, 0.37f) * 2f - 1f;
+                return (Mathf.Sin(Mathf.PI * 280f * t) * 0.6f + noise * 0.4f) * fade;
             });
             _tractorHum = Synth("tractor hum", 1f, delegate (float t, float d)
             {
-                float num = 1f + 0.25f * Mathf.Sin((float)Math.PI * 6f * t);
-                return (Mathf.Sin((float)Math.PI * 220f * t) * 0.5f + Mathf.Sin((float)Math.PI * 442f * t) * 0.25f + Mathf.Sin((float)Math.PI * 660f * t) * 0.1f) * num * 0.6f;
+                float wobble = 1f + 0.25f * Mathf.Sin(Mathf.PI * 6f * t);
+                return (Mathf.Sin(Mathf.PI * 220f * t) * 0.5f + Mathf.Sin(Mathf.PI * 442f * t) * 0.25f + Mathf.Sin(Mathf.PI * 660f * t) * 0.1f) * wobble * 0.6f;
             }, fadeEdges: false);
             _tractorGrab = Synth("tractor grab", 0.12f, delegate (float t, float d)
             {
-                float num = Mathf.Lerp(420f, 880f, t / d);
-                return Mathf.Sin((float)Math.PI * 2f * num * t) * Mathf.Exp(-t * 20f) * 0.7f;
+                float hz = Mathf.Lerp(420f, 880f, t / d);
+                return Mathf.Sin(Mathf.PI * 2f * hz * t) * Mathf.Exp(-t * 20f) * 0.7f;
             });
             _tractorRelease = Synth("tractor release", 0.14f, delegate (float t, float d)
             {
-                float num = Mathf.Lerp(760f, 300f, t / d);
-                return Mathf.Sin((float)Math.PI * 2f * num * t) * Mathf.Exp(-t * 18f) * 0.7f;
+                float hz = Mathf.Lerp(760f, 300f, t / d);
+                return Mathf.Sin(Mathf.PI * 2f * hz * t) * Mathf.Exp(-t * 18f) * 0.7f;
             });
             _crateSnap = Synth("crate snap", 0.22f, delegate (float t, float d)
             {
-                float num = Mathf.Sin((float)Math.PI * 2f * Mathf.Lerp(150f, 70f, t / d) * t) * Mathf.Exp(-t * 26f);
-                float num2 = ((t > 0.035f) ? (Mathf.Sin((float)Math.PI * 3000f * t) * Mathf.Exp(-(t - 0.035f) * 90f) * 0.3f) : 0f);
-                return (num * 0.8f + num2) * 0.8f;
+                float thump = Mathf.Sin(Mathf.PI * 2f * Mathf.Lerp(150f, 70f, t / d) * t) * Mathf.Exp(-t * 26f);
+                float click = ((t > 0.035f) ? (Mathf.Sin(Mathf.PI * 3000f * t) * Mathf.Exp(-(t - 0.035f) * 90f) * 0.3f) : 0f);
+                return (thump * 0.8f + click) * 0.8f;
             });
             _crateFreed = Synth("crate freed", 0.1f, delegate (float t, float d)
             {
-                float num = Mathf.Lerp(900f, 1300f, t / d);
-                return Mathf.Sin((float)Math.PI * 2f * num * t) * Mathf.Exp(-t * 45f) * 0.5f;
+                float hz = Mathf.Lerp(900f, 1300f, t / d);
+                return Mathf.Sin(Mathf.PI * 2f * hz * t) * Mathf.Exp(-t * 45f) * 0.5f;
             });
             return true;
         }
@@ -794,21 +794,21 @@ namespace Tellatia
         /// </summary>
         private static AudioClip Synth(string name, float seconds, Func<float, float, float> wave, bool fadeEdges = true)
         {
-            int num = Mathf.CeilToInt(seconds * 44100f);
-            float[] array = new float[num];
+            int samples = Mathf.CeilToInt(seconds * 44100f);
+            float[] data = new float[samples];
 
-            for (int i = 0; i < num; i++)
+            for (int i = 0; i < samples; i++)
             {
                 float t = i / 44100f;
                 // Linear fade of 88.2 samples, 2 ms at 44100 Hz, at both ends. The tractor hum
                 // skips it so it can loop.
-                float num2 = (fadeEdges ? Mathf.Min(1f, Mathf.Min(i, num - 1 - i) / 88.2f) : 1f);
-                array[i] = Mathf.Clamp(wave(t, seconds), -1f, 1f) * num2;
+                float edge = (fadeEdges ? Mathf.Min(1f, Mathf.Min(i, samples - 1 - i) / 88.2f) : 1f);
+                data[i] = Mathf.Clamp(wave(t, seconds), -1f, 1f) * edge;
             }
 
-            AudioClip audioClip = AudioClip.Create(name, num, 1, 44100, stream: false);
-            audioClip.SetData(array, 0);
-            return audioClip;
+            AudioClip clip = AudioClip.Create(name, samples, 1, 44100, stream: false);
+            clip.SetData(data, 0);
+            return clip;
         }
 
         private sealed class Noise
