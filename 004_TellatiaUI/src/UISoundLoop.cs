@@ -18,7 +18,8 @@ namespace Tellatia.UI
         internal UISoundPlayer player;
 
         /// <summary>
-        /// False once the loop is stopped or faded, because the handle drops its source.
+        /// False once the loop is stopped or faded, or its voice is taken by another sound,
+        /// because the handle drops its source.
         /// </summary>
         public bool isPlaying => source != null && source.isPlaying;
 

@@ -39,6 +39,7 @@ namespace Tellatia.UI
             public float fadeFrom;
             public double fadeStart;
             public float fadeSeconds = -1f;
+            public UISoundLoop loop;
         }
 
         readonly List<Voice> m_Voices = new List<Voice>();
@@ -69,15 +70,15 @@ namespace Tellatia.UI
         /// <summary>A looping voice, handed back as a handle so it is always stoppable.</summary>
         public UISoundLoop PlayLoop(string eventName, AudioClip clip, float basePitch, float pitchScale, float gain)
         {
-            // A cap of 1 means a new loop of the same event cuts the previous one, and that
-            // handle's source then plays other sounds.
+            // A cap of 1 means a new loop of the same event cuts the previous one; Acquire takes
+            // the source from that handle, so it no longer reaches the voice.
             var voice = Acquire(eventName, 1);
             voice.source.loop = true;
             voice.source.clip = clip;
             voice.source.pitch = basePitch * pitchScale;
             voice.source.volume = gain;
             voice.source.Play();
-            return new UISoundLoop { source = voice.source, baseGain = gain, basePitch = basePitch, player = this };
+            return voice.loop = new UISoundLoop { source = voice.source, baseGain = gain, basePitch = basePitch, player = this };
         }
 
         public void FadeOut(AudioSource source, float seconds)
@@ -144,6 +145,9 @@ namespace Tellatia.UI
             // Stopping first and clearing the fade keeps a fade in progress from silencing the new
             // sound.
             chosen.source.Stop();
+            // A loop's handle loses a stolen voice, so it can't stop, fade or retune the new sound.
+            if (chosen.loop != null) chosen.loop.source = null;
+            chosen.loop = null;
             chosen.eventName = eventName;
             chosen.startedAt = Time.realtimeSinceStartupAsDouble;
             chosen.fadeSeconds = -1f;

@@ -199,5 +199,18 @@ namespace Tellatia.Tests
             }
             Assert.Equal(new[] { true, false, true }, sounded);
         }
+
+        [Fact]
+        public void UISoundPlayer_a_cut_loops_handle_leaves_the_voice_that_took_its_place()
+        {
+            var player = new GameObject("ui-sound").AddComponent<UISoundPlayer>();
+            player.Initialize(1, null);
+            var first = player.PlayLoop("hold_loop", new AudioClip(), 1f, 1f, 1f);
+            var second = player.PlayLoop("hold_loop", new AudioClip(), 1f, 1f, 1f);
+            first.SetPitch(2f);
+            first.Stop();
+            Assert.Equal((false, true, 1f), (first.isPlaying, second.isPlaying, player.GetComponent<AudioSource>().pitch));
+            UnityEngine.Object.DestroyImmediate(player.gameObject);
+        }
     }
 }
