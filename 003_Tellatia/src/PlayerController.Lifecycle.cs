@@ -346,8 +346,8 @@ public sealed partial class PlayerController : PredictedBehaviour<GameInput> {
 
     private void ApplyDeadState(bool dead) { if (_collider != null) _collider.enabled = !dead; }
 
-    /// <summary>Spawn protection expressed in ticks.</summary>
-    private uint ProtectionTicks => (uint)Mathf.RoundToInt(SpawnProtectionSeconds * CrewInviteSeconds);
+    /// <summary>Spawn protection expressed in ticks, 60 a second.</summary>
+    private uint ProtectionTicks => (uint)Mathf.RoundToInt(SpawnProtectionSeconds * 60f);
 
     private void Update() {
         // Fabricator and outpost upkeep run only on the server copy that holds authority.

@@ -744,7 +744,7 @@ namespace Tellatia
                 _tapPending = false;
                 // Fire cooldown is rounded up to whole ticks, so a fractional interval never lets
                 // the next shot come a tick early.
-                _nextFireTick = tick + (uint)Mathf.CeilToInt(FireIntervalSeconds * CrewInviteSeconds);
+                _nextFireTick = tick + (uint)Mathf.CeilToInt(FireIntervalSeconds * 60f);
                 _protectedUntilTick = 0u;
                 if (HasAuthority)
                 {
@@ -1179,7 +1179,7 @@ namespace Tellatia
             IsDead.Value = true;
             Deaths.Value += 1;
             // Respawn delay is turned into ticks, truncated.
-            _respawnAtTick = NetworkTime.Tick + (uint)(RespawnSeconds * CrewInviteSeconds);
+            _respawnAtTick = NetworkTime.Tick + (uint)(RespawnSeconds * 60f);
             Identity.Motion.Velocity = Vector3.zero;
             // A dead player is stood up from any seat first.
             if (IsSeated)
